@@ -1,0 +1,7 @@
+using UnityEngine;
+
+[ExecuteAlways]
+public class CorrectiveBonesTool : MonoBehaviour
+{
+
+}

@@ -1,0 +1,6 @@
+using UnityEngine;
+
+public class ExportSkeleton : MonoBehaviour
+{
+	public BonesMapping bonesMapping;
+}

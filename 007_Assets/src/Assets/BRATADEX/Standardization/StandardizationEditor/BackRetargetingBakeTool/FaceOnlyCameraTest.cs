@@ -1,0 +1,7 @@
+using Unity.Cinemachine;
+using UnityEngine;
+
+[RequireComponent(typeof(CinemachineCamera))]
+public class FaceOnlyCameraTest : MonoBehaviour
+{
+}

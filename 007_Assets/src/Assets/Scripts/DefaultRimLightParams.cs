@@ -1,0 +1,7 @@
+using UnityEngine;
+
+
+public class DefaultRimLightParams : MonoBehaviour
+{
+    public RimLightOutfitLogic.RimLightParams defaultRimLightParams;
+}

@@ -1,0 +1,6 @@
+using AnimationMath;
+using UnityEngine;
+
+public class GenerationExportData
+{
+}

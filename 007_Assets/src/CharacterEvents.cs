@@ -1,0 +1,6 @@
+using AnimeShader;
+using UnityEngine;
+
+public abstract record CharacterEvent;
+
+public record OutfitChangedEvent(Outfit NewOutfit, Outfit OldOutfit) : CharacterEvent;

@@ -1,0 +1,5 @@
+public class AnimationBuffers
+{
+    public float[] positions;
+    public float[] rotations;
+}

@@ -1,0 +1,7 @@
+using UnityEngine;
+
+public class IntroCharacterEffect : MonoBehaviour
+{
+    public int effectIndex;
+    public string effectId;
+}

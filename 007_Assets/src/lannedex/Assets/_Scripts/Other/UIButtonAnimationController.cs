@@ -1,0 +1,34 @@
+using UnityEngine;
+using UnityEngine.UI;
+
+public class UIButtonAnimationController : MonoBehaviour
+{
+    private Animator animator;
+    [SerializeField] private Button button;
+    [SerializeField] private string animationTriggerName = "Attack";
+    private bool isPlaying;
+
+    void Start()
+    {
+        animator = GetComponent<Animator>();
+        button.onClick.AddListener(PlayAnimation);
+    }
+
+    private void PlayAnimation()
+    {
+        if (!isPlaying)
+        {
+            animator.SetTrigger(animationTriggerName);
+            isPlaying = true;
+
+            float animationLength = animator.GetCurrentAnimatorStateInfo(0).length;
+
+            Invoke(nameof(ResetAnimationFlag), animationLength);
+        }
+    }
+
+    private void ResetAnimationFlag()
+    {
+        isPlaying = false;
+    }
+}

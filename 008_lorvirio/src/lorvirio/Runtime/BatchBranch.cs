@@ -1,0 +1,5 @@
+public enum BatchBranch
+{
+    FACE = 0,
+    BODY = 1,
+}

@@ -1,0 +1,7 @@
+public enum GenerationChainType
+{
+    NONE = 0,
+    SPEAKING = 1,
+    IDLE = 2,
+    INBETWEEN = 3,
+}

@@ -1,0 +1,5 @@
+public interface IAnimationGenerationListener
+{
+    void OnSpeakingAnimationBatchReady(AnimationGenerationResult generationResult);
+    void OnInBetweenAnimationBatchReady(AnimationGenerationResult generationResult);
+}

@@ -1,0 +1,6 @@
+public interface IGenerationChain
+{
+    string SpeechID { get; }
+    GenerationChainType GenerationType { get; }
+    GenerateChainState State { get; }
+}

@@ -1,0 +1,5 @@
+public enum InbetweenFrameCount
+{
+    Frames24 = 24,
+    Frames60 = 60,
+}

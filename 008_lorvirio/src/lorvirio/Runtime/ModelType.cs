@@ -1,0 +1,4 @@
+public enum ModelType
+{
+    MODEL_3_0,
+}

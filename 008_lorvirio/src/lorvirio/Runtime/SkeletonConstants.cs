@@ -1,0 +1,4 @@
+public static class SkeletonConstants
+{
+    public const int BONE_COUNT = 61;
+}
