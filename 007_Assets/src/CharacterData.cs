@@ -1,6 +1,4 @@
 using System.Collections.Generic;
-using AnimeShader;
-using AudioHelpers;
 using MagicaCloth2;
 using UnityEngine;
 using UnityEngine.Audio;

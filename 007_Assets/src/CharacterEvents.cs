@@ -1,4 +1,3 @@
-using AnimeShader;
 using UnityEngine;
 
 public abstract record CharacterEvent;

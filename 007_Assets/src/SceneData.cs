@@ -1,4 +1,3 @@
-using AudioHelpers;
 using UnityEngine;
 using UnityEngine.Rendering;
 using UnityEngine.UI;

@@ -1,4 +1,6 @@
 using UnityEngine;
+using TalkingHead.Plugin;
+using BodyBufferState = CharacterAnimationData.CharacterAnimationBufferState;
 
 public class AnimatorNodeTargetWeightController : MonoBehaviour, IAnimatorNodeTargetWeightController
 {

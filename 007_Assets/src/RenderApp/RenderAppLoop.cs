@@ -7,7 +7,6 @@ using System.Threading;
 using System.Threading.Tasks;
 using FFmpegOut;
 using RenderApp.Recording;
-using ReviewEventTrack.Runtime;
 using Unity.Collections;
 using Unity.Mathematics;
 using UnityEngine;

@@ -1,4 +1,3 @@
-using Vellelio.QuizWizScene.Backgrounds;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using System;

@@ -304,7 +304,7 @@ public class SceneLoader : MonoBehaviour
     /// </summary>
     private UnityEngine.AddressableAssets.AssetReference GetSceneRef(string sceneId)
     {
-        for (int i = 0; i < charactersBuildConfig.scenes.Length; i++)
+        for (int i = 0; i < charactersBuildConfig.scenes.Count; i++)
         {
             var sceneBuildData = charactersBuildConfig.scenes[i];
 

@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using Unity.Cinemachine;
 using UnityEngine;
+using TalkingHead.Plugin;
 
 public static class SceneVisualStateController
 {
@@ -312,6 +313,7 @@ public static class SceneVisualStateController
             case CharacterAnimationData.CharacterAnimationBufferState.AI_ANIMATION:
                 return "buffer_generated";
             case CharacterAnimationData.CharacterAnimationBufferState.COMMAND_ANIMATION:
+            case CharacterAnimationData.CharacterAnimationBufferState.COMMAND_ANIMATION_MIXED_FACE:
             case CharacterAnimationData.CharacterAnimationBufferState.COMMAND_ANIMATION_ULTIMATE:
                 return "buffer_command_animation";
             default:

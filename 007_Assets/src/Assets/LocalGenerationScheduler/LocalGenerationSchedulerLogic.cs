@@ -1,7 +1,5 @@
 using System;
-using Animation.Generation;
-using Animation.Generation.Data;
-using Animation.Generation.Enums;
+using Animation;
 
 /// <summary>
 /// Drives the local generation pipeline, batch by batch: audio is cut into batches,

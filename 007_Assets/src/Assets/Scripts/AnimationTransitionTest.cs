@@ -1,5 +1,4 @@
 using System.Collections.Generic;
-using AIAnimation.Runtime;
 using JetBrains.Annotations;
 using Unity.Mathematics;
 using UnityEngine;

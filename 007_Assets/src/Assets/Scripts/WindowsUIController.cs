@@ -187,11 +187,11 @@ public class WindowsUIController : MonoBehaviour
         // Wire callbacks
         compactUI?.SetCallbacks(StartSpeaking, StopSpeakingDelayed, EnterPiP);
         compactUI?.SetSettingsCallbacks(
-            onPTTKeyChanged: (key, mod) => SavePTTKey(key, mod),
-            onMicChanged: (mic) => SaveMicrophone(mic),
-            onSpeakerChanged: (spk) => SaveSpeaker(spk),
-            onLogout: () => HandleLogout(),
-            onRecharge: () => HandleRecharge());
+            (key, mod) => SavePTTKey(key, mod),
+            (mic) => SaveMicrophone(mic),
+            (spk) => SaveSpeaker(spk),
+            () => HandleLogout(),
+            () => HandleRecharge());
 
         // Test Speaker plays a short tone on the selected render device.
         appData.onTestSpeaker = PlayTestSpeaker;
@@ -1907,7 +1907,7 @@ public class WindowsUIController : MonoBehaviour
                 break;
             case ConnectionHint.Exhausted:
                 electronUI?.WebUIWindows?.ShowHeadHint(
-                    new Newtonsoft.Json.Linq.JObject { ["kind"] = "reconnect-failed" }, persistent: true);
+                    new Newtonsoft.Json.Linq.JObject { ["kind"] = "reconnect-failed" }, interactive: true);
                 break;
             default:
                 RestoreHeadHintAfterConnection();

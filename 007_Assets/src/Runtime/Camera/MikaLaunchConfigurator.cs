@@ -1,7 +1,6 @@
 using ReadyPlayerMe.Core;
 using System.Collections.Generic;
 using System.Threading.Tasks;
-using Vellelio.QuizWizScene.Backgrounds;
 using UnityEngine;
 
 public class MikaLaunchConfigurator : MonoBehaviour, ILaunchConfigurator

@@ -1,5 +1,4 @@
 using ReadyPlayerMe.Core;
-using Vellelio.QuizWizScene.Backgrounds;
 using UnityEngine;
 
 public class ValentineLaunchConfigurator : MonoBehaviour, ILaunchConfigurator

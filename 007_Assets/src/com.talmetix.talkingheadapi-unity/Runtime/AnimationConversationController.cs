@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Threading.Tasks;
 using UnityEngine;
 using UnityEngine.Serialization;
+using Animation;
 namespace TalkingHead.Plugin
 {
     /// <summary>
@@ -547,6 +548,7 @@ namespace TalkingHead.Plugin
                     }
                     break;
                 case CharacterAnimationData.CharacterAnimationBufferState.COMMAND_ANIMATION:
+                case CharacterAnimationData.CharacterAnimationBufferState.COMMAND_ANIMATION_MIXED_FACE:
                     if (isFirst && !forInterrupt) {
                         AICharacterController.StartSpeakingBody(characterData, aiSpeechData.animationData);
                     }

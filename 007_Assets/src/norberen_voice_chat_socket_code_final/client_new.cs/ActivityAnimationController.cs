@@ -102,14 +102,14 @@ public class ActivityAnimationController : MonoBehaviour
             currentCapturePid = 0;
             danceController.danceEnabled = false;
             musicCaptureManager.BpmAnalysisEnabled = false;
-            musicCaptureManager.Update(captureEnabled: false, capturePid: 0, vadReferencing: false, vadMilliStopped: 0);
+            musicCaptureManager.Update(false, 0, false, 0);
             return;
         }
 
-        musicCaptureManager.Update(captureEnabled: currentCapturePid > 0,
-                                   capturePid: currentCapturePid,
-                                   vadReferencing: false,
-                                   vadMilliStopped: 0);
+        musicCaptureManager.Update(currentCapturePid > 0,
+                                   currentCapturePid,
+                                   false,
+                                   0);
 
         if (Time.realtimeSinceStartup >= nextDetectTime)
         {
@@ -131,10 +131,10 @@ public class ActivityAnimationController : MonoBehaviour
         int browserAudioPid = EligibleBrowserCapturePid(ctx.browserAudioPid);
         currentCapturePid = ctx.musicAppPid > 0 ? ctx.musicAppPid : browserAudioPid;
         musicCaptureManager.BpmAnalysisEnabled = currentCapturePid > 0;
-        musicCaptureManager.Update(captureEnabled: currentCapturePid > 0,
-                                   capturePid: currentCapturePid,
-                                   vadReferencing: false,
-                                   vadMilliStopped: 0);
+        musicCaptureManager.Update(currentCapturePid > 0,
+                                   currentCapturePid,
+                                   false,
+                                   0);
 
         if (Time.realtimeSinceStartup < nextDebugLogTime) return;
         nextDebugLogTime = Time.realtimeSinceStartup + 1f;

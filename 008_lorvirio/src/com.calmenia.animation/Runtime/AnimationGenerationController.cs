@@ -8,7 +8,12 @@ public class AnimationGenerationController : MonoBehaviour
     {
         SPEAKING,
         INBETWEEN,
-        CONTEXT
+        CONTEXT,
+        CREATE_CONTEXT = CONTEXT,
+        Context = CONTEXT,
+        GENERATE_VIDEO = SPEAKING,
+        Inference = SPEAKING,
+        IN_BETWEEN = INBETWEEN
     }
 
     public class GenerationChain : IGenerationChain

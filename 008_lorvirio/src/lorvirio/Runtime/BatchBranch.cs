@@ -2,4 +2,6 @@ public enum BatchBranch
 {
     FACE = 0,
     BODY = 1,
+    FaceCPP = FACE,
+    face = FACE,
 }

@@ -5,4 +5,12 @@ public enum GenerateChainState
     CANCELED = 2,
     COMPLETED = 3,
     FAILED = 4,
+    None = NONE,
+    Working = RUNNING,
+    InProgress = RUNNING,
+    IN_PROGRESS = RUNNING,
+    Cancelled = CANCELED,
+    Settled = COMPLETED,
+    Finished = COMPLETED,
+    ERROR = FAILED,
 }

@@ -287,7 +287,7 @@ public class AnimationPerformanceTracker : MonoBehaviour
         }
     }
 
-    public void OnBatchReady(string speechId, bool isFirstGeneration, bool isLastGeneration, int generatedFrames, float avgRolloutMs, float waitBatchDurationSec, float leadSec)
+    public void OnBatchReady(string speechId, bool isFirstGeneration, bool isLastGeneration, int generatedFrames, float avgRolloutMs, float waitBatchDurationSec, float leadSec = -1f)
     {
         var tracer = PerformanceTracerProvider.Instance;
 

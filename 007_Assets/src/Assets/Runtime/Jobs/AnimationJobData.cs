@@ -1,6 +1,7 @@
 using UnityEngine;
 using UnityEngine.Animations;
 using Unity.Collections;
+using AI;
 
 public class AnimationJobData
 {

@@ -1,7 +1,6 @@
 using System;
 using System.Runtime.InteropServices;
 using AOT;
-using Plugins.AIAnimation.Runtime;
 using UnityEngine;
 using Object = UnityEngine.Object;
 

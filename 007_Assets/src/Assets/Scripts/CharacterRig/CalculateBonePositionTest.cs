@@ -1,4 +1,3 @@
-using AIAnimation.Runtime;
 using Unity.Collections;
 using UnityEngine;
 

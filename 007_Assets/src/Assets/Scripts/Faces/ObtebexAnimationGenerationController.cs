@@ -5,10 +5,10 @@ using System.Threading.Tasks;
 
 public class ObtebexAnimationGenerationController : MonoBehaviour, IAnimationGenerationListener, ISpeechDataSource
 {
-    private const int Fps = CharacterAnimationData.FPS;
-    private const int PositionsFrameLength = CharacterAnimationData.POSITIONS_FRAME_LENGTH;
-    private const int RotationsFrameLength = CharacterAnimationData.ROTATIONS_FRAME_LENGTH;
-    private const int BlendShapesCount = CharacterAnimationData.BLEND_SHAPES_COUNT;
+    private static readonly int Fps = CharacterAnimationData.FPS;
+    private static readonly int PositionsFrameLength = CharacterAnimationData.POSITIONS_FRAME_LENGTH;
+    private static readonly int RotationsFrameLength = CharacterAnimationData.ROTATIONS_FRAME_LENGTH;
+    private static readonly int BlendShapesCount = CharacterAnimationData.BLEND_SHAPES_COUNT;
 
     public BindingPose bindingPose;
     public AnimationGenerationController animationGenerationController;

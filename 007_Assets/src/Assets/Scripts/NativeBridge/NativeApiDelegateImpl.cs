@@ -1,7 +1,5 @@
 using System;
 using System.Runtime.InteropServices;
-using Config;
-using HIDFaceTrackerScripts;
 using NAudio.CoreAudioApi;
 using Unity.Collections;
 using Unity.Collections.LowLevel.Unsafe;
@@ -10,6 +8,7 @@ using UnityEngine;
 using UnityEngine.Rendering;
 using UnityEngine.Rendering.Universal;
 using UnityEngine.SceneManagement;
+using Plugins.Rendering;
 
 public static class NativeApiDelegateImpl
 {

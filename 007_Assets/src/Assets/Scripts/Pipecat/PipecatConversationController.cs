@@ -11,6 +11,7 @@ using Newtonsoft.Json.Linq;
 using NativeWebSocket;
 using UnityEngine;
 using UnityEngine.Serialization;
+using TalkingHead.Plugin;
 
 public class PipecatConversationController : MonoBehaviour, IPipecatTestController
 {

@@ -1,6 +1,6 @@
 using System;
 using System.Collections;
-using Plugins.AIAnimation.Runtime;
+using TalkingHead.Plugin;
 using UnityEngine;
 
 /// <summary>

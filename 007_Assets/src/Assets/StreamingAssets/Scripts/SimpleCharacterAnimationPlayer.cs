@@ -1,10 +1,7 @@
 using Animation;
 using UnityEngine;
-using AI.Marie.SettingsData;
-using Cocoons.Animeshader;
 using UnityEngine.Animations;
 using UnityEngine.Playables;
-using PipecatReplyPlayedTime;
 using Unity.Collections;
 using Unity.Mathematics;
 using UnityEngine.TextCore;

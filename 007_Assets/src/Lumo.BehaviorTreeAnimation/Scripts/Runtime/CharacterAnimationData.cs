@@ -32,7 +32,10 @@ public class CharacterAnimationData
 	    IDLE,
 	    AI_ANIMATION,
 	    COMMAND_ANIMATION_ULTIMATE,
-	    COMMAND_ANIMATION
+	    COMMAND_ANIMATION,
+	    COMMAND_ANIMATION_MIXED_FACE,
+	    Ultimate = COMMAND_ANIMATION_ULTIMATE,
+	    Command = COMMAND_ANIMATION
     }
     
     public Animator animator;

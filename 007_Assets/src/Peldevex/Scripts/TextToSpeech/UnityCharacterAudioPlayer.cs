@@ -1,4 +1,3 @@
-using Core;
 using Unity.Collections;
 using UnityEngine;
 using UnityEngine.Assertions;

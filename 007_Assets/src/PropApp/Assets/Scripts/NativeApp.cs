@@ -3,6 +3,7 @@ using System.Runtime.InteropServices;
 using AOT;
 using UnityEngine;
 using static HostNativeAPI;
+using TalkingHead.Plugin;
 
 public class NativeApp : MonoBehaviour, ISceneLoaderListener
 {

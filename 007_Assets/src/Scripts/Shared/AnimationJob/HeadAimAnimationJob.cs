@@ -3,6 +3,7 @@ using UnityEngine.Animations;
 using Unity.Burst;
 using Unity.Collections;
 using Unity.Mathematics;
+using AnimationMath;
 
 [BurstCompile]
 public struct HeadAimAnimationJob : IAnimationJob {

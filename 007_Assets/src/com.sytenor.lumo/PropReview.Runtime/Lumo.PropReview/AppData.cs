@@ -12,6 +12,7 @@ public class AppData : MonoBehaviour
 		CompactWithBackground,
 		OnboardingRight,
 		Holographic,
+		PreOnboarding,
 	}
 
 	public string startSceneId;

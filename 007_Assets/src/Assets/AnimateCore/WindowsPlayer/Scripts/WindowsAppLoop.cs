@@ -4,7 +4,7 @@ using System.Threading.Tasks;
 using UnityEngine;
 using UnityEngine.Rendering.Universal;
 using Object = UnityEngine.Object;
-using InferOpenAI;
+using TalkingHead.Plugin;
 
 public class WindowsAppLoop : MonoBehaviour, ISceneLoaderListener, ISceneEventListener
 {

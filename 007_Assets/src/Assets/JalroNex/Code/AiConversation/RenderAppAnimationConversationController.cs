@@ -302,7 +302,7 @@ public class RenderAppAnimationConversationController : MonoBehaviour, IAnimatio
         }
 
         float[] samples = audioData.audioSamples.ToArray();
-        using AudioCPP processor = new(inSampleRate: audioData.sampleRate, outSampleRate: expectedSampleRate);
+        using AudioCPP processor = new(origFreq: audioData.sampleRate, newFreq: expectedSampleRate);
         float[] resampled = new float[processor.GetMaxOutputLength(samples.Length)];
         int numSamples = processor.ProcessChunk(samples, resampled);
         Debug.Log($"[RenderApp] Resampled review audio {audioData.sampleRate}->{expectedSampleRate} " +

@@ -2,6 +2,7 @@ using System.Collections.Generic;
 using Unity.Cinemachine;
 using UnityEngine;
 using static AICharacterController;
+using HumanoidBone = BoneTypeObtebex;
 
 /// <summary>Captures a Follow camera's framing on the reference binding pose and
 /// reproduces it on a target character.</summary>

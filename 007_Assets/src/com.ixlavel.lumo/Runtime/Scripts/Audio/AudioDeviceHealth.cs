@@ -17,6 +17,7 @@ public enum AudioDeviceIssue
     AccessDenied,      // Windows microphone privacy denies this app
     DeviceInUse,       // a device refused share mode ("exclusive mode or already in use" class of failure)
     InitFailed,        // anything else that broke an open — detail carries the reason
+    EngineDown,
 }
 
 public static class AudioDeviceHealth
@@ -100,11 +101,13 @@ public static class AudioDeviceHealth
     public static void ReportOutputEngineDown()
     {
         outputEngineDown = true;
+        Set(mic: false, AudioDeviceIssue.EngineDown, "");
     }
 
     public static void ClearOutputEngineDown()
     {
         outputEngineDown = false;
+        if (SpeakerIssue == AudioDeviceIssue.EngineDown) ClearSpeaker();
     }
 
     public static void ClearSpeaker()

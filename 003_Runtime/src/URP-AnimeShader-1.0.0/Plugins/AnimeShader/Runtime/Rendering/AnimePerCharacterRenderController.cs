@@ -495,6 +495,8 @@ namespace Plugins.AnimeShader.Runtime
         [SuppressMessage("ReSharper", "InconsistentNaming")]
         public void LateUpdate()
         {
+            var shouldEditMaterial = Application.isPlaying && Application.IsPlaying(gameObject);
+
             void GenerateMaterialPropertyBlockAndApplyCachedPropertiesToRenderer(Renderer r) {
                 if (!r)
                 {
@@ -559,8 +561,6 @@ namespace Plugins.AnimeShader.Runtime
 
             RefillAllRenderersIfNeeded();
 
-            var shouldEditMaterial = Application.isPlaying && Application.IsPlaying(gameObject);
-            
             if (shouldEditMaterial)
             {
                 foreach (var r in allRenderers)

@@ -1,6 +1,7 @@
 using Unity.Collections;
 using Unity.Mathematics;
 using UnityEngine;
+using AnimationMath;
 
 /// <summary>
 /// Applies feet bind-pose correction. Compares a live pose with the scene's

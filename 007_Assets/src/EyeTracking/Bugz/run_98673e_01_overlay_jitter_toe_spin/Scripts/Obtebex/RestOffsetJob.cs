@@ -3,6 +3,7 @@ using Unity.Collections;
 using Unity.Mathematics;
 using UnityEngine;
 using UnityEngine.Animations;
+using AnimationMath;
 
 /// <summary>
 /// AnimationJob that applies the pelvis lift and the per-leg bind-pose deltas

@@ -1,5 +1,6 @@
 using Unity.Mathematics;
 using UnityEngine;
+using AnimationMath;
 
 [ExecuteInEditMode]
 public class VirtualBoneDriver : MonoBehaviour

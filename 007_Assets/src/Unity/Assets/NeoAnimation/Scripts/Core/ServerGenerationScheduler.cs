@@ -1,4 +1,6 @@
 using UnityEngine;
+using TalkingHead.Plugin;
+using Animation;
 
 /// <summary>
 /// Generation scheduler for the server path.
@@ -107,7 +109,7 @@ public class ServerGenerationScheduler : IGenerationScheduler, System.IDisposabl
 
 		generator.StartSpeakingGenerationChain(speechId, samples, sampleRate, bodyFramesToUse,
 			needNormalizeStartPositions, startFaceFrames, targetPos, 0f, generationSettings,
-			enableTiming: IsTimingEnabled);
+			timingEnabled: IsTimingEnabled);
 	}
 
 	public void AppendAudio(float[] samples)
@@ -281,7 +283,7 @@ public class ServerGenerationScheduler : IGenerationScheduler, System.IDisposabl
 		lastGenerationWasIdleForFinishTail = true;
 
 		generator.StartIdleGenerationChain(speechID + "_idle", startBodyFrames, false, startFaceFrames, targetPos, 0f,
-			idleGenerationSettings, enableTiming: IsTimingEnabled, idleFinishTimeInSec: finishIdleTimeInSec);
+			idleGenerationSettings, timingEnabled: IsTimingEnabled, duration: finishIdleTimeInSec);
 	}
 
 	/// <summary>
@@ -324,6 +326,6 @@ public class ServerGenerationScheduler : IGenerationScheduler, System.IDisposabl
 
 		generator.StartIdleGenerationChain(interruptSpeechID, bodyFramesToUse, needNormalizeStartPositions,
 			startFaceFrames, targetPos, 0f,
-			idleGenerationSettings, enableTiming: IsTimingEnabled, idleFinishTimeInSec: 1f);
+			idleGenerationSettings, timingEnabled: IsTimingEnabled, duration: 1f);
 	}
 }

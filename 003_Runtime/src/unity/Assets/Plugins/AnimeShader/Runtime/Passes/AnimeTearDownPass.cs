@@ -22,7 +22,7 @@ namespace Plugins.AnimeShader.Runtime
         {
             var cmd = context.cmd;
             CoreUtils.SetKeyword(cmd, AnimeCharSelfShadowPass.Keywords._ANIME_RECEIVE_SELF_SHADOW, false);
-            cmd.EnableKeyword(ref AnimeGlobalKeywords._ANIME_SHADER);
+            cmd.EnableKeyword(in AnimeGlobalKeywords._ANIME_SHADER);
         }
     }
 }

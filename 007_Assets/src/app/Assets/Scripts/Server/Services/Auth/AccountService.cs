@@ -1,6 +1,5 @@
 using System;
 using System.Collections;
-using Config;
 using Newtonsoft.Json;
 using UnityEngine;
 using UnityEngine.Networking;

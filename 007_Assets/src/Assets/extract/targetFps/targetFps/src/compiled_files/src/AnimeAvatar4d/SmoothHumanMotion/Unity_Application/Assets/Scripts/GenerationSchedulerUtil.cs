@@ -2,6 +2,8 @@ using AnimationMath;
 using UnityEngine;
 using UnityEngine.Playables;
 using Unity.Collections;
+using TalkingHead.Plugin;
+using Animation;
 
 /// <summary>
 /// Data-processing helpers for the generation schedulers: generation start state

@@ -1,6 +1,7 @@
 using Unity.Mathematics;
 using UnityEngine;
 using UnityEngine.Animations;
+using AnimationMath;
 
 /// <summary>
 /// Two-bone foot solve and contact grounding on an animation stream. All functions are static.
