@@ -1,10 +1,9 @@
 // Stand-in for UnityEngine: RGBA float color with real conversions (HSV, gamma/linear).
 using System;
-using System.Globalization;
 
 namespace UnityEngine
 {
-    public struct Color : IEquatable<Color>, IFormattable
+    public struct Color : IEquatable<Color>
     {
         public float r;
         public float g;
@@ -94,35 +93,15 @@ namespace UnityEngine
             return retval;
         }
 
-        public static Color operator +(Color a, Color b) => new Color(a.r + b.r, a.g + b.g, a.b + b.b, a.a + b.a);
         public static Color operator -(Color a, Color b) => new Color(a.r - b.r, a.g - b.g, a.b - b.b, a.a - b.a);
         public static Color operator *(Color a, Color b) => new Color(a.r * b.r, a.g * b.g, a.b * b.b, a.a * b.a);
         public static Color operator *(Color a, float b) => new Color(a.r * b, a.g * b, a.b * b, a.a * b);
         public static Color operator *(float b, Color a) => new Color(a.r * b, a.g * b, a.b * b, a.a * b);
-        public static Color operator /(Color a, float b) => new Color(a.r / b, a.g / b, a.b / b, a.a / b);
-
-        public static bool operator ==(Color lhs, Color rhs) => (Vector4)lhs == (Vector4)rhs;
-        public static bool operator !=(Color lhs, Color rhs) => !(lhs == rhs);
 
         public static implicit operator Vector4(Color c) => new Vector4(c.r, c.g, c.b, c.a);
-        public static implicit operator Color(Vector4 v) => new Color(v.x, v.y, v.z, v.w);
 
         public bool Equals(Color other) => r.Equals(other.r) && g.Equals(other.g) && b.Equals(other.b) && a.Equals(other.a);
         public override bool Equals(object other) => other is Color c && Equals(c);
-        public override int GetHashCode() => ((Vector4)this).GetHashCode();
-
-        public override string ToString() => ToString(null, null);
-        public string ToString(string format) => ToString(format, null);
-
-        public string ToString(string format, IFormatProvider formatProvider)
-        {
-            if (string.IsNullOrEmpty(format))
-            {
-                format = "F3";
-            }
-            formatProvider ??= CultureInfo.InvariantCulture.NumberFormat;
-            return "RGBA(" + r.ToString(format, formatProvider) + ", " + g.ToString(format, formatProvider) + ", "
-                + b.ToString(format, formatProvider) + ", " + a.ToString(format, formatProvider) + ")";
-        }
+        public override int GetHashCode() => HashCode.Combine(r, g, b, a);
     }
 }

@@ -1,6 +1,4 @@
 // Stand-in for UnityEngine: 8-bit RGBA color (pixel buffers).
-using System;
-
 namespace UnityEngine
 {
     public struct Color32
@@ -17,10 +15,5 @@ namespace UnityEngine
             this.b = b;
             this.a = a;
         }
-
-        static byte ToByte(float f) => (byte)Math.Round(Mathf.Clamp01(f) * 255f);
-
-        public static implicit operator Color32(Color c) => new Color32(ToByte(c.r), ToByte(c.g), ToByte(c.b), ToByte(c.a));
-        public static implicit operator Color(Color32 c) => new Color(c.r / 255f, c.g / 255f, c.b / 255f, c.a / 255f);
     }
 }

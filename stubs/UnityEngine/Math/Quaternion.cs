@@ -23,8 +23,6 @@ namespace UnityEngine
 
         public static Quaternion identity => new Quaternion(0f, 0f, 0f, 1f);
 
-        public Quaternion normalized => Normalize(this);
-
         public void Normalize()
         {
             this = Normalize(this);
@@ -124,18 +122,16 @@ namespace UnityEngine
         {
             float negativeFlip = -0.0001f * Mathf.Rad2Deg;
             float positiveFlip = 360f + negativeFlip;
-            for (int i = 0; i < 3; i++)
+            return new Vector3(Wrap(euler.x), Wrap(euler.y), Wrap(euler.z));
+
+            float Wrap(float angle)
             {
-                if (euler[i] < negativeFlip)
+                if (angle < negativeFlip)
                 {
-                    euler[i] += 360f;
+                    return angle + 360f;
                 }
-                else if (euler[i] > positiveFlip)
-                {
-                    euler[i] -= 360f;
-                }
+                return angle > positiveFlip ? angle - 360f : angle;
             }
-            return euler;
         }
 
         public static Quaternion LookRotation(Vector3 forward) => LookRotation(forward, Vector3.up);

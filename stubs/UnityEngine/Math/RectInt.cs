@@ -3,7 +3,7 @@ using System;
 
 namespace UnityEngine
 {
-    public struct RectInt
+    public struct RectInt : IEquatable<RectInt>
     {
         private int m_XMin;
         private int m_YMin;
@@ -51,5 +51,9 @@ namespace UnityEngine
         {
             return position.x >= xMin && position.y >= yMin && position.x < xMax && position.y < yMax;
         }
+
+        public bool Equals(RectInt other) => m_XMin == other.m_XMin && m_YMin == other.m_YMin && m_Width == other.m_Width && m_Height == other.m_Height;
+        public override bool Equals(object other) => other is RectInt r && Equals(r);
+        public override int GetHashCode() => HashCode.Combine(m_XMin, m_YMin, m_Width, m_Height);
     }
 }

@@ -1,13 +1,10 @@
 // Stand-in for UnityEngine: 2D vector with real math.
 using System;
-using System.Globalization;
 
 namespace UnityEngine
 {
-    public struct Vector2 : IEquatable<Vector2>, IFormattable
+    public struct Vector2
     {
-        public const float kEpsilon = 0.00001f;
-
         public float x;
         public float y;
 
@@ -25,34 +22,11 @@ namespace UnityEngine
 
         public static float Distance(Vector2 a, Vector2 b) => (a - b).magnitude;
 
-        public static Vector2 operator +(Vector2 a, Vector2 b) => new Vector2(a.x + b.x, a.y + b.y);
         public static Vector2 operator -(Vector2 a, Vector2 b) => new Vector2(a.x - b.x, a.y - b.y);
         public static Vector2 operator -(Vector2 a) => new Vector2(-a.x, -a.y);
         public static Vector2 operator *(Vector2 a, float d) => new Vector2(a.x * d, a.y * d);
-        public static Vector2 operator *(float d, Vector2 a) => new Vector2(a.x * d, a.y * d);
-        public static Vector2 operator /(Vector2 a, float d) => new Vector2(a.x / d, a.y / d);
-
-        public static bool operator ==(Vector2 lhs, Vector2 rhs) => (lhs - rhs).sqrMagnitude < kEpsilon * kEpsilon;
-        public static bool operator !=(Vector2 lhs, Vector2 rhs) => !(lhs == rhs);
 
         public static implicit operator Vector2(Vector3 v) => new Vector2(v.x, v.y);
         public static implicit operator Vector3(Vector2 v) => new Vector3(v.x, v.y, 0f);
-
-        public bool Equals(Vector2 other) => x == other.x && y == other.y;
-        public override bool Equals(object other) => other is Vector2 v && Equals(v);
-        public override int GetHashCode() => x.GetHashCode() ^ (y.GetHashCode() << 2);
-
-        public override string ToString() => ToString(null, null);
-        public string ToString(string format) => ToString(format, null);
-
-        public string ToString(string format, IFormatProvider formatProvider)
-        {
-            if (string.IsNullOrEmpty(format))
-            {
-                format = "F2";
-            }
-            formatProvider ??= CultureInfo.InvariantCulture.NumberFormat;
-            return "(" + x.ToString(format, formatProvider) + ", " + y.ToString(format, formatProvider) + ")";
-        }
     }
 }

@@ -16,7 +16,6 @@ namespace UnityEngine
 
         public static Vector2Int zero => new Vector2Int(0, 0);
 
-        public static Vector2Int operator +(Vector2Int a, Vector2Int b) => new Vector2Int(a.x + b.x, a.y + b.y);
         public static Vector2Int operator -(Vector2Int a, Vector2Int b) => new Vector2Int(a.x - b.x, a.y - b.y);
 
         public static bool operator ==(Vector2Int lhs, Vector2Int rhs) => lhs.x == rhs.x && lhs.y == rhs.y;
@@ -25,7 +24,5 @@ namespace UnityEngine
         public bool Equals(Vector2Int other) => this == other;
         public override bool Equals(object other) => other is Vector2Int v && Equals(v);
         public override int GetHashCode() => x.GetHashCode() ^ (y.GetHashCode() << 2);
-
-        public override string ToString() => "(" + x + ", " + y + ")";
     }
 }

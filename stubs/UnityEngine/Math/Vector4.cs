@@ -1,13 +1,10 @@
 // Stand-in for UnityEngine: 4D vector with real math.
 using System;
-using System.Globalization;
 
 namespace UnityEngine
 {
-    public struct Vector4 : IEquatable<Vector4>, IFormattable
+    public struct Vector4
     {
-        public const float kEpsilon = 0.00001f;
-
         public float x;
         public float y;
         public float z;
@@ -32,32 +29,8 @@ namespace UnityEngine
         public static Vector4 zero => new Vector4(0f, 0f, 0f, 0f);
 
         public float magnitude => (float)Math.Sqrt(x * x + y * y + z * z + w * w);
-        public float sqrMagnitude => x * x + y * y + z * z + w * w;
-
-        public static Vector4 operator -(Vector4 a, Vector4 b) => new Vector4(a.x - b.x, a.y - b.y, a.z - b.z, a.w - b.w);
-
-        public static bool operator ==(Vector4 lhs, Vector4 rhs) => (lhs - rhs).sqrMagnitude < kEpsilon * kEpsilon;
-        public static bool operator !=(Vector4 lhs, Vector4 rhs) => !(lhs == rhs);
 
         public static implicit operator Vector4(Vector3 v) => new Vector4(v.x, v.y, v.z, 0f);
         public static implicit operator Vector3(Vector4 v) => new Vector3(v.x, v.y, v.z);
-
-        public bool Equals(Vector4 other) => x == other.x && y == other.y && z == other.z && w == other.w;
-        public override bool Equals(object other) => other is Vector4 v && Equals(v);
-        public override int GetHashCode() => x.GetHashCode() ^ (y.GetHashCode() << 2) ^ (z.GetHashCode() >> 2) ^ (w.GetHashCode() >> 1);
-
-        public override string ToString() => ToString(null, null);
-        public string ToString(string format) => ToString(format, null);
-
-        public string ToString(string format, IFormatProvider formatProvider)
-        {
-            if (string.IsNullOrEmpty(format))
-            {
-                format = "F2";
-            }
-            formatProvider ??= CultureInfo.InvariantCulture.NumberFormat;
-            return "(" + x.ToString(format, formatProvider) + ", " + y.ToString(format, formatProvider) + ", "
-                + z.ToString(format, formatProvider) + ", " + w.ToString(format, formatProvider) + ")";
-        }
     }
 }
