@@ -102,30 +102,39 @@ namespace Unity.Collections
             return new NativeArray<T>((byte*)m_Buffer + (long)start * Unsafe.SizeOf<T>(), length);
         }
 
-        public void CopyFrom(T[] array) => Copy(array, this);
+        public void CopyFrom(T[] array)
+        {
+            CheckLengths(array.Length, m_Length);
+            array.AsSpan().CopyTo(AsSpan());
+        }
 
-        public void CopyFrom(NativeArray<T> array) => Copy(array, this);
+        public void CopyFrom(NativeArray<T> array)
+        {
+            CheckLengths(array.Length, m_Length);
+            array.AsReadOnlySpan().CopyTo(AsSpan());
+        }
 
-        public void CopyTo(T[] array) => Copy(this, array);
+        public void CopyTo(T[] array)
+        {
+            CheckLengths(m_Length, array.Length);
+            AsReadOnlySpan().CopyTo(array);
+        }
 
         public T[] ToArray() => AsSpan().ToArray();
 
-        public static void Copy(NativeArray<T> src, NativeArray<T> dst)
+        public static void Copy(NativeArray<T> src, T[] dst, int length)
         {
-            CheckLengths(src.Length, dst.Length);
-            src.AsReadOnlySpan().CopyTo(dst.AsSpan());
+            src.AsReadOnlySpan().Slice(0, length).CopyTo(dst.AsSpan(0, length));
         }
 
-        public static void Copy(T[] src, NativeArray<T> dst)
+        public static void Copy(NativeArray<T> src, int srcIndex, T[] dst, int dstIndex, int length)
         {
-            CheckLengths(src.Length, dst.Length);
-            src.AsSpan().CopyTo(dst.AsSpan());
+            src.AsReadOnlySpan().Slice(srcIndex, length).CopyTo(dst.AsSpan(dstIndex, length));
         }
 
-        public static void Copy(NativeArray<T> src, T[] dst)
+        public static void Copy(T[] src, int srcIndex, NativeArray<T> dst, int dstIndex, int length)
         {
-            CheckLengths(src.Length, dst.Length);
-            src.AsReadOnlySpan().CopyTo(dst);
+            src.AsSpan(srcIndex, length).CopyTo(dst.AsSpan().Slice(dstIndex, length));
         }
 
         static void CheckLengths(int src, int dst)

@@ -1,9 +1,11 @@
 // Stand-in for Unity.Collections: growable list over pinned managed storage; copies share the same list.
 using System;
+using System.Collections;
+using System.Collections.Generic;
 
 namespace Unity.Collections
 {
-    public unsafe struct NativeList<T> : IDisposable where T : unmanaged
+    public unsafe struct NativeList<T> : IDisposable, IEnumerable<T> where T : unmanaged
     {
         sealed class Data
         {
@@ -25,19 +27,15 @@ namespace Unity.Collections
 
         public bool IsCreated => m_Data != null;
 
-        public int Length
-        {
-            get => m_Data.length;
-            set => Resize(value, NativeArrayOptions.ClearMemory);
-        }
-
-        public int Capacity => m_Data.items.Length;
+        public int Length => m_Data.length;
 
         public T this[int index]
         {
             get => AsArray()[index];
             set => AsArray().ElementAt(index) = value;
         }
+
+        public static implicit operator NativeArray<T>(NativeList<T> nativeList) => nativeList.AsArray();
 
         public NativeArray<T> AsArray() => new NativeArray<T>(m_Data.items, 0, m_Data.length);
 
@@ -113,5 +111,9 @@ namespace Unity.Collections
         {
             m_Data = null;
         }
+
+        public IEnumerator<T> GetEnumerator() => AsArray().GetEnumerator();
+
+        IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
     }
 }

@@ -16,6 +16,12 @@ namespace Unity.Mathematics
             return NextFloat() * (max - min) + min;
         }
 
+        public int NextInt(int min, int max)
+        {
+            uint range = (uint)(max - min);
+            return (int)(range * (ulong)NextState() >> 32) + min;
+        }
+
         float NextFloat()
         {
             return System.BitConverter.UInt32BitsToSingle(0x3f800000 | (NextState() >> 9)) - 1f;

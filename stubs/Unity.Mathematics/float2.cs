@@ -22,7 +22,6 @@ namespace Unity.Mathematics
         public static float2 operator -(float2 a, float2 b) => new float2(a.x - b.x, a.y - b.y);
         public static float2 operator *(float2 a, float2 b) => new float2(a.x * b.x, a.y * b.y);
         public static float2 operator /(float2 a, float2 b) => new float2(a.x / b.x, a.y / b.y);
-        public static float2 operator -(float2 a) => new float2(-a.x, -a.y);
 
         public override string ToString() => $"float2({x}f, {y}f)";
     }

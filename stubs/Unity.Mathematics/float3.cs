@@ -25,18 +25,6 @@ namespace Unity.Mathematics
             z = v;
         }
 
-        public float2 xy
-        {
-            get => new float2(x, y);
-            set { x = value.x; y = value.y; }
-        }
-
-        public float2 xz
-        {
-            get => new float2(x, z);
-            set { x = value.x; z = value.y; }
-        }
-
         public static implicit operator float3(float v) => new float3(v);
         public static implicit operator float3(Vector3 v) => new float3(v.x, v.y, v.z);
         public static implicit operator Vector3(float3 v) => new Vector3(v.x, v.y, v.z);

@@ -14,7 +14,5 @@ namespace Unity.Mathematics
 
         public static explicit operator half(float v) => new half(v);
         public static implicit operator float(half d) => (float)System.BitConverter.UInt16BitsToHalf(d.value);
-
-        public override string ToString() => ((float)this).ToString();
     }
 }

@@ -23,13 +23,13 @@ namespace Unity.Mathematics
 
         public static float3 up() => new float3(0f, 1f, 0f);
 
-        public static int abs(int x) => System.Math.Abs(x);
         public static float abs(float x) => System.MathF.Abs(x);
         public static float3 abs(float3 x) => new float3(abs(x.x), abs(x.y), abs(x.z));
 
         public static int min(int x, int y) => x < y ? x : y;
         public static float min(float x, float y) => float.IsNaN(y) || x < y ? x : y;
         public static float3 min(float3 x, float3 y) => new float3(min(x.x, y.x), min(x.y, y.y), min(x.z, y.z));
+        public static float4 min(float4 x, float4 y) => new float4(min(x.x, y.x), min(x.y, y.y), min(x.z, y.z), min(x.w, y.w));
 
         public static int max(int x, int y) => x > y ? x : y;
         public static float max(float x, float y) => float.IsNaN(y) || x > y ? x : y;
@@ -38,6 +38,7 @@ namespace Unity.Mathematics
         public static int clamp(int x, int a, int b) => max(a, min(b, x));
         public static float clamp(float x, float a, float b) => max(a, min(b, x));
         public static float3 clamp(float3 x, float3 a, float3 b) => max(a, min(b, x));
+        public static double clamp(double x, double a, double b) => System.Math.Max(a, System.Math.Min(b, x));
 
         public static float saturate(float x) => clamp(x, 0f, 1f);
 
@@ -52,10 +53,12 @@ namespace Unity.Mathematics
         public static float frac(float x) => x - floor(x);
         public static float exp(float x) => System.MathF.Exp(x);
         public static float sqrt(float x) => System.MathF.Sqrt(x);
+        public static double sqrt(double x) => System.Math.Sqrt(x);
         public static float4 sqrt(float4 x) => new float4(sqrt(x.x), sqrt(x.y), sqrt(x.z), sqrt(x.w));
         public static float rsqrt(float x) => 1f / sqrt(x);
         public static float tan(float x) => System.MathF.Tan(x);
         public static float sin(float x) => System.MathF.Sin(x);
+        public static float3 sin(float3 x) => new float3(sin(x.x), sin(x.y), sin(x.z));
         public static float cos(float x) => System.MathF.Cos(x);
         public static float2 cos(float2 x) => new float2(cos(x.x), cos(x.y));
         public static float3 cos(float3 x) => new float3(cos(x.x), cos(x.y), cos(x.z));
@@ -89,6 +92,7 @@ namespace Unity.Mathematics
         public static float length(float2 x) => sqrt(dot(x, x));
         public static float length(float3 x) => sqrt(dot(x, x));
         public static float lengthsq(float3 x) => dot(x, x);
+        public static float lengthsq(float4 x) => dot(x, x);
         public static float distance(float2 x, float2 y) => length(y - x);
         public static float distance(float3 x, float3 y) => length(y - x);
 
