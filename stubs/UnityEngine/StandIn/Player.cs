@@ -27,7 +27,7 @@ namespace UnityEngine.StandIn
         internal static readonly List<(Object obj, float time)> pendingDestroys = new List<(Object, float)>();
         internal static readonly List<Awaitable> endOfFrameAwaitables = new List<Awaitable>();
         internal static GameObject assetRoot;
-        internal static Action animationUpdate;
+        public static event Action AfterUpdate;
         static readonly MainThreadContext context = new MainThreadContext();
         static readonly Stopwatch frameClock = Stopwatch.StartNew();
         static double lastFrameSeconds = -1;
@@ -169,7 +169,7 @@ namespace UnityEngine.StandIn
                 RunInvokes();
                 context.Pump();
                 ResumeCoroutines(false);
-                animationUpdate?.Invoke();
+                AfterUpdate?.Invoke();
                 CallAll("LateUpdate");
                 RunDestroys();
                 ResumeCoroutines(true);
@@ -212,7 +212,7 @@ namespace UnityEngine.StandIn
             {
             }
             assetRoot = null;
-            animationUpdate = null;
+            AfterUpdate = null;
             lastFrameSeconds = -1;
             shutDown = false;
             QuitRequested = false;

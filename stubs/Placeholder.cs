@@ -1,2 +1,0 @@
-// Stand-in for UnityEngine: placeholder.
-namespace UnityEngine { }
