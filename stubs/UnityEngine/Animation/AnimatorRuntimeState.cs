@@ -35,6 +35,7 @@ namespace UnityEngine
             ints.Clear();
             bools.Clear();
             layers.Clear();
+            GetLayer(0);
             foreach (AnimatorControllerParameter p in parameters)
             {
                 floats[p.nameHash] = p.defaultFloat;
@@ -54,7 +55,11 @@ namespace UnityEngine
         {
             while (layers.Count <= index)
             {
-                layers.Add(new Layer { weight = layers.Count == 0 ? 1f : 0f });
+                layers.Add(new Layer
+                {
+                    weight = layers.Count == 0 ? 1f : 0f,
+                    current = new AnimatorStateInfo { m_Length = 1f, m_Speed = 1f, m_Loop = true },
+                });
             }
             return layers[index];
         }
