@@ -22,8 +22,6 @@ namespace UnityEngine.Animations
         }
 
         public PlayableOutputHandle GetHandle() => m_Handle;
-
-        public Animator GetTarget() => (Animator)m_Handle.m_Data.target;
     }
 
     public struct AnimationScriptPlayable : IPlayable
@@ -47,8 +45,6 @@ namespace UnityEngine.Animations
         public void SetJobData<T>(T jobData) where T : struct, IAnimationJob => node.job = jobData;
 
         public void SetProcessInputs(bool value) => node.processInputs = value;
-
-        public bool GetProcessInputs() => node.processInputs;
 
         public PlayableHandle GetHandle() => m_Handle;
 

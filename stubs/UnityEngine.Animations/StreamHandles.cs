@@ -33,7 +33,6 @@ namespace UnityEngine.Animations
 
         Transform t => AnimationBindings.GetTransform(m_Id);
 
-        public bool IsValid(AnimationStream stream) => m_Id != 0;
         public Vector3 GetPosition(AnimationStream stream) => t.position;
         public Quaternion GetRotation(AnimationStream stream) => t.rotation;
     }
@@ -41,13 +40,6 @@ namespace UnityEngine.Animations
     public struct PropertyStreamHandle
     {
         internal int m_Id;
-
-        public bool IsValid(AnimationStream stream) => m_Id != 0;
-        public bool IsResolved(AnimationStream stream) => m_Id != 0;
-
-        public void Resolve(AnimationStream stream)
-        {
-        }
 
         public float GetFloat(AnimationStream stream) => AnimationBindings.GetProperty(m_Id).Get();
         public void SetFloat(AnimationStream stream, float value) => AnimationBindings.GetProperty(m_Id).Set(value);

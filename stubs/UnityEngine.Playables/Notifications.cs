@@ -16,7 +16,7 @@ namespace UnityEngine
 {
     public struct PropertyName
     {
-        public int id;
+        internal int id;
 
         public PropertyName(string name)
         {

@@ -17,8 +17,6 @@ namespace UnityEngine.Playables
             m_Node = node;
         }
 
-        public static PlayableHandle Null => default;
-
         internal bool IsValid() => m_Node != null && m_Node.valid;
     }
 

@@ -15,11 +15,6 @@ namespace UnityEngine.Playables
 
     public struct FrameData
     {
-        internal float m_DeltaTime;
-        internal float m_Weight;
-
-        public float deltaTime => m_DeltaTime;
-        public float weight => m_Weight;
     }
 
     public struct ScriptPlayable<T> : IPlayable where T : class, IPlayableBehaviour, new()
@@ -31,11 +26,9 @@ namespace UnityEngine.Playables
             m_Handle = handle;
         }
 
-        public static ScriptPlayable<T> Create(PlayableGraph graph, int inputCount = 0) => Create(graph, new T(), inputCount);
-
-        public static ScriptPlayable<T> Create(PlayableGraph graph, T template, int inputCount = 0)
+        public static ScriptPlayable<T> Create(PlayableGraph graph, int inputCount = 0)
         {
-            return new ScriptPlayable<T>(new PlayableHandle(new BehaviourNode(graph.m_Data, inputCount, template)));
+            return new ScriptPlayable<T>(new PlayableHandle(new BehaviourNode(graph.m_Data, inputCount, new T())));
         }
 
         public T GetBehaviour() => (T)((BehaviourNode)m_Handle.m_Node).behaviour;
@@ -43,8 +36,6 @@ namespace UnityEngine.Playables
         public PlayableHandle GetHandle() => m_Handle;
 
         public static implicit operator Playable(ScriptPlayable<T> playable) => new Playable(playable.m_Handle);
-
-        public static explicit operator ScriptPlayable<T>(Playable playable) => new ScriptPlayable<T>(playable.GetHandle());
     }
 
     internal sealed class BehaviourNode : PlayableNode
@@ -58,7 +49,7 @@ namespace UnityEngine.Playables
 
         internal override void Process(float deltaTime, object playerData)
         {
-            behaviour.ProcessFrame(new Playable(new PlayableHandle(this)), new FrameData { m_DeltaTime = deltaTime, m_Weight = 1f }, playerData);
+            behaviour.ProcessFrame(new Playable(new PlayableHandle(this)), new FrameData(), playerData);
         }
     }
 }

@@ -49,8 +49,6 @@ namespace UnityEngine.Playables
             m_Data.updateMode = value;
         }
 
-        public DirectorUpdateMode GetTimeUpdateMode() => m_Data.updateMode;
-
         public bool Connect<U, V>(U source, int sourceOutputPort, V destination, int destinationInputPort)
             where U : struct, IPlayable
             where V : struct, IPlayable

@@ -136,12 +136,12 @@ namespace UnityEngine
 
         public void Play(string stateName, int layer = -1, float normalizedTime = float.NegativeInfinity)
         {
-            state.Play(stateName, layer, normalizedTime, speed);
+            state.Play(stateName, layer, normalizedTime);
         }
 
         public void CrossFade(string stateName, float normalizedTransitionDuration, int layer = -1, float normalizedTimeOffset = float.NegativeInfinity)
         {
-            state.CrossFade(stateName, normalizedTransitionDuration, layer, normalizedTimeOffset, speed);
+            state.CrossFade(stateName, normalizedTransitionDuration, layer, normalizedTimeOffset);
         }
 
         public void Rebind()

@@ -58,13 +58,13 @@ namespace UnityEngine
                 layers.Add(new Layer
                 {
                     weight = layers.Count == 0 ? 1f : 0f,
-                    current = new AnimatorStateInfo { m_Length = 1f, m_Speed = 1f, m_Loop = true },
+                    current = new AnimatorStateInfo { m_Length = 1f, m_Loop = true },
                 });
             }
             return layers[index];
         }
 
-        static AnimatorStateInfo MakeState(string stateName, int layer, float normalizedTime, float speed)
+        static AnimatorStateInfo MakeState(string stateName, int layer, float normalizedTime)
         {
             int dot = stateName.LastIndexOf('.');
             string shortName = dot >= 0 ? stateName.Substring(dot + 1) : stateName;
@@ -75,22 +75,23 @@ namespace UnityEngine
                 m_Name = Animator.StringToHash(shortName),
                 m_NormalizedTime = float.IsNegativeInfinity(normalizedTime) ? 0f : normalizedTime,
                 m_Length = 1f,
-                m_Speed = speed,
                 m_Loop = true,
             };
         }
 
-        internal void Play(string stateName, int layer, float normalizedTime, float speed)
+        internal void Play(string stateName, int layer, float normalizedTime)
         {
-            Layer l = GetLayer(layer < 0 ? 0 : layer);
-            l.current = MakeState(stateName, layer < 0 ? 0 : layer, normalizedTime, speed);
+            layer = System.Math.Max(layer, 0);
+            Layer l = GetLayer(layer);
+            l.current = MakeState(stateName, layer, normalizedTime);
             l.inTransition = false;
         }
 
-        internal void CrossFade(string stateName, float normalizedTransitionDuration, int layer, float normalizedTimeOffset, float speed)
+        internal void CrossFade(string stateName, float normalizedTransitionDuration, int layer, float normalizedTimeOffset)
         {
-            Layer l = GetLayer(layer < 0 ? 0 : layer);
-            l.next = MakeState(stateName, layer < 0 ? 0 : layer, normalizedTimeOffset, speed);
+            layer = System.Math.Max(layer, 0);
+            Layer l = GetLayer(layer);
+            l.next = MakeState(stateName, layer, normalizedTimeOffset);
             l.transitionDuration = normalizedTransitionDuration * l.current.m_Length;
             l.transitionTime = 0f;
             l.inTransition = true;

@@ -7,14 +7,12 @@ namespace UnityEngine
         internal int m_Name;
         internal float m_NormalizedTime;
         internal float m_Length;
-        internal float m_Speed;
         internal bool m_Loop;
 
         public int fullPathHash => m_FullPath;
         public int shortNameHash => m_Name;
         public float normalizedTime => m_NormalizedTime;
         public float length => m_Length;
-        public float speed => m_Speed;
         public bool loop => m_Loop;
 
         public bool IsName(string name)
