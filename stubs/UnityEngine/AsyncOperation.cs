@@ -33,6 +33,16 @@ namespace UnityEngine
             }
         }
 
+        internal Action ready;
+
+        internal void Hold()
+        {
+            progress = 0.9f;
+            Action handler = ready;
+            ready = null;
+            handler?.Invoke();
+        }
+
         internal void Complete()
         {
             progress = 1f;

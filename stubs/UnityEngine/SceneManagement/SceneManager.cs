@@ -308,7 +308,7 @@ namespace UnityEngine.SceneManagement
                 KeyValuePair<AsyncOperation, Action> next = s_Pending[0];
                 if (!next.Key.allowSceneActivation)
                 {
-                    next.Key.progress = 0.9f;
+                    next.Key.Hold();
                     return;
                 }
                 s_Pending.RemoveAt(0);
