@@ -49,6 +49,7 @@ namespace UnityEngine
         public Transform parent { get; set; }
         public Transform root { get { Transform t = this; while (t.parent != null) t = t.parent; return t; } }
         public bool IsChildOf(Transform parent) { return false; }
+        public Vector3 InverseTransformDirection(Vector3 direction) { return direction; }
     }
 
     public class Behaviour : Component { public bool enabled { get; set; } }
@@ -67,7 +68,19 @@ namespace UnityEngine
         public static AudioClip Create(string name, int lengthSamples, int channels, int frequency, bool stream) { return new AudioClip { name = name, samples = lengthSamples }; }
         public bool SetData(float[] data, int offsetSamples) { return true; }
     }
-    public struct Vector3 { public float x, y, z; }
+    public struct Vector3
+    {
+        public float x, y, z;
+        public float sqrMagnitude => x * x + y * y + z * z;
+        public Vector3 normalized { get { float m = (float)Math.Sqrt(sqrMagnitude); return new Vector3 { x = x / m, y = y / m, z = z / m }; } }
+    }
+    public static class Mathf
+    {
+        public const float Rad2Deg = 57.29578f;
+        public static float Asin(float f) { return (float)Math.Asin(f); }
+        public static float Atan2(float y, float x) { return (float)Math.Atan2(y, x); }
+        public static float Clamp(float value, float min, float max) { return Math.Clamp(value, min, max); }
+    }
 
     public static class Debug
     {
