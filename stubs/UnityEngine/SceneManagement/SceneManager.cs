@@ -27,6 +27,7 @@ namespace UnityEngine.SceneManagement
         static int s_DontDestroy;
         static int s_PruneAt = 1024;
         static bool s_Hooked;
+        static bool s_Started;
 
         public static event UnityAction<Scene, LoadSceneMode> sceneLoaded;
         public static event UnityAction<Scene> sceneUnloaded;
@@ -54,7 +55,8 @@ namespace UnityEngine.SceneManagement
             {
                 return false;
             }
-            Scene previous = GetActiveScene();
+            EnsureDefaultScene();
+            Scene previous = new Scene(s_Active);
             s_Active = scene.handle;
             if (previous != scene)
             {
@@ -222,8 +224,9 @@ namespace UnityEngine.SceneManagement
 
         static void EnsureDefaultScene()
         {
-            if (s_Active == 0)
+            if (!s_Started)
             {
+                s_Started = true;
                 int handle = s_NextHandle++;
                 s_Scenes[handle] = new SceneData { name = "", buildIndex = -1, isLoaded = true };
                 s_Loaded.Add(handle);
@@ -262,7 +265,6 @@ namespace UnityEngine.SceneManagement
             s_Loaded.Add(scene.handle);
             if (mode == LoadSceneMode.Single || s_Active == 0)
             {
-                s_Active = 0;
                 SetActiveScene(scene);
             }
             sceneLoaded?.Invoke(scene, mode);
