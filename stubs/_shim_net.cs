@@ -108,8 +108,10 @@ namespace UnityEngine.StandIn
 
 namespace Unity.Collections
 {
+    public enum Allocator { Invalid = 0, None = 1, Temp = 2, TempJob = 3, Persistent = 4 }
     public struct NativeArray<T> where T : struct
     {
+        public NativeArray(T[] array, Allocator allocator) { }
         public int Length => 0;
         public T[] ToArray() { return new T[0]; }
     }

@@ -43,7 +43,7 @@ namespace UnityEngine
             handler?.Invoke();
         }
 
-        internal void Complete()
+        internal void Finish()
         {
             progress = 1f;
             isDone = true;

@@ -146,7 +146,7 @@ namespace UnityEngine.Networking
                 result = outcome;
                 error = message;
                 isDone = true;
-                m_Operation.Complete();
+                m_Operation.Finish();
             }
 
             if (context != null)

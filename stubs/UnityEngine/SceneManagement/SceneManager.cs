@@ -315,7 +315,7 @@ namespace UnityEngine.SceneManagement
                 }
                 s_Pending.RemoveAt(0);
                 next.Value();
-                next.Key.Complete();
+                next.Key.Finish();
             }
         }
     }
