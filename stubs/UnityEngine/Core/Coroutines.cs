@@ -104,13 +104,4 @@ namespace UnityEngine
 
         public override bool keepWaiting => predicate();
     }
-
-    public class AsyncOperation : YieldInstruction
-    {
-        volatile bool doneField;
-
-        public bool isDone => doneField;
-
-        internal void Finish() => doneField = true;
-    }
 }
