@@ -10,13 +10,11 @@ namespace Unity.Cinemachine
 
         public Styles Style;
         public float Time;
-        public AnimationCurve CustomCurve;
 
         public CinemachineBlendDefinition(Styles style, float time)
         {
             Style = style;
             Time = time;
-            CustomCurve = null;
         }
     }
 

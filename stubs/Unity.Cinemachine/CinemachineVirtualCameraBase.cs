@@ -89,7 +89,6 @@ namespace Unity.Cinemachine
     {
         public Transform m_Follow;
         public Transform m_LookAt;
-        public LensSettings m_Lens = LensSettings.Default;
 
         public override Transform Follow { get => m_Follow; set => m_Follow = value; }
         public override Transform LookAt { get => m_LookAt; set => m_LookAt = value; }
@@ -102,6 +101,5 @@ namespace Unity.Cinemachine
     public class CinemachinePositionComposer : CinemachineComponentBase
     {
         public float CameraDistance = 10f;
-        public float DeadZoneDepth;
     }
 }

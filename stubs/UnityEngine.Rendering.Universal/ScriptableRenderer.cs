@@ -38,16 +38,10 @@ namespace UnityEngine.Rendering.Universal
     public class UniversalResourceData : ContextItem
     {
         public TextureHandle activeColorTexture { get; set; }
-        public TextureHandle activeDepthTexture { get; set; }
-        public TextureHandle cameraColor { get; set; }
-        public TextureHandle cameraDepth { get; set; }
 
         public override void Reset()
         {
             activeColorTexture = default;
-            activeDepthTexture = default;
-            cameraColor = default;
-            cameraDepth = default;
         }
     }
 
@@ -70,8 +64,6 @@ namespace UnityEngine.Rendering.Universal
     public abstract class ScriptableRenderPass
     {
         public RenderPassEvent renderPassEvent { get; set; }
-        public ProfilingSampler profilingSampler { get; set; }
-        public bool requiresIntermediateTexture { get; set; }
 
         public virtual void RecordRenderGraph(RenderGraph renderGraph, ContextContainer frameData) { }
     }

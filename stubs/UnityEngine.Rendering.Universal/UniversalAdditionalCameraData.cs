@@ -8,9 +8,6 @@ namespace UnityEngine.Rendering.Universal
         public AntialiasingMode antialiasing { get; set; }
         public AntialiasingQuality antialiasingQuality { get; set; } = AntialiasingQuality.High;
         public bool renderPostProcessing { get; set; }
-        public bool renderShadows { get; set; } = true;
-        public bool requiresColorTexture { get; set; }
-        public bool requiresDepthTexture { get; set; }
 
         public ScriptableRenderer scriptableRenderer => UniversalRenderPipeline.asset == null ? null : UniversalRenderPipeline.asset.GetRenderer(m_RendererIndex);
 

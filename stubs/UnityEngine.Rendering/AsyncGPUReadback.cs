@@ -5,8 +5,6 @@ namespace UnityEngine.Rendering
 {
     public struct AsyncGPUReadbackRequest
     {
-        public bool done => true;
-        public bool hasError => false;
     }
 
     public static class AsyncGPUReadback

@@ -30,7 +30,6 @@ namespace UnityEngine.Rendering
 
         public void SetGlobalTexture(int nameID, RenderTargetIdentifier value) => Shader.globals[nameID] = value.texture;
         public void SetGlobalFloat(int nameID, float value) => Shader.SetGlobalFloat(nameID, value);
-        public void SetGlobalVector(int nameID, Vector4 value) => Shader.SetGlobalVector(nameID, value);
         public void EnableKeyword(in GlobalKeyword keyword) => Shader.EnableKeyword(in keyword);
         public void DisableKeyword(in GlobalKeyword keyword) => Shader.DisableKeyword(in keyword);
         public void SetKeyword(in GlobalKeyword keyword, bool value) => Shader.SetKeyword(in keyword, value);

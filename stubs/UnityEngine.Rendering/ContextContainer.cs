@@ -29,7 +29,6 @@ namespace UnityEngine.Rendering
             return item;
         }
 
-        public T GetOrCreate<T>() where T : ContextItem, new() => Contains<T>() ? Get<T>() : Create<T>();
         public bool Contains<T>() where T : ContextItem, new() => items.ContainsKey(typeof(T));
 
         public void Dispose()

@@ -29,19 +29,8 @@ namespace UnityEngine.Rendering
         }
 
         public virtual T value { get => m_Value; set => m_Value = value; }
-        public void Override(T x)
-        {
-            overrideState = true;
-            value = x;
-        }
-
         internal override void SetValue(VolumeParameter parameter) => m_Value = ((VolumeParameter<T>)parameter).m_Value;
         public static implicit operator T(VolumeParameter<T> prop) => prop.m_Value;
-    }
-
-    public class BoolParameter : VolumeParameter<bool>
-    {
-        public BoolParameter(bool value, bool overrideState = false) : base(value, overrideState) { }
     }
 
     public class IntParameter : VolumeParameter<int>
@@ -49,32 +38,9 @@ namespace UnityEngine.Rendering
         public IntParameter(int value, bool overrideState = false) : base(value, overrideState) { }
     }
 
-    public class ClampedIntParameter : IntParameter
-    {
-        public int min;
-        public int max;
-
-        public ClampedIntParameter(int value, int min, int max, bool overrideState = false) : base(value, overrideState)
-        {
-            this.min = min;
-            this.max = max;
-        }
-
-        public override int value { get => m_Value; set => m_Value = Mathf.Clamp(value, min, max); }
-    }
-
     public class FloatParameter : VolumeParameter<float>
     {
         public FloatParameter(float value, bool overrideState = false) : base(value, overrideState) { }
-    }
-
-    public class MinFloatParameter : FloatParameter
-    {
-        public float min;
-
-        public MinFloatParameter(float value, float min, bool overrideState = false) : base(value, overrideState) { this.min = min; }
-
-        public override float value { get => m_Value; set => m_Value = Mathf.Max(value, min); }
     }
 
     public class ClampedFloatParameter : FloatParameter
@@ -178,7 +144,6 @@ namespace UnityEngine.Rendering
         public bool isGlobal = true;
         public float priority;
         public float weight = 1f;
-        public float blendDistance;
         public VolumeProfile sharedProfile;
 
         public VolumeProfile profile

@@ -8,8 +8,6 @@ namespace VLB
         public float intensityGlobal = 1f;
         public float intensityInside = 1f;
         public float intensityOutside = 1f;
-        public bool intensityFromLight = true;
-        public Color color = Color.white;
 
         public void UpdateAfterManualPropertyChange() { }
     }

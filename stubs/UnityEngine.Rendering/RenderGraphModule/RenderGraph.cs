@@ -21,7 +21,6 @@ namespace UnityEngine.Rendering.RenderGraphModule
             wrapMode = TextureWrapMode.Repeat;
             name = string.Empty;
             msaaSamples = 1;
-            clearBuffer = false;
         }
 
         public int width;
@@ -31,15 +30,12 @@ namespace UnityEngine.Rendering.RenderGraphModule
         public TextureWrapMode wrapMode;
         public string name;
         public int msaaSamples;
-        public bool clearBuffer;
     }
 
     public struct TextureHandle
     {
         internal RTHandle handle;
         internal TextureDesc desc;
-
-        public static TextureHandle nullHandle => default;
 
         public bool IsValid() => handle != null;
         public TextureDesc GetDescriptor(RenderGraph renderGraph) => desc;

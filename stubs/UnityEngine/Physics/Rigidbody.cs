@@ -5,7 +5,6 @@ namespace UnityEngine
     {
         public Vector3 position { get => transform.position; set => transform.position = value; }
         public Quaternion rotation { get => transform.rotation; set => transform.rotation = value; }
-        public bool isKinematic { get; set; }
 
         public void Move(Vector3 position, Quaternion rotation)
         {
@@ -16,7 +15,5 @@ namespace UnityEngine
     public class Collider : Component
     {
         public bool enabled { get; set; } = true;
-        public bool isTrigger { get; set; }
-        public Rigidbody attachedRigidbody => GetComponentInParent<Rigidbody>();
     }
 }

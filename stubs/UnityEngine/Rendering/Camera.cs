@@ -3,8 +3,6 @@ using System.Collections.Generic;
 
 namespace UnityEngine
 {
-    public enum CameraClearFlags { Skybox = 1, Color = 2, SolidColor = 2, Depth = 3, Nothing = 4 }
-
     public class Camera : Behaviour
     {
         private static readonly List<Camera> cameras = new List<Camera>();
@@ -48,10 +46,8 @@ namespace UnityEngine
         public float orthographicSize { get; set; } = 5f;
         public float depth { get; set; }
         public int cullingMask { get; set; } = -1;
-        public CameraClearFlags clearFlags { get; set; } = CameraClearFlags.Skybox;
         public Color backgroundColor { get; set; } = new Color(0.19f, 0.3f, 0.47f, 0f);
         public bool allowHDR { get; set; } = true;
-        public bool allowMSAA { get; set; } = true;
         public RenderTexture targetTexture { get; set; }
         public Rect rect { get; set; } = new Rect(0f, 0f, 1f, 1f);
 
@@ -73,8 +69,6 @@ namespace UnityEngine
             get => aspectOverride ?? (pixelRect.height > 0f ? pixelRect.width / pixelRect.height : 1f);
             set => aspectOverride = value;
         }
-
-        public void ResetAspect() => aspectOverride = null;
 
         public Matrix4x4 projectionMatrix
         {

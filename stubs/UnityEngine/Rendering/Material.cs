@@ -43,10 +43,8 @@ namespace UnityEngine
         public float GetFloat(int nameID) => Get<float>(nameID);
         public void SetInt(string name, int value) => properties[Shader.PropertyToID(name)] = (float)value;
         public void SetInt(int nameID, int value) => properties[nameID] = (float)value;
-        public int GetInt(int nameID) => (int)Get<float>(nameID);
         public void SetInteger(string name, int value) => properties[Shader.PropertyToID(name)] = value;
         public void SetInteger(int nameID, int value) => properties[nameID] = value;
-        public int GetInteger(int nameID) => Get<int>(nameID);
         public void SetColor(string name, Color value) => properties[Shader.PropertyToID(name)] = value;
         public void SetColor(int nameID, Color value) => properties[nameID] = value;
         public Color GetColor(string name) => GetColor(Shader.PropertyToID(name));
@@ -57,10 +55,6 @@ namespace UnityEngine
         public Vector4 GetVector(int nameID) => properties.TryGetValue(nameID, out object v) ? (v is Color c ? (Vector4)c : v is Vector4 w ? w : default) : default;
         public void SetVectorArray(int nameID, Vector4[] values) => properties[nameID] = (Vector4[])values.Clone();
         public void SetVectorArray(int nameID, List<Vector4> values) => properties[nameID] = values.ToArray();
-        public Vector4[] GetVectorArray(int nameID) => Get<Vector4[]>(nameID);
-        public void SetFloatArray(int nameID, float[] values) => properties[nameID] = (float[])values.Clone();
-        public void SetMatrix(int nameID, Matrix4x4 value) => properties[nameID] = value;
-        public Matrix4x4 GetMatrix(int nameID) => Get<Matrix4x4>(nameID);
         public void SetTexture(string name, Texture value) => properties[Shader.PropertyToID(name)] = value;
         public void SetTexture(int nameID, Texture value) => properties[nameID] = value;
         public Texture GetTexture(string name) => Get<Texture>(Shader.PropertyToID(name));
@@ -101,7 +95,6 @@ namespace UnityEngine
         public void SetInt(int nameID, int value) => properties[nameID] = (float)value;
         public void SetInteger(string name, int value) => properties[Shader.PropertyToID(name)] = value;
         public void SetInteger(int nameID, int value) => properties[nameID] = value;
-        public int GetInteger(int nameID) => Get<int>(nameID);
         public void SetColor(string name, Color value) => properties[Shader.PropertyToID(name)] = value;
         public void SetColor(int nameID, Color value) => properties[nameID] = value;
         public Color GetColor(int nameID) => properties.TryGetValue(nameID, out object v) ? (v is Vector4 w ? (Color)w : v is Color c ? c : default) : default;
@@ -110,6 +103,5 @@ namespace UnityEngine
         public Vector4 GetVector(int nameID) => properties.TryGetValue(nameID, out object v) ? (v is Color c ? (Vector4)c : v is Vector4 w ? w : default) : default;
         public void SetTexture(int nameID, Texture value) => properties[nameID] = value;
         public Texture GetTexture(int nameID) => Get<Texture>(nameID);
-        public void SetMatrix(int nameID, Matrix4x4 value) => properties[nameID] = value;
     }
 }

@@ -30,9 +30,7 @@ namespace UnityEngine
                 RecalculateBounds();
             }
         }
-        public int vertexCount => vertexArray.Length;
         public Vector3[] normals { get; set; } = new Vector3[0];
-        public Vector4[] tangents { get; set; } = new Vector4[0];
         public Vector2[] uv { get; set; } = new Vector2[0];
         public Color[] colors { get; set; } = new Color[0];
         public int[] triangles { get; set; } = new int[0];
@@ -60,8 +58,6 @@ namespace UnityEngine
             }
             meshBounds = new Bounds((min + max) * 0.5f, max - min);
         }
-
-        public void RecalculateNormals() { }
 
         public string GetBlendShapeName(int shapeIndex) => Shape(shapeIndex).name;
 
@@ -106,8 +102,6 @@ namespace UnityEngine
             shape.deltaNormals.Add(deltaNormals == null ? null : (Vector3[])deltaNormals.Clone());
             shape.deltaTangents.Add(deltaTangents == null ? null : (Vector3[])deltaTangents.Clone());
         }
-
-        public void ClearBlendShapes() => blendShapes.Clear();
 
         private BlendShape Shape(int shapeIndex)
         {

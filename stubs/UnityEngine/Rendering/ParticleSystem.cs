@@ -8,26 +8,21 @@ namespace UnityEngine
         internal sealed class Settings
         {
             public bool loop = true;
-            public bool playOnAwake = true;
             public float duration = 5f;
             public bool shapeEnabled = true;
             public SkinnedMeshRenderer shapeSkinnedMeshRenderer;
-            public bool emissionEnabled = true;
         }
 
         private readonly Settings settings = new Settings();
         private float startTime;
+        private float pausedTime;
 
         public bool isPlaying { get; private set; }
-        public bool isEmitting => isPlaying;
-        public bool isStopped => !isPlaying;
         public bool isPaused { get; private set; }
-        public int particleCount => 0;
-        public float time => isPlaying ? Time.time - startTime : 0f;
+        public float time => isPlaying ? Time.time - startTime : pausedTime;
 
         public MainModule main => new MainModule(settings);
         public ShapeModule shape => new ShapeModule(settings);
-        public EmissionModule emission => new EmissionModule(settings);
 
         public void Play() => Play(true);
 
@@ -35,7 +30,7 @@ namespace UnityEngine
         {
             if (!isPlaying)
             {
-                startTime = Time.time;
+                startTime = Time.time - (isPaused ? pausedTime : 0f);
             }
             isPlaying = true;
             isPaused = false;
@@ -49,20 +44,34 @@ namespace UnityEngine
         {
             isPlaying = false;
             isPaused = false;
+            pausedTime = 0f;
             ForChildren(withChildren, p => p.Stop(false, stopBehavior));
         }
 
         public void Pause(bool withChildren = true)
         {
-            isPaused = isPlaying;
+            if (isPlaying)
+            {
+                pausedTime = time;
+                isPlaying = false;
+                isPaused = true;
+            }
             ForChildren(withChildren, p => p.Pause(false));
+        }
+
+        public void Simulate(float t, bool withChildren, bool restart, bool fixedTimeStep = true)
+        {
+            pausedTime = (restart ? 0f : time) + t;
+            isPlaying = false;
+            isPaused = true;
+            ForChildren(withChildren, p => p.Simulate(t, false, restart, fixedTimeStep));
         }
 
         public void Clear(bool withChildren = true) => ForChildren(withChildren, p => p.Clear(false));
 
         public bool IsAlive(bool withChildren = true)
         {
-            if (isPlaying && (settings.loop || time < settings.duration))
+            if ((isPlaying || isPaused) && (settings.loop || time < settings.duration))
             {
                 return true;
             }
@@ -99,7 +108,6 @@ namespace UnityEngine
             private readonly Settings s;
             internal MainModule(Settings settings) { s = settings; }
             public bool loop { get => s.loop; set => s.loop = value; }
-            public bool playOnAwake { get => s.playOnAwake; set => s.playOnAwake = value; }
             public float duration { get => s.duration; set => s.duration = value; }
         }
 
@@ -109,13 +117,6 @@ namespace UnityEngine
             internal ShapeModule(Settings settings) { s = settings; }
             public bool enabled { get => s.shapeEnabled; set => s.shapeEnabled = value; }
             public SkinnedMeshRenderer skinnedMeshRenderer { get => s.shapeSkinnedMeshRenderer; set => s.shapeSkinnedMeshRenderer = value; }
-        }
-
-        public struct EmissionModule
-        {
-            private readonly Settings s;
-            internal EmissionModule(Settings settings) { s = settings; }
-            public bool enabled { get => s.emissionEnabled; set => s.emissionEnabled = value; }
         }
     }
 

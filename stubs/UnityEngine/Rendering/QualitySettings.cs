@@ -10,7 +10,6 @@ namespace UnityEngine
     {
         public double cpuFrameTime;
         public double cpuMainThreadFrameTime;
-        public double cpuRenderThreadFrameTime;
         public double gpuFrameTime;
     }
 

@@ -17,27 +17,17 @@ namespace UnityEngine
             graphicsFormat = GraphicsFormat.R8G8B8A8_UNorm;
             depthStencilFormat = GraphicsFormat.None;
             msaaSamples = 1;
-            volumeDepth = 1;
-            mipCount = 1;
             sRGB = false;
-            useMipMap = false;
-            autoGenerateMips = true;
-            enableRandomWrite = false;
         }
 
         public int width { get; set; }
         public int height { get; set; }
         public int msaaSamples { get; set; }
-        public int volumeDepth { get; set; }
-        public int mipCount { get; set; }
         public int depthBufferBits { get; set; }
         public RenderTextureFormat colorFormat { get; set; }
         public GraphicsFormat graphicsFormat { get; set; }
         public GraphicsFormat depthStencilFormat { get; set; }
         public bool sRGB { get; set; }
-        public bool useMipMap { get; set; }
-        public bool autoGenerateMips { get; set; }
-        public bool enableRandomWrite { get; set; }
     }
 
     public class RenderTexture : Texture

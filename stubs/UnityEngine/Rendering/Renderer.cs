@@ -12,12 +12,9 @@ namespace UnityEngine
         private Bounds worldBounds;
 
         public bool enabled { get; set; } = true;
-        public bool isVisible => enabled;
         public ShadowCastingMode shadowCastingMode { get; set; } = ShadowCastingMode.On;
         public bool receiveShadows { get; set; } = true;
         public int sortingOrder { get; set; }
-        public string sortingLayerName { get; set; } = "Default";
-        public uint renderingLayerMask { get; set; } = 1;
         public virtual Bounds bounds { get => worldBounds; set => worldBounds = value; }
         public virtual Bounds localBounds { get; set; }
 
@@ -74,12 +71,6 @@ namespace UnityEngine
             m.AddRange(materials);
         }
 
-        public void GetSharedMaterials(List<Material> m)
-        {
-            m.Clear();
-            m.AddRange(sharedMaterialArray);
-        }
-
         public bool HasPropertyBlock() => propertyBlock != null && !propertyBlock.isEmpty;
 
         public void SetPropertyBlock(MaterialPropertyBlock properties)
@@ -124,7 +115,6 @@ namespace UnityEngine
         public Transform[] bones { get; set; } = new Transform[0];
         public Transform rootBone { get; set; }
         public SkinQuality quality { get; set; }
-        public bool updateWhenOffscreen { get; set; }
 
         public Mesh sharedMesh
         {

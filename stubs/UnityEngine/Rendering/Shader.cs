@@ -36,10 +36,6 @@ namespace UnityEngine
 
         public static void SetGlobalFloat(int nameID, float value) => globals[nameID] = value;
         public static void SetGlobalFloat(string name, float value) => globals[PropertyToID(name)] = value;
-        public static float GetGlobalFloat(int nameID) => globals.TryGetValue(nameID, out object v) && v is float f ? f : 0f;
-        public static void SetGlobalVector(int nameID, Vector4 value) => globals[nameID] = value;
-        public static void SetGlobalColor(int nameID, Color value) => globals[nameID] = value;
-        public static void SetGlobalTexture(int nameID, Texture value) => globals[nameID] = value;
         public static void EnableKeyword(string keyword) => globalKeywords.Add(keyword);
         public static void DisableKeyword(string keyword) => globalKeywords.Remove(keyword);
         public static bool IsKeywordEnabled(string keyword) => globalKeywords.Contains(keyword);
@@ -55,9 +51,13 @@ namespace UnityEngine
 
     public sealed class ShaderVariantCollection : Object
     {
-        public bool isWarmedUp { get; private set; }
-        public int shaderCount => 0;
-        public int variantCount => 0;
-        public void WarmUp() => isWarmedUp = true;
+        public int variantCount { get; private set; }
+        public int warmedUpVariantCount { get; private set; }
+
+        public bool WarmUpProgressively(int variantCount)
+        {
+            warmedUpVariantCount = System.Math.Min(this.variantCount, warmedUpVariantCount + variantCount);
+            return warmedUpVariantCount == this.variantCount;
+        }
     }
 }

@@ -16,7 +16,6 @@ namespace UnityEngine
         public virtual int height { get; set; }
         public FilterMode filterMode { get; set; } = FilterMode.Bilinear;
         public TextureWrapMode wrapMode { get; set; }
-        public int anisoLevel { get; set; } = 1;
         public int mipmapCount { get; protected set; } = 1;
         public virtual GraphicsFormat graphicsFormat => GraphicsFormat.R8G8B8A8_UNorm;
         public IntPtr GetNativeTexturePtr() => IntPtr.Zero;
@@ -25,7 +24,6 @@ namespace UnityEngine
     public class Texture2D : Texture
     {
         private static Texture2D white;
-        private static Texture2D black;
         private Color32[] pixels;
 
         public Texture2D(int width, int height) : this(width, height, TextureFormat.RGBA32, true) { }
@@ -42,7 +40,6 @@ namespace UnityEngine
         public bool isReadable { get; private set; } = true;
 
         public static Texture2D whiteTexture => white ??= Filled(new Color32(255, 255, 255, 255));
-        public static Texture2D blackTexture => black ??= Filled(new Color32(0, 0, 0, 255));
 
         private static Texture2D Filled(Color32 c)
         {
@@ -64,32 +61,7 @@ namespace UnityEngine
             mipmapCount = mips;
         }
 
-        public bool Reinitialize(int width, int height)
-        {
-            Resize(width, height, mipmapCount > 1);
-            return true;
-        }
-
         public Color GetPixel(int x, int y) => pixels[Math.Clamp(y, 0, height - 1) * width + Math.Clamp(x, 0, width - 1)];
-        public void SetPixel(int x, int y, Color color) => pixels[y * width + x] = color;
-
-        public Color[] GetPixels()
-        {
-            Color[] result = new Color[pixels.Length];
-            for (int i = 0; i < pixels.Length; i++)
-            {
-                result[i] = pixels[i];
-            }
-            return result;
-        }
-
-        public void SetPixels(Color[] colors)
-        {
-            for (int i = 0; i < pixels.Length && i < colors.Length; i++)
-            {
-                pixels[i] = colors[i];
-            }
-        }
 
         public Color32[] GetPixels32() => (Color32[])pixels.Clone();
         public void SetPixels32(Color32[] colors) => Array.Copy(colors, pixels, Math.Min(colors.Length, pixels.Length));
@@ -131,7 +103,4 @@ namespace UnityEngine
         internal Color32[] RawPixels => pixels;
     }
 
-    public class Cubemap : Texture
-    {
-    }
 }
