@@ -1,4 +1,4 @@
-// Stand-in for UnityEngine.Rendering: shader keywords identified by name.
+// Stand-in for UnityEngine.Rendering: global shader keywords identified by name.
 namespace UnityEngine.Rendering
 {
     public readonly struct GlobalKeyword
@@ -11,12 +11,4 @@ namespace UnityEngine.Rendering
         public override string ToString() => name;
     }
 
-    public readonly struct LocalKeyword
-    {
-        public readonly string name;
-
-        public LocalKeyword(Shader shader, string name) { this.name = name; }
-
-        public override string ToString() => name;
-    }
 }

@@ -62,11 +62,6 @@ namespace UnityEngine
         public void EnableKeyword(string keyword) => keywords.Add(keyword);
         public void DisableKeyword(string keyword) => keywords.Remove(keyword);
         public bool IsKeywordEnabled(string keyword) => keywords.Contains(keyword);
-        public void SetKeyword(in Rendering.LocalKeyword keyword, bool value)
-        {
-            if (value) keywords.Add(keyword.name);
-            else keywords.Remove(keyword.name);
-        }
     }
 
     public sealed class MaterialPropertyBlock
