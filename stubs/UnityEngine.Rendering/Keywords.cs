@@ -10,5 +10,4 @@ namespace UnityEngine.Rendering
         public static GlobalKeyword Create(string name) => new GlobalKeyword(name);
         public override string ToString() => name;
     }
-
 }
