@@ -21,7 +21,6 @@ namespace UnityEngine.Playables
     public class PlayableDirector : Behaviour
     {
         static readonly List<PlayableDirector> all = new List<PlayableDirector>();
-        static bool subscribed;
 
         readonly Dictionary<Object, Object> bindings = new Dictionary<Object, Object>();
         PlayableGraph m_Graph;
@@ -30,11 +29,8 @@ namespace UnityEngine.Playables
 
         public PlayableDirector()
         {
-            if (!subscribed)
-            {
-                subscribed = true;
-                StandIn.Player.AfterUpdate += TickAll;
-            }
+            StandIn.Player.AfterUpdate -= TickAll;
+            StandIn.Player.AfterUpdate += TickAll;
             all.Add(this);
         }
 

@@ -61,7 +61,6 @@ namespace UnityEngine.Playables
     internal sealed class PlayableGraphData
     {
         static readonly List<PlayableGraphData> played = new List<PlayableGraphData>();
-        static bool subscribed;
 
         internal readonly string name;
         internal readonly List<PlayableNode> nodes = new List<PlayableNode>();
@@ -77,11 +76,8 @@ namespace UnityEngine.Playables
 
         internal static void Register(PlayableGraphData graph)
         {
-            if (!subscribed)
-            {
-                subscribed = true;
-                StandIn.Player.AfterUpdate += TickPlayed;
-            }
+            StandIn.Player.AfterUpdate -= TickPlayed;
+            StandIn.Player.AfterUpdate += TickPlayed;
             if (!played.Contains(graph))
             {
                 played.Add(graph);

@@ -9,7 +9,6 @@ namespace UnityEngine
     {
         static readonly List<Animator> all = new List<Animator>();
         static readonly uint[] crcTable = BuildCrcTable();
-        static bool subscribed;
 
         RuntimeAnimatorController m_Controller;
         AnimatorRuntimeState m_State = new AnimatorRuntimeState(null);
@@ -19,11 +18,8 @@ namespace UnityEngine
 
         public Animator()
         {
-            if (!subscribed)
-            {
-                subscribed = true;
-                StandIn.Player.AfterUpdate += TickAll;
-            }
+            StandIn.Player.AfterUpdate -= TickAll;
+            StandIn.Player.AfterUpdate += TickAll;
             all.Add(this);
         }
 

@@ -10,6 +10,8 @@ namespace UnityEngine
 
         public GameObject gameObject => ownerObject;
 
+        public bool CompareTag(string tag) => gameObject.CompareTag(tag);
+
         public Transform transform => ownerObject?.transform;
 
         internal virtual void StandInActivate()

@@ -24,6 +24,7 @@ namespace UnityEngine
             transformField.ownerObject = this;
             components.Add(transformField);
             Player.gameObjects.Add(this);
+            SceneManagement.SceneManager.OnGameObjectCreated(this);
         }
 
         public GameObject(string name, params Type[] components) : this(name)
@@ -36,7 +37,13 @@ namespace UnityEngine
 
         public Transform transform => transformField;
 
+        public SceneManagement.Scene scene => SceneManagement.SceneManager.SceneOf(this);
+
         public int layer { get; set; }
+
+        public string tag { get; set; } = "Untagged";
+
+        public bool CompareTag(string tag) => this.tag == tag;
 
         public bool activeSelf => activeSelfField;
 

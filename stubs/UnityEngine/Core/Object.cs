@@ -28,6 +28,8 @@ namespace UnityEngine
         {
         }
 
+        public HideFlags hideFlags { get; set; }
+
         public string name
         {
             get => this is Component c && c.ownerObject != null ? c.ownerObject.objectName : objectName;
@@ -129,6 +131,7 @@ namespace UnityEngine
                 return;
             }
             go.dontDestroyOnLoad = true;
+            SceneManagement.SceneManager.MoveToDontDestroyOnLoad(go);
         }
 
         public static T FindObjectOfType<T>() where T : Object => FindAnyObjectByType<T>(FindObjectsInactive.Exclude);
@@ -205,5 +208,19 @@ namespace UnityEngine
             root.SetActive(source.activeSelf);
             return map[original];
         }
+    }
+
+    [Flags]
+    public enum HideFlags
+    {
+        None = 0,
+        HideInHierarchy = 1,
+        HideInInspector = 2,
+        DontSaveInEditor = 4,
+        NotEditable = 8,
+        DontSaveInBuild = 16,
+        DontUnloadUnusedAsset = 32,
+        DontSave = 52,
+        HideAndDontSave = 61,
     }
 }

@@ -1,15 +1,11 @@
-// Stand-in for UnityEngine: Resources returns the assets the host registered by path (StandIn.Player.RegisterResource).
-using System.Collections.Generic;
-
+// Stand-in for UnityEngine: Resources returns the assets the host registered by path (StandIn.Assets.Register).
 namespace UnityEngine
 {
     public static class Resources
     {
-        internal static readonly Dictionary<string, Object> assets = new Dictionary<string, Object>();
-
         public static T Load<T>(string path) where T : Object
         {
-            if (!assets.TryGetValue(path, out Object asset))
+            if (!StandIn.Assets.TryGet(path, out object asset))
             {
                 return null;
             }

@@ -3,7 +3,7 @@ using System.Collections.Generic;
 
 namespace UnityEngine
 {
-    public partial class Transform : Component
+    public partial class Transform : Component, System.Collections.IEnumerable
     {
         internal Transform parentT;
         internal List<Transform> children = new List<Transform>();
@@ -92,6 +92,8 @@ namespace UnityEngine
         public int childCount => children.Count;
 
         public Transform GetChild(int index) => children[index];
+
+        public System.Collections.IEnumerator GetEnumerator() => children.ToArray().GetEnumerator();
 
         public bool IsChildOf(Transform parent)
         {

@@ -168,6 +168,19 @@ namespace UnityEngine
                 m20 * vector.x + m21 * vector.y + m22 * vector.z);
         }
 
+        public static Matrix4x4 identity => new Matrix4x4 { m00 = 1f, m11 = 1f, m22 = 1f, m33 = 1f };
+
+        public static Matrix4x4 Perspective(float fov, float aspect, float zNear, float zFar)
+        {
+            float f = 1f / (float)Math.Tan(fov * Math.PI / 360.0);
+            return new Matrix4x4
+            {
+                m00 = f / aspect, m11 = f,
+                m22 = (zFar + zNear) / (zNear - zFar), m23 = 2f * zFar * zNear / (zNear - zFar),
+                m32 = -1f,
+            };
+        }
+
         public static Matrix4x4 TRS(Vector3 pos, Quaternion q, Vector3 s)
         {
             Matrix4x4 r = Rotate(q);

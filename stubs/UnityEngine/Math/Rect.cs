@@ -45,6 +45,8 @@ namespace UnityEngine
         public float xMax => m_Width + m_XMin;
         public float yMax => m_Height + m_YMin;
 
+        public Vector2 size => new Vector2(m_Width, m_Height);
+
         public Vector2 center => new Vector2(x + m_Width / 2f, y + m_Height / 2f);
 
         public bool Contains(Vector2 point)

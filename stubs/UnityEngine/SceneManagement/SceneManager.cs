@@ -26,7 +26,6 @@ namespace UnityEngine.SceneManagement
         static int s_Building;
         static int s_DontDestroy;
         static int s_PruneAt = 1024;
-        static bool s_Hooked;
         static bool s_Started;
 
         public static event UnityAction<Scene, LoadSceneMode> sceneLoaded;
@@ -137,6 +136,18 @@ namespace UnityEngine.SceneManagement
             AsyncOperation operation = new AsyncOperation();
             Enqueue(operation, () => Unload(scene.handle));
             return operation;
+        }
+
+        internal static void Reset()
+        {
+            s_Scenes.Clear();
+            s_Loaded.Clear();
+            s_Objects.Clear();
+            s_SceneOf.Clear();
+            s_Pending.Clear();
+            s_NextHandle = 1;
+            s_Active = s_Building = s_DontDestroy = 0;
+            s_Started = false;
         }
 
         internal static Scene CurrentBuildScene
@@ -295,11 +306,8 @@ namespace UnityEngine.SceneManagement
 
         static void Enqueue(AsyncOperation operation, Action action)
         {
-            if (!s_Hooked)
-            {
-                s_Hooked = true;
-                Player.AfterUpdate += RunPending;
-            }
+            Player.AfterUpdate -= RunPending;
+            Player.AfterUpdate += RunPending;
             s_Pending.Add(new KeyValuePair<AsyncOperation, Action>(operation, action));
         }
 

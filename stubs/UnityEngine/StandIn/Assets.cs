@@ -33,6 +33,13 @@ namespace UnityEngine.StandIn
             s_Scenes[key] = build;
         }
 
+        internal static void Reset()
+        {
+            s_Assets.Clear();
+            s_SceneKeys.Clear();
+            s_Scenes.Clear();
+        }
+
         internal static IEnumerable<string> Keys => s_Assets.Keys;
         internal static IEnumerable<string> SceneKeys => s_SceneKeys;
 

@@ -47,6 +47,7 @@ namespace UnityEngine.StandIn
                 {
                     assetRoot = new GameObject("StandIn Assets");
                     assetRoot.SetActive(false);
+                    SceneManagement.SceneManager.OnAssetRegistered(assetRoot);
                 }
                 return assetRoot.transform;
             }
@@ -58,8 +59,6 @@ namespace UnityEngine.StandIn
             go.transform.SetParent(AssetRoot, false);
             return go;
         }
-
-        public static void RegisterResource(string path, Object asset) => Resources.assets[path] = asset;
 
         public static void Boot(params Assembly[] assemblies) => Boot(null, assemblies);
 
@@ -218,7 +217,8 @@ namespace UnityEngine.StandIn
             QuitRequested = false;
             ExitCode = 0;
             OpenedURLs.Clear();
-            Resources.assets.Clear();
+            Assets.Reset();
+            SceneManagement.SceneManager.Reset();
             PlayerPrefs.DeleteAll();
             Time.Reset();
             Application.targetFrameRate = -1;
