@@ -1,6 +1,11 @@
 // Stand-in for UnityEngine.Rendering: rendering enums the project names.
 namespace UnityEngine.Rendering
 {
+    public enum GraphicsDeviceType
+    {
+        Null = 4,
+    }
+
     public enum ShadowCastingMode { Off = 0, On = 1, TwoSided = 2, ShadowsOnly = 3 }
     public enum CompareFunction { Disabled = 0, Never = 1, Less = 2, Equal = 3, LessEqual = 4, Greater = 5, NotEqual = 6, GreaterEqual = 7, Always = 8 }
     public enum StencilOp { Keep = 0, Zero = 1, Replace = 2, IncrementSaturate = 3, DecrementSaturate = 4, Invert = 5, IncrementWrap = 6, DecrementWrap = 7 }

@@ -37,6 +37,8 @@ namespace UnityEngine
 
         public Transform transform => transformField;
 
+        public GameObject gameObject => this;
+
         public SceneManagement.Scene scene => SceneManagement.SceneManager.SceneOf(this);
 
         public int layer { get; set; }

@@ -24,6 +24,10 @@ namespace UnityEngine
 
         public static int maxTextureSize => 16384;
 
+        public static Rendering.GraphicsDeviceType graphicsDeviceType => Rendering.GraphicsDeviceType.Null;
+
+        public static bool IsFormatSupported(Experimental.Rendering.GraphicsFormat format, Experimental.Rendering.GraphicsFormatUsage usage) => true;
+
         public static bool supportsGyroscope => false;
 
         public static string processorType => RuntimeInformation.ProcessArchitecture.ToString();

@@ -31,7 +31,7 @@ public static class FootIKFactory
         float floorY = ResolveFloorY(in parameters, rootFloorY);
 
         var obtebexSkeleton = bonesMapping.bindingPose.bones[0].parent;
-        float3 sourceRootPosition = obtebexSkeleton != null ? (float3)obtebexSkeleton.position : float3.zero;
+        float3 sourceRootPosition = obtebexSkeleton != null ? (float3)obtebexSkeleton.position : float3(0f, 0f, 0f);
         quaternion sourceRootRotation = obtebexSkeleton != null ? (quaternion)obtebexSkeleton.rotation : quaternion.identity;
 
         var characterPelvisBone = bonesMapping.targetBones[0];
@@ -143,7 +143,7 @@ public static class FootIKFactory
         var ballDownLocal = (float3)characterBall.InverseTransformVector(Vector3.down);
 
         // The toe tip is taken in ball-local space so it follows the ball's rotation.
-        var toeTipLocal = float3.zero;
+        var toeTipLocal = float3(0f, 0f, 0f);
         float toeTipBindY = 0f;
         bool hasToe = characterBall.childCount > 0;
         if (hasToe)
