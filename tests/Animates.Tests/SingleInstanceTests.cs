@@ -1,0 +1,54 @@
+using System.Threading;
+using UnityEngine.StandIn;
+using Xunit;
+
+// J1: a second copy of the app quits at boot; the first keeps the mutex until it quits.
+public class SingleInstanceTests
+{
+    const string MutexName = "Local\\RaldaBex.Animate.SingleInstance";
+
+    static bool HeldElsewhere()
+    {
+        bool acquired = false;
+        var t = new Thread(() =>
+        {
+            using var m = new Mutex(false, MutexName);
+            acquired = m.WaitOne(0);
+            if (acquired) m.ReleaseMutex();
+        });
+        t.Start();
+        t.Join();
+        return !acquired;
+    }
+
+    [Fact]
+    public void SecondInstanceQuitsAndFirstHoldsUntilQuit()
+    {
+        using var ready = new ManualResetEventSlim();
+        using var done = new ManualResetEventSlim();
+        var other = new Thread(() =>
+        {
+            using var m = new Mutex(false, MutexName);
+            m.WaitOne();
+            ready.Set();
+            done.Wait();
+            m.ReleaseMutex();
+        });
+        other.Start();
+        ready.Wait();
+        Player.Reset();
+        Player.Boot(typeof(SingleInstanceMutex).Assembly);
+        Assert.True(Player.QuitRequested);
+        Assert.Equal(2, Player.ExitCode);
+        done.Set();
+        other.Join();
+
+        Player.Reset();
+        Player.Boot(typeof(SingleInstanceMutex).Assembly);
+        Assert.False(Player.QuitRequested);
+        Assert.True(HeldElsewhere());
+        UnityEngine.Application.Quit();
+        Player.Run(1);
+        Assert.False(HeldElsewhere());
+    }
+}
