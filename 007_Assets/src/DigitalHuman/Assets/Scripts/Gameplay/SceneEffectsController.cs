@@ -205,12 +205,24 @@ public class SceneEffectsController
         return effectsData != null && effectsData.idToEffectPlayer != null && effectsData.idToEffectPlayer.ContainsKey(id);
     }
 
-    public static void PlayEffect(EffectsData effectsData, string id, bool writeForReviewMode = true)
+    public static void PlayEffect(EffectsData effectsData, string id, bool writeForReviewMode = true, bool loop = false, bool isCharacterEffect = false)
     {
         if (effectsData == null) return;
         if (effectsData.idToEffectPlayer.TryGetValue(id, out var activatorScript))
         {
             activatorScript.Play(id, writeForReviewMode);
+            if (loop)
+            {
+                // a looped effect plays until its stop_<id> trigger is played
+                bool isStop = id.StartsWith("stop_");
+                var looped = effectsData.effectsEntries.Find(e => e.id == (isStop ? id.Substring(5) : id)).effect;
+                var director = looped != null ? looped.GetComponent<PlayableDirector>() : null;
+                if (director != null)
+                {
+                    if (isStop) director.Stop();
+                    else director.extrapolationMode = DirectorWrapMode.Loop;
+                }
+            }
         }
         else
         {
