@@ -1,0 +1,5 @@
+public enum FaceTrackingSource
+{
+    Webcam,
+    HIDDevice
+}
