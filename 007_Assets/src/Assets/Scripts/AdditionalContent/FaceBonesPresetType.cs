@@ -1,0 +1,11 @@
+public enum FaceBonesPresetType
+{
+    DEFAULT,
+    NOSE,
+    MOUTH,
+    EYES,
+    BROWS,
+    CHEEKS,
+    CHIN,
+    EARS
+}

@@ -1,0 +1,6 @@
+/// <summary>Blittable twin of PostProcessBlendShapesSettings.Mode.</summary>
+public enum PostProcessBlendShapeMode
+{
+    Steps,
+    Curve,
+}

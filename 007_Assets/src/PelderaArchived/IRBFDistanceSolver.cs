@@ -1,0 +1,4 @@
+public interface IRBFDistanceSolver
+{
+    double GetDistance(double[] a, double[] b);
+}

@@ -1,0 +1,6 @@
+public enum RBFDistanceType
+{
+    EUCLIDEAN_DISTANCE,
+    EUCLIDEAN_AVG_DISTANCE,
+    QUATERNION_DISTANCE
+}

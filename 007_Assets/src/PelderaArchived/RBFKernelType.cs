@@ -1,0 +1,8 @@
+public enum RBFKernelType
+{
+    Gaussian,
+    Multiquadric,
+    InverseMultiquadric,
+    ThinPlateSpline,
+    Linear
+}

@@ -1,0 +1,7 @@
+using System;
+
+// Identity of a target bone the bind datas were made for.
+[Serializable]
+public struct VirtualBoneFingerprint
+{
+}
