@@ -244,7 +244,7 @@ public class ActivityAnimationController : MonoBehaviour
                 var effects = host?.CurrentEffects;
                 var stopId = $"stop_{EffectId(kind)}";
                 if (SceneEffectsController.HasEffect(effects, stopId))
-                    SceneEffectsController.PlayEffect(effects, stopId, loop: true);
+                    SceneEffectsController.PlayEffect(effects, stopId);
                 break;
         }
     }
@@ -269,7 +269,7 @@ public class ActivityAnimationController : MonoBehaviour
                     Debug.Log($"[Activity] {kind} decided but character has no '{id}' effect — staying idle.");
                     break;
                 }
-                SceneEffectsController.PlayEffect(effects, id, loop: true);
+                SceneEffectsController.PlayEffect(effects, id);
                 break;
         }
     }

@@ -1,0 +1,9 @@
+// Severity of a captured message (mirrors Sentry's SentryLevel).
+public enum MessageLevel
+{
+    Debug,
+    Info,
+    Warning,
+    Error,
+    Fatal,
+}
