@@ -90,7 +90,7 @@ namespace UnityEngine.Rendering.Universal
 
     public abstract class ScriptableRenderer : IDisposable
     {
-        private readonly List<ScriptableRenderPass> activeRenderPassQueue = new List<ScriptableRenderPass>();
+        protected List<ScriptableRenderPass> activeRenderPassQueue { get; } = new List<ScriptableRenderPass>();
 
         protected ScriptableRenderer(ScriptableRendererData data)
         {

@@ -44,6 +44,13 @@ namespace UnityEngine.Rendering.Universal
 
         public ScriptableRenderer scriptableRenderer => GetRenderer(m_DefaultRendererIndex);
 
+        public static UniversalRenderPipelineAsset Create(ScriptableRendererData rendererData = null)
+        {
+            var asset = CreateInstance<UniversalRenderPipelineAsset>();
+            asset.m_RendererDataList[0] = rendererData != null ? rendererData : CreateInstance<UniversalRendererData>();
+            return asset;
+        }
+
         public ScriptableRenderer GetRenderer(int index)
         {
             if (index == -1)

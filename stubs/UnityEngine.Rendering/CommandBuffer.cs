@@ -30,6 +30,11 @@ namespace UnityEngine.Rendering
 
         public void SetGlobalTexture(int nameID, RenderTargetIdentifier value) => Shader.globals[nameID] = value.texture;
         public void SetGlobalFloat(int nameID, float value) => Shader.SetGlobalFloat(nameID, value);
+        public void SetGlobalVector(int nameID, Vector4 value) => Shader.globals[nameID] = value;
+        public void SetGlobalMatrix(int nameID, Matrix4x4 value) => Shader.globals[nameID] = value;
+        public void SetRenderTarget(RenderTargetIdentifier rt) { }
+        public void ClearRenderTarget(bool clearDepth, bool clearColor, Color backgroundColor) { }
+        public void DrawRenderer(Renderer renderer, Material material, int submeshIndex, int shaderPass) { }
         public void EnableKeyword(in GlobalKeyword keyword) => Shader.EnableKeyword(in keyword);
         public void DisableKeyword(in GlobalKeyword keyword) => Shader.DisableKeyword(in keyword);
         public void SetKeyword(in GlobalKeyword keyword, bool value) => Shader.SetKeyword(in keyword, value);
@@ -48,6 +53,11 @@ namespace UnityEngine.Rendering
 
         public void SetGlobalTexture(int nameID, RenderTargetIdentifier value) => m_WrappedCommandBuffer.SetGlobalTexture(nameID, value);
         public void SetGlobalFloat(int nameID, float value) => m_WrappedCommandBuffer.SetGlobalFloat(nameID, value);
+        public void SetGlobalVector(int nameID, Vector4 value) => m_WrappedCommandBuffer.SetGlobalVector(nameID, value);
+        public void SetGlobalMatrix(int nameID, Matrix4x4 value) => m_WrappedCommandBuffer.SetGlobalMatrix(nameID, value);
+        public void SetRenderTarget(RenderTargetIdentifier rt) => m_WrappedCommandBuffer.SetRenderTarget(rt);
+        public void ClearRenderTarget(bool clearDepth, bool clearColor, Color backgroundColor) => m_WrappedCommandBuffer.ClearRenderTarget(clearDepth, clearColor, backgroundColor);
+        public void DrawRenderer(Renderer renderer, Material material, int submeshIndex, int shaderPass) => m_WrappedCommandBuffer.DrawRenderer(renderer, material, submeshIndex, shaderPass);
         public void EnableKeyword(in GlobalKeyword keyword) => m_WrappedCommandBuffer.EnableKeyword(in keyword);
         public void DisableKeyword(in GlobalKeyword keyword) => m_WrappedCommandBuffer.DisableKeyword(in keyword);
         public void SetKeyword(in GlobalKeyword keyword, bool value) => m_WrappedCommandBuffer.SetKeyword(in keyword, value);

@@ -1,4 +1,4 @@
-// Stand-in for UnityEngine.Rendering: rendering debug UI widgets and display settings held in memory; nothing is shown.
+// Stand-in for UnityEngine.Rendering: rendering debug UI widgets, panels and display settings held in memory; nothing is shown.
 using System;
 using System.Collections.Generic;
 using System.Reflection;
@@ -16,6 +16,12 @@ namespace UnityEngine.Rendering
 
         public class Container : Widget
         {
+            public List<Widget> children { get; } = new List<Widget>();
+        }
+
+        public class Panel
+        {
+            public string displayName { get; set; }
             public List<Widget> children { get; } = new List<Widget>();
         }
 
@@ -143,19 +149,49 @@ namespace UnityEngine.Rendering
         public virtual void Reset() => m_Settings.Clear();
     }
 
+    public sealed class DebugManager
+    {
+        private readonly List<DebugUI.Panel> panelList = new List<DebugUI.Panel>();
+
+        public static DebugManager instance { get; } = new DebugManager();
+
+        public IReadOnlyList<DebugUI.Panel> panels => panelList;
+
+        public DebugUI.Panel GetPanel(string displayName, bool createIfNull = false, int groupIndex = 0, bool overrideIfExist = false)
+        {
+            DebugUI.Panel panel = panelList.Find(p => p.displayName == displayName);
+            if (panel == null && createIfNull)
+            {
+                panel = new DebugUI.Panel { displayName = displayName };
+                panelList.Add(panel);
+            }
+            return panel;
+        }
+
+        public void RemovePanel(string displayName) => panelList.RemoveAll(p => p.displayName == displayName);
+    }
+
     public class DebugDisplaySettingsUI
     {
         private readonly List<IDebugDisplaySettingsPanelDisposable> panels = new List<IDebugDisplaySettingsPanelDisposable>();
 
         public void RegisterDebug(IDebugDisplaySettings settings)
         {
-            settings.ForEach(data => panels.Add(data.CreatePanel()));
+            settings.ForEach(data =>
+            {
+                IDebugDisplaySettingsPanelDisposable panel = data.CreatePanel();
+                panels.Add(panel);
+                DebugUI.Panel debugPanel = DebugManager.instance.GetPanel(panel.PanelName, true);
+                debugPanel.children.Clear();
+                debugPanel.children.AddRange(panel.Widgets);
+            });
         }
 
         public void UnregisterDebug()
         {
             foreach (IDebugDisplaySettingsPanelDisposable panel in panels)
             {
+                DebugManager.instance.RemovePanel(panel.PanelName);
                 panel.Dispose();
             }
             panels.Clear();

@@ -20,6 +20,7 @@ namespace UnityEngine.Experimental.Rendering
         None = 0,
         R8G8B8A8_SRGB = 8,
         R8G8B8A8_UNorm = 4,
+        R8_UNorm = 5,
         B10G11R11_UFloatPack32 = 74,
         D24_UNorm = 91,
     }

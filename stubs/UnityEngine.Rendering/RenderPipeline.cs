@@ -1,4 +1,4 @@
-// Stand-in for UnityEngine.Rendering: pipeline assets, graphics settings and render events (raised by nothing; nothing renders).
+// Stand-in for UnityEngine.Rendering: pipeline assets, graphics settings (found among the registered assets) and render events (raised by nothing; nothing renders).
 using System;
 using System.Collections.Generic;
 using System.Runtime.CompilerServices;
@@ -26,8 +26,17 @@ namespace UnityEngine.Rendering
         public static RenderPipelineAsset defaultRenderPipeline { get; set; }
         public static RenderPipelineAsset currentRenderPipeline => defaultRenderPipeline;
 
+        // the pipeline settings and resources the host registered as assets
         public static bool TryGetRenderPipelineSettings<T>(out T result) where T : class, IRenderPipelineGraphicsSettings
         {
+            foreach (string key in StandIn.Assets.Keys)
+            {
+                if (StandIn.Assets.TryGet(key, out object asset) && asset is T settings)
+                {
+                    result = settings;
+                    return true;
+                }
+            }
             result = null;
             return false;
         }

@@ -193,6 +193,18 @@ namespace UnityEngine
             return r;
         }
 
+        public static Matrix4x4 Translate(Vector3 vector) => TRS(vector, Quaternion.identity, Vector3.one);
+
+        public static Matrix4x4 Ortho(float left, float right, float bottom, float top, float zNear, float zFar)
+        {
+            Matrix4x4 m = default;
+            m.m00 = 2f / (right - left); m.m03 = -(right + left) / (right - left);
+            m.m11 = 2f / (top - bottom); m.m13 = -(top + bottom) / (top - bottom);
+            m.m22 = -2f / (zFar - zNear); m.m23 = -(zFar + zNear) / (zFar - zNear);
+            m.m33 = 1f;
+            return m;
+        }
+
         public static Matrix4x4 Rotate(Quaternion q)
         {
             float x = q.x * 2f;

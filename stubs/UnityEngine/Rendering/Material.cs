@@ -35,6 +35,7 @@ namespace UnityEngine
 
         private T Get<T>(int id) => properties.TryGetValue(id, out object v) && v is T t ? t : default;
 
+        public int FindPass(string passName) => -1; // stand-in shaders hold no passes
         public bool HasProperty(string name) => properties.ContainsKey(Shader.PropertyToID(name));
         public bool HasProperty(int nameID) => properties.ContainsKey(nameID);
         public void SetFloat(string name, float value) => properties[Shader.PropertyToID(name)] = value;
@@ -45,6 +46,7 @@ namespace UnityEngine
         public void SetInt(int nameID, int value) => properties[nameID] = (float)value;
         public void SetInteger(string name, int value) => properties[Shader.PropertyToID(name)] = value;
         public void SetInteger(int nameID, int value) => properties[nameID] = value;
+        public int GetInteger(int nameID) => Get<int>(nameID);
         public void SetColor(string name, Color value) => properties[Shader.PropertyToID(name)] = value;
         public void SetColor(int nameID, Color value) => properties[nameID] = value;
         public Color GetColor(string name) => GetColor(Shader.PropertyToID(name));

@@ -31,6 +31,7 @@ namespace UnityEngine
             }
         }
         public Vector3[] normals { get; set; } = new Vector3[0];
+        public Vector4[] tangents { get; set; } = new Vector4[0];
         public Vector2[] uv { get; set; } = new Vector2[0];
         public Color[] colors { get; set; } = new Color[0];
         public int[] triangles { get; set; } = new int[0];

@@ -1,6 +1,5 @@
 using System;
 using Plugins.AnimeShader.Runtime;
-using Plugins.AnimeShader.Runtime.Features;
 using UnityEngine;
 using UnityEngine.Rendering.Universal;
 
