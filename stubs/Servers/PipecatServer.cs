@@ -236,6 +236,7 @@ namespace StandInServers
 
                 if (ptt)
                 {
+                    double before, after;
                     lock (gate)
                     {
                         if (!pttActive)
@@ -245,11 +246,27 @@ namespace StandInServers
                             return;
                         }
                         turnSampleRate = rate;
+                        before = turn.Count / (double)rate;
                         turn.AddRange(samples);
+                        after = turn.Count / (double)rate;
                     }
+                    SendInterimTranscript(before, after);
                     return;
                 }
                 OnContinuousAudio(samples, rate);
+            }
+
+            /// <summary>An interim user-transcription (final=false) each half second of a turn, as a live subtitle.</summary>
+            void SendInterimTranscript(double secondsBefore, double secondsAfter)
+            {
+                if ((int)(secondsAfter * 2) > (int)(secondsBefore * 2))
+                    _ = SendMessage(Rtvi("user-transcription", new JsonObject
+                    {
+                        ["text"] = $"(voice, {Math.Floor(secondsAfter * 2) / 2:F1} s…)",
+                        ["final"] = false,
+                        ["user_id"] = session?.user.id ?? "",
+                        ["timestamp"] = DateTime.UtcNow.ToString("O"),
+                    }));
             }
 
             // Continuous mode: a plain loudness trigger stands in for the server's turn detector.
@@ -265,6 +282,7 @@ namespace StandInServers
 
                 bool started = false, stopped = false;
                 short[] audio = null;
+                double before = 0, after = 0;
                 lock (gate)
                 {
                     if (loud && !vadSpeaking)
@@ -276,7 +294,9 @@ namespace StandInServers
                     }
                     if (!vadSpeaking)
                         return;
+                    before = turn.Count / (double)rate;
                     turn.AddRange(samples);
+                    after = turn.Count / (double)rate;
                     vadSilenceMs = loud ? 0 : vadSilenceMs + frameMs;
                     if (vadSilenceMs >= VadSilenceMs)
                     {
@@ -293,6 +313,8 @@ namespace StandInServers
                     Interrupt("user speech");
                     _ = SendMessage(Rtvi("user-started-speaking", null));
                 }
+                if (!stopped)
+                    SendInterimTranscript(before, after);
                 if (stopped)
                 {
                     double seconds = audio.Length / (double)rate;

@@ -1,6 +1,7 @@
 // Stand-in servers for Animates: starts the backend, Pipecat and generation stand-ins named on the command line, on 127.0.0.1.
 using System;
 using System.Collections.Generic;
+using System.Runtime.InteropServices;
 using System.Threading;
 using System.Threading.Tasks;
 
@@ -71,8 +72,8 @@ Port 0 picks a free port; each server prints ""<name> listening on <url>"" once 
             }
 
             var stop = new TaskCompletionSource();
-            Console.CancelKeyPress += (_, e) => { e.Cancel = true; stop.TrySetResult(); };
-            AppDomain.CurrentDomain.ProcessExit += (_, _) => stop.TrySetResult();
+            using var sigint = PosixSignalRegistration.Create(PosixSignal.SIGINT, ctx => { ctx.Cancel = true; stop.TrySetResult(); });
+            using var sigterm = PosixSignalRegistration.Create(PosixSignal.SIGTERM, ctx => { ctx.Cancel = true; stop.TrySetResult(); });
             await stop.Task;
             foreach (RunningServer server in running)
                 await server.DisposeAsync();

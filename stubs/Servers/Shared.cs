@@ -9,6 +9,8 @@ using System.Threading.Tasks;
 using Microsoft.AspNetCore.Builder;
 using Microsoft.AspNetCore.Hosting;
 using Microsoft.AspNetCore.Http;
+using Microsoft.Extensions.DependencyInjection;
+using Microsoft.Extensions.Hosting;
 using Microsoft.Extensions.Logging;
 
 namespace StandInServers
@@ -42,6 +44,7 @@ namespace StandInServers
         {
             WebApplicationBuilder builder = WebApplication.CreateSlimBuilder(new WebApplicationOptions { Args = Array.Empty<string>() });
             builder.Logging.ClearProviders();
+            builder.Services.AddSingleton<IHostLifetime, NoSignals>(); // stopped by its owner (Program, a test, the host example), not by Ctrl+C
             builder.WebHost.UseUrls($"http://127.0.0.1:{port}");
             WebApplication app = builder.Build();
             app.UseWebSockets();
@@ -56,6 +59,12 @@ namespace StandInServers
             string url = app.Urls.First();
             Log.Write(name, $"listening on {url}");
             return new RunningServer(name, app, url);
+        }
+
+        sealed class NoSignals : IHostLifetime
+        {
+            public Task WaitForStartAsync(CancellationToken cancellationToken) => Task.CompletedTask;
+            public Task StopAsync(CancellationToken cancellationToken) => Task.CompletedTask;
         }
 
         /// <summary>The Bearer token of the request, or null.</summary>
