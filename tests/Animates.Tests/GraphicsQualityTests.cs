@@ -144,5 +144,7 @@ public class GraphicsQualityTests
         Assert.Equal(2, scene.controller.CurrentPresetIndex);
         Assert.Equal("High", name.GetValue());
         Assert.Equal(4096, scene.feature.settings.charSelfShadow.shadowMapSize);
+        Application.Quit(); // the booted app quits: its single-instance mutex is released
+        Player.Run(1);
     }
 }

@@ -26,16 +26,19 @@ public class SingleInstanceTests
     {
         using var ready = new ManualResetEventSlim();
         using var done = new ManualResetEventSlim();
+        bool otherHolds = false;
         var other = new Thread(() =>
         {
             using var m = new Mutex(false, MutexName);
-            m.WaitOne();
+            otherHolds = m.WaitOne(5000);
             ready.Set();
+            if (!otherHolds) return;
             done.Wait();
             m.ReleaseMutex();
         });
         other.Start();
         ready.Wait();
+        Assert.True(otherHolds, "an earlier boot in this process still holds the mutex");
         Player.Reset();
         Player.Boot(typeof(SingleInstanceMutex).Assembly);
         Assert.True(Player.QuitRequested);

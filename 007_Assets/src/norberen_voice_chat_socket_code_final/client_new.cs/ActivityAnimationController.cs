@@ -244,7 +244,7 @@ public class ActivityAnimationController : MonoBehaviour
                 var effects = host?.CurrentEffects;
                 var stopId = $"stop_{EffectId(kind)}";
                 if (SceneEffectsController.HasEffect(effects, stopId))
-                    SceneEffectsController.PlayEffect(effects, stopId);
+                    SceneEffectsController.PlayEffect(effects, stopId, loop: true);
                 break;
         }
     }
@@ -269,7 +269,7 @@ public class ActivityAnimationController : MonoBehaviour
                     Debug.Log($"[Activity] {kind} decided but character has no '{id}' effect — staying idle.");
                     break;
                 }
-                SceneEffectsController.PlayEffect(effects, id);
+                SceneEffectsController.PlayEffect(effects, id, loop: true);
                 break;
         }
     }
