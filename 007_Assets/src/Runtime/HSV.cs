@@ -8,9 +8,9 @@ public struct HSVColor
     public float v;
     public float intensity;
 
-    public Color ToRGB(bool hdr = true)
+    public Color ToRGB(bool withAlpha = true)
     {
-        return ToRGB(h, s, v, intensity, hdr);
+        return ToRGB(h, s, v, intensity, withAlpha);
     }
 
     public static Color ToRGB(float h, float s, float v, float intensity, bool hdr = true)

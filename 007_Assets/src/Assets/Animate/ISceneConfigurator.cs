@@ -1,0 +1,5 @@
+// SceneLoop waits until every one in its children is configured.
+public interface ISceneConfigurator
+{
+    bool IsConfigured { get; }
+}

@@ -1,0 +1,4 @@
+// The app object that listens to the events of a loaded scene.
+public interface ISceneEventListener
+{
+}

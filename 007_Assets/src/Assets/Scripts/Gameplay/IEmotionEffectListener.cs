@@ -1,0 +1,5 @@
+public interface IEmotionEffectListener
+{
+    void Activate();
+    void Deactivate();
+}

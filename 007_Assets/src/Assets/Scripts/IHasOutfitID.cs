@@ -1,0 +1,4 @@
+public interface IHasOutfitID
+{
+    string GetId();
+}

@@ -1,0 +1,8 @@
+using System;
+using UnityEngine;
+
+public class OutfitsCollectionData : MonoBehaviour
+{
+    public OutfitCollection outfitCollection;
+    [NonSerialized] public IdToAssetStorage assetStorage;
+}

@@ -1,0 +1,8 @@
+using System;
+
+[Serializable]
+public struct OutfitConfig
+{
+    public string clothId;
+    public string hairId;
+}
