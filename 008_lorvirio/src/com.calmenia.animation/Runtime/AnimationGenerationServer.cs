@@ -146,6 +146,64 @@ public sealed class AnimationGenerationServer : IDisposable
         }
     }
 
+    /// <summary>
+    /// Body-only in-between: a silent generation seeded with the start keyframes and steered to the target's
+    /// root, whose frames are then blended into the first target keyframe.
+    /// </summary>
+    // 24 animation frames (InbetweenFrameCount.Frames24 at 30 FPS) of 24 kHz audio
+    private const int INBETWEEN_AUDIO_SAMPLES = 24000 * (int)InbetweenFrameCount.Frames24 / 30;
+
+    public async Task<AnimationResult> GenerateInbetween(float[] start, float[] target, CancellationToken ct)
+    {
+        try
+        {
+            await EnsureConnected();
+            var settings = new AnimationGenerationSettings.ModelGenerationSettings_3_0();
+            var silence = new float[INBETWEEN_AUDIO_SAMPLES];
+            var request = BuildGenerateRequest(true, Guid.NewGuid().ToString("N"), start, null,
+                new[] { target[0], 0f, target[2] }, 0f, silence, settings.bodyDenoiseSteps, settings.faceDenoiseSteps,
+                settings.animationStyle, settings.faceAnimationStyle, settings.seed);
+            var result = await SendAndReceive(request, ct);
+            if (!result.success)
+                return result;
+
+            if (result.faceFrames != null)
+                ArrayPool<float>.Shared.Return(result.faceFrames);
+            result.faceFrames = null;
+            result.faceFramesLength = 0;
+
+            AnimationGeneratorDataConverter.ConvertGeneratedAnimation(target, AnimationGeneratorDataConverter.GetAIKeyframeLength(),
+                out var targetPositions, out var targetRotations, out _);
+            int frames = result.bodyFrameCount;
+            for (int f = 0; f < frames; f++)
+            {
+                float t = (f + 1f) / frames;
+                t = t * t * (3f - 2f * t);
+                for (int i = 0; i < 3; i++)
+                    result.positions[f * 3 + i] += (targetPositions[i] - result.positions[f * 3 + i]) * t;
+                for (int q = 0; q < 244; q += 4)
+                {
+                    int r = f * 244 + q;
+                    var blended = UnityEngine.Quaternion.Slerp(
+                        new UnityEngine.Quaternion(result.rotations[r], result.rotations[r + 1], result.rotations[r + 2], result.rotations[r + 3]),
+                        new UnityEngine.Quaternion(targetRotations[q], targetRotations[q + 1], targetRotations[q + 2], targetRotations[q + 3]), t);
+                    result.rotations[r] = blended.x;
+                    result.rotations[r + 1] = blended.y;
+                    result.rotations[r + 2] = blended.z;
+                    result.rotations[r + 3] = blended.w;
+                }
+            }
+            ArrayPool<float>.Shared.Return(targetPositions);
+            ArrayPool<float>.Shared.Return(targetRotations);
+            return result;
+        }
+        catch (Exception e)
+        {
+            UnityEngine.Debug.LogError($"[AnimGenServer] GenerateInbetween failed: {e.Message}");
+            return AnimationResult.FAILED;
+        }
+    }
+
     public void Abort()
     {
     }

@@ -1,0 +1,7 @@
+/// <summary>How a speech turn ended, if it ended.</summary>
+public enum SpeechTurnEndEvent
+{
+    None,
+    Completed,
+    Interrupted
+}

@@ -1,0 +1,6 @@
+/// <summary>What the user asked the microphone to do next (push-to-talk).</summary>
+public enum MicRequest
+{
+    Start,
+    Stop
+}
