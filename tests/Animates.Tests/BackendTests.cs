@@ -4,7 +4,7 @@ using UnityEngine;
 using UnityEngine.StandIn;
 using Xunit;
 
-// J3/J4 against the backend stand-in: a guest signs in, the session is stored, and the catalog needs its token.
+// J3, J4, J27, J28 against the backend stand-in, through the app's own services.
 public class BackendTests
 {
     class Host : MonoBehaviour { }
@@ -47,5 +47,48 @@ public class BackendTests
 
         LoginService.ClearAuth();
         Assert.False(LoginService.HasStoredAuth);
+    }
+
+    static async System.Threading.Tasks.Task<(RunningServer backend, string token)> SignedInGuest()
+    {
+        var backend = await BackendServer.Start(0, new BackendOptions());
+        Player.Reset();
+        BuildConfig.ApiUrl = backend.Url;
+        RunCoroutine(LoginService.SignInAnonymous(_ => { }, _ => { }));
+        return (backend, LoginService.LoadAuth().token);
+    }
+
+    [Fact]
+    public async System.Threading.Tasks.Task TelegramLinkThenBotListed()
+    {
+        var (backend, token) = await SignedInGuest();
+        await using var _ = backend;
+        TelegramLinkService.InitResponse link = null;
+        RunCoroutine(TelegramLinkService.Init(BuildConfig.ApiUrl, token, "yuki", r => link = r, _ => { }));
+        Assert.StartsWith("https://t.me/", link.deepLinkUrl);
+
+        TelegramStatusService.Bot[] bots = null;
+        bool unauthorized = false;
+        RunCoroutine(TelegramStatusService.GetBots(BuildConfig.ApiUrl, token, b => bots = b, _ => { }));
+        Assert.Equal("yuki", Assert.Single(bots).characterId);
+        RunCoroutine(TelegramStatusService.GetBots(BuildConfig.ApiUrl, "stale", _ => { }, _ => { }, () => unauthorized = true));
+        Assert.True(unauthorized);
+    }
+
+    [Fact]
+    public async System.Threading.Tasks.Task DeletedAccountCanNoLongerCountMemories()
+    {
+        var (backend, token) = await SignedInGuest();
+        await using var _ = backend;
+        int count = -1;
+        RunCoroutine(AccountService.FetchMemoryCount(token, "yuki", c => count = c, _ => { }));
+        Assert.Equal(0, count);
+
+        bool deleted = false;
+        string error = null;
+        RunCoroutine(AccountService.DeleteAccount(token, () => deleted = true, _ => { }));
+        RunCoroutine(AccountService.FetchMemoryCount(token, "yuki", _ => { }, e => error = e));
+        Assert.True(deleted);
+        Assert.NotNull(error);
     }
 }
