@@ -1,9 +1,10 @@
-/* Plain stand-in for user32.dll: windows and window classes are kept in memory and their window procedures are
-   called as Windows calls them (WM_NCCREATE/WM_CREATE on creation, WM_DESTROY/WM_NCDESTROY on destruction); one
-   monitor (win32.h); the cursor rests at the monitor's centre; the input desktop is open (session unlocked);
-   a message box, with no user to answer it, returns its default button. */
+/* Plain stand-in for user32.dll (windows; the desktop side is user32_desktop.c): windows and window classes are
+   kept in memory with their rectangles, styles and layered attributes, and their window procedures are called as
+   Windows calls them (WM_NCCREATE/WM_CREATE on creation, WM_DESTROY/WM_NCDESTROY on destruction, SendMessage,
+   DispatchMessage). Nothing is posted, as no user acts; an invalidated window gets WM_PAINT from PeekMessage
+   until it is painted. */
 
-#include "win32.h"
+#include "user32.h"
 
 #include <pthread.h>
 #include <stdio.h>
@@ -11,8 +12,6 @@
 #include <string.h>
 #include <sys/syscall.h>
 #include <unistd.h>
-
-typedef LRESULT (*WNDPROC)(HWND, UINT, WPARAM, LPARAM);
 
 typedef struct {
     UINT cbSize;
@@ -42,14 +41,13 @@ typedef struct {
 } CREATESTRUCTW;
 
 typedef struct {
-    DWORD cbSize;
-    RECT rcMonitor;
-    RECT rcWork;
-    DWORD dwFlags;
-    WCHAR szDevice[32]; /* MONITORINFOEXW only */
-} MONITORINFOEXW;
-
-typedef BOOL (*MONITORENUMPROC)(HMONITOR, HDC, RECT *, LPARAM);
+    HWND hwnd;
+    UINT message;
+    WPARAM wParam;
+    LPARAM lParam;
+    DWORD time;
+    POINT pt;
+} MSG;
 
 #define WM_CREATE 0x0001
 #define WM_DESTROY 0x0002
@@ -57,7 +55,10 @@ typedef BOOL (*MONITORENUMPROC)(HMONITOR, HDC, RECT *, LPARAM);
 #define WM_NCDESTROY 0x0082
 #define WS_VISIBLE 0x10000000
 #define WS_MINIMIZE 0x20000000
-#define MONITORINFOF_PRIMARY 1
+#define WM_PAINT 0x000F
+#define WS_EX_LAYERED 0x00080000
+#define CW_USEDEFAULT ((int)0x80000000)
+#define HWND_MESSAGE ((HWND)(intptr_t)-3)
 #define MAKEINTATOM_MAX 0xFFFF
 
 typedef struct WndClass {
@@ -73,7 +74,14 @@ typedef struct Window {
     WndClass *cls;
     WNDPROC proc;
     WCHAR *title;
-    int visible, minimized;
+    int visible, minimized, dirty;
+    RECT rect;
+    DWORD style, exStyle;
+    HWND parent;
+    LONG_PTR userData;
+    DWORD layeredKey, layeredFlags;
+    BYTE layeredAlpha;
+    void *region;
     DWORD threadId;
     struct Window *next;
 } Window;
@@ -85,8 +93,6 @@ static WndClass *classes;
 static ATOM nextAtom = 0xC000;
 static Window *windows;
 static HWND foreground;
-static POINT cursor = { MONITOR_WIDTH / 2, MONITOR_HEIGHT / 2 };
-static int desktopToken; /* the input desktop handle points here */
 
 static WCHAR *wdup(LPCWSTR s)
 {
@@ -161,6 +167,16 @@ EXPORT BOOL UnregisterClassW(LPCWSTR className, HINSTANCE hInstance)
 }
 EXPORT_ALIAS(UnregisterClassW, UnregisterClass)
 
+/* Makes hwnd (or nobody) the foreground window; the hooks hear of a change. */
+static void set_foreground(HWND hwnd)
+{
+    pthread_mutex_lock(&lock);
+    int changed = foreground != hwnd;
+    foreground = hwnd;
+    pthread_mutex_unlock(&lock);
+    if (changed && hwnd) notify_foreground(hwnd);
+}
+
 static void unlink_window(Window *w)
 {
     pthread_mutex_lock(&lock);
@@ -190,11 +206,17 @@ EXPORT HWND CreateWindowExW(DWORD exStyle, LPCWSTR className, LPCWSTR windowName
     w->title = wdup(windowName);
     w->visible = (style & WS_VISIBLE) != 0;
     w->minimized = (style & WS_MINIMIZE) != 0;
+    if (x == CW_USEDEFAULT) x = y = 0;
+    if (width == CW_USEDEFAULT) width = height = 0;
+    w->rect = (RECT){ x, y, x + width, y + height };
+    w->style = style;
+    w->exStyle = exStyle;
+    w->parent = parent;
     w->threadId = (DWORD)syscall(SYS_gettid);
     w->next = windows;
     windows = w;
-    if (w->visible) foreground = (HWND)w;
     pthread_mutex_unlock(&lock);
+    if (w->visible) set_foreground((HWND)w);
 
     CREATESTRUCTW cs = { param, hInstance, menu, parent, height, width, y, x, (LONG)style, windowName, className,
                          exStyle };
@@ -227,7 +249,11 @@ EXPORT BOOL DestroyWindow(HWND hwnd)
 
 EXPORT LRESULT DefWindowProcW(HWND hwnd, UINT msg, WPARAM wParam, LPARAM lParam)
 {
-    (void)hwnd; (void)wParam; (void)lParam;
+    (void)wParam; (void)lParam;
+    if (msg == WM_PAINT) { /* painted with nothing: the window is valid again */
+        PAINTSTRUCT ps = { 0 };
+        EndPaint(hwnd, &ps);
+    }
     return msg == WM_NCCREATE ? TRUE : 0;
 }
 EXPORT_ALIAS(DefWindowProcW, DefWindowProc)
@@ -240,6 +266,7 @@ EXPORT BOOL ShowWindow(HWND hwnd, int cmdShow)
     pthread_mutex_lock(&lock);
     Window *w = find_window(hwnd);
     int was = w ? w->visible : 0;
+    HWND before = foreground;
     if (w) {
         w->visible = cmdShow != SW_HIDE;
         if (cmdShow == SW_SHOWMINIMIZED || cmdShow == SW_MINIMIZE || cmdShow == SW_SHOWMINNOACTIVE
@@ -252,7 +279,9 @@ EXPORT BOOL ShowWindow(HWND hwnd, int cmdShow)
         else if (foreground == hwnd && (cmdShow == SW_HIDE || w->minimized))
             foreground = NULL;
     }
+    HWND after = foreground;
     pthread_mutex_unlock(&lock);
+    if (after != before && after) notify_foreground(after);
     return was;
 }
 
@@ -291,95 +320,283 @@ EXPORT DWORD GetWindowThreadProcessId(HWND hwnd, DWORD *processId)
     return tid;
 }
 
-/* ---- desktop ---- */
+/* ---- window state ---- */
 
-/* The input desktop can be opened: the session is not locked. */
-EXPORT HDESK OpenInputDesktop(DWORD flags, BOOL inherit, DWORD desiredAccess)
+typedef BOOL (*WNDENUMPROC)(HWND, LPARAM);
+
+BOOL window_rect(HWND hwnd, RECT *rect)
 {
-    (void)flags; (void)inherit; (void)desiredAccess;
-    return &desktopToken;
-}
-
-EXPORT BOOL CloseDesktop(HDESK desktop)
-{
-    if (desktop != &desktopToken) {
-        set_last_error(ERROR_INVALID_HANDLE);
-        return FALSE;
-    }
-    return TRUE;
-}
-
-/* ---- cursor and monitors ---- */
-
-EXPORT BOOL GetCursorPos(POINT *pt)
-{
-    if (!pt) {
-        set_last_error(ERROR_INVALID_PARAMETER);
-        return FALSE;
-    }
     pthread_mutex_lock(&lock);
-    *pt = cursor;
+    Window *w = find_window(hwnd);
+    if (w) *rect = w->rect;
     pthread_mutex_unlock(&lock);
-    return TRUE;
+    if (!w) set_last_error(ERROR_INVALID_WINDOW_HANDLE);
+    return w != NULL;
 }
 
-EXPORT BOOL EnumDisplayMonitors(HDC hdc, const RECT *clip, MONITORENUMPROC proc, LPARAM data)
+/* Top-level windows (not children, not message-only), newest first; stops when the callback returns FALSE. */
+EXPORT BOOL EnumWindows(WNDENUMPROC proc, LPARAM lParam)
 {
     if (!proc) return FALSE;
-    RECT r = { 0, 0, MONITOR_WIDTH, MONITOR_HEIGHT };
-    if (clip) {
-        if (clip->left > r.left) r.left = clip->left;
-        if (clip->top > r.top) r.top = clip->top;
-        if (clip->right < r.right) r.right = clip->right;
-        if (clip->bottom < r.bottom) r.bottom = clip->bottom;
-        if (r.left >= r.right || r.top >= r.bottom) return TRUE; /* the clip misses the monitor */
+    pthread_mutex_lock(&lock);
+    size_t n = 0, cap = 16;
+    HWND *list = malloc(cap * sizeof(HWND));
+    for (Window *w = windows; w; w = w->next) {
+        if (w->parent) continue;
+        if (n == cap) list = realloc(list, (cap *= 2) * sizeof(HWND));
+        list[n++] = (HWND)w;
     }
-    proc(PRIMARY_MONITOR, hdc, &r, data);
+    pthread_mutex_unlock(&lock);
+    for (size_t i = 0; i < n; i++) {
+        pthread_mutex_lock(&lock);
+        int alive = find_window(list[i]) != NULL;
+        pthread_mutex_unlock(&lock);
+        if (alive && !proc(list[i], lParam)) break;
+    }
+    free(list);
     return TRUE;
 }
 
-EXPORT BOOL GetMonitorInfoW(HMONITOR monitor, MONITORINFOEXW *info)
+EXPORT int GetClassNameW(HWND hwnd, LPWSTR buf, int maxCount)
 {
-    if (monitor != PRIMARY_MONITOR || !info || info->cbSize < offsetof(MONITORINFOEXW, szDevice)) {
-        set_last_error(ERROR_INVALID_PARAMETER);
+    if (!buf || maxCount <= 0) return 0;
+    pthread_mutex_lock(&lock);
+    Window *w = find_window(hwnd);
+    int n = w ? (int)wlen(w->cls->name) : 0;
+    if (n > maxCount - 1) n = maxCount - 1;
+    if (w) memcpy(buf, w->cls->name, (size_t)n * sizeof(WCHAR));
+    buf[n] = 0;
+    pthread_mutex_unlock(&lock);
+    if (!w) set_last_error(ERROR_INVALID_WINDOW_HANDLE);
+    return n;
+}
+EXPORT_ALIAS(GetClassNameW, GetClassName)
+
+/* GA_PARENT (1) the parent; GA_ROOT (2) / GA_ROOTOWNER (3) the top of the parent chain. */
+EXPORT HWND GetAncestor(HWND hwnd, UINT flags)
+{
+    pthread_mutex_lock(&lock);
+    Window *w = find_window(hwnd);
+    HWND result = NULL;
+    if (w && flags == 1) result = find_window(w->parent) ? w->parent : NULL;
+    else if (w && (flags == 2 || flags == 3)) {
+        while (find_window(w->parent)) w = find_window(w->parent);
+        result = (HWND)w;
+    }
+    pthread_mutex_unlock(&lock);
+    return result;
+}
+
+EXPORT BOOL GetWindowRect(HWND hwnd, RECT *rect)
+{
+    return rect && window_rect(hwnd, rect);
+}
+
+/* The client area is the whole window (no non-client frame is drawn here). */
+EXPORT BOOL GetClientRect(HWND hwnd, RECT *rect)
+{
+    RECT r;
+    if (!rect || !window_rect(hwnd, &r)) return FALSE;
+    *rect = (RECT){ 0, 0, r.right - r.left, r.bottom - r.top };
+    return TRUE;
+}
+
+EXPORT BOOL SetWindowPos(HWND hwnd, HWND after, int x, int y, int cx, int cy, UINT flags)
+{
+    enum { SWP_NOSIZE = 0x1, SWP_NOMOVE = 0x2, SWP_NOACTIVATE = 0x10, SWP_SHOWWINDOW = 0x40, SWP_HIDEWINDOW = 0x80 };
+    (void)after;
+    pthread_mutex_lock(&lock);
+    Window *w = find_window(hwnd);
+    if (w) {
+        RECT r = w->rect;
+        if (!(flags & SWP_NOMOVE)) r = (RECT){ x, y, x + r.right - r.left, y + r.bottom - r.top };
+        if (!(flags & SWP_NOSIZE)) { r.right = r.left + cx; r.bottom = r.top + cy; }
+        w->rect = r;
+        if (flags & SWP_SHOWWINDOW) w->visible = 1;
+        if (flags & SWP_HIDEWINDOW) w->visible = 0;
+    }
+    int activate = w && (flags & SWP_SHOWWINDOW) && !(flags & SWP_NOACTIVATE);
+    pthread_mutex_unlock(&lock);
+    if (!w) {
+        set_last_error(ERROR_INVALID_WINDOW_HANDLE);
         return FALSE;
     }
-    RECT r = { 0, 0, MONITOR_WIDTH, MONITOR_HEIGHT };
-    info->rcMonitor = r;
-    info->rcWork = r;
-    info->dwFlags = MONITORINFOF_PRIMARY;
-    if (info->cbSize >= sizeof(MONITORINFOEXW)) utf8_to_wide("\\\\.\\DISPLAY1", info->szDevice, 32);
+    if (activate) set_foreground(hwnd);
     return TRUE;
 }
 
-/* ---- message box ---- */
-
-/* Nobody is there to click: the box "returns" its default button, as pressing Enter would. */
-EXPORT int MessageBoxW(HWND hwnd, LPCWSTR text, LPCWSTR caption, UINT type)
+EXPORT BOOL IsWindowVisible(HWND hwnd)
 {
-    (void)hwnd;
-    static const int buttons[7][3] = {
-        { 1, 0, 0 },   /* MB_OK: IDOK */
-        { 1, 2, 0 },   /* MB_OKCANCEL */
-        { 3, 4, 5 },   /* MB_ABORTRETRYIGNORE */
-        { 6, 7, 2 },   /* MB_YESNOCANCEL */
-        { 6, 7, 0 },   /* MB_YESNO */
-        { 4, 2, 0 },   /* MB_RETRYCANCEL */
-        { 2, 10, 11 }, /* MB_CANCELTRYCONTINUE */
-    };
-    UINT kind = type & 0xF, def = (type >> 8) & 0xF;
-    if (kind > 6) kind = 0;
-    if (def > 2 || buttons[kind][def] == 0) def = 0;
+    pthread_mutex_lock(&lock);
+    Window *w = find_window(hwnd);
+    int visible = w && w->visible;
+    pthread_mutex_unlock(&lock);
+    return visible;
+}
 
-    /* Show it where a host without a screen can: on stderr. */
-    char line[1024];
-    size_t n = 0;
-    for (int part = 0; part < 2; part++) {
-        LPCWSTR s = part ? text : caption;
-        for (size_t i = 0; s && s[i] && n < sizeof line - 4; i++) line[n++] = s[i] < 0x80 ? (char)s[i] : '?';
-        if (!part && n < sizeof line - 4) { line[n++] = ':'; line[n++] = ' '; }
+EXPORT BOOL SetForegroundWindow(HWND hwnd)
+{
+    pthread_mutex_lock(&lock);
+    Window *w = find_window(hwnd);
+    pthread_mutex_unlock(&lock);
+    if (!w) return FALSE;
+    set_foreground(hwnd);
+    return TRUE;
+}
+
+/* GWLP_WNDPROC (-4), GWL_STYLE (-16), GWL_EXSTYLE (-20), GWLP_USERDATA (-21); the previous value is returned. */
+static LONG_PTR *window_long(Window *w, int index, LONG_PTR *scratch)
+{
+    switch (index) {
+    case -4: *scratch = (LONG_PTR)w->proc; return scratch;
+    case -16: *scratch = w->style; return scratch;
+    case -20: *scratch = w->exStyle; return scratch;
+    case -21: return &w->userData;
+    default: return NULL;
     }
-    line[n] = 0;
-    fprintf(stderr, "[user32 MessageBox] %s\n", line);
-    return buttons[kind][def];
+}
+
+EXPORT LONG_PTR GetWindowLongPtrW(HWND hwnd, int index)
+{
+    LONG_PTR scratch, value = 0;
+    pthread_mutex_lock(&lock);
+    Window *w = find_window(hwnd);
+    LONG_PTR *slot = w ? window_long(w, index, &scratch) : NULL;
+    if (slot) value = *slot;
+    pthread_mutex_unlock(&lock);
+    set_last_error(!w ? ERROR_INVALID_WINDOW_HANDLE : !slot ? ERROR_INVALID_PARAMETER : ERROR_SUCCESS);
+    return value;
+}
+
+EXPORT LONG_PTR SetWindowLongPtrW(HWND hwnd, int index, LONG_PTR value)
+{
+    LONG_PTR scratch, previous = 0;
+    pthread_mutex_lock(&lock);
+    Window *w = find_window(hwnd);
+    LONG_PTR *slot = w ? window_long(w, index, &scratch) : NULL;
+    if (slot) {
+        previous = *slot;
+        if (index == -4) w->proc = (WNDPROC)value;
+        else if (index == -16) w->style = (DWORD)value;
+        else if (index == -20) w->exStyle = (DWORD)value;
+        else *slot = value;
+    }
+    pthread_mutex_unlock(&lock);
+    set_last_error(!w ? ERROR_INVALID_WINDOW_HANDLE : !slot ? ERROR_INVALID_PARAMETER : ERROR_SUCCESS);
+    return previous;
+}
+
+EXPORT BOOL SetLayeredWindowAttributes(HWND hwnd, DWORD key, BYTE alpha, DWORD flags)
+{
+    pthread_mutex_lock(&lock);
+    Window *w = find_window(hwnd);
+    int ok = w && (w->exStyle & WS_EX_LAYERED);
+    if (ok) {
+        w->layeredKey = key;
+        w->layeredAlpha = alpha;
+        w->layeredFlags = flags;
+    }
+    pthread_mutex_unlock(&lock);
+    if (!ok) set_last_error(w ? ERROR_INVALID_PARAMETER : ERROR_INVALID_WINDOW_HANDLE);
+    return ok;
+}
+
+/* As Windows: only a layered window whose attributes were set answers. */
+EXPORT BOOL GetLayeredWindowAttributes(HWND hwnd, DWORD *key, BYTE *alpha, DWORD *flags)
+{
+    pthread_mutex_lock(&lock);
+    Window *w = find_window(hwnd);
+    int ok = w && (w->exStyle & WS_EX_LAYERED) && w->layeredFlags;
+    if (ok) {
+        if (key) *key = w->layeredKey;
+        if (alpha) *alpha = w->layeredAlpha;
+        if (flags) *flags = w->layeredFlags;
+    }
+    pthread_mutex_unlock(&lock);
+    if (!ok) set_last_error(w ? ERROR_INVALID_PARAMETER : ERROR_INVALID_WINDOW_HANDLE);
+    return ok;
+}
+
+/* The window keeps the region (the system owns it from here); NULL clears it. */
+EXPORT int SetWindowRgn(HWND hwnd, void *region, BOOL redraw)
+{
+    (void)redraw;
+    pthread_mutex_lock(&lock);
+    Window *w = find_window(hwnd);
+    if (w) w->region = region;
+    pthread_mutex_unlock(&lock);
+    return w != NULL;
+}
+
+/* ---- messages and painting ---- */
+
+EXPORT LRESULT SendMessageW(HWND hwnd, UINT msg, WPARAM wParam, LPARAM lParam)
+{
+    pthread_mutex_lock(&lock);
+    Window *w = find_window(hwnd);
+    WNDPROC proc = w ? w->proc : NULL;
+    pthread_mutex_unlock(&lock);
+    if (!proc) {
+        set_last_error(ERROR_INVALID_WINDOW_HANDLE);
+        return 0;
+    }
+    return proc(hwnd, msg, wParam, lParam);
+}
+EXPORT_ALIAS(SendMessageW, SendMessage)
+
+/* Nothing is ever posted; an invalidated visible window (of the filter) gets WM_PAINT until it is painted. */
+EXPORT BOOL PeekMessageW(MSG *msg, HWND hwnd, UINT min, UINT max, UINT remove)
+{
+    (void)remove;
+    if (!msg) return FALSE;
+    if ((min || max) && (WM_PAINT < min || WM_PAINT > max)) return FALSE;
+    pthread_mutex_lock(&lock);
+    Window *found = NULL;
+    for (Window *w = windows; w && !found; w = w->next)
+        if (w->dirty && w->visible && (!hwnd || (HWND)w == hwnd)) found = w;
+    pthread_mutex_unlock(&lock);
+    if (!found) return FALSE;
+    *msg = (MSG){ (HWND)found, WM_PAINT, 0, 0, 0, { 0, 0 } };
+    return TRUE;
+}
+EXPORT_ALIAS(PeekMessageW, PeekMessage)
+
+EXPORT LRESULT DispatchMessageW(const MSG *msg)
+{
+    return msg ? SendMessageW(msg->hwnd, msg->message, msg->wParam, msg->lParam) : 0;
+}
+EXPORT_ALIAS(DispatchMessageW, DispatchMessage)
+
+EXPORT BOOL InvalidateRect(HWND hwnd, const RECT *rect, BOOL erase)
+{
+    (void)rect; (void)erase;
+    pthread_mutex_lock(&lock);
+    Window *w = find_window(hwnd);
+    if (w) w->dirty = 1;
+    pthread_mutex_unlock(&lock);
+    return w != NULL;
+}
+
+EXPORT HDC BeginPaint(HWND hwnd, PAINTSTRUCT *ps)
+{
+    RECT r;
+    if (!ps || !GetClientRect(hwnd, &r)) return NULL;
+    memset(ps, 0, sizeof *ps);
+    ps->hdc = GetDC(hwnd);
+    ps->rcPaint = r;
+    pthread_mutex_lock(&lock);
+    Window *w = find_window(hwnd);
+    if (w) w->dirty = 0;
+    pthread_mutex_unlock(&lock);
+    return ps->hdc;
+}
+
+EXPORT BOOL EndPaint(HWND hwnd, const PAINTSTRUCT *ps)
+{
+    pthread_mutex_lock(&lock);
+    Window *w = find_window(hwnd);
+    if (w) w->dirty = 0;
+    pthread_mutex_unlock(&lock);
+    if (ps && ps->hdc) ReleaseDC(hwnd, ps->hdc);
+    return TRUE;
 }

@@ -21,12 +21,14 @@ typedef uint16_t WORD, ATOM, WCHAR;
 typedef uint32_t UINT, DWORD;
 typedef int32_t LONG, LSTATUS, HRESULT;
 typedef uint64_t ULONGLONG;
-typedef intptr_t LRESULT, LPARAM;
+typedef intptr_t LRESULT, LPARAM, LONG_PTR;
 typedef uintptr_t WPARAM;
 typedef void *HANDLE, *HWND, *HINSTANCE, *HMODULE, *HMENU, *HDC, *HMONITOR, *HDESK, *HKEY, *HICON, *HCURSOR,
              *HBRUSH;
 typedef WCHAR *LPWSTR;
 typedef const WCHAR *LPCWSTR;
+
+typedef struct { uint32_t Data1; uint16_t Data2, Data3; uint8_t Data4[8]; } GUID;
 
 #define TRUE 1
 #define FALSE 0
@@ -47,9 +49,18 @@ typedef struct { LONG left, top, right, bottom; } RECT;
 #define ERROR_CLASS_ALREADY_EXISTS 1410
 #define ERROR_CLASS_DOES_NOT_EXIST 1411
 #define ERROR_NO_ASSOCIATION 1155
+#define ERROR_INVALID_HOOK_HANDLE 1404
+#define ERROR_INVALID_CURSOR_HANDLE 1402
+#define ERROR_RESOURCE_NAME_NOT_FOUND 1814
 #define ERROR_UNSUPPORTED_TYPE 1630
 
 #define S_OK 0
+#define S_FALSE 1
+#define E_NOTIMPL ((HRESULT)0x80004001)
+#define E_NOINTERFACE ((HRESULT)0x80004002)
+#define E_POINTER ((HRESULT)0x80004003)
+#define E_FAIL ((HRESULT)0x80004005)
+#define E_OUTOFMEMORY ((HRESULT)0x8007000E)
 #define E_INVALIDARG ((HRESULT)0x80070057)
 #define HRESULT_FROM_WIN32(e) ((HRESULT)(((e) & 0x0000FFFF) | 0x80070000))
 
@@ -97,6 +108,24 @@ static inline size_t utf8_to_wide(const char *s, LPWSTR out, size_t cap)
         } else {
             out[n++] = (WCHAR)c;
         }
+    }
+    if (cap) out[n] = 0;
+    return n;
+}
+
+/* UTF-16 to UTF-8 into `cap` bytes (with the NUL); returns the bytes written without it. */
+static inline size_t wide_to_utf8(LPCWSTR s, char *out, size_t cap)
+{
+    size_t n = 0;
+    for (size_t i = 0; s && s[i] && cap; i++) {
+        uint32_t c = s[i];
+        if (c >= 0xD800 && c < 0xDC00 && s[i + 1] >= 0xDC00 && s[i + 1] < 0xE000)
+            c = 0x10000 + ((c - 0xD800) << 10) + (s[++i] - 0xDC00);
+        int len = c < 0x80 ? 1 : c < 0x800 ? 2 : c < 0x10000 ? 3 : 4;
+        if (n + len + 1 > cap) break;
+        if (len == 1) { out[n++] = (char)c; continue; }
+        out[n++] = (char)((len == 2 ? 0xC0 : len == 3 ? 0xE0 : 0xF0) | (c >> (6 * (len - 1))));
+        for (int k = len - 2; k >= 0; k--) out[n++] = (char)(0x80 | ((c >> (6 * k)) & 63));
     }
     if (cap) out[n] = 0;
     return n;
