@@ -1,0 +1,273 @@
+using System;
+using System.Collections.Generic;
+using System.Runtime.InteropServices;
+using System.Security.Cryptography;
+using System.Text;
+using UnityEditor.Animations;
+using UnityEngine;
+using UnityEngine.AddressableAssets;
+using UnityEngine.Rendering;
+using UnityEngine.Rendering.Universal;
+
+// The character scenes both apps load, and the blank placeholder character they hold. Missing art is blank: the
+// Obtebex bone hierarchy, one skinned mesh with the 52 blend shapes the code maps, a neutral idle, default data.
+public static class Character
+{
+    // The address of the CharactersBuildConfig asset (the GUID SceneLoader.characterBuildConfigRef names).
+    public static readonly string BuildConfigGuid = GuidOf("CharactersBuildConfig");
+
+    public static AssetReference BuildConfigRef => new AssetReference(BuildConfigGuid);
+
+    // Registers the CharactersBuildConfig asset and, for each scene id, the character scene it names.
+    public static CharactersBuildConfig Register(params string[] sceneIds)
+    {
+        var config = ScriptableObject.CreateInstance<CharactersBuildConfig>();
+        config.name = "CharactersBuildConfig";
+        foreach (string id in sceneIds)
+        {
+            string guid = GuidOf("scene:" + id);
+            config.scenes.Add(new CharactersBuildConfig.SceneBuildData { id = id, sceneRef = new AssetReference(guid) });
+            UnityEngine.StandIn.Assets.RegisterScene(guid, _ => BuildScene(id));
+        }
+        UnityEngine.StandIn.Assets.Register(BuildConfigGuid, config);
+        return config;
+    }
+
+    // What a character scene holds: SceneData + SceneLoop at the root, its camera, app configurator (desktop and
+    // mobile roots), backgrounds, effects and the character. Built inactive and woken at once, like a loaded scene.
+    public static SceneData BuildScene(string id)
+    {
+        var root = new GameObject(id);
+        root.SetActive(false);
+
+        Camera camera = Child<Camera>(root.transform, "Main Camera", new Vector3(0f, 1.45f, 1.6f));
+        camera.transform.rotation = Quaternion.Euler(0f, 180f, 0f);
+        camera.gameObject.AddComponent<UniversalAdditionalCameraData>();
+
+        AnimateAppConfigurator configurator = Child<AnimateAppConfigurator>(root.transform, "AnimateAppConfigurator", Vector3.zero);
+        configurator.mainCamera = camera;
+        configurator.desktopRoot = new GameObject("Desktop");
+        configurator.desktopRoot.transform.SetParent(configurator.transform, false);
+        configurator.mobileRoot = new GameObject("Mobile");
+        configurator.mobileRoot.transform.SetParent(configurator.transform, false);
+
+        SceneData sceneData = root.AddComponent<SceneData>();
+        sceneData.mainCamera = camera;
+        sceneData.animateAppConfigurator = configurator;
+        sceneData.sceneBackgroundsData = NewBackgrounds(root.transform);
+        sceneData.effectsData = Child<EffectsData>(root.transform, "Effects", Vector3.zero);
+        sceneData.volume = Child<Volume>(root.transform, "Volume", Vector3.zero);
+        sceneData.volume.sharedProfile = ScriptableObject.CreateInstance<VolumeProfile>();
+        sceneData.characterData = NewCharacter(root.transform);
+        root.AddComponent<SceneLoop>().sceneData = sceneData;
+
+        root.SetActive(true);
+        return sceneData;
+    }
+
+    static SceneBackgroundsData NewBackgrounds(Transform parent)
+    {
+        SceneBackgroundsData data = Child<SceneBackgroundsData>(parent, "Backgrounds", Vector3.zero);
+        data.backgroundContainer = new GameObject("Container").transform;
+        data.backgroundContainer.SetParent(data.transform, false);
+        data.reviewBackgroundContainer = new GameObject("ReviewContainer").transform;
+        data.reviewBackgroundContainer.SetParent(data.transform, false);
+        StaticCharacterBackground room = Child<StaticCharacterBackground>(data.backgroundContainer, "Room", Vector3.zero);
+        room.volumetrics = new VLB.VolumetricLightBeamSD[0];
+        room.particles = new ParticleSystemRenderer[0];
+        room.volumes = new Volume[0];
+        Child<Light>(room.transform, "Sun", Vector3.zero).type = LightType.Directional;
+        data.backgrounds = new List<CharacterBackgroundBase> { room };
+        return data;
+    }
+
+    // The blank placeholder character: CharacterData with its animation data, bones, eyes, gaze, audio source.
+    public static CharacterData NewCharacter(Transform parent)
+    {
+        var go = new GameObject("Character");
+        go.transform.SetParent(parent, false);
+
+        // Skeleton definition and the two skeletons: the character's bones and the binding pose (Obtebex order).
+        var skeletonDef = ScriptableObject.CreateInstance<SkeletonDef>();
+        skeletonDef.bones = new List<SkeletonDef.BoneDef>();
+        for (int i = 0; i < BoneCount; i++)
+        {
+            int level = 0;
+            for (int p = Parent(i); p >= 0; p = Parent(p)) level++;
+            skeletonDef.bones.Add(new SkeletonDef.BoneDef(BoneName(i), level, 0));
+        }
+        List<Transform> targetBones = NewSkeleton(go.transform, "");
+        BindingPose bindingPose = Child<BindingPose>(go.transform, "BindingPose", Vector3.zero);
+        bindingPose.skeletonDef = skeletonDef;
+        bindingPose.bones = NewSkeleton(bindingPose.transform, "bp_");
+
+        BonesMapping bonesMapping = go.AddComponent<BonesMapping>();
+        bonesMapping.bindingPose = bindingPose;
+        bonesMapping.targetBones = targetBones;
+        BonesMapping.CreateVirtualBonesAndInit(bonesMapping, ScriptableObject.CreateInstance<VirtualBonesData>());
+
+        Transform head = targetBones[(int)BoneTypeObtebex.HEAD];
+        CharacterEyes eyes = go.AddComponent<CharacterEyes>();
+        eyes.leftEye = new Eye { eye = NewBone("eye_l", head, new Vector3(0.032f, 0.06f, 0.08f)) };
+        eyes.rightEye = new Eye { eye = NewBone("eye_r", head, new Vector3(-0.032f, 0.06f, 0.08f)) };
+
+        SkinnedMeshRenderer body = Child<SkinnedMeshRenderer>(go.transform, "Body", Vector3.zero);
+        var mesh = new Mesh { name = "Body", bounds = new Bounds(new Vector3(0f, 0.85f, 0f), new Vector3(0.5f, 1.7f, 0.3f)) };
+        foreach (string shape in Enum.GetNames(typeof(BlendShapeType)))
+        {
+            mesh.AddBlendShapeFrame(char.ToLowerInvariant(shape[0]) + shape.Substring(1), 100f, new Vector3[0], null, null);
+        }
+        body.sharedMesh = mesh;
+        body.sharedMaterial = new Material(Shader.Find("Universal Render Pipeline/Lit"));
+
+        var controller = new AnimatorController { name = "Character" };
+        controller.AddParameter("Speaking", AnimatorControllerParameterType.Bool);
+        controller.AddParameter("Listening", AnimatorControllerParameterType.Bool);
+        controller.AddParameter(AnimatorStatesData.NEAR_CENTER_PARAM_NAME, AnimatorControllerParameterType.Bool);
+        controller.AddParameter(AnimatorStatesData.DANCE_SPEED_PARAM_NAME, AnimatorControllerParameterType.Float);
+        Animator animator = go.AddComponent<Animator>();
+        animator.runtimeAnimatorController = controller;
+
+        AnimatorStatesData states = go.AddComponent<AnimatorStatesData>();
+        states.animator = animator;
+        states.animatorBoolParams.Add(new AnimatorStatesData.AnimatorBoolParam { id = AnimatorStatesData.SPEAKING_ID, boolParamName = "Speaking" });
+        states.animatorBoolParams.Add(new AnimatorStatesData.AnimatorBoolParam { id = AnimatorStatesData.LISTENING_ID, boolParamName = "Listening" });
+        states.animatorStateEntries.Add(new AnimatorStatesData.AnimatorStateEntry { id = AnimatorStatesData.IDLE_ID });
+
+        BlendShapesGaze blendShapesGaze = go.AddComponent<BlendShapesGaze>();
+        blendShapesGaze.eyes = eyes;
+        blendShapesGaze.face = body;
+        blendShapesGaze.left = new BlendShapesGazeOffsets();
+        blendShapesGaze.right = new BlendShapesGazeOffsets();
+        GazeData gazeData = go.AddComponent<GazeData>();
+        gazeData.blendShapesGazeConfig = new BlendShapesGazeConfig();
+        gazeData.blendShapesGaze = blendShapesGaze;
+        gazeData.blendShapesGazeData = new GazeData.BlendShapesGazeData(Vector3.zero, Vector3.zero, Vector3.zero, Vector3.zero);
+        gazeData.headAimConfig = new HeadAimConfig();
+        gazeData.headAimConfig.bones.Add(new HeadAimBoneConfig { bone = targetBones[(int)BoneTypeObtebex.NECK_01], weight = 0.3f });
+        gazeData.headAimConfig.bones.Add(new HeadAimBoneConfig { bone = head, weight = 0.5f });
+
+        CharacterData characterData = go.AddComponent<CharacterData>();
+        characterData.eyes = eyes;
+        characterData.gazeData = gazeData;
+        characterData.aiAudioSource = Child<AudioSource>(go.transform, "AI Audio", Vector3.zero);
+        characterData.animationData = new CharacterAnimationData
+        {
+            animator = animator,
+            animateBlendShapes = true,
+            face = body,
+            blendShapeMapping = new List<int>(),
+            blendShapesIdleAnimation = FloatAsset(new float[IdleFrames * CharacterAnimationData.BLEND_SHAPES_COUNT]),
+            bonesMapping = bonesMapping,
+            idleBakedAnimation = NewIdle(skeletonDef, bindingPose),
+            idleLooped = true,
+            applyFootIK = true,
+            footIKSettings = ScriptableObject.CreateInstance<FootIKSettings>(),
+            animatorStatesData = states,
+        };
+        for (int i = 0; i < CharacterAnimationData.BLEND_SHAPES_COUNT; i++)
+        {
+            characterData.animationData.blendShapeMapping.Add(i);
+        }
+        return characterData;
+    }
+
+    const int BoneCount = 61;
+    const int IdleFrames = 30;
+
+    // The idle clip: the binding pose held (hips where the binding pose has them, every rotation identity).
+    static BakedAnimation NewIdle(SkeletonDef skeletonDef, BindingPose bindingPose)
+    {
+        var positions = new float[IdleFrames * CharacterAnimationData.POSITIONS_FRAME_LENGTH];
+        var rotations = new float[IdleFrames * BoneCount * 4];
+        AnimationUtil.ChangeBasisX(bindingPose.bones[0].localPosition, out Vector3 hips);
+        for (int f = 0; f < IdleFrames; f++)
+        {
+            positions[f * 3] = hips.x;
+            positions[f * 3 + 1] = hips.y;
+            positions[f * 3 + 2] = hips.z;
+            for (int b = 0; b < BoneCount; b++)
+            {
+                rotations[(f * BoneCount + b) * 4 + 3] = 1f;
+            }
+        }
+        var idle = ScriptableObject.CreateInstance<BakedAnimation>();
+        idle.name = "Idle";
+        idle.skeletonDef = skeletonDef;
+        idle.bakedPositions = FloatAsset(positions);
+        idle.bakedRotations = FloatAsset(rotations);
+        return idle;
+    }
+
+    static TextAsset FloatAsset(float[] values) => new TextAsset(MemoryMarshal.AsBytes(values.AsSpan()));
+
+    // A standing skeleton in Obtebex order under `parent`, bone names prefixed (the binding pose's differ).
+    static List<Transform> NewSkeleton(Transform parent, string prefix)
+    {
+        var bones = new List<Transform>();
+        for (int i = 0; i < BoneCount; i++)
+        {
+            int p = Parent(i);
+            bones.Add(NewBone(prefix + BoneName(i), p < 0 ? parent : bones[p], Offset(i)));
+        }
+        return bones;
+    }
+
+    static string BoneName(int i) => ((BoneTypeObtebex)i).ToString().ToLowerInvariant();
+
+    // Parent bone of each Obtebex bone (-1: the pelvis): chains, with clavicles on the last spine bone, thighs on the
+    // pelvis, and thumb, index and metacarpals on the hand.
+    static int Parent(int i)
+    {
+        var b = (BoneTypeObtebex)i;
+        string name = b.ToString();
+        if (b == BoneTypeObtebex.PELVIS_TRANSLATION) return -1;
+        if (name.StartsWith("CLAVICLE")) return (int)BoneTypeObtebex.SPINE_05;
+        if (name.StartsWith("THIGH")) return (int)BoneTypeObtebex.PELVIS_TRANSLATION;
+        if (name.Contains("METACARPAL") || name.StartsWith("THUMB_01") || name.StartsWith("INDEX_01"))
+        {
+            return (int)(name.EndsWith("_L") ? BoneTypeObtebex.HAND_L : BoneTypeObtebex.HAND_R);
+        }
+        return i - 1;
+    }
+
+    // Local offset of each bone from its parent: a 1.7 m figure facing +z, left side at +x.
+    static Vector3 Offset(int i)
+    {
+        var b = (BoneTypeObtebex)i;
+        string name = b.ToString();
+        float s = name.EndsWith("_R") ? -1f : 1f;
+        if (b == BoneTypeObtebex.PELVIS_TRANSLATION) return new Vector3(0f, 0.95f, 0f);
+        if (b <= BoneTypeObtebex.SPINE_05) return new Vector3(0f, 0.09f, 0f);
+        if (b <= BoneTypeObtebex.HEAD) return new Vector3(0f, 0.07f, 0f);
+        if (name.StartsWith("CLAVICLE")) return new Vector3(s * 0.04f, 0.02f, 0f);
+        if (name.StartsWith("UPPERARM")) return new Vector3(s * 0.14f, 0f, 0f);
+        if (name.StartsWith("LOWERARM")) return new Vector3(s * 0.28f, 0f, 0f);
+        if (name.StartsWith("HAND")) return new Vector3(s * 0.25f, 0f, 0f);
+        if (name.StartsWith("THIGH")) return new Vector3(s * 0.09f, -0.05f, 0f);
+        if (name.StartsWith("CALF")) return new Vector3(0f, -0.42f, 0f);
+        if (name.StartsWith("FOOT")) return new Vector3(0f, -0.42f, 0f);
+        if (name.StartsWith("BALL")) return new Vector3(0f, -0.06f, 0.12f);
+        float z = name.StartsWith("THUMB") ? 0.03f : name.StartsWith("INDEX") ? 0.02f : name.StartsWith("MIDDLE") ? 0f :
+            name.StartsWith("RING") ? -0.015f : -0.03f;
+        if (name.Contains("_01_") && (name.StartsWith("THUMB") || name.StartsWith("INDEX"))) return new Vector3(s * 0.03f, 0f, z);
+        if (name.Contains("_01_")) return new Vector3(s * 0.05f, 0f, 0f);
+        if (name.Contains("METACARPAL")) return new Vector3(s * 0.04f, 0f, z);
+        return new Vector3(s * 0.025f, 0f, 0f);
+    }
+
+    static Transform NewBone(string name, Transform parent, Vector3 localPosition)
+    {
+        Transform t = new GameObject(name).transform;
+        t.SetParent(parent, false);
+        t.localPosition = localPosition;
+        return t;
+    }
+
+    static T Child<T>(Transform parent, string name, Vector3 localPosition) where T : Component
+    {
+        return NewBone(name, parent, localPosition).gameObject.AddComponent<T>();
+    }
+
+    static string GuidOf(string name) => new Guid(MD5.HashData(Encoding.UTF8.GetBytes(name))).ToString("N");
+}

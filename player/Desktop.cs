@@ -1,0 +1,131 @@
+using System;
+using TalkingHead.Plugin;
+using UnityEngine;
+using UnityEngine.StandIn;
+
+// The desktop app's start (JOBS.md J2): the start scene's GameObjects with WindowsAppLoop under the SceneLoader, the
+// character scene by address, frames until the app quits (or --frames N).
+public static class Desktop
+{
+    public const string StartSceneId = "yuki";
+
+    // The generation server setting (ServerAnimationGenerationSettings): --generation-url= or ANIMATE_GENERATION_URL.
+    public static string GenerationUrl = Setting("generation-url", "http://127.0.0.1:8090");
+
+    public static int Run(string[] args)
+    {
+        int frames = Program.IntOption(args, "--frames", int.MaxValue);
+        Console.CancelKeyPress += (_, e) =>
+        {
+            e.Cancel = true;
+            Application.Quit();
+        };
+        Boot();
+        Player.Run(frames);
+        Console.WriteLine($"[Player] desktop: {Time.frameCount} frames");
+        return Player.ExitCode;
+    }
+
+    // Registers the character scenes and plays the start scene; returns its WindowsAppLoop.
+    public static WindowsAppLoop Boot()
+    {
+        WindowsAppLoop appLoop = null;
+        Character.Register(StartSceneId);
+        Player.Boot(() => appLoop = BuildStartScene(), typeof(WindowsAppLoop).Assembly);
+        return appLoop;
+    }
+
+    // The start scene: each root built inactive with its fields set, then woken in scene order.
+    public static WindowsAppLoop BuildStartScene()
+    {
+        var defaults = ScriptableObject.CreateInstance<AnimationGenerationSettings>();
+        defaults.name = "DefaultGenerationSettings";
+
+        AppData appData = Root<AppData>("AppData");
+        appData.startSceneId = StartSceneId;
+        appData.defaultAnimationGenerationSettings = defaults;
+
+        AnimationPerformanceTracker tracker = Root<AnimationPerformanceTracker>("AnimationPerformanceTracker");
+
+        AnimationGenerationController local = Root<AnimationGenerationController>("AnimationGeneration");
+        ServerAnimationGenerationController server = local.gameObject.AddComponent<ServerAnimationGenerationController>();
+        server.serverGenerationSettings = local.gameObject.AddComponent<ServerAnimationGenerationSettings>();
+        server.serverGenerationSettings.serverBaseUrl_onnx_3_0 = GenerationUrl;
+        WindowsExecutionProviderRouter router = local.gameObject.AddComponent<WindowsExecutionProviderRouter>();
+
+        AnimationConversationController animation = Root<AnimationConversationController>("AnimationConversation");
+        animation.generationSettings = defaults;
+        animation.idleGenerationSettings = defaults;
+        Set(animation, "animationGenerationController", local);
+        Set(animation, "serverAnimationGenerationController", server);
+        Set(animation, "executionProviderRouter", router);
+        Set(animation, "performanceTracker", tracker);
+
+        PipecatConversationController pipecat = Root<PipecatConversationController>("PipecatConversation");
+        pipecat.characterId = StartSceneId;
+        pipecat.performanceTracker = tracker;
+
+        ScreenCaptureManager screenCapture = Root<ScreenCaptureManager>("ScreenCaptureManager");
+
+        WindowsUIController ui = Root<WindowsUIController>("WindowsUIController");
+        ui.appData = appData;
+        ui.pipecatController = pipecat;
+        Set(ui, "uiImages", ScriptableObject.CreateInstance<UIImages>());
+        Set(ui, "uiColors", ScriptableObject.CreateInstance<UIColors>());
+        Set(ui, "screenCaptureManager", screenCapture);
+
+        OnboardingYukiAudioPlayer yuki = Root<OnboardingYukiAudioPlayer>("OnboardingYukiAudioPlayer");
+        Set(yuki, "animationConversationController", animation);
+
+        SceneLoader sceneLoader = Root<SceneLoader>("SceneLoader");
+        sceneLoader.camera = new GameObject("Loader Camera").AddComponent<Camera>();
+        sceneLoader.camera.transform.SetParent(sceneLoader.transform, false);
+        sceneLoader.characterBuildConfigRef = Character.BuildConfigRef;
+        Set(sceneLoader, "performanceTracker", tracker);
+        WindowsAppLoop appLoop = sceneLoader.gameObject.AddComponent<WindowsAppLoop>();
+        appLoop.sceneLoader = sceneLoader;
+        appLoop.animationConversationController = animation;
+        appLoop.pipecatController = pipecat;
+        appLoop.screenCaptureManager = screenCapture;
+        appLoop.appData = appData;
+        appLoop.windowsUIController = ui;
+
+        foreach (Component c in new Component[] { appData, tracker, local, animation, pipecat, screenCapture, ui, yuki, sceneLoader })
+        {
+            c.gameObject.SetActive(true);
+        }
+        return appLoop;
+    }
+
+    static T Root<T>(string name) where T : Component
+    {
+        var go = new GameObject(name);
+        go.SetActive(false);
+        return go.AddComponent<T>();
+    }
+
+    // Sets a [SerializeField] private field as the scene file would.
+    static void Set(object target, string field, object value)
+    {
+        for (Type t = target.GetType(); t != null; t = t.BaseType)
+        {
+            var f = t.GetField(field, System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.NonPublic);
+            if (f != null)
+            {
+                f.SetValue(target, value);
+                return;
+            }
+        }
+        throw new MissingFieldException(target.GetType().Name, field);
+    }
+
+    static string Setting(string name, string fallback)
+    {
+        foreach (string arg in Environment.GetCommandLineArgs())
+        {
+            if (arg.StartsWith("--" + name + "=", StringComparison.Ordinal)) return arg.Substring(name.Length + 3);
+        }
+        string value = Environment.GetEnvironmentVariable("ANIMATE_" + name.Replace('-', '_').ToUpperInvariant());
+        return string.IsNullOrEmpty(value) ? fallback : value;
+    }
+}
