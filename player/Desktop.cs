@@ -1,6 +1,8 @@
 using System;
 using TalkingHead.Plugin;
 using UnityEngine;
+using UnityEngine.Rendering;
+using UnityEngine.Rendering.Universal;
 using UnityEngine.StandIn;
 
 // The desktop app's start (JOBS.md J2): the start scene's GameObjects with WindowsAppLoop under the SceneLoader, the
@@ -10,7 +12,7 @@ public static class Desktop
     public const string StartSceneId = "yuki";
 
     // The generation server setting (ServerAnimationGenerationSettings): --generation-url= or ANIMATE_GENERATION_URL.
-    public static string GenerationUrl = Setting("generation-url", "http://127.0.0.1:8090");
+    public static string GenerationUrl = Setting("generation-url", "ws://127.0.0.1:5102");
 
     public static int Run(string[] args)
     {
@@ -21,15 +23,35 @@ public static class Desktop
             Application.Quit();
         };
         Boot();
-        Player.Run(frames);
-        Console.WriteLine($"[Player] desktop: {Time.frameCount} frames");
+        for (int frame = 1; frame <= frames && Player.Run(1) == 1; frame++)
+        {
+            if (frame % 30 == 0)
+            {
+                Console.WriteLine(Status());
+            }
+        }
         return Player.ExitCode;
+    }
+
+    // What the player sees of the character scene: SceneLoop inited, and the character's animation frame advancing.
+    public static string Status()
+    {
+        SceneLoop loop = SceneLoop.INSTANCE;
+        if (loop == null)
+        {
+            return $"[Player] frame {Time.frameCount}: no character scene";
+        }
+        CharacterData character = loop.sceneData.characterData;
+        return $"[Player] frame {Time.frameCount}: SceneLoop inited={loop.sceneData.inited}, character frame " +
+               $"{AICharacterController.GetLastReadFrameNumber(character)} ({character.animationData.bodyBufferState}), " +
+               $"hips {character.animationData.bonesMapping.targetBones[0].position}";
     }
 
     // Registers the character scenes and plays the start scene; returns its WindowsAppLoop.
     public static WindowsAppLoop Boot()
     {
         WindowsAppLoop appLoop = null;
+        GraphicsSettings.defaultRenderPipeline = ScriptableObject.CreateInstance<UniversalRenderPipelineAsset>(); // project settings: URP
         Character.Register(StartSceneId);
         Player.Boot(() => appLoop = BuildStartScene(), typeof(WindowsAppLoop).Assembly);
         return appLoop;
@@ -77,12 +99,13 @@ public static class Desktop
         OnboardingYukiAudioPlayer yuki = Root<OnboardingYukiAudioPlayer>("OnboardingYukiAudioPlayer");
         Set(yuki, "animationConversationController", animation);
 
-        SceneLoader sceneLoader = Root<SceneLoader>("SceneLoader");
+        // WindowsAppLoop wakes first (J2: its Awake, then SceneLoader's); SceneLoader finds it as a listener.
+        WindowsAppLoop appLoop = Root<WindowsAppLoop>("SceneLoader");
+        SceneLoader sceneLoader = appLoop.gameObject.AddComponent<SceneLoader>();
         sceneLoader.camera = new GameObject("Loader Camera").AddComponent<Camera>();
         sceneLoader.camera.transform.SetParent(sceneLoader.transform, false);
         sceneLoader.characterBuildConfigRef = Character.BuildConfigRef;
         Set(sceneLoader, "performanceTracker", tracker);
-        WindowsAppLoop appLoop = sceneLoader.gameObject.AddComponent<WindowsAppLoop>();
         appLoop.sceneLoader = sceneLoader;
         appLoop.animationConversationController = animation;
         appLoop.pipecatController = pipecat;
