@@ -4,6 +4,7 @@ using UnityEngine;
 using UnityEngine.Rendering;
 using UnityEngine.Rendering.Universal;
 using UnityEngine.StandIn;
+using UnityEngine.UI;
 
 // The desktop app's start (JOBS.md J2): the start scene's GameObjects with WindowsAppLoop under the SceneLoader, the
 // character scene by address, frames until the app quits (or --frames N).
@@ -89,9 +90,27 @@ public static class Desktop
 
         ScreenCaptureManager screenCapture = Root<ScreenCaptureManager>("ScreenCaptureManager");
 
+        // The compact widget's canvas and its four resize corners.
+        CompactUIController compactUI = Root<CompactUIController>("CompactUI");
+        compactUI.gameObject.AddComponent<RectTransform>();
+        compactUI.gameObject.AddComponent<Canvas>();
+        compactUI.gameObject.AddComponent<CanvasScaler>();
+        compactUI.gameObject.AddComponent<CanvasGroup>();
+        var corners = new GameObject("ResizeCorners", typeof(RectTransform), typeof(CanvasGroup));
+        corners.transform.SetParent(compactUI.transform, false);
+        compactUI.resizeCornersOverlay = corners.AddComponent<CornerResizeOverlay>();
+        compactUI.resizeCornersOverlay.corners = new Image[4];
+        for (int i = 0; i < 4; i++)
+        {
+            var corner = new GameObject("Corner" + i, typeof(RectTransform));
+            corner.transform.SetParent(corners.transform, false);
+            compactUI.resizeCornersOverlay.corners[i] = corner.AddComponent<Image>();
+        }
+
         WindowsUIController ui = Root<WindowsUIController>("WindowsUIController");
         ui.appData = appData;
         ui.pipecatController = pipecat;
+        Set(ui, "compactUI", compactUI);
         Set(ui, "uiImages", ScriptableObject.CreateInstance<UIImages>());
         Set(ui, "uiColors", ScriptableObject.CreateInstance<UIColors>());
         Set(ui, "screenCaptureManager", screenCapture);
@@ -113,7 +132,7 @@ public static class Desktop
         appLoop.appData = appData;
         appLoop.windowsUIController = ui;
 
-        foreach (Component c in new Component[] { appData, tracker, local, animation, pipecat, screenCapture, ui, yuki, sceneLoader })
+        foreach (Component c in new Component[] { appData, tracker, local, animation, pipecat, screenCapture, compactUI, ui, yuki, sceneLoader })
         {
             c.gameObject.SetActive(true);
         }

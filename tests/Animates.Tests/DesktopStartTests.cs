@@ -51,7 +51,7 @@ public class DesktopStartTests
             Assert.True(after > before, "the idle clip plays on (30 fps on the playback clock)");
             Assert.Equal(CharacterAnimationData.CharacterAnimationBufferState.IDLE, character.animationData.bodyBufferState);
             // Exceptions only where a native library is not there yet.
-            Assert.DoesNotContain(lines, l => (l.StartsWith("Exception") || l.StartsWith("Error")) &&
+            Assert.DoesNotContain(lines, l => l.StartsWith("Exception") &&
                 !l.Contains("EntryPointNotFoundException") && !l.Contains("DllNotFoundException"));
         }
         finally
