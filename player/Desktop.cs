@@ -1,0 +1,173 @@
+using System;
+using TalkingHead.Plugin;
+using UnityEngine;
+using UnityEngine.Rendering;
+using UnityEngine.Rendering.Universal;
+using UnityEngine.StandIn;
+using UnityEngine.UI;
+
+// The desktop app's start (JOBS.md J2): the start scene's GameObjects with WindowsAppLoop under the SceneLoader, the
+// character scene by address, frames until the app quits (or --frames N).
+public static class Desktop
+{
+    public const string StartSceneId = "yuki";
+
+    // The generation server setting (ServerAnimationGenerationSettings): --generation-url= or ANIMATE_GENERATION_URL.
+    public static string GenerationUrl = Setting("generation-url", "ws://127.0.0.1:5102");
+
+    public static int Run(string[] args)
+    {
+        int frames = Program.IntOption(args, "--frames", int.MaxValue);
+        Console.CancelKeyPress += (_, e) =>
+        {
+            e.Cancel = true;
+            Application.Quit();
+        };
+        Boot();
+        for (int frame = 1; frame <= frames && Player.Run(1) == 1; frame++)
+        {
+            if (frame % 30 == 0)
+            {
+                Console.WriteLine(Status());
+            }
+        }
+        return Player.ExitCode;
+    }
+
+    // What the player sees of the character scene: SceneLoop inited, and the character's animation frame advancing.
+    public static string Status()
+    {
+        SceneLoop loop = SceneLoop.INSTANCE;
+        if (loop == null)
+        {
+            return $"[Player] frame {Time.frameCount}: no character scene";
+        }
+        CharacterData character = loop.sceneData.characterData;
+        return $"[Player] frame {Time.frameCount}: SceneLoop inited={loop.sceneData.inited}, character frame " +
+               $"{AICharacterController.GetLastReadFrameNumber(character)} ({character.animationData.bodyBufferState}), " +
+               $"hips {character.animationData.bonesMapping.targetBones[0].position}";
+    }
+
+    // Registers the character scenes and plays the start scene; returns its WindowsAppLoop.
+    public static WindowsAppLoop Boot()
+    {
+        WindowsAppLoop appLoop = null;
+        GraphicsSettings.defaultRenderPipeline = ScriptableObject.CreateInstance<UniversalRenderPipelineAsset>(); // project settings: URP
+        Character.Register(StartSceneId);
+        Player.Boot(() => appLoop = BuildStartScene(), typeof(WindowsAppLoop).Assembly);
+        return appLoop;
+    }
+
+    // The start scene: each root built inactive with its fields set, then woken in scene order.
+    public static WindowsAppLoop BuildStartScene()
+    {
+        var defaults = ScriptableObject.CreateInstance<AnimationGenerationSettings>();
+        defaults.name = "DefaultGenerationSettings";
+
+        AppData appData = Root<AppData>("AppData");
+        appData.startSceneId = StartSceneId;
+        appData.defaultAnimationGenerationSettings = defaults;
+
+        AnimationPerformanceTracker tracker = Root<AnimationPerformanceTracker>("AnimationPerformanceTracker");
+
+        AnimationGenerationController local = Root<AnimationGenerationController>("AnimationGeneration");
+        ServerAnimationGenerationController server = local.gameObject.AddComponent<ServerAnimationGenerationController>();
+        server.serverGenerationSettings = local.gameObject.AddComponent<ServerAnimationGenerationSettings>();
+        server.serverGenerationSettings.serverBaseUrl_onnx_3_0 = GenerationUrl;
+        WindowsExecutionProviderRouter router = local.gameObject.AddComponent<WindowsExecutionProviderRouter>();
+
+        AnimationConversationController animation = Root<AnimationConversationController>("AnimationConversation");
+        animation.generationSettings = defaults;
+        animation.idleGenerationSettings = defaults;
+        Set(animation, "animationGenerationController", local);
+        Set(animation, "serverAnimationGenerationController", server);
+        Set(animation, "executionProviderRouter", router);
+        Set(animation, "performanceTracker", tracker);
+
+        PipecatConversationController pipecat = Root<PipecatConversationController>("PipecatConversation");
+        pipecat.characterId = StartSceneId;
+        pipecat.performanceTracker = tracker;
+
+        ScreenCaptureManager screenCapture = Root<ScreenCaptureManager>("ScreenCaptureManager");
+
+        // The compact widget's canvas and its four resize corners.
+        CompactUIController compactUI = Root<CompactUIController>("CompactUI");
+        compactUI.gameObject.AddComponent<RectTransform>();
+        compactUI.gameObject.AddComponent<Canvas>();
+        compactUI.gameObject.AddComponent<CanvasScaler>();
+        compactUI.gameObject.AddComponent<CanvasGroup>();
+        var corners = new GameObject("ResizeCorners", typeof(RectTransform), typeof(CanvasGroup));
+        corners.transform.SetParent(compactUI.transform, false);
+        compactUI.resizeCornersOverlay = corners.AddComponent<CornerResizeOverlay>();
+        compactUI.resizeCornersOverlay.corners = new Image[4];
+        for (int i = 0; i < 4; i++)
+        {
+            var corner = new GameObject("Corner" + i, typeof(RectTransform));
+            corner.transform.SetParent(corners.transform, false);
+            compactUI.resizeCornersOverlay.corners[i] = corner.AddComponent<Image>();
+        }
+
+        WindowsUIController ui = Root<WindowsUIController>("WindowsUIController");
+        ui.appData = appData;
+        ui.pipecatController = pipecat;
+        Set(ui, "compactUI", compactUI);
+        Set(ui, "uiImages", ScriptableObject.CreateInstance<UIImages>());
+        Set(ui, "uiColors", ScriptableObject.CreateInstance<UIColors>());
+        Set(ui, "screenCaptureManager", screenCapture);
+
+        OnboardingYukiAudioPlayer yuki = Root<OnboardingYukiAudioPlayer>("OnboardingYukiAudioPlayer");
+        Set(yuki, "animationConversationController", animation);
+
+        // WindowsAppLoop wakes first (J2: its Awake, then SceneLoader's); SceneLoader finds it as a listener.
+        WindowsAppLoop appLoop = Root<WindowsAppLoop>("SceneLoader");
+        SceneLoader sceneLoader = appLoop.gameObject.AddComponent<SceneLoader>();
+        sceneLoader.camera = new GameObject("Loader Camera").AddComponent<Camera>();
+        sceneLoader.camera.transform.SetParent(sceneLoader.transform, false);
+        sceneLoader.characterBuildConfigRef = Character.BuildConfigRef;
+        Set(sceneLoader, "performanceTracker", tracker);
+        appLoop.sceneLoader = sceneLoader;
+        appLoop.animationConversationController = animation;
+        appLoop.pipecatController = pipecat;
+        appLoop.screenCaptureManager = screenCapture;
+        appLoop.appData = appData;
+        appLoop.windowsUIController = ui;
+
+        foreach (Component c in new Component[] { appData, tracker, local, animation, pipecat, screenCapture, compactUI, ui, yuki, sceneLoader })
+        {
+            c.gameObject.SetActive(true);
+        }
+        return appLoop;
+    }
+
+    static T Root<T>(string name) where T : Component
+    {
+        var go = new GameObject(name);
+        go.SetActive(false);
+        return go.AddComponent<T>();
+    }
+
+    // Sets a [SerializeField] private field as the scene file would.
+    static void Set(object target, string field, object value)
+    {
+        for (Type t = target.GetType(); t != null; t = t.BaseType)
+        {
+            var f = t.GetField(field, System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.NonPublic);
+            if (f != null)
+            {
+                f.SetValue(target, value);
+                return;
+            }
+        }
+        throw new MissingFieldException(target.GetType().Name, field);
+    }
+
+    static string Setting(string name, string fallback)
+    {
+        foreach (string arg in Environment.GetCommandLineArgs())
+        {
+            if (arg.StartsWith("--" + name + "=", StringComparison.Ordinal)) return arg.Substring(name.Length + 3);
+        }
+        string value = Environment.GetEnvironmentVariable("ANIMATE_" + name.Replace('-', '_').ToUpperInvariant());
+        return string.IsNullOrEmpty(value) ? fallback : value;
+    }
+}
