@@ -5,10 +5,25 @@ using UnityEngine;
 
 public static class AnalyticsNativeApi
 {
-    public static void SetGetDeviceModelDelegate(AnalyticsHostNativeApi.GetDeviceModelDelegate cb) { }
-    public static void SetGetGraphicsDeviceNameDelegate(AnalyticsHostNativeApi.GetGraphicsDeviceNameDelegate cb) { }
-    public static void SetGetUnityVersionDelegate(AnalyticsHostNativeApi.GetUnityVersionDelegate cb) { }
-    public static void SendFpsAnalyticsEvent(string eventJson) { }
+    public static void SetGetDeviceModelDelegate(AnalyticsHostNativeApi.GetDeviceModelDelegate cb) { NativeApi.SetHostDelegate(cb); }
+    public static void SetGetGraphicsDeviceNameDelegate(AnalyticsHostNativeApi.GetGraphicsDeviceNameDelegate cb) { NativeApi.SetHostDelegate(cb); }
+    public static void SetGetUnityVersionDelegate(AnalyticsHostNativeApi.GetUnityVersionDelegate cb) { NativeApi.SetHostDelegate(cb); }
+    public static void SendFpsAnalyticsEvent(string eventJson) { NativeApi.SendToHost(nameof(SendFpsAnalyticsEvent), eventJson); }
+}
+
+public sealed class AnalyticsNativeApiBootstrap : MonoBehaviour
+{
+    void Awake()
+    {
+        AnalyticsNativeApi.SetGetDeviceModelDelegate(AnalyticsNativeApiDelegateImpl.GetDeviceModel);
+        AnalyticsNativeApi.SetGetGraphicsDeviceNameDelegate(AnalyticsNativeApiDelegateImpl.GetGraphicsDeviceName);
+        AnalyticsNativeApi.SetGetUnityVersionDelegate(AnalyticsNativeApiDelegateImpl.GetUnityVersion);
+    }
+
+    void OnApplicationQuit()
+    {
+        AnalyticsNativeApiDelegateImpl.FreeGCHandles();
+    }
 }
 
 public static class AnalyticsNativeApiDelegateImpl

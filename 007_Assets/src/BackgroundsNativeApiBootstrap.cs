@@ -5,10 +5,10 @@ using UnityEngine;
 
 public static class BackgroundsNativeApi
 {
-    public static void SetChangeActiveBackgroundDelegate(BackgroundsHostNativeApi.ChangeActiveBackgroundDelegate cb) { }
-    public static void SetGetBackgroundNamesDelegate(BackgroundsHostNativeApi.GetBackgroundNamesDelegate cb) { }
-    public static void SetLoadDynamicBackgroundDelegate(BackgroundsHostNativeApi.LoadDynamicBackgroundDelegate cb) { }
-    public static void SetSetBackgroundTimingModeDelegate(BackgroundsHostNativeApi.SetBackgroundTimingModeDelegate cb) { }
+    public static void SetChangeActiveBackgroundDelegate(BackgroundsHostNativeApi.ChangeActiveBackgroundDelegate cb) { NativeApi.SetHostDelegate(cb); }
+    public static void SetGetBackgroundNamesDelegate(BackgroundsHostNativeApi.GetBackgroundNamesDelegate cb) { NativeApi.SetHostDelegate(cb); }
+    public static void SetLoadDynamicBackgroundDelegate(BackgroundsHostNativeApi.LoadDynamicBackgroundDelegate cb) { NativeApi.SetHostDelegate(cb); }
+    public static void SetSetBackgroundTimingModeDelegate(BackgroundsHostNativeApi.SetBackgroundTimingModeDelegate cb) { NativeApi.SetHostDelegate(cb); }
 }
 
 public sealed class BackgroundsNativeApiBootstrap : MonoBehaviour

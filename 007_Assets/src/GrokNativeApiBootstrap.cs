@@ -5,9 +5,9 @@ using UnityEngine;
 
 public static class GrokNativeApi
 {
-    public static void SetUpdateStickerTextDelegate(GrokHostNativeApi.UpdateStickerTextDelegate cb) { }
-    public static void SetBuffStateDelegate(GrokHostNativeApi.BuffStateDelegate cb) { }
-    public static void SetUpdatePersonalityDelegate(GrokHostNativeApi.UpdatePersonalityDelegate cb) { }
+    public static void SetUpdateStickerTextDelegate(GrokHostNativeApi.UpdateStickerTextDelegate cb) { NativeApi.SetHostDelegate(cb); }
+    public static void SetBuffStateDelegate(GrokHostNativeApi.BuffStateDelegate cb) { NativeApi.SetHostDelegate(cb); }
+    public static void SetUpdatePersonalityDelegate(GrokHostNativeApi.UpdatePersonalityDelegate cb) { NativeApi.SetHostDelegate(cb); }
 }
 
 public sealed class GrokNativeApiBootstrap : MonoBehaviour
