@@ -11,8 +11,10 @@ public static class Program
         {
             case "desktop":
                 return Desktop.Run(rest);
+            case "mobile":
+                return Mobile.Run(rest);
             default:
-                Console.Error.WriteLine("usage: dotnet run --project player -- desktop [--frames N]");
+                Console.Error.WriteLine("usage: dotnet run --project player -- desktop [--frames N] | mobile [--script FILE | COMMAND…]");
                 return 1;
         }
     }
