@@ -11,6 +11,8 @@ public static class Program
         {
             case "desktop":
                 return Desktop.Run(rest);
+            case "render":
+                return Render.Run(rest);
             default:
                 Console.Error.WriteLine("usage: dotnet run --project player -- desktop [--frames N]");
                 return 1;

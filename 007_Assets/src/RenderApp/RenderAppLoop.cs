@@ -39,6 +39,18 @@ public sealed partial class RenderAppLoop : MonoBehaviour
 
     public async void Start()
     {
+        try
+        {
+            await LoadAsync();
+        }
+        catch (Exception e)
+        {
+            ReportFatalError(e);
+        }
+    }
+
+    private async Task LoadAsync()
+    {
         RenderAppData.ProcessingConfiguration configuration = appData.processingConfiguration;
         PopulateConfigurationFromCommandLine(ref configuration);
         ValidateSettings(configuration);
