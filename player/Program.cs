@@ -13,8 +13,10 @@ public static class Program
                 return Desktop.Run(rest);
             case "mobile":
                 return Mobile.Run(rest);
+            case "render":
+                return Render.Run(rest);
             default:
-                Console.Error.WriteLine("usage: dotnet run --project player -- desktop [--frames N] | mobile [--script FILE | COMMAND…]");
+                Console.Error.WriteLine("usage: dotnet run --project player -- desktop [--frames N] | mobile [--script FILE | COMMAND…] | render OPTIONS");
                 return 1;
         }
     }
