@@ -1,4 +1,6 @@
 using System;
+using System.Threading.Tasks;
+using StandInServers;
 using TalkingHead.Plugin;
 using UnityEngine;
 using UnityEngine.Rendering;
@@ -7,7 +9,9 @@ using UnityEngine.StandIn;
 using UnityEngine.UI;
 
 // The desktop app's start (JOBS.md J2): the start scene's GameObjects with WindowsAppLoop under the SceneLoader, the
-// character scene by address, frames until the app quits (or --frames N).
+// character scene by address, frames until the app quits (or --frames N). With --servers the three server stand-ins run
+// in-process on free loopback ports; --guest signs in as a guest (web UI "login guest"); --ptt-wav F says F in one
+// push-to-talk turn (web UI "PTT start/stop", the stand-in microphone recording F's samples).
 public static class Desktop
 {
     public const string StartSceneId = "yuki";
@@ -18,20 +22,80 @@ public static class Desktop
     public static int Run(string[] args)
     {
         int frames = Program.IntOption(args, "--frames", int.MaxValue);
+        RunningServer[] servers = Array.IndexOf(args, "--servers") >= 0 ? StartServers() : Array.Empty<RunningServer>();
+        int wav = Array.IndexOf(args, "--ptt-wav") + 1;
+        var turn = new Turn(Array.IndexOf(args, "--guest") >= 0 || wav > 0, wav > 0 && wav < args.Length ? args[wav] : null);
         Console.CancelKeyPress += (_, e) =>
         {
             e.Cancel = true;
             Application.Quit();
         };
-        Boot();
+        WindowsAppLoop appLoop = Boot();
         for (int frame = 1; frame <= frames && Player.Run(1) == 1; frame++)
         {
+            turn.Step(appLoop);
             if (frame % 30 == 0)
             {
                 Console.WriteLine(Status());
             }
         }
+        StopServers(servers);
         return Player.ExitCode;
+    }
+
+    // The backend, Pipecat and generation stand-ins on 127.0.0.1 (free ports); the app's server settings point at them.
+    public static RunningServer[] StartServers(BackendOptions backend = null) => Task.Run(async () =>
+    {
+        RunningServer pipecat = await PipecatServer.Start(0);
+        backend ??= new BackendOptions();
+        backend.PipecatUrl = PipecatServer.LastUrl;
+        RunningServer api = await BackendServer.Start(0, backend);
+        RunningServer generation = await GenerationServer.Start(0, new GenerationOptions());
+        BuildConfig.ApiUrl = api.Url;
+        GenerationUrl = "ws://127.0.0.1:" + generation.Port;
+        return new[] { pipecat, api, generation };
+    }).Result;
+
+    // Stops the stand-ins, off the player's main-thread context (whose queue no frame pumps any more).
+    public static void StopServers(RunningServer[] servers) =>
+        Task.Run(async () => { foreach (RunningServer server in servers) await server.DisposeAsync(); }).Wait();
+
+    // The user's part, step by step each frame: sign in as a guest once the character is up (onboarding done before),
+    // then, connected, hold push-to-talk while the WAV is said into the microphone, and release.
+    public sealed class Turn
+    {
+        readonly bool guest;
+        readonly string wav;
+        int step;
+
+        public Turn(bool guest, string wav) => (this.guest, this.wav) = (guest, wav);
+
+        public void Step(WindowsAppLoop appLoop)
+        {
+            ElectronProcessManager ui = appLoop.windowsUIController.ElectronUI;
+            if (step == 0 && guest && SceneLoop.INSTANCE != null && SceneLoop.INSTANCE.sceneData.inited)
+            {
+                step++;
+                LoginService.MarkOnboardingComplete();
+                ui.onLoginGuest();
+            }
+            else if (step == 1 && wav != null && appLoop.pipecatController.IsSessionReady)
+            {
+                step++;
+                ui.onPTTStart();
+            }
+            else if (step == 2 && appLoop.appData.micData.micState == MicData.MicState.USER_SPEAKING)
+            {
+                step++;
+                (float[] samples, int rate) = WavFileReader.Read(wav);
+                MicrophoneInput.Say(samples, rate);
+            }
+            else if (step == 3 && !MicrophoneInput.Speaking)
+            {
+                step++;
+                ui.onPTTStop();
+            }
+        }
     }
 
     // What the player sees of the character scene: SceneLoop inited, and the character's animation frame advancing.

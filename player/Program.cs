@@ -12,7 +12,7 @@ public static class Program
             case "desktop":
                 return Desktop.Run(rest);
             default:
-                Console.Error.WriteLine("usage: dotnet run --project player -- desktop [--frames N]");
+                Console.Error.WriteLine("usage: dotnet run --project player -- desktop [--frames N] [--servers] [--guest] [--ptt-wav file.wav]");
                 return 1;
         }
     }

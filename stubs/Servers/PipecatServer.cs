@@ -63,7 +63,7 @@ namespace StandInServers
         {
             const int BotSampleRate = 24000;       // ACC.OnRealtimeAudioDelta takes 24 kHz speech
             const int BotChunkSamples = 480;       // 20 ms frames
-            const double LeadMs = 200;             // audio is sent at most this far ahead of real time
+            const double LeadMs = 1000;            // audio is sent at most this far ahead of real time (TTS runs ahead of playback)
             const float VadThreshold = 0.02f;      // continuous mode: RMS above this is speech
             const double VadSilenceMs = 700;       // ... and this much below it ends the turn
 

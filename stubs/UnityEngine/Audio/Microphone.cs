@@ -1,20 +1,88 @@
-// Stand-in for UnityEngine: Microphone with no recording device (Start finds no device and returns null).
+// Stand-in for UnityEngine: Microphone with one recording device. Recording writes into the looping clip as real time
+// passes: silence, or the samples given to StandIn.MicrophoneInput.Say (what the user says next).
+using System;
+using System.Diagnostics;
+
 namespace UnityEngine
 {
     public sealed class Microphone
     {
-        public static string[] devices => new string[0];
+        const string Device = "Stand-in Microphone";
+        static AudioClip s_Clip;
+        static Stopwatch s_Clock;
+        static long s_Written;
+
+        public static string[] devices => new[] { Device };
 
         public static AudioClip Start(string deviceName, bool loop, int lengthSec, int frequency)
         {
-            Debug.LogError("Microphone: no recording device");
-            return null;
+            if (!string.IsNullOrEmpty(deviceName) && deviceName != Device)
+            {
+                Debug.LogError("Microphone: no recording device " + deviceName);
+                return null;
+            }
+            s_Clip = AudioClip.Create("Microphone", lengthSec * frequency, 1, frequency, false);
+            s_Clock = Stopwatch.StartNew();
+            s_Written = 0;
+            return s_Clip;
         }
 
-        public static void End(string deviceName) { }
+        public static void End(string deviceName) => s_Clip = null;
 
-        public static bool IsRecording(string deviceName) => false;
+        public static bool IsRecording(string deviceName) => s_Clip != null && (string.IsNullOrEmpty(deviceName) || deviceName == Device);
 
-        public static int GetPosition(string deviceName) => 0;
+        public static int GetPosition(string deviceName)
+        {
+            if (!IsRecording(deviceName))
+            {
+                return 0;
+            }
+            long now = (long)(s_Clock.Elapsed.TotalSeconds * s_Clip.frequency);
+            var chunk = new float[Math.Min(now - s_Written, s_Clip.samples)];
+            StandIn.MicrophoneInput.Record(chunk, s_Clip.frequency);
+            s_Clip.SetData(chunk, (int)((now - chunk.Length) % s_Clip.samples));
+            s_Written = now;
+            return (int)(now % s_Clip.samples);
+        }
+    }
+}
+
+namespace UnityEngine.StandIn
+{
+    /// <summary>What the stand-in microphone records next (after it, silence again).</summary>
+    public static class MicrophoneInput
+    {
+        static float[] s_Speech;
+        static int s_Rate;
+        static long s_Recorded;
+
+        public static void Say(float[] samples, int sampleRate)
+        {
+            lock (typeof(MicrophoneInput))
+            {
+                (s_Speech, s_Rate, s_Recorded) = (samples, sampleRate, 0);
+            }
+        }
+
+        /// <summary>True while said samples are still to be recorded.</summary>
+        public static bool Speaking => s_Speech != null;
+
+        // Fills `into` (at `frequency`) with the next said samples, nearest-sample resampled, then silence.
+        internal static void Record(float[] into, int frequency)
+        {
+            lock (typeof(MicrophoneInput))
+            {
+                for (int i = 0; i < into.Length && s_Speech != null; i++, s_Recorded++)
+                {
+                    long source = s_Recorded * s_Rate / frequency;
+                    if (source >= s_Speech.Length)
+                    {
+                        s_Speech = null;
+                        break;
+                    }
+                    into[i] = s_Speech[source];
+                }
+            }
+        }
     }
 }

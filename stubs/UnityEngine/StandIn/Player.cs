@@ -220,6 +220,7 @@ namespace UnityEngine.StandIn
             Assets.Reset();
             SceneManagement.SceneManager.Reset();
             PlayerPrefs.DeleteAll();
+            MicrophoneInput.Say(null, 1);
             Time.Reset();
             Application.targetFrameRate = -1;
             Debug.unityLogger.logEnabled = true;
