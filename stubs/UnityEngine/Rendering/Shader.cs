@@ -36,6 +36,7 @@ namespace UnityEngine
 
         public static void SetGlobalFloat(int nameID, float value) => globals[nameID] = value;
         public static void SetGlobalFloat(string name, float value) => globals[PropertyToID(name)] = value;
+        public static float GetGlobalFloat(string name) => globals.TryGetValue(PropertyToID(name), out object value) && value is float f ? f : 0f;
         public static void EnableKeyword(string keyword) => globalKeywords.Add(keyword);
         public static void DisableKeyword(string keyword) => globalKeywords.Remove(keyword);
         public static bool IsKeywordEnabled(string keyword) => globalKeywords.Contains(keyword);
