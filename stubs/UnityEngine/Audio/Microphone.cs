@@ -31,6 +31,9 @@ namespace UnityEngine
 
         public static bool IsRecording(string deviceName) => s_Clip != null && (string.IsNullOrEmpty(deviceName) || deviceName == Device);
 
+        // The recording's clock, in samples: where what is said now starts.
+        internal static long Now => s_Clip == null ? 0 : (long)(s_Clock.Elapsed.TotalSeconds * s_Clip.frequency);
+
         public static int GetPosition(string deviceName)
         {
             if (!IsRecording(deviceName))
@@ -39,7 +42,7 @@ namespace UnityEngine
             }
             long now = (long)(s_Clock.Elapsed.TotalSeconds * s_Clip.frequency);
             var chunk = new float[Math.Min(now - s_Written, s_Clip.samples)];
-            StandIn.MicrophoneInput.Record(chunk, s_Clip.frequency);
+            StandIn.MicrophoneInput.Record(chunk, s_Clip.frequency, now - chunk.Length);
             s_Clip.SetData(chunk, (int)((now - chunk.Length) % s_Clip.samples));
             s_Written = now;
             return (int)(now % s_Clip.samples);
@@ -54,27 +57,28 @@ namespace UnityEngine.StandIn
     {
         static float[] s_Speech;
         static int s_Rate;
-        static long s_Recorded;
+        static long s_Start;
 
         public static void Say(float[] samples, int sampleRate)
         {
             lock (typeof(MicrophoneInput))
             {
-                (s_Speech, s_Rate, s_Recorded) = (samples, sampleRate, 0);
+                (s_Speech, s_Rate, s_Start) = (samples, sampleRate, Microphone.Now);
             }
         }
 
         /// <summary>True while said samples are still to be recorded.</summary>
         public static bool Speaking => s_Speech != null;
 
-        // Fills `into` (at `frequency`) with the next said samples, nearest-sample resampled, then silence.
-        internal static void Record(float[] into, int frequency)
+        // Fills `into` (at `frequency`, from recording sample `first`) with what was said from the moment it was said,
+        // nearest-sample resampled; silence before and after.
+        internal static void Record(float[] into, int frequency, long first)
         {
             lock (typeof(MicrophoneInput))
             {
-                for (int i = 0; i < into.Length && s_Speech != null; i++, s_Recorded++)
+                for (int i = (int)Math.Max(0, s_Start - first); i < into.Length && s_Speech != null; i++)
                 {
-                    long source = s_Recorded * s_Rate / frequency;
+                    long source = (first + i - s_Start) * s_Rate / frequency;
                     if (source >= s_Speech.Length)
                     {
                         s_Speech = null;
