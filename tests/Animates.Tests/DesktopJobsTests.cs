@@ -26,12 +26,12 @@ public class DesktopJobsTests
             appLoop.windowsUIController.ElectronUI.onContinuousVoiceChanged(true);
             Assert.Equal(1, PlayerPrefs.GetInt("Settings_ContinuousVoice", 0));
             // A reconnect without ptt framing: the server finds the turns itself (echo cancellation is passthrough off Windows).
-            Assert.True(RunUntil(() => Servers().Contains("mode=vad") && appLoop.pipecatController.IsSessionReady, 5));
+            Assert.True(ConversationTests.RunUntil(() => Servers().Contains("mode=vad") && appLoop.pipecatController.IsSessionReady, 5));
             bool started = false, stopped = false;
             appLoop.pipecatController.OnUserSpeechStarted += () => started = true;
             appLoop.pipecatController.OnUserSpeechEnded += () => stopped = true;
             MicrophoneInput.Say(Tone(16000, 0.3f), 16000); // no PTT: the server's VAD finds the turn
-            Assert.True(RunUntil(() => Lines().Any(l => l.StartsWith("Unity: SendCharacterSpeechIsCompleted speechId:resp_")), 8));
+            Assert.True(ConversationTests.RunUntil(() => Lines().Any(l => l.StartsWith("Unity: SendCharacterSpeechIsCompleted speechId:resp_")), 8));
             Assert.True(started && stopped);
             Assert.DoesNotContain("ptt.start", Servers());
         });
@@ -47,7 +47,7 @@ public class DesktopJobsTests
             ui.onSubmitText("  hello there ", Array.Empty<SubmitAttachment>());
             ui.onUserTyping(false);
             CharacterData character = SceneLoop.INSTANCE.sceneData.characterData;
-            Assert.True(RunUntil(() => character.isSpeaking, 5));
+            Assert.True(ConversationTests.RunUntil(() => character.isSpeaking, 5));
             string heard = Servers();
             Assert.Contains("<< typing.start", heard);
             Assert.Contains("<< send-text \"hello there\"", heard);
@@ -67,12 +67,12 @@ public class DesktopJobsTests
             appLoop.pipecatController.OnBargeIn += () => bargeIns++;
             ui.onSubmitText(new string('a', 200), Array.Empty<SubmitAttachment>()); // a long reply
             CharacterData character = SceneLoop.INSTANCE.sceneData.characterData;
-            Assert.True(RunUntil(() => character.isSpeaking, 5));
+            Assert.True(ConversationTests.RunUntil(() => character.isSpeaking, 5));
             if (input == "ptt") ui.onPTTStart();
             else ui.onSubmitText("stop", Array.Empty<SubmitAttachment>());
-            Assert.True(RunUntil(() => !character.isSpeaking && bargeIns > 0, 3));
+            Assert.True(ConversationTests.RunUntil(() => !character.isSpeaking && bargeIns > 0, 3));
             Assert.Equal(1, bargeIns);
-            Assert.True(RunUntil(() => Servers().Contains("<< character.speech.stop speechId=resp_"), 3));
+            Assert.True(ConversationTests.RunUntil(() => Servers().Contains("<< character.speech.stop speechId=resp_"), 3));
             if (input == "ptt") ui.onPTTStop();
         });
     }
@@ -149,14 +149,14 @@ public class DesktopJobsTests
             OnboardingYukiAudioPlayer.INSTANCE.Field("helloClip", hello);
             ElectronProcessManager ui = appLoop.windowsUIController.ElectronUI;
             ui.onLoginGuest();
-            Assert.True(RunUntil(() => !string.IsNullOrEmpty(appLoop.appData.authToken), 5));
+            Assert.True(ConversationTests.RunUntil(() => !string.IsNullOrEmpty(appLoop.appData.authToken), 5));
             ui.onSetViewMode("onboarding-right");
             CharacterData character = SceneLoop.INSTANCE.sceneData.characterData;
-            Assert.True(RunUntil(() => character.isSpeaking, 5)); // the scripted greeting, lip-synced
+            Assert.True(ConversationTests.RunUntil(() => character.isSpeaking, 5)); // the scripted greeting, lip-synced
             Assert.Equal(AppData.UIMode.OnboardingRight, appLoop.appData.uiMode);
 
             ui.onMarkOnboardingComplete();
-            Assert.True(RunUntil(() => appLoop.pipecatController.IsSessionReady, 5));
+            Assert.True(ConversationTests.RunUntil(() => appLoop.pipecatController.IsSessionReady, 5));
             Assert.Equal(AppData.UIMode.Compact, appLoop.appData.uiMode);
             Assert.Equal(1, PlayerPrefs.GetInt("Onboarding_Complete", 0));
         });
@@ -170,9 +170,9 @@ public class DesktopJobsTests
             SignIn(appLoop);
             ElectronProcessManager ui = appLoop.windowsUIController.ElectronUI;
             SceneLoop yuki = SceneLoop.INSTANCE;
-            Assert.True(RunUntil(() => appLoop.CharacterCatalog.Count > 0, 5));
+            Assert.True(ConversationTests.RunUntil(() => appLoop.CharacterCatalog.Count > 0, 5));
             ui.onCharacterChanged("kai");
-            Assert.True(RunUntil(() => SceneLoop.INSTANCE != yuki && SceneLoop.INSTANCE != null && SceneLoop.INSTANCE.sceneData.inited
+            Assert.True(ConversationTests.RunUntil(() => SceneLoop.INSTANCE != yuki && SceneLoop.INSTANCE != null && SceneLoop.INSTANCE.sceneData.inited
                                        && appLoop.pipecatController.IsSessionReady, 5));
             Assert.Equal("kai", SceneLoop.INSTANCE.gameObject.name);
             Assert.Equal("kai", appLoop.pipecatController.characterId);
@@ -219,7 +219,7 @@ public class DesktopJobsTests
                 Player.Boot(() => booted = Desktop.BuildStartScene(), typeof(WindowsAppLoop).Assembly);
                 appLoop = booted;
             }
-            Assert.True(RunUntil(() => SceneLoop.INSTANCE != null && SceneLoop.INSTANCE.sceneData.inited));
+            Assert.True(ConversationTests.RunUntil(() => SceneLoop.INSTANCE != null && SceneLoop.INSTANCE.sceneData.inited));
             test(appLoop);
         }
         finally
@@ -237,24 +237,12 @@ public class DesktopJobsTests
     {
         LoginService.MarkOnboardingComplete();
         appLoop.windowsUIController.ElectronUI.onLoginGuest();
-        Assert.True(RunUntil(() => appLoop.pipecatController.IsSessionReady, 5));
+        Assert.True(ConversationTests.RunUntil(() => appLoop.pipecatController.IsSessionReady, 5));
         return appLoop.windowsUIController.ElectronUI;
     }
 
     static float[] Tone(int rate, float seconds) =>
         Enumerable.Range(0, (int)(rate * seconds)).Select(i => 0.5f * (float)Math.Sin(i * 2 * Math.PI * 220 / rate)).ToArray();
-
-    static bool RunUntil(Func<bool> done, double seconds = 10)
-    {
-        var clock = Stopwatch.StartNew();
-        while (!done())
-        {
-            if (clock.Elapsed.TotalSeconds > seconds) return false;
-            System.Threading.Thread.Sleep(10);
-            Player.Frame();
-        }
-        return true;
-    }
 
     string[] Lines()
     {
