@@ -212,19 +212,24 @@ public static class Mobile
     {
         (float[] samples, int sampleRate) = WavFileReader.Read(wavPath);
         Console.WriteLine($"[Host] {wavPath}: {samples.Length} samples at {sampleRate} Hz");
+        Speak(speechId, samples, sampleRate);
+    }
+
+    public static void Speak(string speechId, float[] samples, int sampleRate)
+    {
         int chunk = sampleRate / 10;
-        for (int start = 0; start < samples.Length; start += chunk)
+        GCHandle audio = GCHandle.Alloc(samples, GCHandleType.Pinned);
+        try
         {
-            GCHandle audio = GCHandle.Alloc(samples, GCHandleType.Pinned);
-            try
+            for (int start = 0; start < samples.Length; start += chunk)
             {
                 Call("AppendInferenceSpeech", speechId, audio.AddrOfPinnedObject() + start * sizeof(float), Math.Min(chunk, samples.Length - start));
+                Player.Run(1);
             }
-            finally
-            {
-                audio.Free();
-            }
-            Player.Run(1);
+        }
+        finally
+        {
+            audio.Free();
         }
         Call("CompleteInferenceSpeech", speechId);
     }

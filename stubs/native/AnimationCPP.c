@@ -14,6 +14,7 @@
 #include <time.h>
 
 #define EXPORT __attribute__((visibility("default")))
+#define EXPORT_ALIAS(fn, name) extern __typeof(fn) name __attribute__((alias(#fn), visibility("default")));
 
 /* The generator's keyframe: 61 joints, positions first (61 x 3), then rotations (61 x 4, w x y z). */
 #define JOINTS 61
@@ -111,10 +112,15 @@ typedef struct { int frameCount; int sampleCount; int sampleRate; } EncodedBatch
 
 /* ==================================================================== ANI_* (synchronous generator) */
 
+/* What both generators (ANI_ and ACC_) start with: their model functions are the same. */
 typedef struct {
     int loaded;
-    int aborted;
     char *acceleration;
+} Models;
+
+typedef struct {
+    Models models;
+    int aborted;
 } Ani;
 
 EXPORT void *ANI_Create(void) { return calloc(1, sizeof(Ani)); }
@@ -123,28 +129,28 @@ EXPORT void ANI_Destroy(void *handle)
 {
     Ani *a = handle;
     if (!a) return;
-    free(a->acceleration);
+    free(a->models.acceleration);
     free(a);
 }
 
 EXPORT int ANI_LoadModels(void *handle)
 {
-    Ani *a = handle;
-    if (!a) return 0;
-    a->loaded = 1;
+    Models *m = handle;
+    if (!m) return 0;
+    m->loaded = 1;
     return 1;
 }
 
 EXPORT void ANI_LoadModelsAsync(void *handle) { ANI_LoadModels(handle); }
 
-EXPORT int ANI_IsLoaded(void *handle) { return handle && ((Ani *)handle)->loaded; }
+EXPORT int ANI_IsLoaded(void *handle) { return handle && ((Models *)handle)->loaded; }
 
 EXPORT void ANI_SetAcceleration(void *handle, const char *acceleration)
 {
-    Ani *a = handle;
-    if (!a) return;
-    free(a->acceleration);
-    a->acceleration = dup_str(acceleration);
+    Models *m = handle;
+    if (!m) return;
+    free(m->acceleration);
+    m->acceleration = dup_str(acceleration);
 }
 
 EXPORT void ANI_SetNoiseData(void *handle, const float *bodyNoise, int bodyLen, const float *faceNoise, int faceLen,
@@ -352,9 +358,8 @@ typedef void (*FaceBatchResultCallback)(const char *speechID, const float *faceF
 typedef void (*ContextResultCallback)(const char *speechID, uint64_t requestID, int success, void *ctxOut);
 
 typedef struct {
+    Models models;
     pthread_mutex_t lock;
-    int loaded;
-    char *acceleration;
     InBetweenResultCallback onInBetween;
     BodyBatchResultCallback onBodyBatch;
     FaceBatchResultCallback onFaceBatch;
@@ -415,35 +420,16 @@ EXPORT void ACC_Destroy(void *h)
     if (!a) return;
     drop_all(a);
     pthread_mutex_destroy(&a->lock);
-    free(a->acceleration);
+    free(a->models.acceleration);
     free(a);
 }
 
-EXPORT int ACC_LoadModels(void *h)
-{
-    Acc *a = h;
-    if (!a) return 0;
-    a->loaded = 1;
-    return 1;
-}
-
-EXPORT void ACC_LoadModelsAsync(void *h) { ACC_LoadModels(h); }
-
-EXPORT int ACC_IsLoaded(void *h) { return h && ((Acc *)h)->loaded; }
-
-EXPORT void ACC_SetAcceleration(void *h, const char *acceleration)
-{
-    Acc *a = h;
-    if (!a) return;
-    free(a->acceleration);
-    a->acceleration = dup_str(acceleration);
-}
-
-EXPORT void ACC_SetNoiseData(void *h, const float *bodyNoise, int bodyLen, const float *faceNoise, int faceLen,
-                             const float *denoiseNoise, int denoiseLen)
-{
-    (void)h; (void)bodyNoise; (void)bodyLen; (void)faceNoise; (void)faceLen; (void)denoiseNoise; (void)denoiseLen;
-}
+/* Both handles start with Models, so the model functions are the ANI_ ones. */
+EXPORT_ALIAS(ANI_LoadModels, ACC_LoadModels)
+EXPORT_ALIAS(ANI_LoadModelsAsync, ACC_LoadModelsAsync)
+EXPORT_ALIAS(ANI_IsLoaded, ACC_IsLoaded)
+EXPORT_ALIAS(ANI_SetAcceleration, ACC_SetAcceleration)
+EXPORT_ALIAS(ANI_SetNoiseData, ACC_SetNoiseData)
 
 EXPORT void ACC_SetInBetweenResultCallback(void *h, InBetweenResultCallback cb) { if (h) ((Acc *)h)->onInBetween = cb; }
 EXPORT void ACC_SetFaceBatchResultCallback(void *h, FaceBatchResultCallback cb) { if (h) ((Acc *)h)->onFaceBatch = cb; }

@@ -90,20 +90,7 @@ public class MobileJobsTests
         {
             Boot();
             float[] speech = Enumerable.Range(0, 9600).Select(i => 0.3f * MathF.Sin(i * 0.06f)).ToArray();
-            GCHandle audio = GCHandle.Alloc(speech, GCHandleType.Pinned);
-            try
-            {
-                for (int start = 0; start < speech.Length; start += 2400)
-                {
-                    Mobile.Call("AppendInferenceSpeech", "review", audio.AddrOfPinnedObject() + start * sizeof(float), 2400);
-                    Player.Run(1);
-                }
-            }
-            finally
-            {
-                audio.Free();
-            }
-            Mobile.Call("CompleteInferenceSpeech", "review");
+            Mobile.Speak("review", speech, 24000);
             Assert.True(Mobile.Wait("SendCharacterSpeechIsCompleted", 10));
 
             int positions = (int)Mobile.Call("GetReviewPositionsCount");

@@ -1,6 +1,5 @@
 using System;
 using System.Linq;
-using System.Runtime.InteropServices;
 using UnityEngine;
 using UnityEngine.StandIn;
 using Xunit;
@@ -25,20 +24,7 @@ public class MobileStartTests
             Assert.True(Mobile.Wait("SendCharacterLoaded", 10));
 
             float[] speech = Enumerable.Range(0, 14400).Select(i => 0.3f * MathF.Sin(i * 0.06f)).ToArray();
-            GCHandle audio = GCHandle.Alloc(speech, GCHandleType.Pinned);
-            try
-            {
-                for (int start = 0; start < speech.Length; start += 2400)
-                {
-                    Mobile.Call("AppendInferenceSpeech", "hello", audio.AddrOfPinnedObject() + start * sizeof(float), 2400);
-                    Player.Run(1);
-                }
-            }
-            finally
-            {
-                audio.Free();
-            }
-            Mobile.Call("CompleteInferenceSpeech", "hello");
+            Mobile.Speak("hello", speech, 24000);
             Assert.True(Mobile.Wait("SendCharacterSpeechIsCompleted", 10));
 
             Mobile.Call("PlayEffect", Mobile.EffectId, "true");
