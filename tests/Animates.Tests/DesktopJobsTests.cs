@@ -1,9 +1,6 @@
 using System;
-using System.Collections.Generic;
-using System.Diagnostics;
 using System.IO;
 using System.Linq;
-using StandInServers;
 using UnityEngine;
 using UnityEngine.Playables;
 using UnityEngine.StandIn;
@@ -11,11 +8,9 @@ using Xunit;
 
 // J6-J9, J15-J17, J21: the desktop app (the player's own start scene) against the server stand-ins, driven by the web UI
 // messages the ElectronUI façade maps to WindowsUIController's handlers.
-public class DesktopJobsTests
+public class DesktopJobsTests : DesktopApp
 {
     const string Effect = "sparkles";
-    readonly List<string> log = new List<string>();
-    readonly StringWriter servers = new StringWriter(); // the stand-ins' own lines ("[pipecat] << …")
 
     [Fact]
     public void J6_HandsFreeVoiceStreamsWithoutPttAndTheServerFindsTheTurn()
@@ -26,12 +21,12 @@ public class DesktopJobsTests
             appLoop.windowsUIController.ElectronUI.onContinuousVoiceChanged(true);
             Assert.Equal(1, PlayerPrefs.GetInt("Settings_ContinuousVoice", 0));
             // A reconnect without ptt framing: the server finds the turns itself (echo cancellation is passthrough off Windows).
-            Assert.True(ConversationTests.RunUntil(() => Servers().Contains("mode=vad") && appLoop.pipecatController.IsSessionReady, 5));
+            Assert.True(RunUntil(() => Servers().Contains("mode=vad") && appLoop.pipecatController.IsSessionReady, 5));
             bool started = false, stopped = false;
             appLoop.pipecatController.OnUserSpeechStarted += () => started = true;
             appLoop.pipecatController.OnUserSpeechEnded += () => stopped = true;
             MicrophoneInput.Say(Tone(16000, 0.3f), 16000); // no PTT: the server's VAD finds the turn
-            Assert.True(ConversationTests.RunUntil(() => Lines().Any(l => l.StartsWith("Unity: SendCharacterSpeechIsCompleted speechId:resp_")), 8));
+            Assert.True(RunUntil(() => Lines().Any(l => l.StartsWith("Unity: SendCharacterSpeechIsCompleted speechId:resp_")), 8));
             Assert.True(started && stopped);
             Assert.DoesNotContain("ptt.start", Servers());
         });
@@ -47,7 +42,7 @@ public class DesktopJobsTests
             ui.onSubmitText("  hello there ", Array.Empty<SubmitAttachment>());
             ui.onUserTyping(false);
             CharacterData character = SceneLoop.INSTANCE.sceneData.characterData;
-            Assert.True(ConversationTests.RunUntil(() => character.isSpeaking, 5));
+            Assert.True(RunUntil(() => character.isSpeaking, 5));
             string heard = Servers();
             Assert.Contains("<< typing.start", heard);
             Assert.Contains("<< send-text \"hello there\"", heard);
@@ -67,12 +62,12 @@ public class DesktopJobsTests
             appLoop.pipecatController.OnBargeIn += () => bargeIns++;
             ui.onSubmitText(new string('a', 200), Array.Empty<SubmitAttachment>()); // a long reply
             CharacterData character = SceneLoop.INSTANCE.sceneData.characterData;
-            Assert.True(ConversationTests.RunUntil(() => character.isSpeaking, 5));
+            Assert.True(RunUntil(() => character.isSpeaking, 5));
             if (input == "ptt") ui.onPTTStart();
             else ui.onSubmitText("stop", Array.Empty<SubmitAttachment>());
-            Assert.True(ConversationTests.RunUntil(() => !character.isSpeaking && bargeIns > 0, 3));
+            Assert.True(RunUntil(() => !character.isSpeaking && bargeIns > 0, 3));
             Assert.Equal(1, bargeIns);
-            Assert.True(ConversationTests.RunUntil(() => Servers().Contains("<< character.speech.stop speechId=resp_"), 3));
+            Assert.True(RunUntil(() => Servers().Contains("<< character.speech.stop speechId=resp_"), 3));
             if (input == "ptt") ui.onPTTStop();
         });
     }
@@ -149,14 +144,14 @@ public class DesktopJobsTests
             OnboardingYukiAudioPlayer.INSTANCE.Field("helloClip", hello);
             ElectronProcessManager ui = appLoop.windowsUIController.ElectronUI;
             ui.onLoginGuest();
-            Assert.True(ConversationTests.RunUntil(() => !string.IsNullOrEmpty(appLoop.appData.authToken), 5));
+            Assert.True(RunUntil(() => !string.IsNullOrEmpty(appLoop.appData.authToken), 5));
             ui.onSetViewMode("onboarding-right");
             CharacterData character = SceneLoop.INSTANCE.sceneData.characterData;
-            Assert.True(ConversationTests.RunUntil(() => character.isSpeaking, 5)); // the scripted greeting, lip-synced
+            Assert.True(RunUntil(() => character.isSpeaking, 5)); // the scripted greeting, lip-synced
             Assert.Equal(AppData.UIMode.OnboardingRight, appLoop.appData.uiMode);
 
             ui.onMarkOnboardingComplete();
-            Assert.True(ConversationTests.RunUntil(() => appLoop.pipecatController.IsSessionReady, 5));
+            Assert.True(RunUntil(() => appLoop.pipecatController.IsSessionReady, 5));
             Assert.Equal(AppData.UIMode.Compact, appLoop.appData.uiMode);
             Assert.Equal(1, PlayerPrefs.GetInt("Onboarding_Complete", 0));
         });
@@ -170,9 +165,9 @@ public class DesktopJobsTests
             SignIn(appLoop);
             ElectronProcessManager ui = appLoop.windowsUIController.ElectronUI;
             SceneLoop yuki = SceneLoop.INSTANCE;
-            Assert.True(ConversationTests.RunUntil(() => appLoop.CharacterCatalog.Count > 0, 5));
+            Assert.True(RunUntil(() => appLoop.CharacterCatalog.Count > 0, 5));
             ui.onCharacterChanged("kai");
-            Assert.True(ConversationTests.RunUntil(() => SceneLoop.INSTANCE != yuki && SceneLoop.INSTANCE != null && SceneLoop.INSTANCE.sceneData.inited
+            Assert.True(RunUntil(() => SceneLoop.INSTANCE != yuki && SceneLoop.INSTANCE != null && SceneLoop.INSTANCE.sceneData.inited
                                        && appLoop.pipecatController.IsSessionReady, 5));
             Assert.Equal("kai", SceneLoop.INSTANCE.gameObject.name);
             Assert.Equal("kai", appLoop.pipecatController.characterId);
@@ -182,54 +177,31 @@ public class DesktopJobsTests
         }, secondScene: "kai");
     }
 
-    // Boots the desktop start scene (stand-ins on free ports) to its idle character, runs `test`, quits, stops the servers.
+    // Desktop.Boot, with a second character scene, or the scene as its file places an effect (a timeline).
     void WithApp(Action<WindowsAppLoop> test, bool withEffect = false, bool reset = true, string secondScene = null)
     {
-        if (reset) Player.Reset();
-        RunningServer[] running = Desktop.StartServers();
-        Application.LogCallback record = (condition, stackTrace, type) =>
+        if (!withEffect && secondScene == null)
         {
-            lock (log) log.Add(condition);
-        };
-        Application.logMessageReceivedThreaded += record;
-        TextWriter console = Console.Out;
-        Console.SetOut(TextWriter.Synchronized(servers));
-        try
-        {
-            WindowsAppLoop appLoop;
-            if (!withEffect && secondScene == null)
-            {
-                appLoop = Desktop.Boot();
-            }
-            else
-            {
-                // Desktop.Boot, with a second character scene, or the scene as its file places an effect (a timeline).
-                UnityEngine.Rendering.GraphicsSettings.defaultRenderPipeline = ScriptableObject.CreateInstance<UnityEngine.Rendering.Universal.UniversalRenderPipelineAsset>();
-                CharactersBuildConfig config = secondScene == null ? Character.Register(Desktop.StartSceneId) : Character.Register(Desktop.StartSceneId, secondScene);
-                if (withEffect) UnityEngine.StandIn.Assets.RegisterScene(config.scenes[0].sceneRef.AssetGUID, _ =>
-                {
-                    SceneData scene = Character.BuildScene(Desktop.StartSceneId);
-                    var effect = new GameObject(Effect);
-                    effect.SetActive(false);
-                    effect.transform.SetParent(scene.effectsData.transform, false);
-                    effect.AddComponent<PlayableDirector>().playableAsset = ScriptableObject.CreateInstance<UnityEngine.Timeline.TimelineAsset>();
-                    scene.effectsData.effectsEntries.Add(new EffectsData.EffectEntry { id = Effect, effect = effect });
-                });
-                WindowsAppLoop booted = null;
-                Player.Boot(() => booted = Desktop.BuildStartScene(), typeof(WindowsAppLoop).Assembly);
-                appLoop = booted;
-            }
-            Assert.True(ConversationTests.RunUntil(() => SceneLoop.INSTANCE != null && SceneLoop.INSTANCE.sceneData.inited));
-            test(appLoop);
+            base.WithApp(test, reset: reset);
+            return;
         }
-        finally
+        base.WithApp(test, reset: reset, boot: () =>
         {
-            Console.SetOut(console);
-            Application.logMessageReceivedThreaded -= record;
-            Application.Quit();
-            Player.Run(1);
-            Desktop.StopServers(running);
-        }
+            UnityEngine.Rendering.GraphicsSettings.defaultRenderPipeline = ScriptableObject.CreateInstance<UnityEngine.Rendering.Universal.UniversalRenderPipelineAsset>();
+            CharactersBuildConfig config = secondScene == null ? Character.Register(Desktop.StartSceneId) : Character.Register(Desktop.StartSceneId, secondScene);
+            if (withEffect) UnityEngine.StandIn.Assets.RegisterScene(config.scenes[0].sceneRef.AssetGUID, _ =>
+            {
+                SceneData scene = Character.BuildScene(Desktop.StartSceneId);
+                var effect = new GameObject(Effect);
+                effect.SetActive(false);
+                effect.transform.SetParent(scene.effectsData.transform, false);
+                effect.AddComponent<PlayableDirector>().playableAsset = ScriptableObject.CreateInstance<UnityEngine.Timeline.TimelineAsset>();
+                scene.effectsData.effectsEntries.Add(new EffectsData.EffectEntry { id = Effect, effect = effect });
+            });
+            WindowsAppLoop booted = null;
+            Player.Boot(() => booted = Desktop.BuildStartScene(), typeof(WindowsAppLoop).Assembly);
+            return booted;
+        });
     }
 
     // The web UI's "login as guest" for a returning user; then Pipecat's session is up.
@@ -237,17 +209,10 @@ public class DesktopJobsTests
     {
         LoginService.MarkOnboardingComplete();
         appLoop.windowsUIController.ElectronUI.onLoginGuest();
-        Assert.True(ConversationTests.RunUntil(() => appLoop.pipecatController.IsSessionReady, 5));
+        Assert.True(RunUntil(() => appLoop.pipecatController.IsSessionReady, 5));
         return appLoop.windowsUIController.ElectronUI;
     }
 
     static float[] Tone(int rate, float seconds) =>
         Enumerable.Range(0, (int)(rate * seconds)).Select(i => 0.5f * (float)Math.Sin(i * 2 * Math.PI * 220 / rate)).ToArray();
-
-    string[] Lines()
-    {
-        lock (log) return log.ToArray();
-    }
-
-    string Servers() => servers.ToString();
 }

@@ -1,0 +1,64 @@
+using System;
+using System.Collections.Generic;
+using System.Diagnostics;
+using System.IO;
+using StandInServers;
+using UnityEngine;
+using UnityEngine.StandIn;
+using Xunit;
+
+// The desktop start (the player's own scene building) against the server stand-ins on free loopback ports: records
+// Unity's log and the stand-ins' own lines ("[pipecat] << …"), runs a test, then quits the app and stops the servers.
+public abstract class DesktopApp
+{
+    readonly List<string> log = new List<string>();
+    readonly StringWriter servers = new StringWriter();
+
+    // Boots with `boot` (default: Desktop.Boot) to the idle character and runs `test`.
+    protected void WithApp(Action<WindowsAppLoop> test, BackendOptions backend = null, bool reset = true, Func<WindowsAppLoop> boot = null)
+    {
+        if (reset) Player.Reset();
+        RunningServer[] running = Desktop.StartServers(backend);
+        Application.LogCallback record = (condition, stackTrace, type) =>
+        {
+            lock (log) log.Add(condition);
+        };
+        Application.logMessageReceivedThreaded += record;
+        TextWriter console = Console.Out;
+        Console.SetOut(TextWriter.Synchronized(servers));
+        try
+        {
+            WindowsAppLoop appLoop = (boot ?? Desktop.Boot)();
+            Assert.True(RunUntil(() => SceneLoop.INSTANCE != null && SceneLoop.INSTANCE.sceneData.inited));
+            test(appLoop);
+        }
+        finally
+        {
+            Console.SetOut(console);
+            Application.logMessageReceivedThreaded -= record;
+            Application.Quit();
+            Player.Run(1);
+            Desktop.StopServers(running);
+        }
+    }
+
+    // Real-time frames until `done` (false when `seconds` pass first).
+    protected static bool RunUntil(Func<bool> done, double seconds = 10)
+    {
+        var clock = Stopwatch.StartNew();
+        while (!done())
+        {
+            if (clock.Elapsed.TotalSeconds > seconds) return false;
+            System.Threading.Thread.Sleep(10);
+            Player.Frame();
+        }
+        return true;
+    }
+
+    protected string[] Lines()
+    {
+        lock (log) return log.ToArray();
+    }
+
+    protected string Servers() => servers.ToString();
+}
