@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Reflection;
 using System.Runtime.InteropServices;
 using System.Security.Cryptography;
 using System.Text;
@@ -120,19 +121,8 @@ public static class Character
         body.sharedMesh = mesh;
         body.sharedMaterial = new Material(Shader.Find("Universal Render Pipeline/Lit"));
 
-        var controller = new AnimatorController { name = "Character" };
-        controller.AddParameter("Speaking", AnimatorControllerParameterType.Bool);
-        controller.AddParameter("Listening", AnimatorControllerParameterType.Bool);
-        controller.AddParameter(AnimatorStatesData.NEAR_CENTER_PARAM_NAME, AnimatorControllerParameterType.Bool);
-        controller.AddParameter(AnimatorStatesData.DANCE_SPEED_PARAM_NAME, AnimatorControllerParameterType.Float);
-        Animator animator = go.AddComponent<Animator>();
-        animator.runtimeAnimatorController = controller;
-
-        AnimatorStatesData states = go.AddComponent<AnimatorStatesData>();
-        states.animator = animator;
-        states.animatorBoolParams.Add(new AnimatorStatesData.AnimatorBoolParam { id = AnimatorStatesData.SPEAKING_ID, boolParamName = "Speaking" });
-        states.animatorBoolParams.Add(new AnimatorStatesData.AnimatorBoolParam { id = AnimatorStatesData.LISTENING_ID, boolParamName = "Listening" });
-        states.animatorStateEntries.Add(new AnimatorStatesData.AnimatorStateEntry { id = AnimatorStatesData.IDLE_ID });
+        AnimatorStatesData states = NewAnimator(go, NewIdle(skeletonDef, bindingPose));
+        Animator animator = states.animator;
 
         BlendShapesGaze blendShapesGaze = go.AddComponent<BlendShapesGaze>();
         blendShapesGaze.eyes = eyes;
@@ -148,6 +138,7 @@ public static class Character
         gazeData.headAimConfig.bones.Add(new HeadAimBoneConfig { bone = head, weight = 0.5f });
 
         CharacterData characterData = go.AddComponent<CharacterData>();
+        go.GetComponent<AnimatedPropsRoot>().characterData = characterData;
         characterData.eyes = eyes;
         characterData.gazeData = gazeData;
         characterData.aiAudioSource = Child<AudioSource>(go.transform, "AI Audio", Vector3.zero);
@@ -170,6 +161,76 @@ public static class Character
             characterData.animationData.blendShapeMapping.Add(i);
         }
         return characterData;
+    }
+
+    // The Animator and what sits on it. Its controller idles and, while a bool parameter the code sets is on, plays that
+    // parameter's state: the listening pose and speaking (variants of idle: their notifier names "idle"), the dance
+    // (timed by DanceSpeed) and the effects AnimatorStateSwitcher turns on; blank clips. The tracker, the node-weight
+    // controller, the dance, one command clip, and a prop shown with the popcorn state.
+    static AnimatorStatesData NewAnimator(GameObject go, BakedAnimation commandClip)
+    {
+        var controller = new AnimatorController { name = "Character" };
+        controller.AddParameter(AnimatorStatesData.NEAR_CENTER_PARAM_NAME, AnimatorControllerParameterType.Bool);
+        controller.AddParameter(new AnimatorControllerParameter
+        {
+            name = AnimatorStatesData.DANCE_SPEED_PARAM_NAME, type = AnimatorControllerParameterType.Float, defaultFloat = 1f,
+        });
+        controller.AddLayer("Base Layer");
+        AnimatorState idle = NewState(controller, "Idle", AnimatorStatesData.IDLE_ID);
+        AnimatorStatesData states = go.AddComponent<AnimatorStatesData>();
+        states.animatorStateEntries.Add(new AnimatorStatesData.AnimatorStateEntry { id = AnimatorStatesData.IDLE_ID });
+        foreach ((string id, string stateId, bool overrideAI) in new[]
+        {
+            (AnimatorStatesData.LISTENING_ID, AnimatorStatesData.IDLE_ID, false),
+            (AnimatorStatesData.SPEAKING_ID, AnimatorStatesData.IDLE_ID, false),
+            ("dance", "dance", true),
+            ("popcorn", "popcorn", true),
+            ("newspaper", "newspaper", true),
+        })
+        {
+            string name = char.ToUpperInvariant(id[0]) + id.Substring(1);
+            controller.AddParameter(name, AnimatorControllerParameterType.Bool);
+            AnimatorState state = NewState(controller, name, stateId);
+            state.speedParameter = AnimatorStatesData.DANCE_SPEED_PARAM_NAME;
+            state.speedParameterActive = id == "dance";
+            idle.AddTransition(state).AddCondition(AnimatorConditionMode.If, 0f, name);
+            state.AddTransition(idle).AddCondition(AnimatorConditionMode.IfNot, 0f, name);
+            states.animatorBoolParams.Add(new AnimatorStatesData.AnimatorBoolParam { id = id, boolParamName = name, stateId = stateId });
+            if (stateId == id)
+            {
+                states.animatorStateEntries.Add(new AnimatorStatesData.AnimatorStateEntry { id = id, overrideAIAnimation = overrideAI });
+            }
+        }
+        states.animator = go.AddComponent<Animator>();
+        states.animator.runtimeAnimatorController = controller;
+        go.AddComponent<AnimatorStateTracker>().animatorStatesData = states;
+        go.AddComponent<AnimatorNodeTargetWeightController>();
+        go.AddComponent<DanceAnimations>().dances.Add(new DanceEntry { boolParamId = "dance", stateId = "dance", nativeBpm = 120f });
+        go.AddComponent<CommandAnimations>().animations.Add(commandClip);
+
+        Transform props = NewBone("Props", go.transform, Vector3.zero);
+        GameObject popcorn = NewBone("Popcorn", props, Vector3.zero).gameObject;
+        popcorn.SetActive(false);
+        var propController = new AnimatorController { name = "Popcorn" };
+        propController.AddParameter("IsVisible", AnimatorControllerParameterType.Bool);
+        AnimatedProp prop = popcorn.AddComponent<AnimatedProp>();
+        prop.stateIds = new List<string> { "popcorn" };
+        prop.animator = popcorn.AddComponent<Animator>();
+        prop.animator.runtimeAnimatorController = propController;
+        go.AddComponent<AnimatedPropsRoot>().propsRoot = props;
+        return states;
+    }
+
+    // A base-layer state with a blank clip (one second) and the AnimatorStateNotifier that names it as `stateId`.
+    static AnimatorState NewState(AnimatorController controller, string name, string stateId)
+    {
+        AnimatorState state = controller.layers[0].stateMachine.AddState(name);
+        var clip = new AnimationClip { name = name };
+        clip.SetCurve("", typeof(Animator), "Blank", AnimationCurve.Linear(0f, 0f, 1f, 0f));
+        state.motion = clip;
+        var notifier = state.AddStateMachineBehaviour<AnimatorStateNotifier>();
+        typeof(AnimatorStateNotifier).GetField("stateId", BindingFlags.Instance | BindingFlags.NonPublic).SetValue(notifier, stateId);
+        return state;
     }
 
     const int BoneCount = 61;

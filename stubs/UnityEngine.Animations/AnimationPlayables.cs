@@ -127,7 +127,8 @@ namespace UnityEngine.Animations
 
             internal override void Process(float deltaTime, object playerData)
             {
-                state.Update(deltaTime, playerData is Animator animator ? animator.speed : 1f);
+                Animator animator = playerData as Animator;
+                state.Update(deltaTime, animator != null ? animator.speed : 1f, animator);
             }
         }
     }

@@ -1,106 +1,101 @@
-using System.Collections.Generic;
-using UnityEditor.Animations;
+using System;
 using UnityEngine;
 using UnityEngine.StandIn;
 using Xunit;
+using State = CharacterAnimationData.CharacterAnimationBufferState;
 
-// J56/J58: animator state transitions (raised through the state's AnimatorStateNotifier, as the Animator raises them)
-// decide the AI-vs-Animator weight, reset the state's bool on exit, and show or hide the props listed for the state.
-public class AnimatorStateJobsTests
+// J37/J56/J58/J67 from the starts: the placeholder character's Animator plays its controller's states as the code sets
+// their parameters, and the states' AnimatorStateNotifiers tell the tracker (current states), the node-weight
+// controller (who drives the body) and the props root (the prop shown with its state).
+public class AnimatorStateJobsTests : DesktopApp
 {
-    static Animator Character(out GameObject go, params string[] boolParams)
+    static CharacterAnimationData Animation => SceneLoop.INSTANCE.sceneData.characterData.animationData;
+
+    static bool InState(string name) => Animation.animator.GetCurrentAnimatorStateInfo(0).IsName(name) && !Animation.animator.IsInTransition(0);
+
+    static string[] Tracked => new System.Collections.Generic.List<string>(Animation.animatorStatesData.currentPlayingStates).ToArray();
+
+    [Fact] // J37 desktop: a push-to-talk turn plays the listening pose, a variant of idle (the tracker still sees idle)
+    public void J37_APushToTalkTurnPlaysTheListeningPose()
     {
-        go = new GameObject("Character");
-        go.SetActive(false);
-        var controller = new AnimatorController();
-        foreach (string p in boolParams)
-            controller.AddParameter(p, AnimatorControllerParameterType.Bool);
-        var animator = go.AddComponent<Animator>();
-        animator.runtimeAnimatorController = controller;
-        return animator;
+        WithApp(appLoop =>
+        {
+            Assert.True(RunUntil(() => InState("Idle")));
+            appLoop.windowsUIController.ElectronUI.onPTTStart();
+            Assert.True(RunUntil(() => InState("Listening"), 3));
+            Assert.Equal(new[] { "idle" }, Tracked);
+            Assert.Equal(1f, Animation.targetAnimatorNodeWeight);
+            appLoop.windowsUIController.ElectronUI.onPTTStop();
+            Assert.True(RunUntil(() => InState("Idle"), 3));
+        });
     }
 
-    static AnimatorStateNotifier Notifier(string stateId)
+    [Fact] // J58 desktop: the popcorn state (AnimatorStateSwitcher's parameter) shows its prop; leaving it hides the prop
+    public void J58_APropShowsWithItsState()
     {
-        var n = ScriptableObject.CreateInstance<AnimatorStateNotifier>();
-        typeof(AnimatorStateNotifier).GetField("stateId", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).SetValue(n, stateId);
-        return n;
+        WithApp(appLoop =>
+        {
+            AnimatedProp prop = SceneLoop.INSTANCE.sceneData.characterData.GetComponentInChildren<AnimatedProp>(true);
+            Assert.True(RunUntil(() => InState("Idle")));
+            Assert.False(prop.IsVisible);
+            AnimatorStatesController.ActivateAnimatorParameter(Animation.animatorStatesData, "popcorn");
+            Assert.True(RunUntil(() => InState("Popcorn") && prop.IsVisible, 3));
+            Assert.Equal(new[] { "popcorn" }, Tracked);
+            AnimatorStatesController.DeactivateAnimatorParameter(Animation.animatorStatesData, "popcorn");
+            Assert.True(RunUntil(() => InState("Idle") && !prop.IsVisible, 3));
+            Assert.Equal(new[] { "idle" }, Tracked);
+        });
     }
 
-    [Theory]
-    [InlineData(true, 1f)]   // a state that overrides the AI animation hands the body to the Animator
-    [InlineData(false, 0f)]  // any other state leaves the AI animation in charge
-    public void EnteringAStateSetsTheAnimatorWeightAndExitResetsItsBool(bool overrideAI, float expectedWeight)
+    [Fact] // J37 iOS: the host's SetListening (registered by the Swift overlay) and a command animation the host plays
+    public void J37_TheHostsListeningAndCommandAnimation()
     {
-        Player.Reset();
-        var animator = Character(out var go, "Dance");
-        var states = go.AddComponent<AnimatorStatesData>()
-            .Field("animator", animator)
-            .Field("animatorBoolParams", new List<AnimatorStatesData.AnimatorBoolParam> { new() { id = "dance", boolParamName = "Dance", stateId = "dance" } })
-            .Field("animatorStateEntries", new List<AnimatorStatesData.AnimatorStateEntry> { new() { id = "dance", overrideAIAnimation = overrideAI, resetBoolParamOnExit = true, boolParamId = "dance" } });
-        go.AddComponent<AnimatorStateTracker>().Field("animatorStatesData", states);
-        var weights = go.AddComponent<AnimatorNodeTargetWeightController>();
-        var character = go.AddComponent<CharacterData>().Field("animationData", new CharacterAnimationData());
-        go.SetActive(true);
-        var ad = character.animationData;
-        ad.animatorStatesData = states;
-        ad.hasAnimatorControllerNode = true;
-        ad.bodyBufferState = CharacterAnimationData.CharacterAnimationBufferState.AI_ANIMATION;
-        AnimatorStatesController.Init(states); // as SceneLoop does
-
-        AnimatorStatesController.ActivateAnimatorParameter(states, "dance");
-        animator.Play("Dance");
-        Player.Frame(1f / 30f);
-        var dance = Notifier("dance");
-        dance.OnStateEnter(animator, animator.GetCurrentAnimatorStateInfo(0), 0);
-        Assert.Contains("dance", states.currentPlayingStates);
-        Assert.Equal(expectedWeight, weights.GetTargetWeight(character));
-        Assert.True(animator.GetBool("Dance"));
-
-        var danceInfo = animator.GetCurrentAnimatorStateInfo(0);
-        animator.Play("Idle");
-        Player.Frame(1f / 30f);
-        dance.OnStateExit(animator, danceInfo, 0);
-        Assert.Empty(states.currentPlayingStates);
-        Assert.Equal(0f, weights.GetTargetWeight(character));
-        Assert.False(animator.GetBool("Dance"));
+        WithMobile(() =>
+        {
+            NativeApiDelegateImpl.SetListening(true);
+            Assert.True(Run(() => InState("Listening")));
+            NativeApiDelegateImpl.SetListening(false);
+            Assert.True(Run(() => InState("Idle")));
+            Mobile.Do("InterruptAndPlay 0 false");
+            Assert.True(Run(() => Animation.bodyBufferState == State.COMMAND_ANIMATION_MIXED_FACE && Animation.targetAnimatorNodeWeight == 0f));
+            Assert.Equal(new[] { "idle" }, Tracked); // the AI body plays the command; the Animator idles
+        });
     }
 
-    [Theory]
-    [InlineData("dance", "dance", 1f, true)]              // listed state: the prop appears
-    [InlineData("dance", "wave", 1f, false)]              // other state: it stays hidden
-    [InlineData("dance_hiding", "dance_hiding", 0.5f, false)] // hiding state: hidden at 50% of the state, still inside it
-    public void PropsFollowTheAnimatorStates(string listed, string entered, float hideProgress, bool visibleAfterOneSecond)
+    [Fact] // J56/J67: music makes the character dance: the dance state overrides the AI body (even a command's) until it stops
+    public void J67_ADanceTakesTheBodyFromTheAIUntilTheMusicStops()
     {
-        Player.Reset();
-        var animator = Character(out var go);
-        var propsRoot = new GameObject("Props");
-        propsRoot.transform.SetParent(go.transform, false);
-        var propGo = new GameObject("Guitar");
-        propGo.transform.SetParent(propsRoot.transform, false);
-        var propController = new AnimatorController();
-        propController.AddParameter("IsVisible", AnimatorControllerParameterType.Bool);
-        var propAnimator = propGo.AddComponent<Animator>();
-        propAnimator.runtimeAnimatorController = propController;
-        var prop = propGo.AddComponent<AnimatedProp>()
-            .Field("stateIds", new List<string> { listed })
-            .Field("animator", propAnimator)
-            .Field("hideDuringStateProgress", hideProgress);
-        var character = go.AddComponent<CharacterData>().Field("animationData", new CharacterAnimationData());
-        go.AddComponent<AnimatedPropsRoot>().Field("propsRoot", propsRoot.transform).Field("characterData", character);
-        go.SetActive(true);
-        character.animationData.inited = true;               // as AICharacterController does once built
-        character.animationData.hasAnimatorControllerNode = true;
-
-        Player.Frame(1f / 30f);
-        Assert.False(prop.IsVisible);
-        animator.Play(entered);
-        Player.Frame(1f / 30f);
-        Notifier(entered).OnStateEnter(animator, animator.GetCurrentAnimatorStateInfo(0), 0);
-        Player.Frame(1f / 30f);
-        Assert.Equal(listed == entered, prop.IsVisible);
-        for (int i = 0; i < 30; i++)
-            Player.Frame(1f / 30f);
-        Assert.Equal(visibleAfterOneSecond, prop.IsVisible);
+        WithMobile(() =>
+        {
+            Mobile.Do("InterruptAndPlay 0 false");
+            DanceAnimations dance = SceneLoop.INSTANCE.sceneData.characterData.danceAnimations;
+            (dance.musicPlaying, dance.hasBpm, dance.currentBpm) = (true, true, 120f); // what SpotifyDanceController hears
+            Assert.True(Run(() => InState("Dance")));
+            Assert.Equal(new[] { "dance" }, Tracked);
+            Assert.Equal((State.COMMAND_ANIMATION_MIXED_FACE, 1f), (Animation.bodyBufferState, Animation.targetAnimatorNodeWeight));
+            dance.musicPlaying = false;
+            Assert.True(Run(() => InState("Idle")));
+            Assert.Equal(new[] { "idle" }, Tracked);
+        });
     }
+
+    static void WithMobile(Action test)
+    {
+        try
+        {
+            Player.Reset();
+            Mobile.Boot();
+            Assert.True(Mobile.Wait("SendStartSceneLoaded", 10));
+            Mobile.Call("LoadCharacter", Mobile.SceneId, "{}");
+            Assert.True(Mobile.Wait("SendCharacterLoaded", 10));
+            test();
+        }
+        finally
+        {
+            Application.Quit();
+            Player.Run(1);
+        }
+    }
+
+    static bool Run(Func<bool> done) => RunUntil(done, 3);
 }

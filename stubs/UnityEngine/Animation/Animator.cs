@@ -1,4 +1,4 @@
-// Stand-in for UnityEngine: Animator holding controller parameters, layer weights and states in memory; ticks after Update.
+// Stand-in for UnityEngine: Animator holding controller parameters, layer weights and states in memory; plays its controller's states after Update.
 using System.Collections.Generic;
 using System.Text;
 using UnityEngine.Playables;
@@ -147,7 +147,7 @@ namespace UnityEngine
 
         public void Update(float deltaTime)
         {
-            state.Update(deltaTime, speed);
+            state.Update(deltaTime, speed, this);
         }
 
         static void TickAll()

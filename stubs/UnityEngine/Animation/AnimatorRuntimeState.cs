@@ -1,5 +1,7 @@
-// Stand-in for UnityEngine: the parameters and per-layer states one animator controller instance holds.
+// Stand-in for UnityEngine: the parameters and per-layer states one animator controller instance holds; each update a
+// layer with a state machine takes the first transition whose conditions hold and calls its states' behaviours.
 using System.Collections.Generic;
+using UnityEditor.Animations;
 
 namespace UnityEngine
 {
@@ -13,12 +15,17 @@ namespace UnityEngine
             public bool inTransition;
             public float transitionDuration;
             public float transitionTime;
+            public AnimatorStateMachine machine;
+            public string name;
+            public AnimatorState currentState;
+            public AnimatorState nextState;
         }
 
         internal readonly RuntimeAnimatorController controller;
         readonly Dictionary<int, float> floats = new Dictionary<int, float>();
         readonly Dictionary<int, int> ints = new Dictionary<int, int>();
         readonly Dictionary<int, bool> bools = new Dictionary<int, bool>();
+        readonly Dictionary<int, AnimatorControllerParameterType> types = new Dictionary<int, AnimatorControllerParameterType>();
         readonly List<Layer> layers = new List<Layer>();
 
         internal AnimatorRuntimeState(RuntimeAnimatorController controller)
@@ -41,6 +48,14 @@ namespace UnityEngine
                 floats[p.nameHash] = p.defaultFloat;
                 ints[p.nameHash] = p.defaultInt;
                 bools[p.nameHash] = p.defaultBool;
+                types[p.nameHash] = p.type;
+            }
+            AnimatorControllerLayer[] controllerLayers = controller != null ? controller.GetLayers() : System.Array.Empty<AnimatorControllerLayer>();
+            for (int i = 0; i < controllerLayers.Length; i++)
+            {
+                Layer l = GetLayer(i);
+                l.machine = controllerLayers[i].stateMachine;
+                l.name = controllerLayers[i].name;
             }
         }
 
@@ -97,25 +112,152 @@ namespace UnityEngine
             l.inTransition = true;
         }
 
-        internal void Update(float deltaTime, float speed)
+        internal void Update(float deltaTime, float speed, Animator animator)
         {
             float dt = deltaTime * speed;
-            foreach (Layer l in layers)
+            for (int i = 0; i < layers.Count; i++)
             {
-                l.current.m_NormalizedTime += dt / l.current.m_Length;
-                if (!l.inTransition)
+                Layer l = layers[i];
+                AnimatorState entered = null;
+                if (l.machine != null && l.currentState == null && l.machine.defaultState != null)
                 {
-                    continue;
-                }
-                l.next.m_NormalizedTime += dt / l.next.m_Length;
-                l.transitionTime += dt;
-                if (l.transitionTime >= l.transitionDuration)
-                {
-                    l.current = l.next;
-                    l.next = default;
+                    entered = l.currentState = l.machine.defaultState;
+                    l.current = Info(l, entered);
                     l.inTransition = false;
+                    foreach (StateMachineBehaviour b in entered.behaviours)
+                    {
+                        b.OnStateEnter(animator, l.current, i);
+                    }
+                }
+                l.current.m_NormalizedTime += dt * StateSpeed(l.currentState) / l.current.m_Length;
+                if (l.inTransition)
+                {
+                    l.next.m_NormalizedTime += dt * StateSpeed(l.nextState) / l.next.m_Length;
+                    l.transitionTime += dt;
+                    if (l.transitionTime >= l.transitionDuration)
+                    {
+                        EndTransition(l, i, animator);
+                    }
+                }
+                AnimatorStateTransition t = l.currentState != null && !l.inTransition && entered == null ? Next(l) : null;
+                if (t != null)
+                {
+                    foreach (AnimatorCondition c in t.conditionList)
+                    {
+                        if (Type(c.parameter) == AnimatorControllerParameterType.Trigger)
+                        {
+                            bools[Animator.StringToHash(c.parameter)] = false;
+                        }
+                    }
+                    entered = l.nextState = t.destinationState;
+                    l.next = Info(l, entered);
+                    l.transitionDuration = t.hasFixedDuration ? t.duration : t.duration * l.current.m_Length;
+                    l.transitionTime = 0f;
+                    l.inTransition = true;
+                    foreach (StateMachineBehaviour b in entered.behaviours)
+                    {
+                        b.OnStateEnter(animator, l.next, i);
+                    }
+                    if (l.transitionDuration <= 0f)
+                    {
+                        EndTransition(l, i, animator);
+                    }
+                }
+                if (l.currentState != null && l.currentState != entered)
+                {
+                    foreach (StateMachineBehaviour b in l.currentState.behaviours)
+                    {
+                        b.OnStateUpdate(animator, l.current, i);
+                    }
+                }
+                if (l.inTransition && l.nextState != null && l.nextState != entered)
+                {
+                    foreach (StateMachineBehaviour b in l.nextState.behaviours)
+                    {
+                        b.OnStateUpdate(animator, l.next, i);
+                    }
                 }
             }
+        }
+
+        // The transition ends: the next state becomes the current one, and the state left gets OnStateExit.
+        static void EndTransition(Layer l, int layer, Animator animator)
+        {
+            AnimatorStateInfo left = l.current;
+            AnimatorState leftState = l.currentState;
+            l.current = l.next;
+            l.currentState = l.nextState;
+            l.next = default;
+            l.nextState = null;
+            l.inTransition = false;
+            foreach (StateMachineBehaviour b in leftState != null ? leftState.behaviours : System.Array.Empty<StateMachineBehaviour>())
+            {
+                b.OnStateExit(animator, left, layer);
+            }
+        }
+
+        // The first of the current state's transitions that can be taken.
+        AnimatorStateTransition Next(Layer l)
+        {
+            foreach (AnimatorStateTransition t in l.currentState.transitionList)
+            {
+                if (CanTake(t, l))
+                {
+                    return t;
+                }
+            }
+            return null;
+        }
+
+        bool CanTake(AnimatorStateTransition t, Layer l)
+        {
+            if (t.hasExitTime ? l.current.m_NormalizedTime < t.exitTime : t.conditionList.Count == 0)
+            {
+                return false;
+            }
+            foreach (AnimatorCondition c in t.conditionList)
+            {
+                int id = Animator.StringToHash(c.parameter);
+                float value = Type(c.parameter) == AnimatorControllerParameterType.Float ? GetFloat(id) : GetInteger(id);
+                bool holds = c.mode switch
+                {
+                    AnimatorConditionMode.If => GetBool(id),
+                    AnimatorConditionMode.IfNot => !GetBool(id),
+                    AnimatorConditionMode.Greater => value > c.threshold,
+                    AnimatorConditionMode.Less => value < c.threshold,
+                    AnimatorConditionMode.Equals => GetInteger(id) == (int)c.threshold,
+                    _ => GetInteger(id) != (int)c.threshold,
+                };
+                if (!holds)
+                {
+                    return false;
+                }
+            }
+            return true;
+        }
+
+        AnimatorControllerParameterType Type(string parameter) =>
+            types.TryGetValue(Animator.StringToHash(parameter), out AnimatorControllerParameterType type) ? type : 0;
+
+        float StateSpeed(AnimatorState state)
+        {
+            if (state == null)
+            {
+                return 1f;
+            }
+            return state.speed * (state.speedParameterActive ? GetFloat(Animator.StringToHash(state.speedParameter)) : 1f);
+        }
+
+        static AnimatorStateInfo Info(Layer l, AnimatorState state)
+        {
+            float length = state.motion is AnimationClip clip && clip.length > 0f ? clip.length : 1f;
+            return new AnimatorStateInfo
+            {
+                m_FullPath = Animator.StringToHash(l.name + "." + state.name),
+                m_Name = state.nameHash,
+                m_Length = length,
+                m_Loop = true,
+            };
         }
 
         internal AnimatorTransitionInfo GetTransition(int layer)

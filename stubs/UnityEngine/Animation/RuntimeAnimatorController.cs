@@ -1,4 +1,4 @@
-// Stand-in for UnityEngine: animator controller asset and its parameter definitions.
+// Stand-in for UnityEngine: animator controller asset, its parameter definitions and its layers' state machines.
 using System;
 
 namespace UnityEngine
@@ -6,6 +6,8 @@ namespace UnityEngine
     public class RuntimeAnimatorController : Object
     {
         internal virtual AnimatorControllerParameter[] GetParameters() => Array.Empty<AnimatorControllerParameter>();
+
+        internal virtual UnityEditor.Animations.AnimatorControllerLayer[] GetLayers() => Array.Empty<UnityEditor.Animations.AnimatorControllerLayer>();
     }
 
     public enum AnimatorControllerParameterType
@@ -36,6 +38,7 @@ namespace UnityEditor.Animations
     public class AnimatorController : RuntimeAnimatorController
     {
         readonly List<AnimatorControllerParameter> list = new List<AnimatorControllerParameter>();
+        readonly List<AnimatorControllerLayer> layerList = new List<AnimatorControllerLayer>();
 
         public AnimatorControllerParameter[] parameters
         {
@@ -47,11 +50,25 @@ namespace UnityEditor.Animations
             }
         }
 
+        public AnimatorControllerLayer[] layers => layerList.ToArray();
+
         public void AddParameter(string name, AnimatorControllerParameterType type)
         {
             list.Add(new AnimatorControllerParameter { name = name, type = type });
         }
 
+        public void AddParameter(AnimatorControllerParameter parameter)
+        {
+            list.Add(parameter);
+        }
+
+        public void AddLayer(string name)
+        {
+            layerList.Add(new AnimatorControllerLayer { name = name, stateMachine = new AnimatorStateMachine { name = name } });
+        }
+
         internal override AnimatorControllerParameter[] GetParameters() => parameters;
+
+        internal override AnimatorControllerLayer[] GetLayers() => layers;
     }
 }
