@@ -124,10 +124,7 @@ namespace UnityEngine
                     entered = l.currentState = l.machine.defaultState;
                     l.current = Info(l, entered);
                     l.inTransition = false;
-                    foreach (StateMachineBehaviour b in entered.behaviours)
-                    {
-                        b.OnStateEnter(animator, l.current, i);
-                    }
+                    Call(entered, b => b.OnStateEnter(animator, l.current, i));
                 }
                 l.current.m_NormalizedTime += dt * StateSpeed(l.currentState) / l.current.m_Length;
                 if (l.inTransition)
@@ -154,29 +151,15 @@ namespace UnityEngine
                     l.transitionDuration = t.hasFixedDuration ? t.duration : t.duration * l.current.m_Length;
                     l.transitionTime = 0f;
                     l.inTransition = true;
-                    foreach (StateMachineBehaviour b in entered.behaviours)
-                    {
-                        b.OnStateEnter(animator, l.next, i);
-                    }
+                    Call(entered, b => b.OnStateEnter(animator, l.next, i));
                     if (l.transitionDuration <= 0f)
                     {
                         EndTransition(l, i, animator);
                     }
                 }
-                if (l.currentState != null && l.currentState != entered)
-                {
-                    foreach (StateMachineBehaviour b in l.currentState.behaviours)
-                    {
-                        b.OnStateUpdate(animator, l.current, i);
-                    }
-                }
-                if (l.inTransition && l.nextState != null && l.nextState != entered)
-                {
-                    foreach (StateMachineBehaviour b in l.nextState.behaviours)
-                    {
-                        b.OnStateUpdate(animator, l.next, i);
-                    }
-                }
+                // OnStateUpdate: every frame but a state's first (and its last, when it has left)
+                Call(l.currentState != entered ? l.currentState : null, b => b.OnStateUpdate(animator, l.current, i));
+                Call(l.inTransition && l.nextState != entered ? l.nextState : null, b => b.OnStateUpdate(animator, l.next, i));
             }
         }
 
@@ -190,9 +173,14 @@ namespace UnityEngine
             l.next = default;
             l.nextState = null;
             l.inTransition = false;
-            foreach (StateMachineBehaviour b in leftState != null ? leftState.behaviours : System.Array.Empty<StateMachineBehaviour>())
+            Call(leftState, b => b.OnStateExit(animator, left, layer));
+        }
+
+        static void Call(AnimatorState state, System.Action<StateMachineBehaviour> callback)
+        {
+            foreach (StateMachineBehaviour b in state != null ? state.behaviours : System.Array.Empty<StateMachineBehaviour>())
             {
-                b.OnStateExit(animator, left, layer);
+                callback(b);
             }
         }
 
