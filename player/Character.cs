@@ -59,9 +59,9 @@ public static class Character
         sceneData.volume = Child<Volume>(root.transform, "Volume", Vector3.zero);
         sceneData.volume.sharedProfile = ScriptableObject.CreateInstance<VolumeProfile>();
         sceneData.characterData = NewCharacter(root.transform);
-        root.AddComponent<SceneLoop>().sceneData = sceneData;
 
         root.SetActive(true);
+        root.AddComponent<SceneLoop>().sceneData = sceneData; // woken last: the app configurator picks its root first
         return sceneData;
     }
 

@@ -4,7 +4,9 @@ using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Runtime.InteropServices;
+using Animation;
 using TalkingHead.Plugin;
+using TMPro;
 using Unity.Cinemachine;
 using UnityEngine;
 using UnityEngine.AddressableAssets;
@@ -12,6 +14,7 @@ using UnityEngine.Playables;
 using UnityEngine.Rendering;
 using UnityEngine.Rendering.Universal;
 using UnityEngine.StandIn;
+using UnityEngine.Timeline;
 
 // The mobile/macOS app's start (JOBS.md J33-J50): the start scene with NativeApp under the SceneLoader, then the native
 // host's part: it calls the callbacks Unity handed it (NativeApi.HostDelegates) with the commands given on the command
@@ -19,18 +22,26 @@ using UnityEngine.StandIn;
 // Commands: `<Callback> args…` calls the registered callback of that name (HostNativeAPI/WardrobeHostNativeApi/…
 // delegate type without "Delegate"; a text argument is passed as a C string, `@file` as that file's text);
 // `speak <speechId> <file.wav>` streams the WAV through AppendInferenceSpeech and CompleteInferenceSpeech;
-// `wait <Notification> [seconds]` runs frames until the host receives it; `frames <n>` runs n frames.
+// `generate <file.wav>` plays the WAV with the host's own frames (PlayCharacterSpeech, then the Append* calls);
+// `music <file.wav>` streams the WAV through SubmitMusicAudio in real time; `GetBackgroundNames` prints the names;
+// `wait <Notification> [seconds]` runs frames until the host receives it; `frames <n>` runs n frames; `state` prints
+// what the user sees. A text argument `serve:FILE` is the URL of FILE, served by the host on a loopback port.
 public static class Mobile
 {
     public const string SceneId = "yuki";
     public const string EffectId = "sparkles";
     public const string OutfitId = "dress";
+    public const string OutfitBackgroundId = "beach";
+    public const string ChangeClothEffectId = "change_cloth";
 
     // Every notification the host received, printed as it arrives.
     public static readonly List<string> Received = new List<string>();
 
     // Where the notifications that follow the last host call start (what `wait` looks at).
     static int since;
+
+    // The samples of the audio Unity handed back (SendInferenceAudioBatch) since the batch marked first.
+    static int audioBackSamples;
 
     public static int Run(string[] args)
     {
@@ -60,6 +71,8 @@ public static class Mobile
         CharactersBuildConfig config = Character.Register(SceneId);
         Assets.RegisterScene(config.scenes[0].sceneRef.AssetGUID, _ => BuildCharacterScene(SceneId));
         RegisterOutfit();
+        RegisterBackgrounds();
+        Assets.Register("unity_version", new TextAsset("6000002010")); // stamped at build time: Unity 6000.2.10
         Player.Boot(() => app = BuildStartScene(), typeof(NativeApp).Assembly);
         return app;
     }
@@ -67,6 +80,11 @@ public static class Mobile
     static void Receive(string name, object[] args)
     {
         string line = $"[Host] <- {name}({string.Join(", ", args.Select(Show))})";
+        if (name == nameof(NativeApi.SendInferenceAudioBatch))
+        {
+            audioBackSamples = ((bool)args[2] ? 0 : audioBackSamples) + (int)args[1];
+            line += $" {audioBackSamples} samples since the first";
+        }
         lock (Received) Received.Add(line);
         Console.WriteLine(line);
     }
@@ -82,8 +100,7 @@ public static class Mobile
         AnimationConversationController animation = Root<AnimationConversationController>("AnimationConversation");
         animation.generationSettings = defaults;
         animation.idleGenerationSettings = defaults;
-        typeof(AnimationConversationController).GetField("animationGenerationController",
-            System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic).SetValue(animation, local);
+        Set(animation, "animationGenerationController", local);
 
         NativeApp app = Root<NativeApp>("SceneLoader");
         SceneLoader sceneLoader = app.gameObject.AddComponent<SceneLoader>();
@@ -99,20 +116,51 @@ public static class Mobile
         bridges.AddComponent<GrokNativeApiBootstrap>();
         bridges.AddComponent<AnalyticsNativeApiBootstrap>();
 
-        foreach (Component c in new Component[] { local, animation, app, bridges.transform })
+        // The activity reactions: the host's music (SubmitMusicAudio, SetDanceMode) makes the character dance.
+        ActivityAnimationController activity = Root<ActivityAnimationController>("Activity");
+        activity.danceController = activity.gameObject.AddComponent<SpotifyDanceController>();
+
+        // The frame-time HUD, hidden until the host shows it (SetFrameTimeCounterVisible).
+        FrameTimeCounter hud = Root<FrameTimeCounter>("FrameTimeCounter");
+        foreach (string text in new[] { "fpsText", "avgText", "maxText", "inferenceText", "inbetweenInferenceText" })
+        {
+            var go = new GameObject(text);
+            go.transform.SetParent(hud.transform, false);
+            Set(hud, text, go.AddComponent<TextMeshProUGUI>());
+        }
+
+        foreach (Component c in new Component[] { local, animation, app, bridges.transform, activity })
         {
             c.gameObject.SetActive(true);
         }
         return app;
     }
 
-    // The character scene as Character builds it, plus what the host's calls reach in it: the launch configurator and
-    // wardrobe on the character, an effect, a second background and the mobile cameras.
+    // The character scene as Character builds it, plus what the host's calls reach in it: on the character the launch
+    // configurator, the wardrobe, the audio player that hands the speech back to the host, the Grok extras (buff,
+    // personality environments, sticker) and the background names; an effect (also the cloth change's), a second
+    // background, the outfit backgrounds and the dynamic background, and the mobile cameras with the distance mix.
     public static SceneData BuildCharacterScene(string id)
     {
         SceneData sceneData = Character.BuildScene(id);
         CharacterData character = sceneData.characterData;
         character.gameObject.AddComponent<BaseLaunchConfigurator>();
+        character.gameObject.AddComponent<NativeCharacterAudioPlayer>();
+        character.gameObject.AddComponent<BuffController>().animator = character.animationData.animator;
+        PersonalityEnvironmentSwitcher personalities = character.gameObject.AddComponent<PersonalityEnvironmentSwitcher>();
+        foreach (string name in new[] { "Calm", "Wild" })
+        {
+            var environment = new GameObject(name);
+            environment.transform.SetParent(sceneData.transform, false);
+            personalities.environments.Add(environment);
+        }
+        CharacterStickerGame stickerGame = character.gameObject.AddComponent<CharacterStickerGame>();
+        stickerGame.characterData = character;
+        stickerGame.animation = character.animationData.idleBakedAnimation; // the sticker gesture: a blank clip
+        stickerGame.sticker = new GameObject("Sticker").AddComponent<Sticker>();
+        stickerGame.sticker.transform.SetParent(character.transform, false);
+        stickerGame.sticker.text = stickerGame.sticker.gameObject.AddComponent<TextMeshProUGUI>();
+        stickerGame.sticker.gameObject.SetActive(false); // shown when a sticker appears
         character.characterOutfitData = new GameObject("Outfits").AddComponent<CharacterOutfitData>();
         character.characterOutfitData.transform.SetParent(character.transform, false);
         character.characterOutfitData.rootBone = character.animationData.bonesMapping.targetBones[0];
@@ -122,11 +170,12 @@ public static class Mobile
         collection.outfitsIds.Add(OutfitId);
         character.outfitsCollectionData.outfitCollection = collection;
 
-        var effect = new GameObject(EffectId);
-        effect.SetActive(false);
-        effect.transform.SetParent(sceneData.effectsData.transform, false);
-        effect.AddComponent<PlayableDirector>().playableAsset = ScriptableObject.CreateInstance<UnityEngine.Timeline.TimelineAsset>();
-        sceneData.effectsData.effectsEntries.Add(new EffectsData.EffectEntry { id = EffectId, effect = effect });
+        NewEffect(sceneData, EffectId, ScriptableObject.CreateInstance<TimelineAsset>());
+        // The cloth change's effect: its timeline puts the chosen cloth on (a "changeCloth" event) as it plays.
+        var changeCloth = ScriptableObject.CreateInstance<TimelineAsset>();
+        Set(changeCloth.CreateTrack<MarkerTrack>("Events").CreateMarker<AnimationEventMarker>(0.5), "eventName", "changeCloth");
+        NewEffect(sceneData, ChangeClothEffectId, changeCloth).AddComponent<TimelineNotificationsReceiver>().sceneData = sceneData;
+        sceneData.effectsData.changeClothEffectId = ChangeClothEffectId;
 
         SceneBackgroundsData backgrounds = sceneData.sceneBackgroundsData;
         var nightObject = new GameObject("Night");
@@ -138,20 +187,65 @@ public static class Mobile
         night.volumes = new Volume[0];
         nightObject.SetActive(true);
         backgrounds.backgrounds.Add(night);
+        backgrounds.backgroundCollection = ScriptableObject.CreateInstance<BackgroundCollection>();
+        backgrounds.backgroundCollection.backgrounds.Add(new AssetReferenceGameObject(OutfitBackgroundId));
+        backgrounds.backgroundCollection.backgroundIds.Add(OutfitBackgroundId);
+        backgrounds.dynamicBackgroundPrefab = dynamicBackground;
+        character.gameObject.AddComponent<SceneBackgroundsData>().backgrounds = backgrounds.backgrounds; // GetBackgroundNames reads them here
 
+        // The first mobile camera mixes a near and a far framing by the camera distance the host sets.
         GameObject mobileRoot = sceneData.animateAppConfigurator.mobileRoot;
-        var cameras = new CinemachineVirtualCameraBase[] { NewVcam(mobileRoot, "Close"), NewVcam(mobileRoot, "Wide") };
-        ActiveCameraController cameraController = mobileRoot.AddComponent<ActiveCameraController>();
-        typeof(ActiveCameraController).GetField("cameras",
-            System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic).SetValue(cameraController, cameras);
+        CinemachineMixingCamera close = NewVcam<CinemachineMixingCamera>(mobileRoot.transform, "Close", new Vector3(0f, 1.45f, 1.6f));
+        NewVcam<CinemachineCamera>(close.transform, "Near", new Vector3(0f, 0.05f, 0.6f));
+        NewVcam<CinemachineCamera>(close.transform, "Far", new Vector3(0f, -0.05f, -0.6f));
+        var cameras = new CinemachineVirtualCameraBase[] { close, NewVcam<CinemachineCamera>(mobileRoot.transform, "Wide", new Vector3(0f, 1.2f, 3f)) };
+        Set(mobileRoot.AddComponent<ActiveCameraController>(), "cameras", cameras);
+        CameraDistanceController distance = sceneData.gameObject.AddComponent<CameraDistanceController>();
+        distance.mixingCamera = close;
+        distance.decay = 10;
         return sceneData;
     }
 
-    static CinemachineCamera NewVcam(GameObject parent, string name)
+    static GameObject NewEffect(SceneData sceneData, string id, TimelineAsset timeline)
+    {
+        var effect = new GameObject(id);
+        effect.SetActive(false);
+        effect.transform.SetParent(sceneData.effectsData.transform, false);
+        effect.AddComponent<PlayableDirector>().playableAsset = timeline;
+        sceneData.effectsData.effectsEntries.Add(new EffectsData.EffectEntry { id = id, effect = effect });
+        return effect;
+    }
+
+    static T NewVcam<T>(Transform parent, string name, Vector3 localPosition) where T : CinemachineVirtualCameraBase
     {
         var go = new GameObject(name);
-        go.transform.SetParent(parent.transform, false);
-        return go.AddComponent<CinemachineCamera>();
+        go.transform.SetParent(parent, false);
+        go.transform.localPosition = localPosition;
+        go.transform.rotation = Quaternion.Euler(0f, 180f, 0f);
+        return go.AddComponent<T>();
+    }
+
+    static DynamicCharacterBackground dynamicBackground;
+
+    // The outfit background the wardrobe loads by address (a static background of its own), and the dynamic background
+    // prefab that shows the host's images on a quad.
+    static void RegisterBackgrounds()
+    {
+        GameObject outfitBackground = Player.NewAsset("Beach");
+        StaticCharacterBackground beach = outfitBackground.AddComponent<StaticCharacterBackground>();
+        beach.volumetrics = new VLB.VolumetricLightBeamSD[0];
+        beach.particles = new ParticleSystemRenderer[0];
+        beach.volumes = new Volume[0];
+        OutfitBackground outfit = outfitBackground.AddComponent<OutfitBackground>();
+        outfit.id = OutfitBackgroundId;
+        outfit.background = beach;
+        Assets.Register(OutfitBackgroundId, outfitBackground);
+
+        GameObject dynamic = Player.NewAsset("DynamicBackground");
+        MeshRenderer quad = dynamic.AddComponent<MeshRenderer>();
+        quad.sharedMaterial = new Material(Shader.Find("Universal Render Pipeline/Unlit"));
+        dynamicBackground = dynamic.AddComponent<DynamicCharacterBackground>();
+        Set(dynamicBackground, "meshRenderers", new[] { quad });
     }
 
     // The outfit prefab the wardrobe loads by address: one skinned mesh on the character's root bone.
@@ -190,6 +284,19 @@ public static class Mobile
             case "speak":
                 Speak(words[1], words[2]);
                 break;
+            case "generate":
+                Generate(words[1]);
+                break;
+            case "music":
+                (float[] music, int musicRate) = WavFileReader.Read(words[1]);
+                Stream(music, musicRate, true, (chunk, length) => Call("SubmitMusicAudio", chunk, length, musicRate));
+                break;
+            case "GetBackgroundNames":
+                Console.WriteLine($"[Host] GetBackgroundNames -> {string.Join(", ", BackgroundNames())}");
+                break;
+            case "state":
+                Console.WriteLine(State());
+                break;
             default:
                 object result = Call(words[0], words.Skip(1).ToArray());
                 if (result != null) Console.WriteLine($"[Host] {words[0]} -> {Show(result)}");
@@ -217,21 +324,90 @@ public static class Mobile
 
     public static void Speak(string speechId, float[] samples, int sampleRate)
     {
+        Stream(samples, sampleRate, false, (chunk, length) => Call("AppendInferenceSpeech", speechId, chunk, length));
+        Call("CompleteInferenceSpeech", speechId);
+    }
+
+    // Hands the samples on in 100 ms chunks, one a frame (or, in real time, as a live stream arrives).
+    static void Stream(float[] samples, int sampleRate, bool realTime, Action<IntPtr, int> send)
+    {
         int chunk = sampleRate / 10;
+        var clock = System.Diagnostics.Stopwatch.StartNew();
         GCHandle audio = GCHandle.Alloc(samples, GCHandleType.Pinned);
         try
         {
             for (int start = 0; start < samples.Length; start += chunk)
             {
-                Call("AppendInferenceSpeech", speechId, audio.AddrOfPinnedObject() + start * sizeof(float), Math.Min(chunk, samples.Length - start));
-                Player.Run(1);
+                send(audio.AddrOfPinnedObject() + start * sizeof(float), Math.Min(chunk, samples.Length - start));
+                double sent = (double)(start + chunk) / sampleRate;
+                Player.Run(() => !realTime || clock.Elapsed.TotalSeconds >= sent);
             }
         }
         finally
         {
             audio.Free();
         }
-        Call("CompleteInferenceSpeech", speechId);
+    }
+
+    // Host-side generation (J36): the host reads the start frames, generates (here: holds the last start frame with a
+    // neutral face for the frames the audio covers), plays the first half with its audio and appends the rest.
+    public static void Generate(string wavPath)
+    {
+        (float[] samples, int sampleRate) = WavFileReader.Read(wavPath);
+        int frames = samples.Length * CharacterAnimationData.FPS / sampleRate, half = frames / 2, halfSamples = samples.Length / 2;
+        int keyframe = AnimationGeneratorDataConverter.GetAIKeyframeLength();
+        var start = new float[5 * keyframe];
+        Marshal.Copy((IntPtr)Call("GetThreeFrames", 0f), start, 0, start.Length);
+        float[] generated = Enumerable.Range(0, frames).SelectMany(_ => start.Skip(4 * keyframe)).ToArray();
+        AnimationGeneratorDataConverter.ConvertGeneratedAnimation(generated, generated.Length, out float[] positions, out float[] rotations, out _);
+        var faces = new float[frames * CharacterAnimationData.BLEND_SHAPES_COUNT];
+        Console.WriteLine($"[Host] generated {frames} frames for {samples.Length} samples at {sampleRate} Hz");
+        GCHandle[] pinned = new object[] { samples, positions, rotations, faces }.Select(a => GCHandle.Alloc(a, GCHandleType.Pinned)).ToArray();
+        IntPtr At(int i, int offset) => pinned[i].AddrOfPinnedObject() + offset * sizeof(float);
+        try
+        {
+            Call("PlayCharacterSpeech", At(0, 0), halfSamples, sampleRate, At(1, 0), At(2, 0), half, At(3, 0), half, IntPtr.Zero, IntPtr.Zero, 0);
+            Player.Run(1);
+            Call("AppendAnimationData", At(1, half * CharacterAnimationData.POSITIONS_FRAME_LENGTH),
+                At(2, half * rotations.Length / frames), frames - half);
+            Call("AppendBlendShapesData", At(3, half * CharacterAnimationData.BLEND_SHAPES_COUNT), frames - half);
+            Call("AppendAudio", At(0, halfSamples), samples.Length - halfSamples);
+        }
+        finally
+        {
+            Array.ForEach(pinned, h => h.Free());
+        }
+    }
+
+    // The background names Unity gives the host (a count it writes, then that many C strings).
+    public static unsafe string[] BackgroundNames()
+    {
+        int count = 0;
+        var names = (IntPtr*)(IntPtr)Call("GetBackgroundNames", (IntPtr)(&count));
+        return Enumerable.Range(0, count).Select(i => Marshal.PtrToStringAnsi(names[i])).ToArray();
+    }
+
+    // What the user sees of the mobile scene (J34, J42, J45-J47, J67).
+    public static string State()
+    {
+        SceneData scene = SceneLoop.INSTANCE?.sceneData;
+        if (scene == null) return "[Player] no character scene";
+        CharacterData character = scene.characterData;
+        ActiveCameraController cameras = scene.animateAppConfigurator.mobileRoot.GetComponent<ActiveCameraController>();
+        FrameTimeCounter hud = UnityEngine.Object.FindAnyObjectByType<FrameTimeCounter>(FindObjectsInactive.Include);
+        Sticker sticker = character.GetComponent<CharacterStickerGame>().sticker;
+        var background = scene.sceneBackgroundsData.activeBackground.component;
+        var live = (CinemachineVirtualCameraBase[])typeof(ActiveCameraController).GetField("cameras",
+            System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic).GetValue(cameras);
+        return $"[Player] camera {cameras.currentCameraIndex} framing from {Show(live[cameras.currentCameraIndex].State.GetFinalPosition())}, " +
+               $"distance {scene.GetComponent<CameraDistanceController>().targetWeight:0.##}; render scale {UniversalRenderPipeline.asset.renderScale:0.##}, " +
+               $"{Application.targetFrameRate} fps; frame-time HUD {(hud.gameObject.activeSelf ? "shown" : "hidden")}; " +
+               $"background {background?.name}{(background is DynamicCharacterBackground d && d.IsLoaded() ? " (loaded)" : "")}; " +
+               $"buff {character.animationData.animator.GetInteger("State")}; personality " +
+               $"{character.GetComponent<PersonalityEnvironmentSwitcher>().environments.FirstOrDefault(e => e.activeSelf)?.name}; sticker " +
+               $"{(sticker.gameObject.activeSelf ? $"\"{sticker.text.text}\" shown" : "hidden")}; dance " +
+               $"{(UnityEngine.Object.FindAnyObjectByType<SpotifyDanceController>().danceEnabled ? "on" : "off")}" +
+               $"{(character.danceAnimations != null ? $", music playing {character.danceAnimations.musicPlaying}, dancing {character.danceAnimations.wasDancing}" : "")}";
     }
 
     // Calls the callback Unity registered under `name`, converting each argument to the delegate's parameter type.
@@ -254,7 +430,8 @@ public static class Mobile
                 Type type = parameters[i].ParameterType;
                 if (arg is string s && type == typeof(IntPtr))
                 {
-                    IntPtr text = Marshal.StringToCoTaskMemUTF8(s.StartsWith("@") ? File.ReadAllText(s.Substring(1)) : s);
+                    s = s.StartsWith("@") ? File.ReadAllText(s.Substring(1)) : s.StartsWith("serve:") ? Serve(s.Substring(6)) : s;
+                    IntPtr text = Marshal.StringToCoTaskMemUTF8(s);
                     strings.Add(text);
                     values[i] = text;
                 }
@@ -269,10 +446,36 @@ public static class Mobile
             }
             return callback.DynamicInvoke(values);
         }
+        catch (System.Reflection.TargetInvocationException e)
+        {
+            Console.WriteLine($"[Host] {name} threw {e.InnerException.GetType().Name}: {e.InnerException.Message}");
+            return null;
+        }
         finally
         {
             strings.ForEach(Marshal.FreeCoTaskMem);
         }
+    }
+
+    // Serves the file on a loopback port, as the host's CDN would; returns its URL.
+    static string Serve(string path)
+    {
+        byte[] body = File.ReadAllBytes(path);
+        var listener = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
+        listener.Start();
+        _ = System.Threading.Tasks.Task.Run(async () =>
+        {
+            while (true)
+            {
+                using System.Net.Sockets.TcpClient client = await listener.AcceptTcpClientAsync();
+                System.Net.Sockets.NetworkStream stream = client.GetStream();
+                await stream.ReadAsync(new byte[8192]);
+                await stream.WriteAsync(System.Text.Encoding.ASCII.GetBytes(
+                    $"HTTP/1.1 200 OK\r\nContent-Length: {body.Length}\r\nConnection: close\r\n\r\n"));
+                await stream.WriteAsync(body);
+            }
+        });
+        return $"http://127.0.0.1:{((System.Net.IPEndPoint)listener.LocalEndpoint).Port}/{Path.GetFileName(path)}";
     }
 
     static string Show(object value) => value switch
@@ -280,6 +483,7 @@ public static class Mobile
         null => "null",
         string s => "\"" + s + "\"",
         HostNativeAPI.SharedVector3 v => $"({v.x:0.###}, {v.y:0.###}, {v.z:0.###})",
+        Vector3 p => $"({p.x:0.##}, {p.y:0.##}, {p.z:0.##})",
         IFormattable f => f.ToString(null, CultureInfo.InvariantCulture),
         _ => value.ToString(),
     };
@@ -290,4 +494,8 @@ public static class Mobile
         go.SetActive(false);
         return go.AddComponent<T>();
     }
+
+    // Sets a [SerializeField] private field as the scene file would.
+    static void Set(object target, string field, object value) =>
+        target.GetType().GetField(field, System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic).SetValue(target, value);
 }

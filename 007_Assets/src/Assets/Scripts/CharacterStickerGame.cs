@@ -39,6 +39,17 @@ public class CharacterStickerGame : MonoBehaviour
     /// <summary>True when there is no in-flight command and no pending command.</summary>
     public bool QueueIsEmpty => pendingCommands.Count == 0 && !activeCommand.HasValue;
 
+    private readonly CharacterStickerGameData data = new();
+
+    void Start() {
+        Init(data);
+    }
+
+    void Update() {
+        data.currentFrame++;
+        Tick(data, default);
+    }
+
     public void Init(CharacterStickerGameData data) {
         StartMode(data, Mode.Default);
         

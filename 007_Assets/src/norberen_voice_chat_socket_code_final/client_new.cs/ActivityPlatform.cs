@@ -2,7 +2,8 @@ using UnityEngine;
 
 /// <summary>
 /// Builds the activity pipeline's platform parts: the Windows detector and loopback
-/// capture on Windows; elsewhere a detector that senses nothing and audio fed by the host.
+/// capture on Windows; elsewhere the host (the app Unity runs in) tells: its dance mode is a music app playing in
+/// its own process, and it feeds the audio.
 /// </summary>
 public static class ActivityPlatform
 {
@@ -11,7 +12,7 @@ public static class ActivityPlatform
 
     public static IActivityDetector CreateDetector()
     {
-        return IsWindows ? new ActivityDetector() : new NoActivityDetector();
+        return IsWindows ? new ActivityDetector() : new HostActivityDetector();
     }
 
     public static IActivityHostState CreateHostState()
@@ -24,9 +25,11 @@ public static class ActivityPlatform
         return IsWindows ? new SpotifyAudioCapture() : new BridgeAudioCaptureSource();
     }
 
-    class NoActivityDetector : IActivityDetector
+    class HostActivityDetector : IActivityDetector
     {
-        public DetectionContext Detect() => DetectionContext.None;
+        public DetectionContext Detect() => BridgeAudioCaptureSource.DanceMode
+            ? new DetectionContext { musicAppPid = System.Environment.ProcessId }
+            : DetectionContext.None;
 
         public void Dispose() { }
     }
@@ -34,7 +37,7 @@ public static class ActivityPlatform
     // The host is the running scene: SceneLoop with its character and effects.
     class SceneLoopHostState : IActivityHostState
     {
-        public bool IsLive => SceneLoop.INSTANCE != null && LoginService.HasStoredAuth;
+        public bool IsLive => SceneLoop.INSTANCE != null && (!IsWindows || LoginService.HasStoredAuth); // elsewhere the host signs in
 
         public CharacterData CurrentCharacter => SceneLoop.INSTANCE?.sceneData?.characterData;
 

@@ -81,4 +81,27 @@ public class BridgeAudioCaptureSource : IAudioCaptureSource
     {
         StopCapture();
     }
+
+    // The host's side (NativeApi): its music goes to the source made last; dance mode says the host plays music.
+    static BridgeAudioCaptureSource hostSource;
+
+    public static bool DanceMode { get; private set; }
+
+    public BridgeAudioCaptureSource()
+    {
+        hostSource = this;
+    }
+
+    [AOT.MonoPInvokeCallback(typeof(HostNativeAPI.SetDanceModeDelegate))]
+    public static void SetDanceMode(bool enabled)
+    {
+        UnityEngine.Debug.Log($"Unity: SetDanceMode {enabled}");
+        DanceMode = enabled;
+    }
+
+    [AOT.MonoPInvokeCallback(typeof(HostNativeAPI.SubmitMusicAudioDelegate))]
+    public static unsafe void SubmitMusicAudio(IntPtr samples, int samplesLength, int sampleRate)
+    {
+        hostSource?.SubmitChunk(new ReadOnlySpan<float>((void*)samples, samplesLength).ToArray(), sampleRate);
+    }
 }

@@ -29,6 +29,27 @@ public static class NativeApiDelegateImpl
         int framesCount, IntPtr blendShapesWeights, int blendShapesFrameCount, IntPtr emotions, IntPtr emotionActivationTimes,
         int emotionCount)
     {
+        try
+        {
+            NativeApiCommon.CheckInstance();
+            CharacterData characterData = SceneLoop.INSTANCE.sceneData.characterData;
+            Debug.Log($"Unity: PlayCharacterSpeech audioLength: {audioLength}, sampleRate: {sampleRate}, " +
+                      $"framesCount: {framesCount}, blendShapesFrameCount: {blendShapesFrameCount}, emotionCount: {emotionCount}, " +
+                      $"current state: {characterData.animationData.bodyBufferState}, " +
+                      $"current time: {Time.realtimeSinceStartup:f4}");
+            characterData.totalAnimationDuration = framesCount * 1.0f / CharacterAnimationData.FPS;
+            AICharacterController.StartSpeaking(characterData, new AISpeechData
+            {
+                animationData = CreateAIAnimationData(characterData.animationData, positions, rotations, framesCount),
+                blendShapesData = CreateAIBlendShapesData(blendShapesWeights, blendShapesFrameCount),
+                audioData = CreateAIAudioData(audio, audioLength, sampleRate)
+            });
+        }
+        catch (Exception e)
+        {
+            Debug.LogException(e);
+            throw;
+        }
     }
 
     [AOT.MonoPInvokeCallback(typeof(HostNativeAPI.AppendAnimationDataDelegate))]
@@ -57,11 +78,37 @@ public static class NativeApiDelegateImpl
     [AOT.MonoPInvokeCallback(typeof(HostNativeAPI.AppendAudioDelegate))]
     public static void AppendAudio(IntPtr audio, int audioLength)
     {
+        try
+        {
+            NativeApiCommon.CheckInstance();
+            Debug.Log($"Unity: AppendAudio audioLength: {audioLength}, current time: {Time.realtimeSinceStartup:f4}");
+            SceneLoop.INSTANCE.sceneData.characterData.characterAudioPlayer.AppendSamples(
+                CreateAIAudioData(audio, audioLength, CharacterData.EXPECTED_AUDIO_SAMPLE_RATE).audioSamples);
+        }
+        catch (Exception e)
+        {
+            Debug.LogException(e);
+            throw;
+        }
     }
 
     [AOT.MonoPInvokeCallback(typeof(HostNativeAPI.AppendBlendShapesDataDelegate))]
     public static void AppendBlendShapesData(IntPtr blendShapesWeights, int framesCount)
     {
+        try
+        {
+            NativeApiCommon.CheckInstance();
+            CharacterData characterData = SceneLoop.INSTANCE.sceneData.characterData;
+            Debug.Log($"Unity: AppendBlendShapesData framesCount: {framesCount}, " +
+                      $"current state: {characterData.animationData.faceBufferState}, " +
+                      $"current time: {Time.realtimeSinceStartup:f4}");
+            AICharacterController.AppendBlendShapesData(characterData, CreateAIBlendShapesData(blendShapesWeights, framesCount), AIAudioData.EMPTY);
+        }
+        catch (Exception e)
+        {
+            Debug.LogException(e);
+            throw;
+        }
     }
 
     [AOT.MonoPInvokeCallback(typeof(HostNativeAPI.GetThreeFramesDelegate))]
@@ -221,6 +268,28 @@ public static class NativeApiDelegateImpl
     [AOT.MonoPInvokeCallback(typeof(HostNativeAPI.InterruptAndAppendDelegate))]
     public static void InterruptAndAppend(IntPtr positions, IntPtr rotations, int framesCount, IntPtr blendShapesWeights, int blendShapesFrameCount)
     {
+        try
+        {
+            NativeApiCommon.CheckInstance();
+            CharacterData characterData = SceneLoop.INSTANCE.sceneData.characterData;
+            Debug.Log($"Unity: InterruptAndAppend framesCount: {framesCount}, blendShapesFrameCount: {blendShapesFrameCount}, " +
+                      $"current state: {characterData.animationData.bodyBufferState}, " +
+                      $"current time: {Time.realtimeSinceStartup:f4}");
+            if (characterData.animationData.bodyBufferState == CharacterAnimationData.CharacterAnimationBufferState.COMMAND_ANIMATION_ULTIMATE)
+            {
+                Debug.Log($"Unity: Body animation interrupt cancelled because character is in state {characterData.animationData.bodyBufferState}");
+                return;
+            }
+
+            characterData.totalAnimationDuration = framesCount * 1.0f / CharacterAnimationData.FPS;
+            AICharacterController.InterruptAnimation(characterData, CreateAIAnimationData(characterData.animationData, positions, rotations, framesCount));
+            AICharacterController.InterruptBlendshapes(characterData, CreateAIBlendShapesData(blendShapesWeights, blendShapesFrameCount));
+        }
+        catch (Exception e)
+        {
+            Debug.LogException(e);
+            throw;
+        }
     }
 
     [AOT.MonoPInvokeCallback(typeof(HostNativeAPI.InterruptAndPlayDelegate))]

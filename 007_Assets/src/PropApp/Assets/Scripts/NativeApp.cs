@@ -52,6 +52,7 @@ public class NativeApp : MonoBehaviour, ISceneLoaderListener
         NativeApi.SetStopOffscreenRenderingDelegate(new StopOffscreenRenderingDelegate(StopOffscreenRendering));
         NativeApi.SetFreeRenderTextureDelegate(new FreeRenderTextureDelegate(FreeRenderTexture));
         NativeApi.SetSetLowPowerModeDelegate(new SetLowPowerModeDelegate(NativeApiDelegateImpl.SetLowPowerMode));
+        NativeApi.SetSetReducedRenderProfileDelegate(new SetReducedRenderProfileDelegate(NativeApiDelegateImpl.SetReducedRenderProfile));
         NativeApi.SetStartReviewDelegate(new StartReviewDelegate(NativeApiDelegateImpl.StartReview));
         NativeApi.SetStopReviewDelegate(new StopReviewDelegate(NativeApiDelegateImpl.StopReview));
         NativeApi.SetSetReviewProgressDelegate(new SetReviewProgressDelegate(NativeApiDelegateImpl.SetReviewProgress));
@@ -74,6 +75,8 @@ public class NativeApp : MonoBehaviour, ISceneLoaderListener
         NativeApi.SetCompleteInferenceSpeechDelegate(new CompleteInferenceSpeechDelegate(NativeApiDelegateImpl.CompleteInferenceSpeech));
         NativeApi.SetInterruptInferenceDelegate(new InterruptInferenceDelegate(NativeApiDelegateImpl.InterruptInference));
         NativeApi.SetUpdateAnimationGenerationSettingsDelegate(new UpdateAnimationGenerationSettingsDelegate(NativeApiDelegateImpl.UpdateAnimationGenerationSettings));
+        NativeApi.SetSetDanceModeDelegate(new SetDanceModeDelegate(BridgeAudioCaptureSource.SetDanceMode));
+        NativeApi.SetSubmitMusicAudioDelegate(new SubmitMusicAudioDelegate(BridgeAudioCaptureSource.SubmitMusicAudio));
         
         AnimateAppConfigurator.ANIMATE_APP_TYPE = AnimateAppConfigurator.AnimateAppType.MOBILE;
         

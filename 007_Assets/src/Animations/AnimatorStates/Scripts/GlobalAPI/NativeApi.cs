@@ -40,6 +40,7 @@ public class NativeApi
     public static void SendSceneVisualStateChanged(string json)
     {
         CharacterVisualStateWindowsBridge.Send(json);
+        SendToHost(nameof(SendSceneVisualStateChanged), json);
     }
 
     // API for Native code to give the control
