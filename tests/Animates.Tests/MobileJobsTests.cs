@@ -1,10 +1,14 @@
 using System;
+using System.IO;
 using System.Linq;
+using System.Runtime.CompilerServices;
 using System.Runtime.InteropServices;
 using Unity.Collections;
 using UnityEngine;
+using UnityEngine.Rendering.Universal;
 using UnityEngine.StandIn;
 using Xunit;
+using Object = UnityEngine.Object;
 using State = CharacterAnimationData.CharacterAnimationBufferState;
 
 // J36-J49 through the host's own calls: the player's mobile start scene (Mobile.Boot), a character loaded with
@@ -30,28 +34,22 @@ public class MobileJobsTests
         Player.Run(1);
     }
 
-    static bool Heard(string line)
-    {
-        lock (Mobile.Received) return Mobile.Received.Contains(line);
-    }
-
-    [Fact] // J36: the start frames the host generates from (the generated frames' starters are empty bodies: skipped)
-    public void TheHostReadsTheStartFramesOfItsGeneration()
+    [Fact] // J36 (+J35): the host generates from Unity's start frames, plays its speech with them and appends the rest
+    public void TheHostPlaysItsOwnGeneratedFramesAndAppendsTheRest()
     {
         try
         {
             CharacterData character = Boot();
-            var start = new float[5 * AnimationGeneratorDataConverter.GetAIKeyframeLength()];
-            Marshal.Copy((IntPtr)Mobile.Call("GetThreeFrames", 0f), start, 0, start.Length);
-            Assert.Contains(start, v => v != 0f);
-            Assert.All(start, v => Assert.True(float.IsFinite(v)));
-            var faces = new float[4 * CharacterAnimationData.BLEND_SHAPES_COUNT];
-            Marshal.Copy((IntPtr)Mobile.Call("GetTwoBlendShapesFrames", 0f), faces, 0, faces.Length);
-            Assert.All(faces, v => Assert.True(float.IsFinite(v)));
-            float[] offsets = character.animationData.bindingPoseOffsets;
-            var exported = new float[offsets.Length];
-            Marshal.Copy((IntPtr)Mobile.Call("GetBindingPoseOffsets"), exported, 0, exported.Length);
-            Assert.Equal(offsets, exported);
+            var log = new System.Collections.Generic.List<string>();
+            Application.LogCallback record = (condition, _, _) => { lock (log) log.Add(condition); };
+            Application.logMessageReceivedThreaded += record;
+            Mobile.Generate(Data("speech.wav"));
+            Application.logMessageReceivedThreaded -= record;
+            Assert.Equal(State.AI_ANIMATION, character.animationData.bodyBufferState);
+            Assert.Contains(log, l => l.StartsWith("Unity: AppendAnimationData framesCount: 9,") && l.Contains("current state: AI_ANIMATION"));
+            Assert.DoesNotContain(log, l => l.Contains("append cancelled"));
+            Assert.True(Mobile.Wait("SendAnimationIsComplete", 5));
+            lock (Mobile.Received) Assert.Contains(Mobile.Received, l => l.EndsWith(" 14400 samples since the first")); // its audio comes back
         }
         finally
         {
@@ -117,27 +115,26 @@ public class MobileJobsTests
         }
     }
 
-    [Fact] // J42: low power frame rate, logging off, the frame-time HUD
-    public void TheHostSwitchesPowerLoggingAndTheFrameTimeCounter()
+    [Fact] // J42: low power frame rate, the reduced render profile, logging off
+    public void TheHostSwitchesPowerTheRenderProfileAndLogging()
     {
         try
         {
             Boot();
-            var counter = new GameObject("FrameTimeCounter");
-            counter.AddComponent<FrameTimeCounter>();
-            counter.SetActive(false);
             int normal = Application.targetFrameRate;
 
             Mobile.Call("SetLowPowerMode", 1, 15);
             Assert.Equal(15, Application.targetFrameRate);
             Mobile.Call("SetLowPowerMode", 0, 15);
             Assert.Equal(normal, Application.targetFrameRate);
+            Mobile.Call("SetReducedRenderProfile", 1, 0.5f, 20);
+            Assert.Equal((20, 0.5f), (Application.targetFrameRate, UniversalRenderPipeline.asset.renderScale));
+            Mobile.Call("SetReducedRenderProfile", 0, 0.5f, 20);
+            Assert.Equal((normal, 1f), (Application.targetFrameRate, UniversalRenderPipeline.asset.renderScale));
             Mobile.Call("SwitchLogLevel", 0);
             Assert.False(Debug.unityLogger.logEnabled);
             Mobile.Call("SwitchLogLevel", 1);
             Assert.True(Debug.unityLogger.logEnabled);
-            Mobile.Call("SetFrameTimeCounterVisible", true);
-            Assert.True(counter.activeSelf);
         }
         finally
         {
@@ -154,6 +151,7 @@ public class MobileJobsTests
             Player.Reset();
             Mobile.Boot();
             Assert.True(Mobile.Wait("SendStartSceneLoaded", 10));
+            Assert.Null(Mobile.Call("StartReview")); // no character yet: the callback throws, the host hears of it and goes on
             Assert.Equal(-1f, (float)Mobile.Call("GetSceneDownloadProgress", Mobile.SceneId));
             Mobile.Call("LoadCharacter", Mobile.SceneId, LaunchConfig);
             float loading = (float)Mobile.Call("GetSceneDownloadProgress", Mobile.SceneId);
@@ -184,30 +182,93 @@ public class MobileJobsTests
         }
     }
 
-    [Fact] // J47: buff state and personality (the sticker queue never drains: HALF, skipped)
-    public void TheHostSetsTheBuffStateAndThePersonality()
+    [Fact] // J45: the cloth changed under its effect, the outfit background, the camera distance
+    public void TheHostChangesClothOutfitBackgroundAndCameraDistance()
     {
         try
         {
-            CharacterData character = Boot();
-            BuffController buff = character.gameObject.AddComponent<BuffController>(); // as the Grok character carries them
-            buff.animator = character.GetComponentInChildren<Animator>();
-            PersonalityEnvironmentSwitcher switcher = character.gameObject.AddComponent<PersonalityEnvironmentSwitcher>();
-            var calm = new GameObject("Calm");
-            var wild = new GameObject("Wild");
-            switcher.environments.Add(calm);
-            switcher.environments.Add(wild);
+            Boot();
+            SceneData scene = SceneLoop.INSTANCE.sceneData;
+            Mobile.Call("ChangeCloth", Mobile.OutfitId, true);
+            Assert.True(Mobile.Wait("SendOutfitChanged", 5));
+            Assert.Equal(Mobile.OutfitId, scene.characterData.characterOutfitData.dressedOutfit.outfit.GetId());
+            Mobile.Call("ChangeOutfitBackground", Mobile.OutfitBackgroundId);
+            Assert.True(Mobile.Wait("SendOutfitBackgroundChanged", 5));
+            Assert.IsType<StaticCharacterBackground>(scene.sceneBackgroundsData.activeBackground.component);
+            Assert.True(scene.sceneBackgroundsData.dressedOutfitBackground.backgroundID.HasValue);
 
-            Mobile.Call("BuffState", 2);
-            Mobile.Call("UpdatePersonality", 1);
-            Player.Run(1);
-            Assert.Equal(2, buff.animator.GetInteger("State"));
-            Assert.False(calm.activeSelf);
-            Assert.True(wild.activeSelf);
+            CameraDistanceController distance = scene.GetComponent<CameraDistanceController>();
+            Vector3 near = distance.mixingCamera.State.GetFinalPosition();
+            Mobile.Call("SetCameraDistance", 0f);
+            Player.Run(30);
+            Assert.True(distance.mixingCamera.State.GetFinalPosition().z > near.z + 0.5f, "the camera moves back");
         }
         finally
         {
             Quit();
         }
     }
+
+    [Fact] // J46: the background names, a dynamic background from the host's URLs
+    public void TheHostReadsTheBackgroundNamesAndLoadsADynamicBackground()
+    {
+        try
+        {
+            Boot();
+            Assert.Equal(new[] { "Room", "Night" }, Mobile.BackgroundNames());
+            string image = "serve:" + Data("background.png");
+            Mobile.Call("LoadDynamicBackground", image, image, 1f, 0.2f);
+            SceneBackgroundsData backgrounds = SceneLoop.INSTANCE.sceneData.sceneBackgroundsData;
+            var clock = System.Diagnostics.Stopwatch.StartNew();
+            Player.Run(() => backgrounds.activeBackground.component is DynamicCharacterBackground || clock.Elapsed.TotalSeconds > 5);
+            Assert.IsType<DynamicCharacterBackground>(backgrounds.activeBackground.component);
+            Assert.True(backgrounds.activeBackground.component.IsLoaded());
+        }
+        finally
+        {
+            Quit();
+        }
+    }
+
+    [Fact] // J47: buff state, personality and a sticker
+    public void TheHostSetsTheBuffStateThePersonalityAndASticker()
+    {
+        try
+        {
+            CharacterData character = Boot();
+            Mobile.Call("BuffState", 2);
+            Mobile.Call("UpdatePersonality", 1);
+            Mobile.Call("UpdateStickerText", "Hi!");
+            for (int i = 0; i < 30; i++)
+                Player.Frame(0.1f);
+            Assert.Equal(2, character.animationData.animator.GetInteger("State"));
+            Assert.Equal(new[] { false, true }, character.GetComponent<PersonalityEnvironmentSwitcher>().environments.Select(e => e.activeSelf));
+            Sticker sticker = character.GetComponent<CharacterStickerGame>().sticker;
+            Assert.True(sticker.gameObject.activeSelf);
+            Assert.Equal("Hi!", sticker.text.text);
+        }
+        finally
+        {
+            Quit();
+        }
+    }
+
+    [Fact] // J67 on mobile: music the host plays in dance mode reaches the activity pipeline, which turns the dance on
+    public void TheHostsMusicInDanceModeTurnsTheDanceOn()
+    {
+        try
+        {
+            Boot();
+            Mobile.Call("SetDanceMode", true);
+            Mobile.Do("music " + Data("music.wav"));
+            Assert.True(Object.FindAnyObjectByType<SpotifyDanceController>().danceEnabled);
+        }
+        finally
+        {
+            Mobile.Call("SetDanceMode", false);
+            Quit();
+        }
+    }
+
+    static string Data(string file, [CallerFilePath] string source = "") => Path.Combine(Path.GetDirectoryName(source)!, "Data", file);
 }

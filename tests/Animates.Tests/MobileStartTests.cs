@@ -16,12 +16,13 @@ public class MobileStartTests
         {
             Mobile.Boot();
             Assert.True(Mobile.Wait("SendStartSceneLoaded", 10));
-            Assert.Equal(42 + 5 + 4 + 3 + 3, NativeApi.HostDelegates.Count); // NativeApp's, then Wardrobe, Backgrounds, Grok, Analytics
+            Assert.Equal(45 + 5 + 4 + 3 + 3, NativeApi.HostDelegates.Count); // NativeApp's, then Wardrobe, Backgrounds, Grok, Analytics
 
             Mobile.Call("LoadCharacter", Mobile.SceneId,
                 "{\"animationConfig\":{\"bodyDenoiseSteps\":4,\"faceDenoiseSteps\":3,\"animationStyle\":1,\"faceAnimationStyle\":0}," +
                 "\"characterSceneConfig\":{\"cameraIndex\":1,\"backgroundAlpha\":1}}");
             Assert.True(Mobile.Wait("SendCharacterLoaded", 10));
+            Assert.True(Mobile.Wait("SendSceneVisualStateChanged", 5)); // J49
 
             float[] speech = Enumerable.Range(0, 14400).Select(i => 0.3f * MathF.Sin(i * 0.06f)).ToArray();
             Mobile.Speak("hello", speech, 24000);
@@ -36,9 +37,11 @@ public class MobileStartTests
             lock (Mobile.Received) received = Mobile.Received.ToArray();
             Assert.Contains("[Host] <- SendStartSceneLoaded()", received);
             Assert.Contains("[Host] <- SendCharacterLoaded(\"yuki\")", received);
+            Assert.Contains(received, l => l.StartsWith("[Host] <- SendInferenceAudioBatch(") && l.EndsWith(" 14400 samples since the first")); // J35
             Assert.Contains("[Host] <- SendCharacterSpeechIsCompleted(\"hello\")", received);
             Assert.Contains("[Host] <- SendOutfitChanged(\"dress\", 0)", received);
             SceneData scene = SceneLoop.INSTANCE.sceneData;
+            Assert.Equal(1, scene.animateAppConfigurator.mobileRoot.GetComponent<ActiveCameraController>().currentCameraIndex); // J34
             Assert.Equal(Mobile.OutfitId, scene.characterData.characterOutfitData.dressedOutfit.outfit.GetId());
             Assert.True(scene.effectsData.effectsEntries[0].effect.activeSelf, "the effect plays");
             Assert.Equal(4, NativeAppSettings().bodyDenoiseSteps); // the launch config's animationConfig
