@@ -483,7 +483,7 @@ public static class Mobile
         null => "null",
         string s => "\"" + s + "\"",
         HostNativeAPI.SharedVector3 v => $"({v.x:0.###}, {v.y:0.###}, {v.z:0.###})",
-        Vector3 p => $"({p.x:0.##}, {p.y:0.##}, {p.z:0.##})",
+        Vector3 p => $"({p.x:0.##;-0.##;0}, {p.y:0.##;-0.##;0}, {p.z:0.##;-0.##;0})",
         IFormattable f => f.ToString(null, CultureInfo.InvariantCulture),
         _ => value.ToString(),
     };
