@@ -1,5 +1,13 @@
 using System;
+using System.Collections.Generic;
+using System.Globalization;
+using System.IO;
+using System.Linq;
+using System.Runtime.InteropServices;
+using System.Text;
 using System.Threading.Tasks;
+using Newtonsoft.Json;
+using Newtonsoft.Json.Linq;
 using StandInServers;
 using TalkingHead.Plugin;
 using UnityEngine;
@@ -10,8 +18,9 @@ using UnityEngine.UI;
 
 // The desktop app's start (JOBS.md J2): the start scene's GameObjects with WindowsAppLoop under the SceneLoader, the
 // character scene by address, frames until the app quits (or --frames N). With --servers the three server stand-ins run
-// in-process on free loopback ports; --guest signs in as a guest (web UI "login guest"); --ptt-wav F says F in one
-// push-to-talk turn (web UI "PTT start/stop", the stand-in microphone recording F's samples).
+// in-process on free loopback ports. The host plays the web UI's pages (the WebViewHost stand-in hands it what Unity
+// posts to them, printed as `[page <name>] <- <json>`) and the user, with the commands of a script (--script FILE) or
+// given as arguments, one a line (see Do); then the app quits. Links the app opens are printed as `[Browser] <- <url>`.
 public static class Desktop
 {
     public const string StartSceneId = "yuki";
@@ -22,25 +31,42 @@ public static class Desktop
     public static int Run(string[] args)
     {
         int frames = Program.IntOption(args, "--frames", int.MaxValue);
+        int script = Array.IndexOf(args, "--script") + 1;
+        if (script > 0 && !File.Exists(args[script]))
+        {
+            Console.Error.WriteLine($"[Host] script not found: {args[script]}");
+            return 1;
+        }
+        string[] commands = script > 0
+            ? File.ReadAllLines(args[script]).Where(l => l.Trim().Length > 0 && !l.TrimStart().StartsWith("#")).ToArray()
+            : args.Where((a, i) => !a.StartsWith("--") && (i == 0 || args[i - 1] != "--frames")).ToArray();
         RunningServer[] servers = Array.IndexOf(args, "--servers") >= 0 ? StartServers() : Array.Empty<RunningServer>();
-        int wav = Array.IndexOf(args, "--ptt-wav") + 1;
-        var turn = new Turn(Array.IndexOf(args, "--guest") >= 0 || wav > 0, wav > 0 && wav < args.Length ? args[wav] : null);
+        Console.SetOut(new Tee(Console.Out));
+        Console.SetError(new Tee(Console.Error));
         Console.CancelKeyPress += (_, e) =>
         {
             e.Cancel = true;
             Application.Quit();
         };
-        WindowsAppLoop appLoop = Boot();
-        for (int frame = 1; frame <= frames && Player.Run(1) == 1; frame++)
+        Boot();
+        int exitCode = 0;
+        try
         {
-            turn.Step(appLoop);
-            if (frame % 30 == 0)
+            foreach (string command in commands)
             {
-                Console.WriteLine(Status());
+                Do(command);
             }
+            if (commands.Length == 0) Until(() => Time.frameCount >= frames, float.MaxValue);
         }
+        catch (IOException e)
+        {
+            Console.Error.WriteLine("[Host] " + e.Message);
+            exitCode = 1;
+        }
+        Application.Quit();
+        Player.Run(1);
         StopServers(servers);
-        return Player.ExitCode;
+        return exitCode != 0 ? exitCode : Player.ExitCode;
     }
 
     // The backend, Pipecat and generation stand-ins on 127.0.0.1 (free ports); the app's server settings point at them.
@@ -60,41 +86,144 @@ public static class Desktop
     public static void StopServers(RunningServer[] servers) =>
         Task.Run(async () => { foreach (RunningServer server in servers) await server.DisposeAsync(); }).Wait();
 
-    // The user's part, step by step each frame: sign in as a guest once the character is up (onboarding done before),
-    // then, connected, hold push-to-talk while the WAV is said into the microphone, and release.
-    public sealed class Turn
+    // Every line the host has seen: Unity's log, what the pages were sent, and (in Run) all the console's lines, the
+    // server stand-ins' among them.
+    public static readonly List<string> Seen = new List<string>();
+
+    // Where the lines that follow the last command start (what `wait` looks at).
+    static int since;
+    static int invokeId;
+    static int urlsShown;
+
+    // The WebViewHost stand-in's host side: it hears what Unity posts to a page and posts as a page would.
+    [UnmanagedFunctionPointer(CallingConvention.Cdecl, CharSet = CharSet.Unicode)]
+    delegate void PageListener(string page, string json);
+    static readonly PageListener pageListener = (page, json) => See($"[page {page}] <- {json}", true);
+    [DllImport("WebViewHost")] static extern void WVH_SetPageListener(PageListener listener);
+    [DllImport("WebViewHost", CharSet = CharSet.Unicode)] static extern int WVH_PostAsPage(string page, string json);
+
+    // One host command:
+    //   <page> send-to-unity <type> [json]   the page sends Unity a message: its type (0x8f or 143), then its payload
+    //   <page> invoke <method> [json]        the page invokes a method; frames until the reply (printed as the page gets it)
+    //   say <file.wav>                       the stand-in microphone hears the WAV; frames until it has
+    //   wait <text> [seconds]                frames until a line seen since the last command contains the text (30 s)
+    //   frames <n>                           n frames
+    public static void Do(string command)
     {
-        readonly bool guest;
-        readonly string wav;
-        int step;
-
-        public Turn(bool guest, string wav) => (this.guest, this.wav) = (guest, wav);
-
-        public void Step(WindowsAppLoop appLoop)
+        string[] words = command.Split((char[])null, 4, StringSplitOptions.RemoveEmptyEntries);
+        if (words.Length == 0) return;
+        Console.WriteLine("[Host] " + command);
+        if (words[0] != "wait") lock (Seen) since = Seen.Count;
+        switch (words[0])
         {
-            ElectronProcessManager ui = appLoop.windowsUIController.ElectronUI;
-            if (step == 0 && guest && SceneLoop.INSTANCE != null && SceneLoop.INSTANCE.sceneData.inited)
-            {
-                step++;
-                LoginService.MarkOnboardingComplete();
-                ui.onLoginGuest();
-            }
-            else if (step == 1 && wav != null && appLoop.pipecatController.IsSessionReady)
-            {
-                step++;
-                ui.onPTTStart();
-            }
-            else if (step == 2 && appLoop.appData.micData.micState == MicData.MicState.USER_SPEAKING)
-            {
-                step++;
-                (float[] samples, int rate) = WavFileReader.Read(wav);
+            case "frames":
+                int end = Time.frameCount + int.Parse(words[1]);
+                Until(() => Time.frameCount >= end, float.MaxValue);
+                break;
+            case "wait":
+                Wait(command.Substring(4).Trim());
+                break;
+            case "say":
+                (float[] samples, int rate) = WavFileReader.Read(command.Substring(3).Trim());
                 MicrophoneInput.Say(samples, rate);
-            }
-            else if (step == 3 && !MicrophoneInput.Speaking)
-            {
-                step++;
-                ui.onPTTStop();
-            }
+                Until(() => !MicrophoneInput.Speaking, samples.Length / (float)rate + 5);
+                break;
+            default:
+                if (words.Length < 3 || (words[1] != "send-to-unity" && words[1] != "invoke"))
+                {
+                    Console.WriteLine($"[Host] unknown command: {command}");
+                    break;
+                }
+                Post(words[0], words[1], words[2], words.Length > 3 ? JToken.Parse(words[3]) : null);
+                break;
+        }
+    }
+
+    // Posts {channel, args} as `page` would; an invoke is given the next id and waited for its reply.
+    public static void Post(string page, string channel, string first, JToken payload = null)
+    {
+        var args = new JArray();
+        if (channel == "invoke") args.Add(++invokeId);
+        args.Add(first.StartsWith("0x") ? Convert.ToInt32(first, 16) : int.TryParse(first, out int type) ? type : first);
+        if (payload != null) args.Add(payload);
+        string json = new JObject { ["channel"] = channel, ["args"] = args }.ToString(Formatting.None);
+        if (WVH_PostAsPage(page, json) == 0)
+        {
+            Console.WriteLine($"[Host] no webview shows the page {page}");
+            return;
+        }
+        if (channel == "invoke") Wait($"\"channel\":\"invoke-result\",\"args\":[{invokeId},", 10);
+        else Until(() => true, 0); // the next frame handles it
+    }
+
+    // `text [seconds]`: frames until a line since the last command contains the text, or the time is up.
+    static void Wait(string text, float seconds = 30f)
+    {
+        int space = text.LastIndexOf(' ');
+        if (space > 0 && float.TryParse(text.Substring(space + 1), NumberStyles.Float, CultureInfo.InvariantCulture, out float s))
+        {
+            (text, seconds) = (text.Substring(0, space), s);
+        }
+        Func<bool> seen = () => { lock (Seen) return Seen.Skip(since).Any(l => l.Contains(text) && !l.StartsWith("[Host]")); };
+        if (!Until(seen, seconds)) Console.WriteLine($"[Host] no \"{text}\" within {seconds} s");
+    }
+
+    // Runs frames (at least one) until `done` or the time is up; prints the status each 30 frames and the links opened.
+    static bool Until(Func<bool> done, float seconds)
+    {
+        var clock = System.Diagnostics.Stopwatch.StartNew();
+        bool first = true;
+        Player.Run(() =>
+        {
+            for (; urlsShown < Player.OpenedURLs.Count; urlsShown++) Console.WriteLine("[Browser] <- " + Player.OpenedURLs[urlsShown]);
+            if (!first && Time.frameCount % 30 == 0) Console.WriteLine(Status());
+            bool stop = !first && (done() || clock.Elapsed.TotalSeconds > seconds);
+            first = false;
+            return stop;
+        });
+        return done();
+    }
+
+    // The host's part before the start: the web UI's page folder where the app looks for it (WebUI beside the data
+    // folder), and listening to Unity's log and to what the pages are sent.
+    static void Host()
+    {
+        string webUI = Path.Combine(Path.GetDirectoryName(Application.dataPath), "WebUI");
+        Directory.CreateDirectory(webUI);
+        foreach (string file in Directory.GetFiles(Path.Combine(AppContext.BaseDirectory, "WebUI")))
+        {
+            File.Copy(file, Path.Combine(webUI, Path.GetFileName(file)), true);
+        }
+        lock (Seen) Seen.Clear();
+        (since, urlsShown) = (0, Player.OpenedURLs.Count);
+        Application.logMessageReceivedThreaded -= Log;
+        Application.logMessageReceivedThreaded += Log;
+        WVH_SetPageListener(pageListener);
+    }
+
+    static void Log(string condition, string stackTrace, LogType type) => See(condition, false);
+
+    static void See(string line, bool print)
+    {
+        if (print) Console.WriteLine(line);
+        lock (Seen) Seen.Add(line);
+    }
+
+    // A console stream that also keeps each line written.
+    sealed class Tee : TextWriter
+    {
+        readonly TextWriter console;
+
+        public Tee(TextWriter console) => this.console = console;
+
+        public override Encoding Encoding => console.Encoding;
+
+        public override void Write(char value) => console.Write(value);
+
+        public override void WriteLine(string value)
+        {
+            console.WriteLine(value);
+            lock (Seen) Seen.Add(value);
         }
     }
 
@@ -115,6 +244,7 @@ public static class Desktop
     // Registers the character scenes and plays the start scene; returns its WindowsAppLoop.
     public static WindowsAppLoop Boot()
     {
+        Host();
         WindowsAppLoop appLoop = null;
         GraphicsSettings.defaultRenderPipeline = ScriptableObject.CreateInstance<UniversalRenderPipelineAsset>(); // project settings: URP
         Character.Register(StartSceneId);

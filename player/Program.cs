@@ -16,7 +16,7 @@ public static class Program
             case "render":
                 return Render.Run(rest);
             default:
-                Console.Error.WriteLine("usage: dotnet run --project player -- desktop [--frames N] [--servers] [--guest] [--ptt-wav file.wav] | mobile [--script FILE | COMMAND…] | render OPTIONS");
+                Console.Error.WriteLine("usage: dotnet run --project player -- desktop [--frames N] [--servers] [--script FILE | COMMAND…] | mobile [--script FILE | COMMAND…] | render OPTIONS");
                 return 1;
         }
     }

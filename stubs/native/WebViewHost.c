@@ -1,8 +1,10 @@
-/* Plain stand-in for WebViewHost (the native WebView2 host): a host with no user. It keeps the callbacks it is
-   given; the environment is ready at once; each webview is a window of the user32 stand-in (linked), moved,
-   shown, hidden, focused and made click-through as asked. A created webview reports ready and its navigation
-   completed; messages posted to it are accepted, and no page ever answers or posts one. Focus moving between
-   webviews reports focused/blur. Events are called on the caller's thread. */
+/* Plain stand-in for WebViewHost (the native WebView2 host). It keeps the callbacks it is given; the environment is
+   ready at once; each webview is a window of the user32 stand-in (linked), moved, shown, hidden, focused and made
+   click-through as asked, and keeps its page (the name in its URL, .../src/renderer/<page>/index.html). A created
+   webview reports ready and its navigation completed. The pages are played by the host: what Unity posts to a page
+   goes to the host's page listener (WVH_SetPageListener), and the host posts as a page would
+   (window.chrome.webview.postMessage) through WVH_PostAsPage. Focus moving between webviews reports focused/blur.
+   Events and messages are called on the caller's thread. */
 
 #include "win32/win32.h"
 
@@ -28,6 +30,7 @@ LONG_PTR SetWindowLongPtrW(HWND hwnd, int index, LONG_PTR value);
 
 typedef void (*WebMessageCallback)(int id, LPCWSTR json);
 typedef void (*EventCallback)(int id, int code, LPCWSTR detailJson);
+typedef void (*PageListener)(LPCWSTR page, LPCWSTR json);
 
 typedef struct {
     HWND ownerHwnd;
@@ -52,8 +55,9 @@ enum { V_READY = 1, V_NAVCOMPLETED = 2, V_BLUR = 3, V_FOCUSED = 4 };
 static pthread_mutex_t lock = PTHREAD_MUTEX_INITIALIZER;
 static WebMessageCallback onMessage;
 static EventCallback onEvent;
+static PageListener pageListener;
 static int initialized, classRegistered, nextId = 1, focused;
-static struct { int id; HWND hwnd; long messagesPosted; } views[MAX_WEBVIEWS];
+static struct { int id; HWND hwnd; WCHAR page[64]; } views[MAX_WEBVIEWS];
 
 static void wcopy(LPWSTR out, int cap, const char *text)
 {
@@ -82,6 +86,22 @@ static HWND hwnd_of(int id)
     HWND h = i >= 0 ? views[i].hwnd : NULL;
     pthread_mutex_unlock(&lock);
     return h;
+}
+
+/* The page's name: the folder of .../src/renderer/<page>/index.html, or the whole URL. */
+static void page_of(LPCWSTR url, LPWSTR out, int cap)
+{
+    static const char marker[] = "/src/renderer/";
+    char text[512], *start;
+    wide_to_utf8(url, text, sizeof text);
+    if ((start = strstr(text, marker))) {
+        start += sizeof marker - 1;
+        char *end = strchr(start, '/');
+        if (end) *end = 0;
+    } else {
+        start = text;
+    }
+    utf8_to_wide(start, out, (size_t)cap);
 }
 
 EXPORT int WVH_GetRuntimeVersion(LPWSTR buffer, int capacity)
@@ -149,7 +169,7 @@ EXPORT int WVH_CreateWebView(const CreateOptions *o)
     int id = nextId++;
     views[i].id = id;
     views[i].hwnd = hwnd;
-    views[i].messagesPosted = 0;
+    page_of(o->url, views[i].page, 64);
     pthread_mutex_unlock(&lock);
     raise_event(id, V_READY, "{}");
     if (o->show) ShowWindow(hwnd, o->noActivate ? 4 /* SW_SHOWNOACTIVATE */ : 5 /* SW_SHOW */);
@@ -219,13 +239,33 @@ EXPORT void WVH_SetBounds(int id, int x, int y, int width, int height)
     if (hwnd) SetWindowPos(hwnd, NULL, x, y, width, height, 0x4 | 0x10); /* SWP_NOZORDER | SWP_NOACTIVATE */
 }
 
-/* Accepted; the page has no one to read it and never answers. */
+/* The page reads it: handed to the host's page listener with the page's name. */
 EXPORT void WVH_PostMessage(int id, LPCWSTR json)
 {
+    WCHAR page[64] = { 0 };
     pthread_mutex_lock(&lock);
     int i = slot_of(id);
-    if (i >= 0 && json) views[i].messagesPosted++;
+    if (i >= 0) memcpy(page, views[i].page, sizeof page);
     pthread_mutex_unlock(&lock);
+    PageListener cb = pageListener;
+    if (i >= 0 && json && cb) cb(page, json);
+}
+
+/* The host: hears what Unity posts to the pages. */
+EXPORT void WVH_SetPageListener(PageListener listener) { pageListener = listener; }
+
+/* The host posts `json` as the page would (window.chrome.webview.postMessage), from that page's newest webview;
+   the webview's id, or 0 when no webview shows that page. */
+EXPORT int WVH_PostAsPage(LPCWSTR page, LPCWSTR json)
+{
+    int id = 0;
+    pthread_mutex_lock(&lock);
+    for (int i = 0; i < MAX_WEBVIEWS; i++)
+        if (views[i].id > id && wieq(views[i].page, page)) id = views[i].id;
+    pthread_mutex_unlock(&lock);
+    WebMessageCallback cb = onMessage;
+    if (id && cb) cb(id, json);
+    return cb ? id : 0;
 }
 
 EXPORT void WVH_SetClickThrough(int id, int enabled)

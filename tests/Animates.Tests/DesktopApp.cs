@@ -1,5 +1,4 @@
 using System;
-using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using StandInServers;
@@ -8,10 +7,10 @@ using UnityEngine.StandIn;
 using Xunit;
 
 // The desktop start (the player's own scene building) against the server stand-ins on free loopback ports: records
-// Unity's log and the stand-ins' own lines ("[pipecat] << …"), runs a test, then quits the app and stops the servers.
+// the stand-ins' own lines ("[pipecat] << …"), runs a test, then quits the app and stops the servers. The host's part
+// (Desktop.Do) plays the pages and keeps what it sees (Desktop.Seen: Unity's log, what the pages are sent).
 public abstract class DesktopApp
 {
-    readonly List<string> log = new List<string>();
     readonly StringWriter servers = new StringWriter();
 
     // Boots with `boot` (default: Desktop.Boot) to the idle character and runs `test`.
@@ -19,11 +18,6 @@ public abstract class DesktopApp
     {
         if (reset) Player.Reset();
         RunningServer[] running = Desktop.StartServers(backend);
-        Application.LogCallback record = (condition, stackTrace, type) =>
-        {
-            lock (log) log.Add(condition);
-        };
-        Application.logMessageReceivedThreaded += record;
         TextWriter console = Console.Out;
         Console.SetOut(TextWriter.Synchronized(servers));
         try
@@ -35,7 +29,6 @@ public abstract class DesktopApp
         finally
         {
             Console.SetOut(console);
-            Application.logMessageReceivedThreaded -= record;
             Application.Quit();
             Player.Run(1);
             Desktop.StopServers(running);
@@ -57,7 +50,7 @@ public abstract class DesktopApp
 
     protected string[] Lines()
     {
-        lock (log) return log.ToArray();
+        lock (Desktop.Seen) return Desktop.Seen.ToArray();
     }
 
     protected string Servers() => servers.ToString();
