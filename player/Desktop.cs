@@ -86,8 +86,8 @@ public static class Desktop
     public static void StopServers(RunningServer[] servers) =>
         Task.Run(async () => { foreach (RunningServer server in servers) await server.DisposeAsync(); }).Wait();
 
-    // Every line the host has seen: Unity's log, what the pages were sent, and (in Run) all the console's lines, the
-    // server stand-ins' among them.
+    // Every line the host has seen: Unity's log and the console's lines through a Tee (Run's, the tests'), which hold
+    // what the pages are sent and the server stand-ins' lines.
     public static readonly List<string> Seen = new List<string>();
 
     // Where the lines that follow the last command start (what `wait` looks at).
@@ -98,7 +98,7 @@ public static class Desktop
     // The WebViewHost stand-in's host side: it hears what Unity posts to a page and posts as a page would.
     [UnmanagedFunctionPointer(CallingConvention.Cdecl, CharSet = CharSet.Unicode)]
     delegate void PageListener(string page, string json);
-    static readonly PageListener pageListener = (page, json) => See($"[page {page}] <- {json}", true);
+    static readonly PageListener pageListener = (page, json) => Console.WriteLine($"[page {page}] <- {json}");
     [DllImport("WebViewHost")] static extern void WVH_SetPageListener(PageListener listener);
     [DllImport("WebViewHost", CharSet = CharSet.Unicode)] static extern int WVH_PostAsPage(string page, string json);
 
@@ -201,16 +201,13 @@ public static class Desktop
         WVH_SetPageListener(pageListener);
     }
 
-    static void Log(string condition, string stackTrace, LogType type) => See(condition, false);
-
-    static void See(string line, bool print)
+    static void Log(string condition, string stackTrace, LogType type)
     {
-        if (print) Console.WriteLine(line);
-        lock (Seen) Seen.Add(line);
+        lock (Seen) Seen.Add(condition);
     }
 
-    // A console stream that also keeps each line written.
-    sealed class Tee : TextWriter
+    // A console stream that also keeps each line written (in Seen).
+    public sealed class Tee : TextWriter
     {
         readonly TextWriter console;
 

@@ -7,8 +7,9 @@ using UnityEngine.StandIn;
 using Xunit;
 
 // The desktop start (the player's own scene building) against the server stand-ins on free loopback ports: records
-// the stand-ins' own lines ("[pipecat] << …"), runs a test, then quits the app and stops the servers. The host's part
-// (Desktop.Do) plays the pages and keeps what it sees (Desktop.Seen: Unity's log, what the pages are sent).
+// the console (the stand-ins' own lines, "[pipecat] << …"), runs a test, then quits the app and stops the servers. The
+// host's part (Desktop.Do) plays the pages and keeps what it sees (Desktop.Seen: Unity's log, the console, what the
+// pages are sent).
 public abstract class DesktopApp
 {
     readonly StringWriter servers = new StringWriter();
@@ -19,7 +20,7 @@ public abstract class DesktopApp
         if (reset) Player.Reset();
         RunningServer[] running = Desktop.StartServers(backend);
         TextWriter console = Console.Out;
-        Console.SetOut(TextWriter.Synchronized(servers));
+        Console.SetOut(new Desktop.Tee(servers));
         try
         {
             WindowsAppLoop appLoop = (boot ?? Desktop.Boot)();
@@ -54,4 +55,15 @@ public abstract class DesktopApp
     }
 
     protected string Servers() => servers.ToString();
+
+    // The login page's "continue as guest" for a returning user (onboarding done before): HandleLoginSuccess.
+    protected static void SignInAsGuest(WindowsAppLoop appLoop)
+    {
+        LoginService.MarkOnboardingComplete();
+        Desktop.Do("onboarding-login send-to-unity 0x8f");
+        Assert.True(RunUntil(() => !string.IsNullOrEmpty(appLoop.appData.authToken)));
+    }
+
+    // The context menu's Settings item: the settings page opens.
+    protected static void OpenSettings() => Desktop.Do("context-menu send-to-unity 0x86");
 }

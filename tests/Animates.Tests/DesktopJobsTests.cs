@@ -6,8 +6,8 @@ using UnityEngine.Playables;
 using UnityEngine.StandIn;
 using Xunit;
 
-// J6-J9, J15-J17, J21: the desktop app (the player's own start scene) against the server stand-ins, driven by the web UI
-// messages the ElectronUI façade maps to WindowsUIController's handlers.
+// J6-J9, J15-J17, J21, J27, J31: the desktop app (the player's own start scene) against the server stand-ins, driven by
+// the pages' messages (Desktop.Do), asserting on what Unity and the pages show.
 public class DesktopJobsTests : DesktopApp
 {
     const string Effect = "sparkles";
@@ -18,7 +18,8 @@ public class DesktopJobsTests : DesktopApp
         WithApp(appLoop =>
         {
             SignIn(appLoop);
-            appLoop.windowsUIController.ElectronUI.onContinuousVoiceChanged(true);
+            OpenSettings();
+            Desktop.Do("settings send-to-unity 0xbb {\"enabled\":true}"); // Continuous Voice Detection
             Assert.Equal(1, PlayerPrefs.GetInt("Settings_ContinuousVoice", 0));
             // A reconnect without ptt framing: the server finds the turns itself (echo cancellation is passthrough off Windows).
             Assert.True(RunUntil(() => Servers().Contains("mode=vad") && appLoop.pipecatController.IsSessionReady, 5));
@@ -37,10 +38,10 @@ public class DesktopJobsTests : DesktopApp
     {
         WithApp(appLoop =>
         {
-            ElectronProcessManager ui = SignIn(appLoop);
-            ui.onUserTyping(true);
-            ui.onSubmitText("  hello there ", Array.Empty<SubmitAttachment>());
-            ui.onUserTyping(false);
+            SignIn(appLoop);
+            Desktop.Do("input send-to-unity 0xb2 {\"typing\":true}");
+            Desktop.Do("input send-to-unity 0x83 {\"text\":\"  hello there \"}");
+            Desktop.Do("input send-to-unity 0xb2 {\"typing\":false}");
             CharacterData character = SceneLoop.INSTANCE.sceneData.characterData;
             Assert.True(RunUntil(() => character.isSpeaking, 5));
             string heard = Servers();
@@ -57,18 +58,17 @@ public class DesktopJobsTests : DesktopApp
     {
         WithApp(appLoop =>
         {
-            ElectronProcessManager ui = SignIn(appLoop);
+            SignIn(appLoop);
             int bargeIns = 0;
             appLoop.pipecatController.OnBargeIn += () => bargeIns++;
-            ui.onSubmitText(new string('a', 200), Array.Empty<SubmitAttachment>()); // a long reply
+            Desktop.Do($"input send-to-unity 0x83 {{\"text\":\"{new string('a', 200)}\"}}"); // a long reply
             CharacterData character = SceneLoop.INSTANCE.sceneData.characterData;
             Assert.True(RunUntil(() => character.isSpeaking, 5));
-            if (input == "ptt") ui.onPTTStart();
-            else ui.onSubmitText("stop", Array.Empty<SubmitAttachment>());
+            Desktop.Do(input == "ptt" ? "input send-to-unity 0x81" : "input send-to-unity 0x83 {\"text\":\"stop\"}");
             Assert.True(RunUntil(() => !character.isSpeaking && bargeIns > 0, 3));
             Assert.Equal(1, bargeIns);
             Assert.True(RunUntil(() => Servers().Contains("<< character.speech.stop speechId=resp_"), 3));
-            if (input == "ptt") ui.onPTTStop();
+            if (input == "ptt") Desktop.Do("input send-to-unity 0x82");
         });
     }
 
@@ -81,8 +81,8 @@ public class DesktopJobsTests : DesktopApp
         {
             EffectsData effects = SceneLoop.INSTANCE.sceneData.effectsData;
             GameObject effect = effects.effectsEntries.Single(e => e.id == Effect).effect;
-            appLoop.windowsUIController.ElectronUI.onCharacterOutboundEffect(id);
-            Player.Frame();
+            SignInAsGuest(appLoop);
+            Desktop.Do($"agent-bridge send-to-unity 0xa9 {{\"effectId\":\"{id}\"}}");
             Assert.Equal(plays, effect.activeSelf);
             Assert.Equal(plays, effect.GetComponent<PlayableDirector>().state == PlayState.Playing);
         }, withEffect: true);
@@ -97,8 +97,7 @@ public class DesktopJobsTests : DesktopApp
         WithApp(appLoop =>
         {
             SignIn(appLoop);
-            appLoop.windowsUIController.ElectronUI.onSetViewMode(token);
-            Player.Frame();
+            Desktop.Do($"context-menu send-to-unity 0x98 {{\"mode\":\"{token}\"}}");
             Player.Frame();
             Assert.Equal(mode, appLoop.appData.uiMode);
             Assert.Equal((int)mode, PlayerPrefs.GetInt("Settings_ViewMode", -1));
@@ -110,13 +109,20 @@ public class DesktopJobsTests : DesktopApp
     {
         WithApp(appLoop =>
         {
-            ElectronProcessManager ui = appLoop.windowsUIController.ElectronUI;
-            ui.onOutputVolumeChanged(0.25f);
-            ui.onStreamingModeChanged(true);
-            ui.onCharacterMusicChanged(false);
-            ui.onColourfulBackgroundChanged(false);
-            ui.onPTTKeyChanged((int)KeyCode.F9, (int)KeyCode.LeftControl);
+            SignInAsGuest(appLoop);
+            OpenSettings();
+            Desktop.Do("settings send-to-unity 0xb5 {\"volume\":0.25}");
+            Desktop.Do("settings send-to-unity 0xae {\"enabled\":true}"); // Streaming Mode
+            Desktop.Do("settings send-to-unity 0xba {\"enabled\":false}"); // Character Theme Music
+            Desktop.Do("settings send-to-unity 0xa3 {\"enabled\":false}"); // Colourful Background
+            Desktop.Do($"settings send-to-unity 0x88 {{\"key\":{(int)KeyCode.F9},\"modifier\":{(int)KeyCode.LeftControl}}}");
             Assert.Equal(0.25f, PlayerPrefs.GetFloat("Settings_OutputVolume", 1f));
+            // The settings page is echoed what it set.
+            string echo = Lines().Last(l => l.StartsWith("[page settings] <- {\"channel\":\"settings\""));
+            foreach (string value in new[] { "\"outputVolume\":0.25", "\"streamingMode\":true", "\"characterMusicEnabled\":false", "\"colourfulBackground\":false", "\"pttKey\":290,\"pttModifier\":306" })
+            {
+                Assert.Contains(value, echo);
+            }
         });
         // The next start: a fresh player, the saved keys (the registry) still there.
         string[] ints = { "Settings_StreamingMode", "Settings_CharacterMusic", "Settings_ColourfulBackground", "Settings_PTT", "Settings_PTT_Modifier" };
@@ -142,15 +148,14 @@ public class DesktopJobsTests : DesktopApp
             var hello = AudioClip.Create("yuki_hello", 12000, 1, 24000, false);
             hello.SetData(Tone(24000, 0.5f), 0);
             OnboardingYukiAudioPlayer.INSTANCE.Field("helloClip", hello);
-            ElectronProcessManager ui = appLoop.windowsUIController.ElectronUI;
-            ui.onLoginGuest();
+            Desktop.Do("onboarding-login send-to-unity 0x8f");
             Assert.True(RunUntil(() => !string.IsNullOrEmpty(appLoop.appData.authToken), 5));
-            ui.onSetViewMode("onboarding-right");
+            Desktop.Do("onboarding-login send-to-unity 0x98 {\"mode\":\"onboarding-right\"}");
             CharacterData character = SceneLoop.INSTANCE.sceneData.characterData;
             Assert.True(RunUntil(() => character.isSpeaking, 5)); // the scripted greeting, lip-synced
             Assert.Equal(AppData.UIMode.OnboardingRight, appLoop.appData.uiMode);
 
-            ui.onMarkOnboardingComplete();
+            Desktop.Do("onboarding-login send-to-unity 0x9f");
             Assert.True(RunUntil(() => appLoop.pipecatController.IsSessionReady, 5));
             Assert.Equal(AppData.UIMode.Compact, appLoop.appData.uiMode);
             Assert.Equal(1, PlayerPrefs.GetInt("Onboarding_Complete", 0));
@@ -163,10 +168,9 @@ public class DesktopJobsTests : DesktopApp
         WithApp(appLoop =>
         {
             SignIn(appLoop);
-            ElectronProcessManager ui = appLoop.windowsUIController.ElectronUI;
             SceneLoop yuki = SceneLoop.INSTANCE;
             Assert.True(RunUntil(() => appLoop.CharacterCatalog.Count > 0, 5));
-            ui.onCharacterChanged("kai");
+            Desktop.Do("context-menu send-to-unity 0xa8 {\"character\":\"kai\"}");
             Assert.True(RunUntil(() => SceneLoop.INSTANCE != yuki && SceneLoop.INSTANCE != null && SceneLoop.INSTANCE.sceneData.inited
                                        && appLoop.pipecatController.IsSessionReady, 5));
             Assert.Equal("kai", SceneLoop.INSTANCE.gameObject.name);
@@ -175,6 +179,45 @@ public class DesktopJobsTests : DesktopApp
             Assert.Contains(Lines(), l => l.StartsWith("[UIController] Character switching to kai (scene kai)"));
             Assert.Contains("character=kai", Servers());
         }, secondScene: "kai");
+    }
+
+    [Fact]
+    public void J27_TheSettingsPageIsToldTheMemoryCountAndResetsIt()
+    {
+        WithApp(appLoop =>
+        {
+            SignIn(appLoop);
+            Desktop.Do("input send-to-unity 0x83 {\"text\":\"remember me\"}"); // a turn leaves a memory
+            Desktop.Do("wait response.done 5");
+            OpenSettings();
+            Desktop.Do("settings send-to-unity 0x96");
+            Desktop.Do("wait memory-count-result 5");
+            Desktop.Do("settings send-to-unity 0x95"); // Reset memory
+            Desktop.Do("wait reset-memory-result 5");
+            Desktop.Do("settings send-to-unity 0x96");
+            Desktop.Do("wait memory-count-result 5");
+            string[] results = Lines().Where(l => l.StartsWith("[page settings] <- {\"channel\":\"memory-count-result\"") || l.StartsWith("[page settings] <- {\"channel\":\"reset-memory-result\"")).ToArray();
+            Assert.Equal(new[]
+            {
+                "[page settings] <- {\"channel\":\"memory-count-result\",\"args\":[{\"total\":1,\"error\":\"\"}]}",
+                "[page settings] <- {\"channel\":\"reset-memory-result\",\"args\":[{\"success\":true,\"error\":\"\"}]}",
+                "[page settings] <- {\"channel\":\"memory-count-result\",\"args\":[{\"total\":0,\"error\":\"\"}]}",
+            }, results);
+        });
+    }
+
+    [Fact]
+    public void J31_TheAgentBridgeIsToldTheCharactersVisualStateAndGetsItOnRequest()
+    {
+        WithApp(appLoop =>
+        {
+            SignIn(appLoop);
+            Desktop.Do("input send-to-unity 0x83 {\"text\":\"hello\"}");
+            Desktop.Do("wait \"isSpeaking\":true,\"isReviewMode\" 5"); // the pushed state changes as the character speaks
+            Assert.Contains(Lines(), l => l.StartsWith("[page agent-bridge] <- {\"channel\":\"character-visual-state\",\"args\":[{\"characterId\":\"yuki\",\"snapshot\":{") && l.Contains("\"isSpeaking\":true"));
+            Desktop.Do("agent-bridge invoke get-character-visual-state");
+            Assert.Contains(Lines(), l => l.StartsWith("[page agent-bridge] <- {\"channel\":\"invoke-result\",\"args\":[") && l.Contains("\"characterId\":\"yuki\",\"snapshot\":{"));
+        });
     }
 
     // Desktop.Boot, with a second character scene, or the scene as its file places an effect (a timeline).
@@ -204,13 +247,11 @@ public class DesktopJobsTests : DesktopApp
         });
     }
 
-    // The web UI's "login as guest" for a returning user; then Pipecat's session is up.
-    ElectronProcessManager SignIn(WindowsAppLoop appLoop)
+    // A returning user's guest sign-in; then Pipecat's session is up.
+    static void SignIn(WindowsAppLoop appLoop)
     {
-        LoginService.MarkOnboardingComplete();
-        appLoop.windowsUIController.ElectronUI.onLoginGuest();
+        SignInAsGuest(appLoop);
         Assert.True(RunUntil(() => appLoop.pipecatController.IsSessionReady, 5));
-        return appLoop.windowsUIController.ElectronUI;
     }
 
     static float[] Tone(int rate, float seconds) =>
