@@ -4,7 +4,8 @@ using UnityEngine;
 using UnityEngine.StandIn;
 using Xunit;
 
-// J2: the desktop app's start scene (the player's own scene building) boots WindowsAppLoop to the idle character.
+// J2: the desktop app's start scene (the player's own scene building) boots WindowsAppLoop, with its web UI, to the idle
+// character.
 public class DesktopStartTests
 {
     [Fact]
@@ -43,6 +44,9 @@ public class DesktopStartTests
             {
                 Assert.Contains(lines, l => l.EndsWith(mark));
             }
+            // The web UI's page folder is where the app looks: it initialises with no error (and no message box).
+            Assert.Contains(lines, l => l.StartsWith("Log [WebUI] initialize rc=0 "));
+            Assert.DoesNotContain(lines, l => l.Contains("[WebUI] init failed"));
             Assert.True(character.animationData.inited);
             for (int i = 1; i < frameTimes.Count; i++)
             {
