@@ -186,7 +186,7 @@ public static class Desktop
 
     // The host's part before the start: the web UI's page folder where the app looks for it (WebUI beside the data
     // folder), and listening to Unity's log and to what the pages are sent.
-    static void Host()
+    public static void Host()
     {
         string webUI = Path.Combine(Path.GetDirectoryName(Application.dataPath), "WebUI");
         Directory.CreateDirectory(webUI);

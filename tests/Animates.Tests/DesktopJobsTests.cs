@@ -119,10 +119,9 @@ public class DesktopJobsTests : DesktopApp
             Assert.Equal(0.25f, PlayerPrefs.GetFloat("Settings_OutputVolume", 1f));
             // The settings page is echoed what it set.
             string echo = Lines().Last(l => l.StartsWith("[page settings] <- {\"channel\":\"settings\""));
-            foreach (string value in new[] { "\"outputVolume\":0.25", "\"streamingMode\":true", "\"characterMusicEnabled\":false", "\"colourfulBackground\":false", "\"pttKey\":290,\"pttModifier\":306" })
-            {
-                Assert.Contains(value, echo);
-            }
+            string[] set = { "\"outputVolume\":0.25", "\"streamingMode\":true", "\"characterMusicEnabled\":false",
+                             "\"colourfulBackground\":false", $"\"pttKey\":{(int)KeyCode.F9},\"pttModifier\":{(int)KeyCode.LeftControl}" };
+            Assert.All(set, value => Assert.Contains(value, echo));
         });
         // The next start: a fresh player, the saved keys (the registry) still there.
         string[] ints = { "Settings_StreamingMode", "Settings_CharacterMusic", "Settings_ColourfulBackground", "Settings_PTT", "Settings_PTT_Modifier" };
@@ -230,6 +229,7 @@ public class DesktopJobsTests : DesktopApp
         }
         base.WithApp(test, reset: reset, boot: () =>
         {
+            Desktop.Host();
             UnityEngine.Rendering.GraphicsSettings.defaultRenderPipeline = ScriptableObject.CreateInstance<UnityEngine.Rendering.Universal.UniversalRenderPipelineAsset>();
             CharactersBuildConfig config = secondScene == null ? Character.Register(Desktop.StartSceneId) : Character.Register(Desktop.StartSceneId, secondScene);
             if (withEffect) UnityEngine.StandIn.Assets.RegisterScene(config.scenes[0].sceneRef.AssetGUID, _ =>
