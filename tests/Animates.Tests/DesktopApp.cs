@@ -1,5 +1,4 @@
 using System;
-using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using StandInServers;
@@ -8,10 +7,11 @@ using UnityEngine.StandIn;
 using Xunit;
 
 // The desktop start (the player's own scene building) against the server stand-ins on free loopback ports: records
-// Unity's log and the stand-ins' own lines ("[pipecat] << …"), runs a test, then quits the app and stops the servers.
+// the console (the stand-ins' own lines, "[pipecat] << …"), runs a test, then quits the app and stops the servers. The
+// host's part (Desktop.Do) plays the pages and keeps what it sees (Desktop.Seen: Unity's log, the console, what the
+// pages are sent).
 public abstract class DesktopApp
 {
-    readonly List<string> log = new List<string>();
     readonly StringWriter servers = new StringWriter();
 
     // Boots with `boot` (default: Desktop.Boot) to the idle character and runs `test`.
@@ -19,13 +19,8 @@ public abstract class DesktopApp
     {
         if (reset) Player.Reset();
         RunningServer[] running = Desktop.StartServers(backend);
-        Application.LogCallback record = (condition, stackTrace, type) =>
-        {
-            lock (log) log.Add(condition);
-        };
-        Application.logMessageReceivedThreaded += record;
         TextWriter console = Console.Out;
-        Console.SetOut(TextWriter.Synchronized(servers));
+        Console.SetOut(new Desktop.Tee(servers));
         try
         {
             WindowsAppLoop appLoop = (boot ?? Desktop.Boot)();
@@ -35,7 +30,6 @@ public abstract class DesktopApp
         finally
         {
             Console.SetOut(console);
-            Application.logMessageReceivedThreaded -= record;
             Application.Quit();
             Player.Run(1);
             Desktop.StopServers(running);
@@ -57,8 +51,19 @@ public abstract class DesktopApp
 
     protected string[] Lines()
     {
-        lock (log) return log.ToArray();
+        lock (Desktop.Seen) return Desktop.Seen.ToArray();
     }
 
     protected string Servers() => servers.ToString();
+
+    // The login page's "continue as guest" for a returning user (onboarding done before): HandleLoginSuccess.
+    protected static void SignInAsGuest(WindowsAppLoop appLoop)
+    {
+        LoginService.MarkOnboardingComplete();
+        Desktop.Do("onboarding-login send-to-unity 0x8f");
+        Assert.True(RunUntil(() => !string.IsNullOrEmpty(appLoop.appData.authToken)));
+    }
+
+    // The context menu's Settings item: the settings page opens.
+    protected static void OpenSettings() => Desktop.Do("context-menu send-to-unity 0x86");
 }
