@@ -62,18 +62,20 @@ public class AnimatorStateJobsTests : DesktopApp
         });
     }
 
-    [Fact] // J56/J67: music makes the character dance: the dance state overrides the AI body (even a command's) until it stops
+    [Fact] // J56/J67: the host's music in dance mode makes the character dance: the dance state overrides the AI body (even a
+    // command's) until the music stops
     public void J67_ADanceTakesTheBodyFromTheAIUntilTheMusicStops()
     {
         WithMobile(() =>
         {
-            Mobile.Do("InterruptAndPlay 0 false");
-            DanceAnimations dance = SceneLoop.INSTANCE.sceneData.characterData.danceAnimations;
-            (dance.musicPlaying, dance.hasBpm, dance.currentBpm) = (true, true, 120f); // what SpotifyDanceController hears
+            Mobile.Call("SetDanceMode", true);
+            Mobile.Do("music " + MobileJobsTests.Data("music.wav"));
+            Mobile.Do("music " + MobileJobsTests.Data("music.wav")); // the tempo is known after more than 4 s
             Assert.True(Run(() => InState("Dance")));
             Assert.Equal(new[] { "dance" }, Tracked);
+            Mobile.Do("InterruptAndPlay 0 false");
             Assert.Equal((State.COMMAND_ANIMATION_MIXED_FACE, 1f), (Animation.bodyBufferState, Animation.targetAnimatorNodeWeight));
-            dance.musicPlaying = false;
+            Mobile.Call("SetDanceMode", false);
             Assert.True(Run(() => InState("Idle")));
             Assert.Equal(new[] { "idle" }, Tracked);
         });

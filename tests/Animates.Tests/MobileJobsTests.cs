@@ -253,22 +253,5 @@ public class MobileJobsTests
         }
     }
 
-    [Fact] // J67 on mobile: music the host plays in dance mode reaches the activity pipeline, which turns the dance on
-    public void TheHostsMusicInDanceModeTurnsTheDanceOn()
-    {
-        try
-        {
-            Boot();
-            Mobile.Call("SetDanceMode", true);
-            Mobile.Do("music " + Data("music.wav"));
-            Assert.True(Object.FindAnyObjectByType<SpotifyDanceController>().danceEnabled);
-        }
-        finally
-        {
-            Mobile.Call("SetDanceMode", false);
-            Quit();
-        }
-    }
-
-    static string Data(string file, [CallerFilePath] string source = "") => Path.Combine(Path.GetDirectoryName(source)!, "Data", file);
+    internal static string Data(string file, [CallerFilePath] string source = "") => Path.Combine(Path.GetDirectoryName(source)!, "Data", file);
 }
