@@ -40,11 +40,29 @@ namespace UnityEngine.StandIn
             return m == null ? null : Invoke(target, m);
         }
 
-        internal static object Invoke(Object target, MethodInfo m)
+        // Calls the message with these arguments on each script of the GameObject declaring it (physics and audio messages).
+        internal static void Send(GameObject go, string name, params object[] args)
+        {
+            Type[] types = Array.ConvertAll(args, a => a.GetType());
+            foreach (Component c in go.components.ToArray())
+            {
+                for (Type t = c.GetType(); c is MonoBehaviour && !c.destroyed && !IsCoreBase(t); t = t.BaseType)
+                {
+                    MethodInfo m = t.GetMethod(name, BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly, null, types, null);
+                    if (m != null)
+                    {
+                        Invoke(c, m, args);
+                        break;
+                    }
+                }
+            }
+        }
+
+        internal static object Invoke(Object target, MethodInfo m, object[] args = null)
         {
             try
             {
-                return m.Invoke(target, BindingFlags.DoNotWrapExceptions, null, null, null);
+                return m.Invoke(target, BindingFlags.DoNotWrapExceptions, null, args, null);
             }
             catch (Exception e)
             {

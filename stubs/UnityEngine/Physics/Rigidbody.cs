@@ -1,4 +1,4 @@
-// Stand-in for UnityEngine: rigid bodies and colliders keep their settings; there is no simulation, moves apply directly.
+// Stand-in for UnityEngine: rigid bodies and colliders keep their settings; there is no simulation, moves apply directly; colliders have world bounds (StandIn.Triggers).
 namespace UnityEngine
 {
     public class Rigidbody : Component
@@ -15,5 +15,7 @@ namespace UnityEngine
     public class Collider : Component
     {
         public bool enabled { get; set; } = true;
+        public bool isTrigger { get; set; }
+        public virtual Bounds bounds => new Bounds(transform.position, Vector3.zero);
     }
 }

@@ -155,12 +155,14 @@ namespace UnityEngine.StandIn
             try
             {
                 Time.Advance(deltaTime);
+                InputDevices.NextFrame();
                 RunStarts();
                 while (Time.fixedTimeValue + Time.fixedDeltaTime <= Time.timeValue)
                 {
                     Time.fixedTimeValue += Time.fixedDeltaTime;
                     Time.inFixedStep = true;
                     CallAll("FixedUpdate");
+                    Triggers.Step();
                     Time.inFixedStep = false;
                 }
                 RunStarts();
@@ -221,6 +223,8 @@ namespace UnityEngine.StandIn
             SceneManagement.SceneManager.Reset();
             PlayerPrefs.DeleteAll();
             MicrophoneInput.Say(null, 1);
+            InputDevices.Reset();
+            Triggers.Reset();
             Time.Reset();
             Application.targetFrameRate = -1;
             Debug.unityLogger.logEnabled = true;

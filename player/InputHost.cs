@@ -1,0 +1,31 @@
+using System;
+using System.Globalization;
+using UnityEngine;
+using UnityEngine.StandIn;
+
+// The host script's keyboard and mouse commands for Unity's Input: `key <name> down|up` (a KeyCode name in any case: space,
+// f2, a) and `mouse <x> <y> [down|up]` (the cursor to screen pixel x, y from the top left, as Windows counts; with the left
+// button going down or up). Input sees them from the next frame.
+public static class InputHost
+{
+    public static bool Do(string[] words)
+    {
+        switch (words[0])
+        {
+            case "key" when words.Length == 3:
+                InputDevices.Key(Enum.Parse<KeyCode>(words[1], true), words[2] == "down");
+                return true;
+            case "mouse" when words.Length >= 3:
+                float x = float.Parse(words[1], CultureInfo.InvariantCulture);
+                float y = float.Parse(words[2], CultureInfo.InvariantCulture);
+                InputDevices.Mouse(x, Screen.height - y);
+                if (words.Length > 3)
+                {
+                    InputDevices.Key(KeyCode.Mouse0, words[3] == "down");
+                }
+                return true;
+            default:
+                return false;
+        }
+    }
+}
