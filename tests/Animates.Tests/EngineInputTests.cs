@@ -47,6 +47,7 @@ public class EngineInputTests : DesktopApp
             orbit.pivot = Bone(data, BoneTypeObtebex.HEAD);
             data.mainCamera.gameObject.AddComponent<CMHoldToRotate_LegacyInput>();
             data.characterData.gameObject.AddComponent<TouchRotation>();
+            data.gameObject.AddComponent<LookAtTargetConroller>().target = data.sceneBackgroundsData.backgroundContainer;
         }, data =>
         {
             Transform camera = data.mainCamera.transform, character = data.characterData.transform;
@@ -68,6 +69,7 @@ public class EngineInputTests : DesktopApp
             Assert.Equal(0f, CinemachineCore.GetInputAxis("Mouse X"));
             Assert.Equal(10f, Mathf.DeltaAngle(cameraYaw, Yaw(camera)), 0);                // 100 px × 0.1, at its 10° limit
             Assert.Equal(distance, Vector3.Distance(camera.position, orbit.pivot.position), 2); // around the head
+            Assert.Equal(10f, Yaw(data.sceneBackgroundsData.backgroundContainer), 0);     // the dragged object too
             Assert.InRange(Mathf.DeltaAngle(0f, Yaw(character)), 100f, 170f);            // and on with its inertia
         });
     }
