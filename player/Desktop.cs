@@ -108,6 +108,7 @@ public static class Desktop
     //   say <file.wav>                       the stand-in microphone hears the WAV; frames until it has
     //   wait <text> [seconds]                frames until a line seen since the last command contains the text (30 s)
     //   frames <n>                           n frames
+    //   key <name> down|up, mouse <x> <y> [down|up]   the user's keyboard and mouse (InputHost)
     public static void Do(string command)
     {
         string[] words = command.Split((char[])null, 4, StringSplitOptions.RemoveEmptyEntries);
@@ -129,6 +130,7 @@ public static class Desktop
                 Until(() => !MicrophoneInput.Speaking, samples.Length / (float)rate + 5);
                 break;
             default:
+                if (InputHost.Do(words)) break;
                 if (words.Length < 3 || (words[1] != "send-to-unity" && words[1] != "invoke"))
                 {
                     Console.WriteLine($"[Host] unknown command: {command}");

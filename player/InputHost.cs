@@ -12,12 +12,11 @@ public static class InputHost
     {
         switch (words[0])
         {
-            case "key" when words.Length == 3:
-                InputDevices.Key(Enum.Parse<KeyCode>(words[1], true), words[2] == "down");
+            case "key" when words.Length == 3 && Enum.TryParse(words[1], true, out KeyCode key):
+                InputDevices.Key(key, words[2] == "down");
                 return true;
-            case "mouse" when words.Length >= 3:
-                float x = float.Parse(words[1], CultureInfo.InvariantCulture);
-                float y = float.Parse(words[2], CultureInfo.InvariantCulture);
+            case "mouse" when words.Length >= 3 && float.TryParse(words[1], NumberStyles.Float, CultureInfo.InvariantCulture, out float x)
+                                                && float.TryParse(words[2], NumberStyles.Float, CultureInfo.InvariantCulture, out float y):
                 InputDevices.Mouse(x, Screen.height - y);
                 if (words.Length > 3)
                 {
