@@ -6,6 +6,7 @@ using Unity.Cinemachine;
 using UnityEditor.Animations;
 using UnityEngine;
 using UnityEngine.Animations.Rigging;
+using UnityEngine.Events;
 using UnityEngine.SceneManagement;
 using UnityEngine.StandIn;
 using Xunit;
@@ -17,15 +18,23 @@ public class EngineInputTests : DesktopApp
     // Boots the desktop start; `author` places its parts on the character scene as it loads (before its Start).
     void WithScene(Action<SceneData> author, Action<SceneData> test)
     {
-        WithApp(_ => test(SceneLoop.INSTANCE.sceneData), boot: () =>
+        UnityAction<UnityEngine.SceneManagement.Scene, LoadSceneMode> place = (scene, _) =>
         {
-            SceneManager.sceneLoaded += (scene, _) =>
+            SceneData data = scene.GetRootGameObjects().Select(go => go.GetComponent<SceneData>()).FirstOrDefault(d => d != null);
+            if (data != null) author(data);
+        };
+        try
+        {
+            WithApp(_ => test(SceneLoop.INSTANCE.sceneData), boot: () =>
             {
-                SceneData data = scene.GetRootGameObjects().Select(go => go.GetComponent<SceneData>()).FirstOrDefault(d => d != null);
-                if (data != null) author(data);
-            };
-            return Desktop.Boot();
-        });
+                SceneManager.sceneLoaded += place;
+                return Desktop.Boot();
+            });
+        }
+        finally
+        {
+            SceneManager.sceneLoaded -= place;
+        }
     }
 
     static void Frames(int n)
