@@ -47,7 +47,7 @@ public class EngineInputTests : DesktopApp
     static float Yaw(Transform t) => Mathf.Atan2((t.rotation * Vector3.forward).x, (t.rotation * Vector3.forward).z) * Mathf.Rad2Deg;
 
     [Fact]
-    public void DraggingTheMouseOrbitsTheCameraAndTurnsTheCharacter()
+    public void DraggingTheMouseOrbitsTheCameraAndTurnsObjects()
     {
         CameraController orbit = null;
         WithScene(data =>
@@ -55,12 +55,13 @@ public class EngineInputTests : DesktopApp
             orbit = data.mainCamera.gameObject.AddComponent<CameraController>();
             orbit.pivot = Bone(data, BoneTypeObtebex.HEAD);
             data.mainCamera.gameObject.AddComponent<CMHoldToRotate_LegacyInput>();
-            data.characterData.gameObject.AddComponent<TouchRotation>();
-            data.gameObject.AddComponent<LookAtTargetConroller>().target = data.sceneBackgroundsData.backgroundContainer;
+            data.sceneBackgroundsData.backgrounds[0].gameObject.AddComponent<TouchRotation>();
+            data.gameObject.AddComponent<LookAtTargetConroller>().target = data.sceneBackgroundsData.reviewBackgroundContainer;
         }, data =>
         {
-            Transform camera = data.mainCamera.transform, character = data.characterData.transform;
-            float cameraYaw = Yaw(camera), distance = Vector3.Distance(camera.position, orbit.pivot.position);
+            Transform camera = data.mainCamera.transform, room = data.sceneBackgroundsData.backgrounds[0].transform;
+            float cameraYaw = Yaw(camera);
+            Vector3 offset = camera.position - orbit.pivot.position;
             InputDevices.Mouse(960f, 540f);
             Frames(1);
             InputDevices.Key(KeyCode.Mouse0, true);
@@ -71,15 +72,16 @@ public class EngineInputTests : DesktopApp
                 Frames(1);
                 Assert.Equal(2f, CinemachineCore.GetInputAxis("Mouse X"), 3); // 20 px this frame, while held
             }
-            Assert.Equal(-50f, Mathf.DeltaAngle(0f, Yaw(character)), 0);                  // 100 px × 0.5°
+            Assert.Equal(-50f, Mathf.DeltaAngle(0f, Yaw(room)), 0);                  // 100 px × 0.5°
             InputDevices.Key(KeyCode.Mouse0, false);
             Frames(30);
 
             Assert.Equal(0f, CinemachineCore.GetInputAxis("Mouse X"));
             Assert.Equal(10f, Mathf.DeltaAngle(cameraYaw, Yaw(camera)), 0);                // 100 px × 0.1, at its 10° limit
-            Assert.Equal(distance, Vector3.Distance(camera.position, orbit.pivot.position), 2); // around the head
-            Assert.Equal(10f, Yaw(data.sceneBackgroundsData.backgroundContainer), 0);     // the dragged object too
-            Assert.InRange(Mathf.DeltaAngle(0f, Yaw(character)), 100f, 170f);            // and on with its inertia
+            Assert.Equal(offset.magnitude, Vector3.Distance(camera.position, orbit.pivot.position), 2); // around the head
+            Assert.Equal(10f, Vector3.Angle(offset, camera.position - orbit.pivot.position), 0);
+            Assert.Equal(10f, Yaw(data.sceneBackgroundsData.reviewBackgroundContainer), 0);     // the dragged object too
+            Assert.InRange(Mathf.DeltaAngle(0f, Yaw(room)), 100f, 170f);            // and on with its inertia
         });
     }
 
