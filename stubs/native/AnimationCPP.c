@@ -1,7 +1,9 @@
 /* Plain stand-in for AnimationCPP (the native body/face animation generator): models "load" at once, runs no model.
-   Contexts and encoded audio batches are malloc'd handles. Generation holds a neutral pose for as many frames as
-   the audio it is given covers: the body holds the last start keyframe it was seeded with, the face holds the
-   neutral (all-zero) blendshapes, an inbetween moves linearly from the start keyframe to the target keyframe.
+   Contexts and encoded audio batches are malloc'd handles; a batch's encoding is the loudness of each of its frames.
+   Generation computes from it, like the generation server stand-in, for as many frames as the audio covers: the
+   body is the last start keyframe it was seeded with, its root pitched by the loudness; the face is neutral (all-zero
+   blendshapes) with jawOpen following the loudness, so silence stays neutral. An inbetween moves linearly from the
+   start keyframe to the target keyframe.
    Results reach the callbacks the managed side registers when it calls ACC_PollCallbacks; the audio batcher calls
    its batch callback inside ABP_ProcessAudioDelta / ABP_Finish, as AudioBatchProcessorCPP expects.
    ASR_* is a real (linear) resampler. */
@@ -21,6 +23,10 @@
 #define POSITION_FLOATS (JOINTS * 3)
 #define KEYFRAME_FLOATS (JOINTS * 7)
 #define BLENDSHAPES 52
+/* jawOpen in the blendshape order (BlendShapeType, the Live Link Face CSV order). */
+#define JAW_OPEN 17
+/* The root joint pitches by up to this much with the loudness. */
+#define NOD_DEGREES 4.0f
 #define FPS 30
 /* One batch / rollout: 12 frames of animation. */
 #define BATCH_FRAMES 12
@@ -96,6 +102,17 @@ static void blend_keyframes(const float *a, const float *b, float t, float *out)
     }
 }
 
+/* The root joint's rotation (w x y z) times a pitch about x by the loudness. */
+static void nod(float *kf, float loudness)
+{
+    float half = loudness * NOD_DEGREES * (float)M_PI / 180.0f / 2.0f, mw = cosf(half), mx = sinf(half);
+    float *q = kf + POSITION_FLOATS, w = q[0], x = q[1], y = q[2], z = q[3];
+    q[0] = w * mw - x * mx;
+    q[1] = w * mx + x * mw;
+    q[2] = y * mw + z * mx;
+    q[3] = z * mw - y * mx;
+}
+
 static void inbetween(const float *from, const float *to, int frameCount, float *out)
 {
     for (int f = 0; f < frameCount; f++) {
@@ -108,7 +125,7 @@ static void inbetween(const float *from, const float *to, int frameCount, float 
 
 typedef struct { float pose[KEYFRAME_FLOATS]; } BodyContext;
 typedef struct { float face[BLENDSHAPES]; } FaceContext;
-typedef struct { int frameCount; int sampleCount; int sampleRate; } EncodedBatch;
+typedef struct { int frameCount; int sampleCount; int sampleRate; float loudness[]; } EncodedBatch;
 
 /* ==================================================================== ANI_* (synchronous generator) */
 
@@ -534,8 +551,10 @@ static void *generate_face(Acc *a, const char *speechID, void *ctxIn, void *enco
     r->frameCount = enc->frameCount;
     r->framesLength = enc->frameCount * BLENDSHAPES;
     r->frames = calloc(r->framesLength > 0 ? r->framesLength : 1, sizeof(float));
-    for (int f = 0; f < enc->frameCount; f++)
+    for (int f = 0; f < enc->frameCount; f++) {
         memcpy(r->frames + (size_t)f * BLENDSHAPES, next->face, sizeof(next->face));
+        r->frames[(size_t)f * BLENDSHAPES + JAW_OPEN] = enc->loudness[f];
+    }
     r->audioLength = originalAudio && originalAudioCount > 0 ? originalAudioCount : 0;
     r->audio = malloc((r->audioLength > 0 ? r->audioLength : 1) * sizeof(float));
     if (r->audioLength > 0) memcpy(r->audio, originalAudio, (size_t)r->audioLength * sizeof(float));
@@ -568,6 +587,8 @@ static void *generate_body(Acc *a, const char *speechID, void *ctxIn, void *enco
     r->framesLength = enc->frameCount * KEYFRAME_FLOATS;
     r->frames = malloc((r->framesLength > 0 ? r->framesLength : 1) * sizeof(float));
     hold_pose(next->pose, enc->frameCount, r->frames);
+    for (int f = 0; f < enc->frameCount; f++)
+        nod(r->frames + (size_t)f * KEYFRAME_FLOATS, enc->loudness[f]);
     r->isFirst = isFirst;
     r->isLast = isLast;
     if (collectTiming) r->avgRolloutMs = (float)(now_ms() - t0);
@@ -732,10 +753,18 @@ static void abp_emit(Abp *b, int count, int isLast)
     b->batchesSent++;
     if (isLast) abp_clear(b);
 
-    EncodedBatch *enc = malloc(sizeof(EncodedBatch));
+    int frames = (int)(((int64_t)count * FPS + rate - 1) / rate);
+    EncodedBatch *enc = malloc(sizeof(EncodedBatch) + (size_t)frames * sizeof(float));
     enc->sampleCount = count;
     enc->sampleRate = rate;
-    enc->frameCount = (int)(((int64_t)count * FPS + rate - 1) / rate);
+    enc->frameCount = frames;
+    for (int f = 0; f < frames; f++) {
+        int from = (int)((int64_t)f * rate / FPS), to = (int)((int64_t)(f + 1) * rate / FPS);
+        if (to > count) to = count;
+        double sum = 0;
+        for (int i = from; i < to; i++) sum += (double)audio[i] * audio[i];
+        enc->loudness[f] = to > from ? fminf(1.0f, (float)sqrt(sum / (to - from)) * 5.0f) : 0.0f;
+    }
     if (b->cb)
         b->cb(speechID, enc, count > 0 ? audio : NULL, count, rate, isFirst, isLast);
     else
