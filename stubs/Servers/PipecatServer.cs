@@ -1,4 +1,4 @@
-// Stand-in for the Pipecat voice server: a WebSocket at ws://127.0.0.1:<port>/ws taking the voice token of POST /api/voice/session; it reads the client's protobuf frames (audio, RTVI message, screenshot, camera) and JSON events (ping, ptt.start/stop, character.speech.stop/done, typing.*), and answers each user turn with response.start, 24 kHz PCM16 bot audio made from the turn (the user's audio echoed, or a tone as long as the typed text), transcripts and response.done. No speech recognition, no AI.
+// Stand-in for the Pipecat voice server: a WebSocket at ws://127.0.0.1:<port>/ws taking the voice token of POST /api/voice/session; it reads the client's protobuf frames (audio, RTVI message, screenshot, camera) and JSON events (ping, ptt.start/stop, character.speech.stop/done, typing.*), and answers each user turn (a typed one starting `effect:<id>` first with effect.start {id}) with response.start, 24 kHz PCM16 bot audio made from the turn (the user's audio echoed, or a tone as long as the typed text), transcripts and response.done. No speech recognition, no AI.
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;
@@ -337,6 +337,13 @@ namespace StandInServers
                     {
                         string content = (string)msg["data"]?["content"] ?? "";
                         Log.Write(Name, $"<< send-text \"{content}\"");
+                        if (content.StartsWith("effect:", StringComparison.Ordinal))
+                        {
+                            // a turn naming an effect: the server asks the scene to play it, then replies
+                            string id = content.Substring("effect:".Length).Split(' ')[0];
+                            await SendMessage(ServerMessage("effect.start", new JsonObject { ["id"] = id }));
+                            Log.Write(Name, $">> effect.start id={id}");
+                        }
                         StartResponse(content, "You said: " + content, Tone(content));
                         break;
                     }

@@ -1,11 +1,16 @@
 /* Plain stand-in for AudioCapture (the native WASAPI capture/render plugin): one stand-in input device and one
-   stand-in output device, both always present. Capture (microphone and process loopback) yields silence at the
-   device rate as time passes. Render accepts the samples pushed and plays them to nowhere at the stream's rate:
-   the queue drains and the played-frames counter advances with the clock. The aux render stream is the same. */
+   stand-in output device. Capture yields audio at the device rate as time passes: the microphone silence, the
+   process loopback what the speakers play (silence, or the WAV the host plays, from the moment it is played).
+   Render accepts the samples pushed and plays them to nowhere at the stream's rate: the queue drains, and the
+   played-frames counter counts the frames drained since the stream opened or was cleared (the managed side banks it
+   before both). The aux render stream is the same. The host can unplug and plug the output device
+   (AudioCapture_StandInSetOutputPlugged): each change moves the device epoch; unplugged, the endpoint list is
+   empty, a render stream on it is lost (stops, WasDeviceLost until a stream opens again) and opening one fails. */
 
 #include <pthread.h>
 #include <stdint.h>
 #include <stdio.h>
+#include <stdlib.h>
 #include <string.h>
 #include <time.h>
 
@@ -62,6 +67,11 @@ typedef struct {
     int64_t delivered;
 } CaptureStream;
 
+/* What the speakers play for the loopback: the host's WAV at LOOPBACK_RATE, from playedAt on. */
+static float *playing;
+static int64_t playingLength;
+static double playedAt;
+
 static int capture_read(CaptureStream *s, float *buf, int maxSamples)
 {
     if (!s->running || !buf || maxSamples <= 0) return 0;
@@ -110,9 +120,11 @@ static void render_tick(RenderStream *s)
     s->playedFrames += played;
 }
 
+static int outputPlugged = 1, deviceEpoch, renderLost;
+
 static int render_start(RenderStream *s, const char *endpointId, int sampleRate, int channels)
 {
-    if (!is_endpoint(endpointId, OUTPUT_ID)) {
+    if (!outputPlugged || !is_endpoint(endpointId, OUTPUT_ID)) {
         set_error("render endpoint not found");
         return E_NOTFOUND;
     }
@@ -149,9 +161,10 @@ static int render_queued_samples(RenderStream *s)
 
 static void render_clear(RenderStream *s)
 {
-    render_tick(s);
     s->queuedFrames = 0;
     s->pendingSamples = 0;
+    s->playedFrames = 0;
+    s->lastTick = now_sec();
 }
 
 static CaptureStream mic, loopback;
@@ -173,6 +186,10 @@ EXPORT int AudioCapture_Read(float *buf, int maxSamples)
 {
     pthread_mutex_lock(&lock);
     int n = capture_read(&loopback, buf, maxSamples);
+    /* the speakers' sample k of the stream plays at startedAt + k / rate */
+    int64_t first = loopback.delivered - n + (int64_t)((loopback.startedAt - playedAt) * LOOPBACK_RATE);
+    for (int i = 0; i < n; i++)
+        if (first + i >= 0 && first + i < playingLength) buf[i] = playing[first + i];
     pthread_mutex_unlock(&lock);
     return n;
 }
@@ -250,24 +267,28 @@ EXPORT int AudioMic_GetActiveEndpointId(char *buf, int bufBytes)
 
 /* ==================================================================== render */
 
-EXPORT int AudioRender_GetEndpointCount(void) { return 1; }
+EXPORT int AudioRender_GetEndpointCount(void) { return outputPlugged; }
 
 EXPORT int AudioRender_GetEndpointId(int index, char *buf, int bufBytes)
 {
-    return index == 0 ? copy_out(OUTPUT_ID, buf, bufBytes) : -1;
+    return index < outputPlugged ? copy_out(OUTPUT_ID, buf, bufBytes) : -1;
 }
 
 EXPORT int AudioRender_GetEndpointName(int index, char *buf, int bufBytes)
 {
-    return index == 0 ? copy_out(OUTPUT_NAME, buf, bufBytes) : -1;
+    return index < outputPlugged ? copy_out(OUTPUT_NAME, buf, bufBytes) : -1;
 }
 
-EXPORT int AudioRender_GetDefaultEndpointId(char *buf, int bufBytes) { return copy_out(OUTPUT_ID, buf, bufBytes); }
+EXPORT int AudioRender_GetDefaultEndpointId(char *buf, int bufBytes)
+{
+    return outputPlugged ? copy_out(OUTPUT_ID, buf, bufBytes) : -1;
+}
 
 EXPORT int AudioRender_Start(const char *endpointId, int sampleRate, int channels)
 {
     pthread_mutex_lock(&lock);
     int rc = render_start(&render, endpointId, sampleRate, channels);
+    if (rc == S_OK) renderLost = 0;
     pthread_mutex_unlock(&lock);
     return rc;
 }
@@ -283,19 +304,16 @@ EXPORT int AudioRender_Push(const float *samples, int count)
 EXPORT void AudioRender_Stop(void)
 {
     pthread_mutex_lock(&lock);
-    render_tick(&render);
+    render_clear(&render);
     render.running = 0;
-    render.queuedFrames = 0;
-    render.pendingSamples = 0;
     pthread_mutex_unlock(&lock);
 }
 
 EXPORT int AudioRender_IsRendering(void) { return render.running; }
 
-EXPORT int AudioRender_WasDeviceLost(void) { return 0; }
+EXPORT int AudioRender_WasDeviceLost(void) { return renderLost; }
 
-/* The device set never changes. */
-EXPORT int AudioRender_GetDeviceEpoch(void) { return 0; }
+EXPORT int AudioRender_GetDeviceEpoch(void) { return deviceEpoch; }
 
 EXPORT int AudioRender_GetQueuedSamples(void)
 {
@@ -365,9 +383,8 @@ EXPORT int AudioRenderAux_Push(const float *samples, int count)
 EXPORT void AudioRenderAux_Stop(void)
 {
     pthread_mutex_lock(&lock);
+    render_clear(&aux);
     aux.running = 0;
-    aux.queuedFrames = 0;
-    aux.pendingSamples = 0;
     pthread_mutex_unlock(&lock);
 }
 
@@ -392,5 +409,49 @@ EXPORT void AudioRenderAux_SetGain(float gain)
 {
     pthread_mutex_lock(&lock);
     aux.gain = gain;
+    pthread_mutex_unlock(&lock);
+}
+
+/* ==================================================================== the host's part */
+
+/* Unplugs (0) or plugs (1) the output device. */
+EXPORT void AudioCapture_StandInSetOutputPlugged(int plugged)
+{
+    pthread_mutex_lock(&lock);
+    if ((plugged != 0) != outputPlugged) {
+        outputPlugged = plugged != 0;
+        deviceEpoch++;
+        if (!outputPlugged && render.running) { /* the stream fails; what it played stays counted */
+            render_tick(&render);
+            render.running = 0;
+            render.queuedFrames = 0;
+            render.pendingSamples = 0;
+            renderLost = 1;
+        }
+        if (!outputPlugged) {
+            render_clear(&aux);
+            aux.running = 0;
+        }
+    }
+    pthread_mutex_unlock(&lock);
+}
+
+/* The speakers play `count` mono samples at `rate` from now on (what the loopback capture hears). */
+EXPORT void AudioCapture_StandInPlay(const float *samples, int count, int rate)
+{
+    if (!samples || count <= 0 || rate <= 0) return;
+    int64_t n = (int64_t)count * LOOPBACK_RATE / rate;
+    float *resampled = malloc((size_t)(n > 0 ? n : 1) * sizeof(float));
+    for (int64_t i = 0; i < n; i++) {
+        double t = (double)i * rate / LOOPBACK_RATE;
+        int64_t j = (int64_t)t;
+        float b = j + 1 < count ? samples[j + 1] : samples[j];
+        resampled[i] = (float)(samples[j] + (b - samples[j]) * (t - j));
+    }
+    pthread_mutex_lock(&lock);
+    free(playing);
+    playing = resampled;
+    playingLength = n;
+    playedAt = now_sec();
     pthread_mutex_unlock(&lock);
 }

@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using System.Linq;
+using System.Text.RegularExpressions;
 using UnityEngine;
 using UnityEngine.Playables;
 using UnityEngine.StandIn;
@@ -118,13 +119,8 @@ public class DesktopJobsTests : DesktopApp
             ui.onPTTKeyChanged((int)KeyCode.F9, (int)KeyCode.LeftControl);
             Assert.Equal(0.25f, PlayerPrefs.GetFloat("Settings_OutputVolume", 1f));
         });
-        // The next start: a fresh player, the saved keys (the registry) still there.
-        string[] ints = { "Settings_StreamingMode", "Settings_CharacterMusic", "Settings_ColourfulBackground", "Settings_PTT", "Settings_PTT_Modifier" };
-        var saved = ints.ToDictionary(k => k, k => PlayerPrefs.GetInt(k, -1));
-        float volume = PlayerPrefs.GetFloat("Settings_OutputVolume", 1f);
-        Player.Reset();
-        foreach (var (key, value) in saved) if (value != -1) PlayerPrefs.SetInt(key, value);
-        PlayerPrefs.SetFloat("Settings_OutputVolume", volume);
+        // The next start: a fresh player loading what the last run saved.
+        Player.Restart();
         WithApp(appLoop =>
         {
             AppData data = appLoop.appData;
@@ -175,6 +171,113 @@ public class DesktopJobsTests : DesktopApp
             Assert.Contains(Lines(), l => l.StartsWith("[UIController] Character switching to kai (scene kai)"));
             Assert.Contains("character=kai", Servers());
         }, secondScene: "kai");
+    }
+
+    [Fact]
+    public void J9_ATextTurnNamingAnEffectPlaysItBeforeTheReply()
+    {
+        WithApp(appLoop =>
+        {
+            GameObject effect = SceneLoop.INSTANCE.sceneData.effectsData.effectsEntries.Single(e => e.id == Effect).effect;
+            SignIn(appLoop).onSubmitText("effect:" + Effect + " look", Array.Empty<SubmitAttachment>());
+            Assert.True(RunUntil(() => effect.activeSelf && SceneLoop.INSTANCE.sceneData.characterData.isSpeaking, 5));
+            Assert.Equal(PlayState.Playing, effect.GetComponent<PlayableDirector>().state);
+            Assert.Contains(">> effect.start id=" + Effect, Servers());
+        }, withEffect: true);
+    }
+
+    [Fact]
+    public void J8_ABargeInAfterAFinishedReplyReportsNoMorePlayedThanReceived()
+    {
+        WithApp(appLoop =>
+        {
+            ElectronProcessManager ui = SignIn(appLoop);
+            ui.onSubmitText(new string('a', 40), Array.Empty<SubmitAttachment>()); // a 2 s reply, played to its end
+            Assert.True(RunUntil(() => Lines().Any(l => l.StartsWith("Unity: SendCharacterSpeechIsCompleted speechId:resp_")), 8));
+            ui.onSubmitText(new string('a', 200), Array.Empty<SubmitAttachment>());
+            Assert.True(RunUntil(() => SceneLoop.INSTANCE.sceneData.characterData.isSpeaking, 5));
+            RunUntil(() => false, 0.5);
+            ui.onSubmitText("stop", Array.Empty<SubmitAttachment>());
+            var sent = new Regex(@">> response\.done id=(\S+) \((\d+) of \d+ ms sent, stopped\)");
+            Match received = null, played = null;
+            Assert.True(RunUntil(() => (received = sent.Match(Servers())).Success
+                && (played = Regex.Match(Servers(), $@"<< character\.speech\.stop speechId={received.Groups[1].Value} playedMs=(\d+)")).Success, 5));
+            Assert.InRange(long.Parse(played.Groups[1].Value), 1, long.Parse(received.Groups[2].Value));
+        });
+    }
+
+    [Fact]
+    public void J23_UnpluggedSpeakersAreReportedAndTheNextReplyPlaysWhenTheyAreBack()
+    {
+        WithApp(appLoop =>
+        {
+            ElectronProcessManager ui = SignIn(appLoop);
+            try
+            {
+                DeviceHost.Do(new[] { "unplug" });
+                Assert.True(RunUntil(() => AudioDeviceHealth.SpeakerIssue != AudioDeviceIssue.None, 2));
+                DeviceHost.Do(new[] { "plug" });
+                ui.onSubmitText("hi", Array.Empty<SubmitAttachment>());
+                Assert.True(RunUntil(() => SceneLoop.INSTANCE.sceneData.characterData.isSpeaking, 5));
+                Assert.Equal(AudioDeviceIssue.None, AudioDeviceHealth.SpeakerIssue);
+                Assert.True(NativeAudioRender.IsRendering);
+            }
+            finally
+            {
+                DeviceHost.Do(new[] { "plug" });
+            }
+        });
+    }
+
+    [Fact]
+    public void J13_WithTheCameraOnATextTurnSendsACameraFrame()
+    {
+        WithApp(appLoop =>
+        {
+            ElectronProcessManager ui = SignIn(appLoop);
+            ui.onCameraEnabledChanged(true);
+            Assert.True(RunUntil(() => Servers().Contains("<< camera frame"), 8)); // the frame on activation
+            ui.onSubmitText("what do you see", Array.Empty<SubmitAttachment>());
+            Assert.True(RunUntil(() => Servers().Contains("<< send-text"), 5));
+            string turn = Servers().Substring(Servers().LastIndexOf("<< camera frame"));
+            Assert.Contains("<< send-text \"what do you see\"", turn); // the turn's frame went before its text
+            Assert.Equal(2, Regex.Matches(Servers(), "<< camera frame").Count);
+            Assert.DoesNotContain(Lines(), l => l.Contains("frame_timeout"));
+        });
+    }
+
+    [Fact]
+    public void J60_TheCharacterLooksWhereTheWebcamSeesTheUsersFace()
+    {
+        WithApp(appLoop =>
+        {
+            // As a scene author places them: the user's face from the webcam, and the character's gaze target following it.
+            SceneData scene = SceneLoop.INSTANCE.sceneData;
+            Camera camera = scene.mainCamera;
+            var go = new GameObject("UserFace");
+            go.SetActive(false);
+            UserFace face = go.AddComponent<UserFace>();
+            face.camera = camera;
+            face.faceTrackerCameraOrigin = camera.transform;
+            face.userFaceObject = new GameObject("UserFaceObject").transform;
+            UserFaceGazeTarget gaze = go.AddComponent<UserFaceGazeTarget>();
+            gaze.userFace = face;
+            gaze.sceneData = scene;
+            gaze.gazeTarget = scene.characterData.gazeData.gazeTarget = new GameObject("GazeTarget").transform;
+            go.SetActive(true);
+            appLoop.windowsUIController.ElectronUI.onCameraEnabledChanged(true);
+            try
+            {
+                DeviceHost.Do(new[] { "face", "0.2", "0.5", "0.25" });
+                Assert.True(RunUntil(() => camera.transform.InverseTransformPoint(gaze.gazeTarget.position).x < -0.5f, 5));
+                DeviceHost.Do(new[] { "face", "0.8", "0.5", "0.25" });
+                Assert.True(RunUntil(() => camera.transform.InverseTransformPoint(gaze.gazeTarget.position).x > 0.5f, 5));
+            }
+            finally
+            {
+                DeviceHost.Do(new[] { "face", "none" });
+            }
+        });
     }
 
     // Desktop.Boot, with a second character scene, or the scene as its file places an effect (a timeline).

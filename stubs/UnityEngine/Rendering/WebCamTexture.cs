@@ -1,4 +1,4 @@
-// Stand-in for UnityEngine: WebCamTexture lists the machine's cameras: none here.
+// Stand-in for UnityEngine: WebCamTexture lists the machine's cameras: the one stand-in webcam (stubs/native/ScreenCapture.c).
 namespace UnityEngine
 {
     public struct WebCamDevice
@@ -8,6 +8,6 @@ namespace UnityEngine
 
     public sealed class WebCamTexture : Texture
     {
-        public static WebCamDevice[] devices => new WebCamDevice[0];
+        public static WebCamDevice[] devices => new[] { new WebCamDevice { name = "Stand-in Webcam" } };
     }
 }

@@ -66,6 +66,7 @@ namespace UnityEngine.StandIn
         {
             SynchronizationContext.SetSynchronizationContext(context);
             context.mainThread = Thread.CurrentThread;
+            PlayerPrefs.Load();
             var methods = new List<(RuntimeInitializeLoadType type, MethodInfo method)>();
             foreach (Assembly assembly in assemblies)
             {
@@ -188,7 +189,15 @@ namespace UnityEngine.StandIn
             }
         }
 
+        // A fresh player on a fresh install: nothing saved by an earlier run either.
         public static void Reset()
+        {
+            Restart();
+            PlayerPrefs.Save();
+        }
+
+        // A fresh player (the next start of the same install): what PlayerPrefs saved stays on disk for Boot to load.
+        public static void Restart()
         {
             foreach (GameObject go in gameObjects)
             {
@@ -450,6 +459,7 @@ namespace UnityEngine.StandIn
                 }
             }
             Application.RaiseQuitting();
+            PlayerPrefs.Save();
             foreach (GameObject go in gameObjects.ToArray())
             {
                 if (!go.destroyed && go.transform.parent == null)
