@@ -7,8 +7,8 @@ using UnityEngine.Playables;
 using UnityEngine.StandIn;
 using Xunit;
 
-// J6-J9, J15-J17, J21: the desktop app (the player's own start scene) against the server stand-ins, driven by the web UI
-// messages the ElectronUI façade maps to WindowsUIController's handlers.
+// J6-J9, J15-J17, J21, J27, J31: the desktop app (the player's own start scene) against the server stand-ins, driven by
+// the pages' messages (Desktop.Do), asserting on what Unity and the pages show.
 public class DesktopJobsTests : DesktopApp
 {
     const string Effect = "sparkles";
@@ -19,7 +19,8 @@ public class DesktopJobsTests : DesktopApp
         WithApp(appLoop =>
         {
             SignIn(appLoop);
-            appLoop.windowsUIController.ElectronUI.onContinuousVoiceChanged(true);
+            OpenSettings();
+            Desktop.Do("settings send-to-unity 0xbb {\"enabled\":true}"); // Continuous Voice Detection
             Assert.Equal(1, PlayerPrefs.GetInt("Settings_ContinuousVoice", 0));
             // A reconnect without ptt framing: the server finds the turns itself (echo cancellation is passthrough off Windows).
             Assert.True(RunUntil(() => Servers().Contains("mode=vad") && appLoop.pipecatController.IsSessionReady, 5));
@@ -38,10 +39,10 @@ public class DesktopJobsTests : DesktopApp
     {
         WithApp(appLoop =>
         {
-            ElectronProcessManager ui = SignIn(appLoop);
-            ui.onUserTyping(true);
-            ui.onSubmitText("  hello there ", Array.Empty<SubmitAttachment>());
-            ui.onUserTyping(false);
+            SignIn(appLoop);
+            Desktop.Do("input send-to-unity 0xb2 {\"typing\":true}");
+            Desktop.Do("input send-to-unity 0x83 {\"text\":\"  hello there \"}");
+            Desktop.Do("input send-to-unity 0xb2 {\"typing\":false}");
             CharacterData character = SceneLoop.INSTANCE.sceneData.characterData;
             Assert.True(RunUntil(() => character.isSpeaking, 5));
             string heard = Servers();
@@ -58,18 +59,17 @@ public class DesktopJobsTests : DesktopApp
     {
         WithApp(appLoop =>
         {
-            ElectronProcessManager ui = SignIn(appLoop);
+            SignIn(appLoop);
             int bargeIns = 0;
             appLoop.pipecatController.OnBargeIn += () => bargeIns++;
-            ui.onSubmitText(new string('a', 200), Array.Empty<SubmitAttachment>()); // a long reply
+            Desktop.Do($"input send-to-unity 0x83 {{\"text\":\"{new string('a', 200)}\"}}"); // a long reply
             CharacterData character = SceneLoop.INSTANCE.sceneData.characterData;
             Assert.True(RunUntil(() => character.isSpeaking, 5));
-            if (input == "ptt") ui.onPTTStart();
-            else ui.onSubmitText("stop", Array.Empty<SubmitAttachment>());
+            Desktop.Do(input == "ptt" ? "input send-to-unity 0x81" : "input send-to-unity 0x83 {\"text\":\"stop\"}");
             Assert.True(RunUntil(() => !character.isSpeaking && bargeIns > 0, 3));
             Assert.Equal(1, bargeIns);
             Assert.True(RunUntil(() => Servers().Contains("<< character.speech.stop speechId=resp_"), 3));
-            if (input == "ptt") ui.onPTTStop();
+            if (input == "ptt") Desktop.Do("input send-to-unity 0x82");
         });
     }
 
@@ -82,8 +82,8 @@ public class DesktopJobsTests : DesktopApp
         {
             EffectsData effects = SceneLoop.INSTANCE.sceneData.effectsData;
             GameObject effect = effects.effectsEntries.Single(e => e.id == Effect).effect;
-            appLoop.windowsUIController.ElectronUI.onCharacterOutboundEffect(id);
-            Player.Frame();
+            SignInAsGuest(appLoop);
+            Desktop.Do($"agent-bridge send-to-unity 0xa9 {{\"effectId\":\"{id}\"}}");
             Assert.Equal(plays, effect.activeSelf);
             Assert.Equal(plays, effect.GetComponent<PlayableDirector>().state == PlayState.Playing);
         }, withEffect: true);
@@ -98,8 +98,7 @@ public class DesktopJobsTests : DesktopApp
         WithApp(appLoop =>
         {
             SignIn(appLoop);
-            appLoop.windowsUIController.ElectronUI.onSetViewMode(token);
-            Player.Frame();
+            Desktop.Do($"context-menu send-to-unity 0x98 {{\"mode\":\"{token}\"}}");
             Player.Frame();
             Assert.Equal(mode, appLoop.appData.uiMode);
             Assert.Equal((int)mode, PlayerPrefs.GetInt("Settings_ViewMode", -1));
@@ -111,13 +110,20 @@ public class DesktopJobsTests : DesktopApp
     {
         WithApp(appLoop =>
         {
-            ElectronProcessManager ui = appLoop.windowsUIController.ElectronUI;
-            ui.onOutputVolumeChanged(0.25f);
-            ui.onStreamingModeChanged(true);
-            ui.onCharacterMusicChanged(false);
-            ui.onColourfulBackgroundChanged(false);
-            ui.onPTTKeyChanged((int)KeyCode.F9, (int)KeyCode.LeftControl);
+            SignInAsGuest(appLoop);
+            OpenSettings();
+            Desktop.Do("settings send-to-unity 0xb5 {\"volume\":0.25}");
+            Desktop.Do("settings send-to-unity 0xae {\"enabled\":true}"); // Streaming Mode
+            Desktop.Do("settings send-to-unity 0xba {\"enabled\":false}"); // Character Theme Music
+            Desktop.Do("settings send-to-unity 0xa3 {\"enabled\":false}"); // Colourful Background
+            Desktop.Do($"settings send-to-unity 0x88 {{\"key\":{(int)KeyCode.F9},\"modifier\":{(int)KeyCode.LeftControl}}}");
             Assert.Equal(0.25f, PlayerPrefs.GetFloat("Settings_OutputVolume", 1f));
+            // The settings page is echoed what it set.
+            string echo = Lines().Last(l => l.StartsWith("[page settings] <- {\"channel\":\"settings\""));
+            foreach (string value in new[] { "\"outputVolume\":0.25", "\"streamingMode\":true", "\"characterMusicEnabled\":false", "\"colourfulBackground\":false", "\"pttKey\":290,\"pttModifier\":306" })
+            {
+                Assert.Contains(value, echo);
+            }
         });
         // The next start: a fresh player loading what the last run saved.
         Player.Restart();
@@ -138,15 +144,14 @@ public class DesktopJobsTests : DesktopApp
             var hello = AudioClip.Create("yuki_hello", 12000, 1, 24000, false);
             hello.SetData(Tone(24000, 0.5f), 0);
             OnboardingYukiAudioPlayer.INSTANCE.Field("helloClip", hello);
-            ElectronProcessManager ui = appLoop.windowsUIController.ElectronUI;
-            ui.onLoginGuest();
+            Desktop.Do("onboarding-login send-to-unity 0x8f");
             Assert.True(RunUntil(() => !string.IsNullOrEmpty(appLoop.appData.authToken), 5));
-            ui.onSetViewMode("onboarding-right");
+            Desktop.Do("onboarding-login send-to-unity 0x98 {\"mode\":\"onboarding-right\"}");
             CharacterData character = SceneLoop.INSTANCE.sceneData.characterData;
             Assert.True(RunUntil(() => character.isSpeaking, 5)); // the scripted greeting, lip-synced
             Assert.Equal(AppData.UIMode.OnboardingRight, appLoop.appData.uiMode);
 
-            ui.onMarkOnboardingComplete();
+            Desktop.Do("onboarding-login send-to-unity 0x9f");
             Assert.True(RunUntil(() => appLoop.pipecatController.IsSessionReady, 5));
             Assert.Equal(AppData.UIMode.Compact, appLoop.appData.uiMode);
             Assert.Equal(1, PlayerPrefs.GetInt("Onboarding_Complete", 0));
@@ -159,10 +164,9 @@ public class DesktopJobsTests : DesktopApp
         WithApp(appLoop =>
         {
             SignIn(appLoop);
-            ElectronProcessManager ui = appLoop.windowsUIController.ElectronUI;
             SceneLoop yuki = SceneLoop.INSTANCE;
             Assert.True(RunUntil(() => appLoop.CharacterCatalog.Count > 0, 5));
-            ui.onCharacterChanged("kai");
+            Desktop.Do("context-menu send-to-unity 0xa8 {\"character\":\"kai\"}");
             Assert.True(RunUntil(() => SceneLoop.INSTANCE != yuki && SceneLoop.INSTANCE != null && SceneLoop.INSTANCE.sceneData.inited
                                        && appLoop.pipecatController.IsSessionReady, 5));
             Assert.Equal("kai", SceneLoop.INSTANCE.gameObject.name);
@@ -174,12 +178,52 @@ public class DesktopJobsTests : DesktopApp
     }
 
     [Fact]
+    public void J27_TheSettingsPageIsToldTheMemoryCountAndResetsIt()
+    {
+        WithApp(appLoop =>
+        {
+            SignIn(appLoop);
+            Desktop.Do("input send-to-unity 0x83 {\"text\":\"remember me\"}"); // a turn leaves a memory
+            Desktop.Do("wait response.done 5");
+            OpenSettings();
+            Desktop.Do("settings send-to-unity 0x96");
+            Desktop.Do("wait memory-count-result 5");
+            Desktop.Do("settings send-to-unity 0x95"); // Reset memory
+            Desktop.Do("wait reset-memory-result 5");
+            Desktop.Do("settings send-to-unity 0x96");
+            Desktop.Do("wait memory-count-result 5");
+            string[] results = Lines().Where(l => l.StartsWith("[page settings] <- {\"channel\":\"memory-count-result\"") || l.StartsWith("[page settings] <- {\"channel\":\"reset-memory-result\"")).ToArray();
+            Assert.Equal(new[]
+            {
+                "[page settings] <- {\"channel\":\"memory-count-result\",\"args\":[{\"total\":1,\"error\":\"\"}]}",
+                "[page settings] <- {\"channel\":\"reset-memory-result\",\"args\":[{\"success\":true,\"error\":\"\"}]}",
+                "[page settings] <- {\"channel\":\"memory-count-result\",\"args\":[{\"total\":0,\"error\":\"\"}]}",
+            }, results);
+        });
+    }
+
+    [Fact]
+    public void J31_TheAgentBridgeIsToldTheCharactersVisualStateAndGetsItOnRequest()
+    {
+        WithApp(appLoop =>
+        {
+            SignIn(appLoop);
+            Desktop.Do("input send-to-unity 0x83 {\"text\":\"hello\"}");
+            Desktop.Do("wait \"isSpeaking\":true,\"isReviewMode\" 5"); // the pushed state changes as the character speaks
+            Assert.Contains(Lines(), l => l.StartsWith("[page agent-bridge] <- {\"channel\":\"character-visual-state\",\"args\":[{\"characterId\":\"yuki\",\"snapshot\":{") && l.Contains("\"isSpeaking\":true"));
+            Desktop.Do("agent-bridge invoke get-character-visual-state");
+            Assert.Contains(Lines(), l => l.StartsWith("[page agent-bridge] <- {\"channel\":\"invoke-result\",\"args\":[") && l.Contains("\"characterId\":\"yuki\",\"snapshot\":{"));
+        });
+    }
+
+    [Fact]
     public void J9_ATextTurnNamingAnEffectPlaysItBeforeTheReply()
     {
         WithApp(appLoop =>
         {
             GameObject effect = SceneLoop.INSTANCE.sceneData.effectsData.effectsEntries.Single(e => e.id == Effect).effect;
-            SignIn(appLoop).onSubmitText("effect:" + Effect + " look", Array.Empty<SubmitAttachment>());
+            SignIn(appLoop);
+            Desktop.Do($"input send-to-unity 0x83 {{\"text\":\"effect:{Effect} look\"}}");
             Assert.True(RunUntil(() => effect.activeSelf && SceneLoop.INSTANCE.sceneData.characterData.isSpeaking, 5));
             Assert.Equal(PlayState.Playing, effect.GetComponent<PlayableDirector>().state);
             Assert.Contains(">> effect.start id=" + Effect, Servers());
@@ -191,13 +235,13 @@ public class DesktopJobsTests : DesktopApp
     {
         WithApp(appLoop =>
         {
-            ElectronProcessManager ui = SignIn(appLoop);
-            ui.onSubmitText(new string('a', 40), Array.Empty<SubmitAttachment>()); // a 2 s reply, played to its end
+            SignIn(appLoop);
+            Desktop.Do($"input send-to-unity 0x83 {{\"text\":\"{new string('a', 40)}\"}}"); // a 2 s reply, played to its end
             Assert.True(RunUntil(() => Lines().Any(l => l.StartsWith("Unity: SendCharacterSpeechIsCompleted speechId:resp_")), 8));
-            ui.onSubmitText(new string('a', 200), Array.Empty<SubmitAttachment>());
+            Desktop.Do($"input send-to-unity 0x83 {{\"text\":\"{new string('a', 200)}\"}}");
             Assert.True(RunUntil(() => SceneLoop.INSTANCE.sceneData.characterData.isSpeaking, 5));
             RunUntil(() => false, 0.5);
-            ui.onSubmitText("stop", Array.Empty<SubmitAttachment>());
+            Desktop.Do("input send-to-unity 0x83 {\"text\":\"stop\"}");
             var sent = new Regex(@">> response\.done id=(\S+) \((\d+) of \d+ ms sent, stopped\)");
             Match received = null, played = null;
             Assert.True(RunUntil(() => (received = sent.Match(Servers())).Success
@@ -211,20 +255,19 @@ public class DesktopJobsTests : DesktopApp
     {
         WithApp(appLoop =>
         {
-            ElectronProcessManager ui = SignIn(appLoop);
+            SignIn(appLoop);
             try
             {
-                DeviceHost.Do(new[] { "unplug" });
-                Assert.True(RunUntil(() => AudioDeviceHealth.SpeakerIssue != AudioDeviceIssue.None, 2));
-                DeviceHost.Do(new[] { "plug" });
-                ui.onSubmitText("hi", Array.Empty<SubmitAttachment>());
-                Assert.True(RunUntil(() => SceneLoop.INSTANCE.sceneData.characterData.isSpeaking, 5));
-                Assert.Equal(AudioDeviceIssue.None, AudioDeviceHealth.SpeakerIssue);
+                Desktop.Do("unplug");
+                Assert.True(RunUntil(() => SpeakerStatus() == "unavailable", 2)); // what the pages are told
+                Desktop.Do("plug");
+                Desktop.Do("input send-to-unity 0x83 {\"text\":\"hi\"}");
+                Assert.True(RunUntil(() => SceneLoop.INSTANCE.sceneData.characterData.isSpeaking && SpeakerStatus() == "none", 5));
                 Assert.True(NativeAudioRender.IsRendering);
             }
             finally
             {
-                DeviceHost.Do(new[] { "plug" });
+                Desktop.Do("plug");
             }
         });
     }
@@ -234,10 +277,11 @@ public class DesktopJobsTests : DesktopApp
     {
         WithApp(appLoop =>
         {
-            ElectronProcessManager ui = SignIn(appLoop);
-            ui.onCameraEnabledChanged(true);
+            SignIn(appLoop);
+            OpenSettings();
+            Desktop.Do("settings send-to-unity 0xa6 {\"enabled\":true}"); // Camera
             Assert.True(RunUntil(() => Servers().Contains("<< camera frame"), 8)); // the frame on activation
-            ui.onSubmitText("what do you see", Array.Empty<SubmitAttachment>());
+            Desktop.Do("input send-to-unity 0x83 {\"text\":\"what do you see\"}");
             Assert.True(RunUntil(() => Servers().Contains("<< send-text"), 5));
             string turn = Servers().Substring(Servers().LastIndexOf("<< camera frame"));
             Assert.Contains("<< send-text \"what do you see\"", turn); // the turn's frame went before its text
@@ -265,17 +309,19 @@ public class DesktopJobsTests : DesktopApp
             gaze.sceneData = scene;
             gaze.gazeTarget = scene.characterData.gazeData.gazeTarget = new GameObject("GazeTarget").transform;
             go.SetActive(true);
-            appLoop.windowsUIController.ElectronUI.onCameraEnabledChanged(true);
+            SignInAsGuest(appLoop);
+            OpenSettings();
+            Desktop.Do("settings send-to-unity 0xa6 {\"enabled\":true}"); // Camera
             try
             {
-                DeviceHost.Do(new[] { "face", "0.2", "0.5", "0.25" });
+                Desktop.Do("face 0.2 0.5 0.25");
                 Assert.True(RunUntil(() => camera.transform.InverseTransformPoint(gaze.gazeTarget.position).x < -0.5f, 5));
-                DeviceHost.Do(new[] { "face", "0.8", "0.5", "0.25" });
+                Desktop.Do("face 0.8 0.5 0.25");
                 Assert.True(RunUntil(() => camera.transform.InverseTransformPoint(gaze.gazeTarget.position).x > 0.5f, 5));
             }
             finally
             {
-                DeviceHost.Do(new[] { "face", "none" });
+                Desktop.Do("face none");
             }
         });
     }
@@ -307,14 +353,16 @@ public class DesktopJobsTests : DesktopApp
         });
     }
 
-    // The web UI's "login as guest" for a returning user; then Pipecat's session is up.
-    ElectronProcessManager SignIn(WindowsAppLoop appLoop)
+    // A returning user's guest sign-in; then Pipecat's session is up.
+    static void SignIn(WindowsAppLoop appLoop)
     {
-        LoginService.MarkOnboardingComplete();
-        appLoop.windowsUIController.ElectronUI.onLoginGuest();
+        SignInAsGuest(appLoop);
         Assert.True(RunUntil(() => appLoop.pipecatController.IsSessionReady, 5));
-        return appLoop.windowsUIController.ElectronUI;
     }
+
+    // The speaker's issue in the last audio-device-status the pages were sent.
+    string SpeakerStatus() =>
+        Regex.Match(Lines().LastOrDefault(l => l.StartsWith("[page ") && l.Contains("\"audio-device-status\"")) ?? "", "\"speaker\":\\{\"issue\":\"(\\w+)\"").Groups[1].Value;
 
     static float[] Tone(int rate, float seconds) =>
         Enumerable.Range(0, (int)(rate * seconds)).Select(i => 0.5f * (float)Math.Sin(i * 2 * Math.PI * 220 / rate)).ToArray();
