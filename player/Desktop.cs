@@ -130,7 +130,7 @@ public static class Desktop
                 Until(() => !MicrophoneInput.Speaking, samples.Length / (float)rate + 5);
                 break;
             default:
-                if (InputHost.Do(words)) break;
+                if (InputHost.Do(words) || DeviceHost.Do(words)) break;
                 if (words.Length < 3 || (words[1] != "send-to-unity" && words[1] != "invoke"))
                 {
                     Console.WriteLine($"[Host] unknown command: {command}");

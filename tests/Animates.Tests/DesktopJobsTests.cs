@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using System.Linq;
+using System.Text.RegularExpressions;
 using UnityEngine;
 using UnityEngine.Playables;
 using UnityEngine.StandIn;
@@ -123,13 +124,8 @@ public class DesktopJobsTests : DesktopApp
                              "\"colourfulBackground\":false", $"\"pttKey\":{(int)KeyCode.F9},\"pttModifier\":{(int)KeyCode.LeftControl}" };
             Assert.All(set, value => Assert.Contains(value, echo));
         });
-        // The next start: a fresh player, the saved keys (the registry) still there.
-        string[] ints = { "Settings_StreamingMode", "Settings_CharacterMusic", "Settings_ColourfulBackground", "Settings_PTT", "Settings_PTT_Modifier" };
-        var saved = ints.ToDictionary(k => k, k => PlayerPrefs.GetInt(k, -1));
-        float volume = PlayerPrefs.GetFloat("Settings_OutputVolume", 1f);
-        Player.Reset();
-        foreach (var (key, value) in saved) if (value != -1) PlayerPrefs.SetInt(key, value);
-        PlayerPrefs.SetFloat("Settings_OutputVolume", volume);
+        // The next start: a fresh player loading what the last run saved.
+        Player.Restart();
         WithApp(appLoop =>
         {
             AppData data = appLoop.appData;
@@ -219,6 +215,116 @@ public class DesktopJobsTests : DesktopApp
         });
     }
 
+    [Fact]
+    public void J9_ATextTurnNamingAnEffectPlaysItBeforeTheReply()
+    {
+        WithApp(appLoop =>
+        {
+            GameObject effect = SceneLoop.INSTANCE.sceneData.effectsData.effectsEntries.Single(e => e.id == Effect).effect;
+            SignIn(appLoop);
+            Desktop.Do($"input send-to-unity 0x83 {{\"text\":\"effect:{Effect} look\"}}");
+            Assert.True(RunUntil(() => effect.activeSelf && SceneLoop.INSTANCE.sceneData.characterData.isSpeaking, 5));
+            Assert.Equal(PlayState.Playing, effect.GetComponent<PlayableDirector>().state);
+            Assert.Contains(">> effect.start id=" + Effect, Servers());
+        }, withEffect: true);
+    }
+
+    [Fact]
+    public void J8_ABargeInAfterAFinishedReplyReportsNoMorePlayedThanReceived()
+    {
+        WithApp(appLoop =>
+        {
+            SignIn(appLoop);
+            Desktop.Do($"input send-to-unity 0x83 {{\"text\":\"{new string('a', 40)}\"}}"); // a 2 s reply, played to its end
+            Assert.True(RunUntil(() => Lines().Any(l => l.StartsWith("Unity: SendCharacterSpeechIsCompleted speechId:resp_")), 8));
+            Desktop.Do($"input send-to-unity 0x83 {{\"text\":\"{new string('a', 200)}\"}}");
+            Assert.True(RunUntil(() => SceneLoop.INSTANCE.sceneData.characterData.isSpeaking, 5));
+            RunUntil(() => false, 0.5);
+            Desktop.Do("input send-to-unity 0x83 {\"text\":\"stop\"}");
+            var sent = new Regex(@">> response\.done id=(\S+) \((\d+) of \d+ ms sent, stopped\)");
+            Match received = null, played = null;
+            Assert.True(RunUntil(() => (received = sent.Match(Servers())).Success
+                && (played = Regex.Match(Servers(), $@"<< character\.speech\.stop speechId={received.Groups[1].Value} playedMs=(\d+)")).Success, 5));
+            Assert.InRange(long.Parse(played.Groups[1].Value), 1, long.Parse(received.Groups[2].Value));
+        });
+    }
+
+    [Fact]
+    public void J23_UnpluggedSpeakersAreReportedAndTheNextReplyPlaysWhenTheyAreBack()
+    {
+        WithApp(appLoop =>
+        {
+            SignIn(appLoop);
+            try
+            {
+                Desktop.Do("unplug");
+                Assert.True(RunUntil(() => SpeakerStatus() == "unavailable", 2)); // what the pages are told
+                Desktop.Do("plug");
+                Desktop.Do("input send-to-unity 0x83 {\"text\":\"hi\"}");
+                Assert.True(RunUntil(() => SceneLoop.INSTANCE.sceneData.characterData.isSpeaking && SpeakerStatus() == "none", 5));
+                Assert.True(NativeAudioRender.IsRendering);
+            }
+            finally
+            {
+                Desktop.Do("plug");
+            }
+        });
+    }
+
+    [Fact]
+    public void J13_WithTheCameraOnATextTurnSendsACameraFrame()
+    {
+        WithApp(appLoop =>
+        {
+            SignIn(appLoop);
+            OpenSettings();
+            Desktop.Do("settings send-to-unity 0xa6 {\"enabled\":true}"); // Camera
+            Assert.True(RunUntil(() => Servers().Contains("<< camera frame"), 8)); // the frame on activation
+            Desktop.Do("input send-to-unity 0x83 {\"text\":\"what do you see\"}");
+            Assert.True(RunUntil(() => Servers().Contains("<< send-text"), 5));
+            string turn = Servers().Substring(Servers().LastIndexOf("<< camera frame"));
+            Assert.Contains("<< send-text \"what do you see\"", turn); // the turn's frame went before its text
+            Assert.Equal(2, Regex.Matches(Servers(), "<< camera frame").Count);
+            Assert.DoesNotContain(Lines(), l => l.Contains("frame_timeout"));
+        });
+    }
+
+    [Fact]
+    public void J60_TheCharacterLooksWhereTheWebcamSeesTheUsersFace()
+    {
+        WithApp(appLoop =>
+        {
+            // As a scene author places them: the user's face from the webcam, and the character's gaze target following it.
+            SceneData scene = SceneLoop.INSTANCE.sceneData;
+            Camera camera = scene.mainCamera;
+            var go = new GameObject("UserFace");
+            go.SetActive(false);
+            UserFace face = go.AddComponent<UserFace>();
+            face.camera = camera;
+            face.faceTrackerCameraOrigin = camera.transform;
+            face.userFaceObject = new GameObject("UserFaceObject").transform;
+            UserFaceGazeTarget gaze = go.AddComponent<UserFaceGazeTarget>();
+            gaze.userFace = face;
+            gaze.sceneData = scene;
+            gaze.gazeTarget = scene.characterData.gazeData.gazeTarget = new GameObject("GazeTarget").transform;
+            go.SetActive(true);
+            SignInAsGuest(appLoop);
+            OpenSettings();
+            Desktop.Do("settings send-to-unity 0xa6 {\"enabled\":true}"); // Camera
+            try
+            {
+                Desktop.Do("face 0.2 0.5 0.25");
+                Assert.True(RunUntil(() => camera.transform.InverseTransformPoint(gaze.gazeTarget.position).x < -0.5f, 5));
+                Desktop.Do("face 0.8 0.5 0.25");
+                Assert.True(RunUntil(() => camera.transform.InverseTransformPoint(gaze.gazeTarget.position).x > 0.5f, 5));
+            }
+            finally
+            {
+                Desktop.Do("face none");
+            }
+        });
+    }
+
     // Desktop.Boot, with a second character scene, or the scene as its file places an effect (a timeline).
     void WithApp(Action<WindowsAppLoop> test, bool withEffect = false, bool reset = true, string secondScene = null)
     {
@@ -253,6 +359,10 @@ public class DesktopJobsTests : DesktopApp
         SignInAsGuest(appLoop);
         Assert.True(RunUntil(() => appLoop.pipecatController.IsSessionReady, 5));
     }
+
+    // The speaker's issue in the last audio-device-status the pages were sent.
+    string SpeakerStatus() =>
+        Regex.Match(Lines().LastOrDefault(l => l.StartsWith("[page ") && l.Contains("\"audio-device-status\"")) ?? "", "\"speaker\":\\{\"issue\":\"(\\w+)\"").Groups[1].Value;
 
     static float[] Tone(int rate, float seconds) =>
         Enumerable.Range(0, (int)(rate * seconds)).Select(i => 0.5f * (float)Math.Sin(i * 2 * Math.PI * 220 / rate)).ToArray();
