@@ -5,7 +5,7 @@ using System.Runtime.CompilerServices;
 using UnityEngine.StandIn;
 using Xunit;
 
-// J53: the render app (the player's own render scene) replays a BVH+CSV animation over a WAV and writes the video
+// J53: the render app (the player's own render scene) replays a BVH+CSV animation, its own exported ones too, over a WAV and writes the video
 // (through ffmpeg), the played WAV and the re-exported BVH/CSV, then quits with 0; a missing WAV quits with 1.
 public class RenderStartTests
 {
@@ -48,13 +48,40 @@ public class RenderStartTests
             Assert.Equal(0, exitCode);
             Assert.True(new FileInfo(video).Length > 0);
             Assert.Equal("RIFF", File.ReadAllText(video + ".wav")[..4]);
-            Assert.Contains("Frames: 15\n", File.ReadAllText(Path.Combine(output, "anim.bvh")));
+            Assert.Contains("Frames: 16\n", File.ReadAllText(Path.Combine(output, "anim.bvh"))); // the 16 frames given
             string[] csv = File.ReadAllLines(Path.Combine(output, "anim.csv"));
             Assert.Equal(16, csv.Length); // header + 15 frames
             Assert.StartsWith("eyeBlinkLeft,", csv[0]);
 
             Assert.Equal(1, RunRender("--wav", Path.Combine(inputs, "missing.wav"), "-o", video,
                 "--bvh", Path.Combine(inputs, "anim.bvh"), "--csv", Path.Combine(inputs, "anim.csv")));
+        }
+        finally
+        {
+            if (Directory.Exists(output))
+            {
+                Directory.Delete(output, true);
+            }
+        }
+    }
+
+    // J51 then J53: the BVH and CSV a render with generated animation writes replay to the same frames and values.
+    [Fact]
+    public void AGeneratedAnimationReplaysFromItsOwnBvhAndCsv()
+    {
+        string inputs = Inputs();
+        string output = Path.Combine(Path.GetTempPath(), "RenderStartTests-" + Guid.NewGuid().ToString("N"));
+        try
+        {
+            string Out(string name) => Path.Combine(output, name);
+            Assert.Equal(0, RunRender("--wav", Path.Combine(inputs, "in.wav"), "-o", Out("gen.mp4"), "--width", "64", "--height", "64",
+                "--steps-body", "4", "--steps-face", "4", "--output-bvh-path", Out("gen.bvh"), "--output-csv-path", Out("gen.csv")));
+            Assert.Equal(0, RunRender("--wav", Path.Combine(inputs, "in.wav"), "-o", Out("replay.mp4"), "--width", "64", "--height", "64",
+                "--bvh", Out("gen.bvh"), "--csv", Out("gen.csv"), "--output-bvh-path", Out("replay.bvh"), "--output-csv-path", Out("replay.csv")));
+
+            Assert.Contains("Frames: 15\n", File.ReadAllText(Out("gen.bvh")));
+            Assert.Equal(File.ReadAllText(Out("gen.bvh")), File.ReadAllText(Out("replay.bvh")));
+            Assert.Equal(File.ReadAllText(Out("gen.csv")), File.ReadAllText(Out("replay.csv")));
         }
         finally
         {

@@ -10,11 +10,10 @@ using UnityEngine;
 /// </summary>
 public static class RuntimeAnimationExportUtility
 {
-    private const string ROOT_NAME = "Hips";
-
     /// <summary>
-    /// The buffers carry no skeleton, so every joint is written under the root in buffer order
-    /// ("Hips", "Joint01" … "Joint60") with its local rotation; only the root has a translation.
+    /// The buffers carry no skeleton, so every joint is written under the root in buffer order, named as the
+    /// skeleton names its bones (BoneTypeObtebex in lower case: "pelvis_translation", "spine_01" …, the names
+    /// BvhAnimation looks up on replay), with its local rotation; only the root has a translation.
     /// Rotations are ZXY Euler angles (q = Rz·Rx·Ry, as BvhAnimation composes them), positions in centimetres.
     /// </summary>
     public static string ExportToBVH(AIAnimationData data)
@@ -25,7 +24,7 @@ public static class RuntimeAnimationExportUtility
         CultureInfo inv = CultureInfo.InvariantCulture;
 
         StringBuilder bvh = new StringBuilder();
-        bvh.Append("HIERARCHY\nROOT ").Append(ROOT_NAME).Append("\n{\n\tOFFSET 0 0 0\n")
+        bvh.Append("HIERARCHY\nROOT ").Append(JointName(0)).Append("\n{\n\tOFFSET 0 0 0\n")
             .Append("\tCHANNELS 6 Xposition Yposition Zposition Zrotation Xrotation Yrotation\n");
         for (int joint = 1; joint < jointCount; joint++)
         {
@@ -55,7 +54,7 @@ public static class RuntimeAnimationExportUtility
         return bvh.ToString();
     }
 
-    private static string JointName(int joint) => "Joint" + joint.ToString("00", CultureInfo.InvariantCulture);
+    private static string JointName(int joint) => ((BoneTypeObtebex)joint).ToString().ToLowerInvariant();
 
     /// <summary>Angles in degrees with q = Rz(z)·Rx(x)·Ry(y).</summary>
     private static void ToEulerZXY(Quaternion q, out float x, out float y, out float z)

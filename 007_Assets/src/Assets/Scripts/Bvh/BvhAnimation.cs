@@ -71,7 +71,7 @@ public class BvhAnimation {
     }
 
     public static int GetFrameCount(BvhAnimation bvhAnimation, int fps) {
-        return (int)(fps * bvhAnimation.FrameCount * bvhAnimation.FrameTime);
+        return Mathf.RoundToInt(fps * bvhAnimation.FrameCount * bvhAnimation.FrameTime);
     }
     
     public void GetFrame(int fps, int frame, string boneName, out Vector3 localPosition, out Quaternion localRotation) {
