@@ -7,6 +7,7 @@ namespace AnimateLauncher;
 /// <summary>
 /// The two starts LauncherUpdateService uses: `--check-only` prints one line and exits;
 /// `--wait-pid &lt;pid&gt;` waits for the app to exit, installs the update in UpdateProgressWindow and relaunches the app.
+/// With no argument (the start-on-login command WindowsStartup registers) it starts the installed app.
 /// </summary>
 internal static class Program
 {
@@ -16,6 +17,11 @@ internal static class Program
         try
         {
             var updater = Updater.FromLauncherFolder(AppContext.BaseDirectory);
+            if (args.Length == 0)
+            {
+                updater.StartApp();
+                return 0;
+            }
             if (args.Length == 1 && args[0] == "--check-only")
             {
                 Console.WriteLine(updater.Check());
@@ -24,7 +30,7 @@ internal static class Program
             if (args.Length == 2 && args[0] == "--wait-pid" && int.TryParse(args[1], out int pid))
                 return Update(updater, pid);
 
-            Console.Error.WriteLine("usage: AnimateLauncher --check-only | --wait-pid <pid>");
+            Console.Error.WriteLine("usage: AnimateLauncher [--check-only | --wait-pid <pid>]");
             return 2;
         }
         catch (Exception e)

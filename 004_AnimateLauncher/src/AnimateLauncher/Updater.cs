@@ -8,8 +8,8 @@ namespace AnimateLauncher;
 /// <summary>
 /// The launcher's update work, without WPF. The update source is one folder, named on the one line of
 /// update-source.txt next to the launcher, holding version.txt and Animates.zip. The app is installed in
-/// the Animates folder next to the launcher (the player's data path is &lt;data&gt;/Animates/Animate_Data),
-/// its version in Animates/version.txt.
+/// the launcher's folder (Animate.exe and Animate_Data beside AnimateLauncher.exe, its version in version.txt),
+/// where the player finds the launcher: next to its exe (WindowsStartup) and above its data path (LauncherUpdateService).
 /// </summary>
 internal class Updater
 {
@@ -28,7 +28,7 @@ internal class Updater
     }
 
     public static Updater FromLauncherFolder(string launcherDir) =>
-        new(Path.Combine(launcherDir, "Animates"), File.ReadAllText(Path.Combine(launcherDir, SettingFile)).Trim());
+        new(launcherDir, File.ReadAllText(Path.Combine(launcherDir, SettingFile)).Trim());
 
     /// <summary>
     /// The line --check-only prints for LauncherUpdateService: NOT_INSTALLED, UP_TO_DATE or UPDATE_AVAILABLE &lt;version&gt;.
