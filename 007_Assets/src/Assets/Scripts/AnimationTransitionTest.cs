@@ -23,6 +23,7 @@ public class AnimationTransitionTest : MonoBehaviour
         if(bvhAsset1==null||bvhAsset2==null) return;
         if (!inited)
         {
+            inited = true;
             characterDatas = new List<CharacterData>();
             characterDatas.Add(characterData);
             for (int i = 1; i <= 2; i++)
@@ -39,7 +40,6 @@ public class AnimationTransitionTest : MonoBehaviour
             }
 
             PrepareBuffers();
-            inited = true;
         }
 
         for (var index = 0; index < characterDatas.Count; index++)
@@ -78,7 +78,7 @@ public class AnimationTransitionTest : MonoBehaviour
     private AnimationBuffers Variant3(int bonesCount, float[] positions1, float[] rotations1, float[] positions2,
         float[] rotations2)
     {
-        var positionFrameLen = bonesCount * 3;
+        var positionFrameLen = AnimationUtil.GetPositionsFrameLength(bonesCount);
         var rotationsFrameLen = bonesCount * 4;
 
         var positionFramesCount1 = positions1.Length / positionFrameLen;
@@ -112,7 +112,7 @@ public class AnimationTransitionTest : MonoBehaviour
         GetFrame(positionFramesCount1 - 1, positions1, positionFrameLen, frame1Pos);
         GetFrame(0, positions2, positionFrameLen, frame2Pos);
 
-        for (int bone = 0; bone < bonesCount; bone++)
+        for (int bone = 0; bone < positionFrameLen / 3; bone++)
         {
             //write velocities
             var posIndex = bone * 3;
@@ -146,18 +146,21 @@ public class AnimationTransitionTest : MonoBehaviour
             for (int bone = 0; bone < bonesCount; bone++)
             {
                 var posIndex = bone * 3;
-                //position
-                Vector3 position2 = new Vector3(frame2Pos[posIndex], frame2Pos[posIndex + 1],
-                    frame2Pos[posIndex + 2]);
+                if (posIndex < positionFrameLen)
+                {
+                    //position
+                    Vector3 position2 = new Vector3(frame2Pos[posIndex], frame2Pos[posIndex + 1],
+                        frame2Pos[posIndex + 2]);
 
-                var velocity = velocities[bone]; //velocity
-                velocity = Vector3.Lerp(velocity, Vector3.zero, halflife);
-                velocities[bone] = velocity;
-                position2 += velocity;
+                    var velocity = velocities[bone]; //velocity
+                    velocity = Vector3.Lerp(velocity, Vector3.zero, halflife);
+                    velocities[bone] = velocity;
+                    position2 += velocity;
 
-                positionsToReturn.Add(position2.x);
-                positionsToReturn.Add(position2.y);
-                positionsToReturn.Add(position2.z);
+                    positionsToReturn.Add(position2.x);
+                    positionsToReturn.Add(position2.y);
+                    positionsToReturn.Add(position2.z);
+                }
 
                 var rotationIndex = bone * 4;
                 //rotation
@@ -184,7 +187,7 @@ public class AnimationTransitionTest : MonoBehaviour
         float[] rotations2
     )
     {
-        var positionFrameLen = bonesCount * 3;
+        var positionFrameLen = AnimationUtil.GetPositionsFrameLength(bonesCount);
         var rotationsFrameLen = bonesCount * 4;
 
         var positionFramesCount1 = positions1.Length / positionFrameLen;
@@ -223,7 +226,7 @@ public class AnimationTransitionTest : MonoBehaviour
         GetFrame(positionFramesCount1 - 2, positions1, positionFrameLen, frame2_1);
         GetFrame(1, positions2, positionFrameLen, frame1_2);
         GetFrame(0, positions2, positionFrameLen, frame2_2);
-        for (int bone = 0; bone < bonesCount; bone++)
+        for (int bone = 0; bone < positionFrameLen / 3; bone++)
         {
             var posIndex = bone * 3;
             Vector3 position1_1 = new Vector3(frame1_1[posIndex], frame1_1[posIndex + 1], frame1_1[posIndex + 2]);
@@ -276,24 +279,27 @@ public class AnimationTransitionTest : MonoBehaviour
             for (int bone = 0; bone < bonesCount; bone++)
             {
                 var positionIndex = bone * 3;
-                //position
-                Vector3 position2_2 = new Vector3(frame2_2[positionIndex], frame2_2[positionIndex + 1],
-                    frame2_2[positionIndex + 2]);
+                if (positionIndex < positionFrameLen)
+                {
+                    //position
+                    Vector3 position2_2 = new Vector3(frame2_2[positionIndex], frame2_2[positionIndex + 1],
+                        frame2_2[positionIndex + 2]);
 
 
-                var off = offs[bone];
-                var velocity = velocities[bone]; //velocity
+                    var off = offs[bone];
+                    var velocity = velocities[bone]; //velocity
 
-                DecaySpringDamperExact(off, velocity, halfLife, dt, out off, out velocity);
+                    DecaySpringDamperExact(off, velocity, halfLife, dt, out off, out velocity);
 
-                offs[bone] = off;
-                velocities[bone] = velocity;
+                    offs[bone] = off;
+                    velocities[bone] = velocity;
 
-                position2_2 += off;
+                    position2_2 += off;
 
-                positionsToReturn.Add(position2_2.x);
-                positionsToReturn.Add(position2_2.y);
-                positionsToReturn.Add(position2_2.z);
+                    positionsToReturn.Add(position2_2.x);
+                    positionsToReturn.Add(position2_2.y);
+                    positionsToReturn.Add(position2_2.z);
+                }
 
                 var rotationIndex = bone * 4;
                 //rotation
@@ -390,7 +396,7 @@ public class AnimationTransitionTest : MonoBehaviour
         float[] positions2, float[] rotations2
     )
     {
-        var positionFrameLen = bonesCount * 3;
+        var positionFrameLen = AnimationUtil.GetPositionsFrameLength(bonesCount);
         var rotationsFrameLen = bonesCount * 4;
         float[] frame1Pos = new float[positionFrameLen]; //frame from source1
         float[] frame2Pos = new float[positionFrameLen]; //frame from source2
