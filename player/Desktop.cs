@@ -116,6 +116,7 @@ public static class Desktop
     public static WindowsAppLoop Boot()
     {
         WindowsAppLoop appLoop = null;
+        Player.Windows = true; // a Windows build: the player's main window, RuntimePlatform.WindowsPlayer
         GraphicsSettings.defaultRenderPipeline = ScriptableObject.CreateInstance<UniversalRenderPipelineAsset>(); // project settings: URP
         Character.Register(StartSceneId);
         Player.Boot(() => appLoop = BuildStartScene(), typeof(WindowsAppLoop).Assembly);

@@ -1,4 +1,4 @@
-// Stand-in for UnityEngine: Application (paths under a temp folder, platform, quit recorded for the frame driver).
+// Stand-in for UnityEngine: Application (paths under a temp folder, platform (WindowsPlayer for a Windows build), quit recorded for the frame driver).
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -48,7 +48,7 @@ namespace UnityEngine
         public static bool isFocused => true;
 
         public static RuntimePlatform platform =>
-            RuntimeInformation.IsOSPlatform(OSPlatform.Windows) ? RuntimePlatform.WindowsPlayer
+            Player.Windows || RuntimeInformation.IsOSPlatform(OSPlatform.Windows) ? RuntimePlatform.WindowsPlayer
             : RuntimeInformation.IsOSPlatform(OSPlatform.OSX) ? RuntimePlatform.OSXPlayer
             : RuntimePlatform.LinuxPlayer;
 

@@ -39,6 +39,9 @@ namespace UnityEngine.StandIn
 
         public static List<string> OpenedURLs { get; } = new List<string>();
 
+        // The app is a Windows build (the desktop app): Application.platform is WindowsPlayer and Boot opens the main window.
+        public static bool Windows { get; set; }
+
         public static Transform AssetRoot
         {
             get
@@ -66,6 +69,10 @@ namespace UnityEngine.StandIn
         {
             SynchronizationContext.SetSynchronizationContext(context);
             context.mainThread = Thread.CurrentThread;
+            if (Windows)
+            {
+                MainWindow.Open();
+            }
             var methods = new List<(RuntimeInitializeLoadType type, MethodInfo method)>();
             foreach (Assembly assembly in assemblies)
             {
@@ -217,6 +224,7 @@ namespace UnityEngine.StandIn
             QuitRequested = false;
             ExitCode = 0;
             OpenedURLs.Clear();
+            Windows = false;
             Assets.Reset();
             SceneManagement.SceneManager.Reset();
             PlayerPrefs.DeleteAll();

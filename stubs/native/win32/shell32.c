@@ -1,5 +1,6 @@
 /* Plain stand-in for shell32.dll: the notification area keeps the icons added to it (by window and id) and
-   updates and removes them as asked; no one clicks them, so their callback messages never come. A window's
+   updates and removes them as asked; the host clicks the newest one, which sends its callback message to its
+   window (user32.dll, linked). A window's
    property store keeps the properties set on it (System.AppUserModel.ID, ...) for the life of the process. */
 
 #include "win32.h"
@@ -16,7 +17,7 @@ typedef struct { uint16_t vt, r1, r2, r3; void *p, *p2; } PROPVARIANT;
 #define VT_LPWSTR 31
 
 static pthread_mutex_t lock = PTHREAD_MUTEX_INITIALIZER;
-static struct { HWND hwnd; UINT id; } icons[MAX_ITEMS];
+static struct { HWND hwnd; UINT id, callback; } icons[MAX_ITEMS];
 static int iconCount;
 
 /* NIM_ADD 0, NIM_MODIFY 1, NIM_DELETE 2, NIM_SETFOCUS 3, NIM_SETVERSION 4. */
@@ -29,7 +30,8 @@ EXPORT BOOL Shell_NotifyIconW(DWORD message, const NOTIFYICONDATAW *data)
     int known = i < iconCount, ok = known;
     if (message == 0 && !known && iconCount < MAX_ITEMS) {
         icons[iconCount].hwnd = data->hWnd;
-        icons[iconCount++].id = data->uID;
+        icons[iconCount].id = data->uID;
+        icons[iconCount++].callback = data->uFlags & 1 ? data->uCallbackMessage : 0; /* NIF_MESSAGE */
         ok = 1;
     } else if (message == 0) {
         ok = 0;
@@ -40,6 +42,24 @@ EXPORT BOOL Shell_NotifyIconW(DWORD message, const NOTIFYICONDATAW *data)
     return ok;
 }
 EXPORT_ALIAS(Shell_NotifyIconW, Shell_NotifyIcon)
+
+LRESULT SendMessageW(HWND hwnd, UINT msg, WPARAM wParam, LPARAM lParam);
+
+/* Not in Windows: the host's stand-in for the user clicking the newest icon with the button whose up message is
+   given (WM_LBUTTONUP 0x202, WM_RBUTTONUP 0x205): the button's down and up messages reach the icon's window as its
+   callback message (wParam the icon's id, lParam the mouse message). FALSE when no icon takes messages. */
+EXPORT BOOL StandInClickTrayIcon(UINT buttonUp)
+{
+    pthread_mutex_lock(&lock);
+    int i = iconCount - 1;
+    HWND hwnd = i >= 0 ? icons[i].hwnd : NULL;
+    UINT id = i >= 0 ? icons[i].id : 0, callback = i >= 0 ? icons[i].callback : 0;
+    pthread_mutex_unlock(&lock);
+    if (!callback) return FALSE;
+    SendMessageW(hwnd, callback, id, buttonUp - 1);
+    SendMessageW(hwnd, callback, id, buttonUp);
+    return TRUE;
+}
 
 /* ---- window property stores: IPropertyStore in C ---- */
 

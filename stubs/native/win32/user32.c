@@ -1,8 +1,8 @@
 /* Plain stand-in for user32.dll (windows; the desktop side is user32_desktop.c): windows and window classes are
    kept in memory with their rectangles, styles and layered attributes, and their window procedures are called as
    Windows calls them (WM_NCCREATE/WM_CREATE on creation, WM_DESTROY/WM_NCDESTROY on destruction, SendMessage,
-   DispatchMessage). Nothing is posted, as no user acts; an invalidated window gets WM_PAINT from PeekMessage
-   until it is painted. */
+   DispatchMessage); the host can bring another application's window to the front. Nothing is posted; an
+   invalidated window gets WM_PAINT from PeekMessage until it is painted. */
 
 #include "user32.h"
 
@@ -82,7 +82,7 @@ typedef struct Window {
     DWORD layeredKey, layeredFlags;
     BYTE layeredAlpha;
     void *region;
-    DWORD threadId;
+    DWORD threadId, processId; /* processId 0: this process */
     struct Window *next;
 } Window;
 
@@ -310,14 +310,29 @@ EXPORT DWORD GetWindowThreadProcessId(HWND hwnd, DWORD *processId)
 {
     pthread_mutex_lock(&lock);
     Window *w = find_window(hwnd);
-    DWORD tid = w ? w->threadId : 0;
+    DWORD tid = w ? w->threadId : 0, pid = w && w->processId ? w->processId : (DWORD)getpid();
     pthread_mutex_unlock(&lock);
     if (!w) {
         set_last_error(ERROR_INVALID_WINDOW_HANDLE);
         return 0;
     }
-    if (processId) *processId = (DWORD)getpid();
+    if (processId) *processId = pid;
     return tid;
+}
+
+/* Not in Windows: the host's stand-in for the user bringing another application's window (of process `pid`, the
+   screen's size, titled `title`) to the front. Returns the window. */
+EXPORT HWND StandInForegroundWindow(LPCWSTR title, DWORD pid)
+{
+    static const WCHAR name[] = { 'A', 'p', 'p', 0 };
+    WNDCLASSEXW wc = { .cbSize = sizeof wc, .lpfnWndProc = DefWindowProcW, .lpszClassName = name };
+    RegisterClassExW(&wc); /* fails, harmlessly, after the first */
+    HWND hwnd = CreateWindowExW(0, name, title, 0, 0, 0, MONITOR_WIDTH, MONITOR_HEIGHT, NULL, NULL, NULL, NULL);
+    pthread_mutex_lock(&lock);
+    find_window(hwnd)->processId = pid;
+    pthread_mutex_unlock(&lock);
+    ShowWindow(hwnd, 5); /* SW_SHOW: it becomes the foreground window */
+    return hwnd;
 }
 
 /* ---- window state ---- */

@@ -1,5 +1,6 @@
-/* Plain stand-in for user32.dll, the desktop side (windows are user32.c): one monitor (win32.h); the cursor rests at
-   the monitor's centre; no key is ever down and the keyboard is the standard 101/102-key one; the input desktop is
+/* Plain stand-in for user32.dll, the desktop side (windows are user32.c): one monitor (win32.h); the cursor starts at
+   the monitor's centre; keys, mouse buttons and the cursor are as the user's input (keybd_event, mouse_event,
+   SetCursorPos) left them, and the keyboard is the standard 101/102-key one; the input desktop is
    open (session unlocked); device contexts are handles; the system cursors and icons exist, icon files load when
    they are .ico files; event hooks are kept and hear the foreground changes; a message box, with no user to answer
    it, returns its default button. */
@@ -141,13 +142,52 @@ EXPORT int MessageBoxW(HWND hwnd, LPCWSTR text, LPCWSTR caption, UINT type)
     return buttons[kind][def];
 }
 
-/* ---- keyboard ---- */
+/* ---- keyboard and mouse: the state the user's input leaves (keybd_event, mouse_event, SetCursorPos) ---- */
 
-/* No key is down, none was pressed since the last call. */
+static BYTE keys[256]; /* 0x80 while down, 1 when pressed since the last GetAsyncKeyState of it */
+
+static void set_key(BYTE vk, int down)
+{
+    pthread_mutex_lock(&lock);
+    keys[vk] = down ? 0x81 : keys[vk] & 1;
+    pthread_mutex_unlock(&lock);
+}
+
 EXPORT short GetAsyncKeyState(int vk)
 {
-    (void)vk;
-    return 0;
+    if (vk < 0 || vk > 255) return 0;
+    pthread_mutex_lock(&lock);
+    short state = (short)((keys[vk] & 0x80 ? 0x8000 : 0) | (keys[vk] & 1));
+    keys[vk] &= 0x80;
+    pthread_mutex_unlock(&lock);
+    return state;
+}
+
+/* KEYEVENTF_KEYUP (2) releases the key. */
+EXPORT void keybd_event(BYTE vk, BYTE scan, DWORD flags, uintptr_t extra)
+{
+    (void)scan; (void)extra;
+    set_key(vk, !(flags & 2));
+}
+
+/* Kept on the screen, as Windows clips it. */
+EXPORT BOOL SetCursorPos(int x, int y)
+{
+    pthread_mutex_lock(&lock);
+    cursor = (POINT){ x < 0 ? 0 : x >= MONITOR_WIDTH ? MONITOR_WIDTH - 1 : x, y < 0 ? 0 : y >= MONITOR_HEIGHT ? MONITOR_HEIGHT - 1 : y };
+    pthread_mutex_unlock(&lock);
+    return TRUE;
+}
+
+/* MOUSEEVENTF_MOVE (1, relative; with ABSOLUTE 0x8000 in 0..65535 across the screen), LEFTDOWN 2, LEFTUP 4,
+   RIGHTDOWN 8, RIGHTUP 0x10: the buttons are VK_LBUTTON (1) and VK_RBUTTON (2). */
+EXPORT void mouse_event(DWORD flags, DWORD dx, DWORD dy, DWORD data, uintptr_t extra)
+{
+    (void)data; (void)extra;
+    if (flags & 0x8000) SetCursorPos((int)((uint64_t)dx * MONITOR_WIDTH / 65536), (int)((uint64_t)dy * MONITOR_HEIGHT / 65536));
+    else if (flags & 1) SetCursorPos(cursor.x + (int)dx, cursor.y + (int)dy);
+    for (int b = 0; b < 2; b++)
+        if (flags & (6 << 2 * b)) set_key((BYTE)(b + 1), (flags & (2 << 2 * b)) != 0);
 }
 
 /* The standard keyboard: type 4 (enhanced 101/102-key), subtype 0, 12 function keys. */

@@ -1,6 +1,5 @@
 using System;
 using System.Runtime.InteropServices;
-using System.Runtime.InteropServices.ComTypes;
 using UnityEngine;
 
 /// <summary>
@@ -71,9 +70,9 @@ public class CameraPreviewWindow
     [DllImport("user32.dll")] private static extern IntPtr BeginPaint(IntPtr hWnd, out PAINTSTRUCT ps);
     [DllImport("user32.dll")] private static extern bool EndPaint(IntPtr hWnd, ref PAINTSTRUCT ps);
     [DllImport("kernel32.dll", CharSet = CharSet.Unicode)] private static extern IntPtr GetModuleHandle(string name);
-    [DllImport("ole32.dll")] private static extern int CreateStreamOnHGlobal(IntPtr hGlobal, bool deleteOnRelease, out IStream stream);
+    [DllImport("ole32.dll")] private static extern int CreateStreamOnHGlobal(IntPtr hGlobal, bool deleteOnRelease, out IntPtr stream);
     [DllImport("gdiplus.dll")] private static extern int GdiplusStartup(out IntPtr token, ref GdiplusStartupInput input, IntPtr output);
-    [DllImport("gdiplus.dll")] private static extern int GdipCreateBitmapFromStream(IStream stream, out IntPtr bitmap);
+    [DllImport("gdiplus.dll")] private static extern int GdipCreateBitmapFromStream(IntPtr stream, out IntPtr bitmap);
     [DllImport("gdiplus.dll")] private static extern int GdipDisposeImage(IntPtr image);
     [DllImport("gdiplus.dll")] private static extern int GdipCreateFromHDC(IntPtr hdc, out IntPtr graphics);
     [DllImport("gdiplus.dll")] private static extern int GdipDeleteGraphics(IntPtr graphics);
@@ -132,21 +131,23 @@ public class CameraPreviewWindow
     }
 
     /// <summary>Shows this webcam JPEG on the next paint.</summary>
-    public void SubmitFrame(byte[] jpeg)
+    public unsafe void SubmitFrame(byte[] jpeg)
     {
         if (hwnd == IntPtr.Zero || jpeg == null || jpeg.Length == 0) return;
         if (CreateStreamOnHGlobal(IntPtr.Zero, true, out var stream) != 0) return;
         try
         {
-            stream.Write(jpeg, jpeg.Length, IntPtr.Zero);
-            stream.Seek(0, 0, IntPtr.Zero);
+            // IStream through its vtable (Write = 4, Seek = 5): flat calls, no COM marshalling.
+            var vtable = *(IntPtr**)stream;
+            fixed (byte* p = jpeg) ((delegate* unmanaged<IntPtr, byte*, int, int*, int>)vtable[4])(stream, p, jpeg.Length, null);
+            ((delegate* unmanaged<IntPtr, long, int, long*, int>)vtable[5])(stream, 0, 0, null);
             if (GdipCreateBitmapFromStream(stream, out var bitmap) != 0) return;
             if (frame != IntPtr.Zero) GdipDisposeImage(frame);
             frame = bitmap;
         }
         finally
         {
-            Marshal.ReleaseComObject(stream);
+            Marshal.Release(stream);
         }
         if (visible) InvalidateRect(hwnd, IntPtr.Zero, false);
     }

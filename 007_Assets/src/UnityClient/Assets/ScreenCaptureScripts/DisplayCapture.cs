@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Runtime.InteropServices;
-using System.Runtime.InteropServices.ComTypes;
 using UnityEngine;
 
 namespace UI.WebUI
@@ -55,10 +54,10 @@ namespace UI.WebUI
         [DllImport("gdi32.dll")] private static extern bool StretchBlt(IntPtr dst, int x, int y, int w, int h, IntPtr src, int sx, int sy, int sw, int sh, uint rop);
         [DllImport("gdi32.dll")] private static extern bool DeleteObject(IntPtr obj);
         [DllImport("gdi32.dll")] private static extern bool DeleteDC(IntPtr dc);
-        [DllImport("ole32.dll")] private static extern int CreateStreamOnHGlobal(IntPtr hGlobal, bool deleteOnRelease, out IStream stream);
+        [DllImport("ole32.dll")] private static extern int CreateStreamOnHGlobal(IntPtr hGlobal, bool deleteOnRelease, out IntPtr stream);
         [DllImport("gdiplus.dll")] private static extern int GdiplusStartup(out IntPtr token, ref GdiplusStartupInput input, IntPtr output);
         [DllImport("gdiplus.dll")] private static extern int GdipCreateBitmapFromHBITMAP(IntPtr hbm, IntPtr palette, out IntPtr bitmap);
-        [DllImport("gdiplus.dll")] private static extern int GdipSaveImageToStream(IntPtr image, IStream stream, ref Guid encoder, IntPtr parameters);
+        [DllImport("gdiplus.dll")] private static extern int GdipSaveImageToStream(IntPtr image, IntPtr stream, ref Guid encoder, IntPtr parameters);
         [DllImport("gdiplus.dll")] private static extern int GdipDisposeImage(IntPtr image);
 
         private static readonly object gdiplusLock = new object();
@@ -129,7 +128,7 @@ namespace UI.WebUI
             }
         }
 
-        private static byte[] EncodeJpeg(IntPtr hbitmap, int quality)
+        private static unsafe byte[] EncodeJpeg(IntPtr hbitmap, int quality)
         {
             lock (gdiplusLock)
             {
@@ -159,15 +158,18 @@ namespace UI.WebUI
                 {
                     var encoder = JpegEncoder;
                     if (GdipSaveImageToStream(image, stream, ref encoder, parameters) != 0) return null;
-                    stream.Stat(out var stat, 1); // STATFLAG_NONAME
-                    stream.Seek(0, 0, IntPtr.Zero);
-                    var bytes = new byte[stat.cbSize];
-                    stream.Read(bytes, bytes.Length, IntPtr.Zero);
+                    // IStream through its vtable (Seek = 5, Read = 3): flat calls, no COM marshalling.
+                    long size;
+                    var vtable = *(IntPtr**)stream;
+                    ((delegate* unmanaged<IntPtr, long, int, long*, int>)vtable[5])(stream, 0, 2, &size); // STREAM_SEEK_END
+                    ((delegate* unmanaged<IntPtr, long, int, long*, int>)vtable[5])(stream, 0, 0, null);
+                    var bytes = new byte[size];
+                    fixed (byte* p = bytes) ((delegate* unmanaged<IntPtr, byte*, int, int*, int>)vtable[3])(stream, p, bytes.Length, null);
                     return bytes;
                 }
                 finally
                 {
-                    Marshal.ReleaseComObject(stream);
+                    Marshal.Release(stream);
                 }
             }
             finally
