@@ -1,11 +1,12 @@
 /* Plain stand-in for AudioCapture (the native WASAPI capture/render plugin): one stand-in input device and one
    stand-in output device, both always present. Capture (microphone and process loopback) yields silence at the
-   device rate as time passes. Render accepts the samples pushed and plays them to nowhere at the stream's rate:
+   device rate as time passes; the microphone hears what the host says (AudioMic_StandInSay) from then on. Render accepts the samples pushed and plays them to nowhere at the stream's rate:
    the queue drains and the played-frames counter advances with the clock. The aux render stream is the same. */
 
 #include <pthread.h>
 #include <stdint.h>
 #include <stdio.h>
+#include <stdlib.h>
 #include <string.h>
 #include <time.h>
 
@@ -229,10 +230,39 @@ EXPORT int AudioMic_IsCapturing(void) { return mic.running; }
 
 EXPORT int AudioMic_GetSampleRate(void) { return MIC_RATE; }
 
+/* What the user says (StandIn.MicrophoneInput.Say): samples at their rate, from mic sample speechStart on. */
+static float *speech;
+static int64_t speechLength, speechStart;
+static int speechRate;
+
+/* Not in the plugin: the host's stand-in for the user speaking into the microphone now (NULL: silence again). */
+EXPORT void AudioMic_StandInSay(const float *samples, int count, int rate)
+{
+    pthread_mutex_lock(&lock);
+    free(speech);
+    speech = samples && count > 0 && rate > 0 ? memcpy(malloc((size_t)count * sizeof(float)), samples, (size_t)count * sizeof(float)) : NULL;
+    speechLength = count;
+    speechRate = rate;
+    speechStart = mic.running ? (int64_t)((now_sec() - mic.startedAt) * mic.rate) : 0;
+    pthread_mutex_unlock(&lock);
+}
+
+/* Not in the plugin: whether said samples are still to be heard. */
+EXPORT int AudioMic_StandInSpeaking(void) { return speech != NULL; }
+
 EXPORT int AudioMic_Read(float *buf, int maxSamples)
 {
     pthread_mutex_lock(&lock);
     int n = capture_read(&mic, buf, maxSamples);
+    for (int i = 0; i < n && speech; i++) { /* nearest sample of what is said, from the moment it was said */
+        int64_t source = (mic.delivered - n + i - speechStart) * speechRate / mic.rate;
+        if (source >= speechLength) {
+            free(speech);
+            speech = NULL;
+        } else if (source >= 0) {
+            buf[i] = speech[source];
+        }
+    }
     pthread_mutex_unlock(&lock);
     return n;
 }

@@ -1,7 +1,9 @@
 // Stand-in for UnityEngine: Microphone with one recording device. Recording writes into the looping clip as real time
-// passes: silence, or the samples given to StandIn.MicrophoneInput.Say (what the user says next).
+// passes: silence, or the samples given to StandIn.MicrophoneInput.Say (what the user says next), which the native
+// microphone (the AudioCapture stand-in, on Windows) hears too.
 using System;
 using System.Diagnostics;
+using System.Runtime.InteropServices;
 
 namespace UnityEngine
 {
@@ -65,10 +67,14 @@ namespace UnityEngine.StandIn
             {
                 (s_Speech, s_Rate, s_Start) = (samples, sampleRate, Microphone.Now);
             }
+            AudioMic_StandInSay(samples, samples?.Length ?? 0, sampleRate);
         }
 
-        /// <summary>True while said samples are still to be recorded.</summary>
-        public static bool Speaking => s_Speech != null;
+        [DllImport("AudioCapture")] static extern void AudioMic_StandInSay(float[] samples, int count, int rate);
+        [DllImport("AudioCapture")] static extern int AudioMic_StandInSpeaking();
+
+        /// <summary>True while said samples are still to be recorded (by whichever microphone records).</summary>
+        public static bool Speaking => s_Speech != null && (Microphone.IsRecording(null) || AudioMic_StandInSpeaking() != 0);
 
         // Fills `into` (at `frequency`, from recording sample `first`) with what was said from the moment it was said,
         // nearest-sample resampled; silence before and after.
