@@ -104,10 +104,12 @@ public static class Desktop
 
     // One host command:
     //   <page> send-to-unity <type> [json]   the page sends Unity a message: its type (0x8f or 143), then its payload
+    //   <page> <channel> <arg> [json]        the page posts on another channel (display-thumbs-subscribe true, …)
     //   <page> invoke <method> [json]        the page invokes a method; frames until the reply (printed as the page gets it)
     //   say <file.wav>                       the stand-in microphone hears the WAV; frames until it has
     //   wait <text> [seconds]                frames until a line seen since the last command contains the text (30 s)
     //   frames <n>                           n frames
+    //   key, mouse, tray, foreground, window the user at the Windows desktop (WindowsHost)
     public static void Do(string command)
     {
         string[] words = command.Split((char[])null, 4, StringSplitOptions.RemoveEmptyEntries);
@@ -129,7 +131,8 @@ public static class Desktop
                 Until(() => !MicrophoneInput.Speaking, samples.Length / (float)rate + 5);
                 break;
             default:
-                if (words.Length < 3 || (words[1] != "send-to-unity" && words[1] != "invoke"))
+                if (WindowsHost.Do(words)) break;
+                if (words.Length < 3)
                 {
                     Console.WriteLine($"[Host] unknown command: {command}");
                     break;

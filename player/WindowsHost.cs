@@ -8,7 +8,8 @@ using UnityEngine;
 // The desktop host script's user at the Windows desktop, as Windows hears them (user32, shell32):
 // `key <name> down|up` (a KeyCode name: F2, LeftControl, …), `mouse <x> <y> [down|up]` (the cursor to screen pixel x,y,
 // then the left button), `tray click|rclick` (the app's tray icon), `foreground "<title>" <process name>` (another
-// application's window comes to the front: a running process of that name, started if there is none).
+// application's window comes to the front: a running process of that name, started if there is none); `window` prints
+// where the app's main window is.
 public static class WindowsHost
 {
     [DllImport("user32.dll")] static extern void keybd_event(byte vk, byte scan, uint flags, UIntPtr extra);
@@ -34,7 +35,12 @@ public static class WindowsHost
                 if (!StandInClickTrayIcon(words[1] == "rclick" ? 0x205u : 0x202u)) Console.WriteLine("[Host] no tray icon"); // WM_RBUTTONUP / WM_LBUTTONUP
                 return true;
             case "foreground":
-                StandInForegroundWindow(string.Join(" ", words[1..^1]).Trim('"'), (uint)App(words[^1]).Id);
+                string rest = string.Join(" ", words[1..]);
+                StandInForegroundWindow(rest[..rest.LastIndexOf(' ')].Trim().Trim('"'), (uint)App(rest[(rest.LastIndexOf(' ') + 1)..]).Id);
+                return true;
+            case "window":
+                WindowsAPI.TryGetWindowRect(WindowsAPI.MainHwnd, out RectInt r);
+                Console.WriteLine($"[Host] main window {r.width}x{r.height} at {r.x},{r.y}" + (WindowsAPI.IsVisible(WindowsAPI.MainHwnd) ? "" : " (hidden)"));
                 return true;
             default:
                 return false;
