@@ -104,11 +104,13 @@ public static class Desktop
 
     // One host command:
     //   <page> send-to-unity <type> [json]   the page sends Unity a message: its type (0x8f or 143), then its payload
+    //   <page> <channel> <arg> [json]        the page posts on another channel (display-thumbs-subscribe true, …)
     //   <page> invoke <method> [json]        the page invokes a method; frames until the reply (printed as the page gets it)
     //   say <file.wav>                       the stand-in microphone hears the WAV; frames until it has
     //   wait <text> [seconds]                frames until a line seen since the last command contains the text (30 s)
     //   frames <n>                           n frames
     //   key <name> down|up, mouse <x> <y> [down|up]   the user's keyboard and mouse (InputHost)
+    //   key, mouse, tray, foreground, window the user at the Windows desktop (WindowsHost)
     public static void Do(string command)
     {
         string[] words = command.Split((char[])null, 4, StringSplitOptions.RemoveEmptyEntries);
@@ -130,8 +132,8 @@ public static class Desktop
                 Until(() => !MicrophoneInput.Speaking, samples.Length / (float)rate + 5);
                 break;
             default:
-                if (InputHost.Do(words) || DeviceHost.Do(words)) break;
-                if (words.Length < 3 || (words[1] != "send-to-unity" && words[1] != "invoke"))
+                if (InputHost.Do(words) | WindowsHost.Do(words) || DeviceHost.Do(words)) break; // key and mouse: Unity's Input and Windows' both
+                if (words.Length < 3)
                 {
                     Console.WriteLine($"[Host] unknown command: {command}");
                     break;
@@ -245,6 +247,7 @@ public static class Desktop
     {
         Host();
         WindowsAppLoop appLoop = null;
+        Player.Windows = true; // a Windows build: the player's main window, RuntimePlatform.WindowsPlayer
         GraphicsSettings.defaultRenderPipeline = ScriptableObject.CreateInstance<UniversalRenderPipelineAsset>(); // project settings: URP
         Character.Register(StartSceneId);
         Player.Boot(() => appLoop = BuildStartScene(), typeof(WindowsAppLoop).Assembly);

@@ -1,6 +1,6 @@
 /* Plain stand-in for AudioCapture (the native WASAPI capture/render plugin): one stand-in input device and one
-   stand-in output device. Capture yields audio at the device rate as time passes: the microphone silence, the
-   process loopback what the speakers play (silence, or the WAV the host plays, from the moment it is played).
+   stand-in output device. Capture yields audio at the device rate as time passes: the microphone silence (or what the
+   host says, AudioMic_StandInSay, from then on), the process loopback what the speakers play (silence, or the WAV the host plays, from the moment it is played).
    Render accepts the samples pushed and plays them to nowhere at the stream's rate: the queue drains, and the
    played-frames counter counts the frames drained since the stream opened or was cleared (the managed side banks it
    before both). The aux render stream is the same. The host can unplug and plug the output device
@@ -246,10 +246,39 @@ EXPORT int AudioMic_IsCapturing(void) { return mic.running; }
 
 EXPORT int AudioMic_GetSampleRate(void) { return MIC_RATE; }
 
+/* What the user says (StandIn.MicrophoneInput.Say): samples at their rate, from mic sample speechStart on. */
+static float *speech;
+static int64_t speechLength, speechStart;
+static int speechRate;
+
+/* Not in the plugin: the host's stand-in for the user speaking into the microphone now (NULL: silence again). */
+EXPORT void AudioMic_StandInSay(const float *samples, int count, int rate)
+{
+    pthread_mutex_lock(&lock);
+    free(speech);
+    speech = samples && count > 0 && rate > 0 ? memcpy(malloc((size_t)count * sizeof(float)), samples, (size_t)count * sizeof(float)) : NULL;
+    speechLength = count;
+    speechRate = rate;
+    speechStart = mic.running ? (int64_t)((now_sec() - mic.startedAt) * mic.rate) : 0;
+    pthread_mutex_unlock(&lock);
+}
+
+/* Not in the plugin: whether said samples are still to be heard. */
+EXPORT int AudioMic_StandInSpeaking(void) { return speech != NULL; }
+
 EXPORT int AudioMic_Read(float *buf, int maxSamples)
 {
     pthread_mutex_lock(&lock);
     int n = capture_read(&mic, buf, maxSamples);
+    for (int i = 0; i < n && speech; i++) { /* nearest sample of what is said, from the moment it was said */
+        int64_t source = (mic.delivered - n + i - speechStart) * speechRate / mic.rate;
+        if (source >= speechLength) {
+            free(speech);
+            speech = NULL;
+        } else if (source >= 0) {
+            buf[i] = speech[source];
+        }
+    }
     pthread_mutex_unlock(&lock);
     return n;
 }
