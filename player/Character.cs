@@ -3,9 +3,13 @@ using System.Collections.Generic;
 using System.Runtime.InteropServices;
 using System.Security.Cryptography;
 using System.Text;
+using Animation;
+using Plugins.AnimeShader.Runtime;
+using Unity.Cinemachine;
 using UnityEditor.Animations;
 using UnityEngine;
 using UnityEngine.AddressableAssets;
+using UnityEngine.Playables;
 using UnityEngine.Rendering;
 using UnityEngine.Rendering.Universal;
 
@@ -18,9 +22,19 @@ public static class Character
 
     public static AssetReference BuildConfigRef => new AssetReference(BuildConfigGuid);
 
-    // Registers the CharactersBuildConfig asset and, for each scene id, the character scene it names.
+    // The effect each character scene holds, and the outfits its collection names (the catalog's theme outfits).
+    public const string EffectId = "sparkles";
+    public static readonly string[] Cloths = { "witch", "casual" };
+    public static readonly string[] Hairs = { "witch_hat", "ponytail" };
+
+    // The dance the character's DanceAnimations names (its bool parameter and its state).
+    public const string DanceId = "dance";
+
+    // Registers the CharactersBuildConfig asset, the outfit prefabs and, for each scene id, the character scene it names.
     public static CharactersBuildConfig Register(params string[] sceneIds)
     {
+        foreach (string id in Cloths) RegisterOutfit(id);
+        foreach (string id in Hairs) RegisterOutfit(id);
         var config = ScriptableObject.CreateInstance<CharactersBuildConfig>();
         config.name = "CharactersBuildConfig";
         foreach (string id in sceneIds)
@@ -42,7 +56,9 @@ public static class Character
 
         Camera camera = Child<Camera>(root.transform, "Main Camera", new Vector3(0f, 1.45f, 1.6f));
         camera.transform.rotation = Quaternion.Euler(0f, 180f, 0f);
+        camera.gameObject.tag = "MainCamera";
         camera.gameObject.AddComponent<UniversalAdditionalCameraData>();
+        CinemachineBrain brain = camera.gameObject.AddComponent<CinemachineBrain>();
 
         AnimateAppConfigurator configurator = Child<AnimateAppConfigurator>(root.transform, "AnimateAppConfigurator", Vector3.zero);
         configurator.mainCamera = camera;
@@ -50,12 +66,15 @@ public static class Character
         configurator.desktopRoot.transform.SetParent(configurator.transform, false);
         configurator.mobileRoot = new GameObject("Mobile");
         configurator.mobileRoot.transform.SetParent(configurator.transform, false);
+        NewCameras(configurator.desktopRoot, brain, 7); // PiPController's framings: follow … screensaver (0-6)
+        NewCameras(configurator.mobileRoot, brain, 2);
 
         SceneData sceneData = root.AddComponent<SceneData>();
         sceneData.mainCamera = camera;
         sceneData.animateAppConfigurator = configurator;
         sceneData.sceneBackgroundsData = NewBackgrounds(root.transform);
         sceneData.effectsData = Child<EffectsData>(root.transform, "Effects", Vector3.zero);
+        NewEffect(sceneData);
         sceneData.volume = Child<Volume>(root.transform, "Volume", Vector3.zero);
         sceneData.volume.sharedProfile = ScriptableObject.CreateInstance<VolumeProfile>();
         sceneData.characterData = NewCharacter(root.transform);
@@ -63,6 +82,63 @@ public static class Character
 
         root.SetActive(true);
         return sceneData;
+    }
+
+    // The app root's virtual cameras, each at its own framing (nearer and higher to farther and lower), and the controller
+    // that switches them.
+    static void NewCameras(GameObject appRoot, CinemachineBrain brain, int count)
+    {
+        var cameras = new CinemachineVirtualCameraBase[count];
+        for (int i = 0; i < count; i++)
+        {
+            cameras[i] = Child<CinemachineCamera>(appRoot.transform, "Camera" + i, new Vector3(0f, 1.5f - 0.1f * i, 1f + 0.5f * i));
+            cameras[i].transform.rotation = Quaternion.Euler(0f, 180f, 0f);
+        }
+        ActiveCameraController controller = appRoot.AddComponent<ActiveCameraController>();
+        Desktop.Set(controller, "cameras", cameras);
+        Desktop.Set(controller, "brain", brain);
+    }
+
+    // The effect: a timeline (empty) with the receiver its markers notify.
+    static void NewEffect(SceneData sceneData)
+    {
+        var effect = new GameObject(EffectId);
+        effect.SetActive(false);
+        effect.transform.SetParent(sceneData.effectsData.transform, false);
+        effect.AddComponent<PlayableDirector>().playableAsset = ScriptableObject.CreateInstance<UnityEngine.Timeline.TimelineAsset>();
+        effect.AddComponent<TimelineNotificationsReceiver>().sceneData = sceneData;
+        sceneData.effectsData.effectsEntries.Add(new EffectsData.EffectEntry { id = EffectId, effect = effect });
+    }
+
+    // An outfit prefab the wardrobe loads by address: one skinned mesh on the character's root bone.
+    static void RegisterOutfit(string id)
+    {
+        GameObject prefab = UnityEngine.StandIn.Player.NewAsset(id);
+        Outfit outfit = prefab.AddComponent<Outfit>();
+        outfit.id = id;
+        Transform rootBone = NewBone(BoneName(0), prefab.transform, Vector3.zero);
+        SkinnedMeshRenderer mesh = Child<SkinnedMeshRenderer>(prefab.transform, id + "Mesh", Vector3.zero);
+        mesh.sharedMesh = new Mesh { name = id };
+        mesh.bones = new[] { rootBone };
+        mesh.rootBone = rootBone;
+        outfit.renderDatas.Add(new OutfitRenderData { rootBone = rootBone, skinnedMeshRenderers = { mesh } });
+        UnityEngine.StandIn.Assets.Register(id, prefab);
+    }
+
+    static OutfitCollection NewOutfits()
+    {
+        var collection = ScriptableObject.CreateInstance<OutfitCollection>();
+        foreach (string id in Cloths)
+        {
+            collection.outfits.Add(new AssetReferenceGameObject(id));
+            collection.outfitsIds.Add(id);
+        }
+        foreach (string id in Hairs)
+        {
+            collection.hairs.Add(new AssetReferenceGameObject(id));
+            collection.hairsIds.Add(id);
+        }
+        return collection;
     }
 
     static SceneBackgroundsData NewBackgrounds(Transform parent)
@@ -169,6 +245,29 @@ public static class Character
         {
             characterData.animationData.blendShapeMapping.Add(i);
         }
+
+        // On the animator object: the state tracker, the node-weight controller, the props by state (one prop, shown in
+        // the listening state), the dance, one blank command clip, the per-character render controller and the outfits.
+        go.AddComponent<AnimatorStateTracker>().animatorStatesData = states;
+        go.AddComponent<AnimatorNodeTargetWeightController>();
+        AnimatedPropsRoot propsRoot = go.AddComponent<AnimatedPropsRoot>();
+        propsRoot.characterData = characterData;
+        propsRoot.propsRoot = NewBone("Props", go.transform, Vector3.zero);
+        AnimatedProp prop = Child<AnimatedProp>(propsRoot.propsRoot, "Prop", Vector3.zero);
+        prop.stateIds = new List<string> { AnimatorStatesData.LISTENING_ID };
+        var propController = new AnimatorController { name = "Prop" };
+        propController.AddParameter("IsVisible", AnimatorControllerParameterType.Bool);
+        prop.animator = prop.gameObject.AddComponent<Animator>();
+        prop.animator.runtimeAnimatorController = propController;
+        go.AddComponent<DanceAnimations>().dances.Add(new DanceEntry { boolParamId = DanceId, stateId = DanceId, nativeBpm = 120f });
+        BakedAnimation command = NewIdle(skeletonDef, bindingPose);
+        command.name = "Command";
+        go.AddComponent<CommandAnimations>().animations.Add(command);
+        characterData.characterOutfitData = Child<CharacterOutfitData>(go.transform, "Outfits", Vector3.zero);
+        characterData.characterOutfitData.rootBone = targetBones[0];
+        characterData.characterOutfitData.animeRenderController = go.AddComponent<AnimePerCharacterRenderController>();
+        characterData.outfitsCollectionData = go.AddComponent<OutfitsCollectionData>();
+        characterData.outfitsCollectionData.outfitCollection = NewOutfits();
         return characterData;
     }
 

@@ -1,6 +1,7 @@
 using System;
 using System.Threading.Tasks;
 using StandInServers;
+using Plugins.Graphics.Controllers;
 using TalkingHead.Plugin;
 using UnityEngine;
 using UnityEngine.Rendering;
@@ -18,6 +19,12 @@ public static class Desktop
 
     // The generation server setting (ServerAnimationGenerationSettings): --generation-url= or ANIMATE_GENERATION_URL.
     public static string GenerationUrl = Setting("generation-url", "ws://127.0.0.1:5102");
+
+    // Its JWT (--generation-jwt= or ANIMATE_GENERATION_JWT): when set, the animation is generated on the server.
+    public static string GenerationJwt = Setting("generation-jwt", "");
+
+    // The second character of the catalog, registered beside the start one.
+    public const string SecondSceneId = "kai";
 
     public static int Run(string[] args)
     {
@@ -43,17 +50,20 @@ public static class Desktop
         return Player.ExitCode;
     }
 
-    // The backend, Pipecat and generation stand-ins on 127.0.0.1 (free ports); the app's server settings point at them.
+    // The backend, Pipecat, generation and Sentry stand-ins on 127.0.0.1 (free ports); the app's server settings point at
+    // them (the generation server takes only the JWT setting's token, when one is set).
     public static RunningServer[] StartServers(BackendOptions backend = null) => Task.Run(async () =>
     {
         RunningServer pipecat = await PipecatServer.Start(0);
         backend ??= new BackendOptions();
         backend.PipecatUrl = PipecatServer.LastUrl;
         RunningServer api = await BackendServer.Start(0, backend);
-        RunningServer generation = await GenerationServer.Start(0, new GenerationOptions());
+        RunningServer generation = await GenerationServer.Start(0, new GenerationOptions { Jwt = GenerationJwt == "" ? null : GenerationJwt });
+        RunningServer sentry = await SentryServer.Start(0);
         BuildConfig.ApiUrl = api.Url;
         GenerationUrl = "ws://127.0.0.1:" + generation.Port;
-        return new[] { pipecat, api, generation };
+        PerformanceTracerProvider.SentryDsn = $"http://key@127.0.0.1:{sentry.Port}/1";
+        return new[] { pipecat, api, generation, sentry };
     }).Result;
 
     // Stops the stand-ins, off the player's main-thread context (whose queue no frame pumps any more).
@@ -116,8 +126,8 @@ public static class Desktop
     public static WindowsAppLoop Boot()
     {
         WindowsAppLoop appLoop = null;
-        GraphicsSettings.defaultRenderPipeline = ScriptableObject.CreateInstance<UniversalRenderPipelineAsset>(); // project settings: URP
-        Character.Register(StartSceneId);
+        ProjectGraphics.UsePipeline();
+        Character.Register(StartSceneId, SecondSceneId);
         Player.Boot(() => appLoop = BuildStartScene(), typeof(WindowsAppLoop).Assembly);
         return appLoop;
     }
@@ -138,7 +148,9 @@ public static class Desktop
         ServerAnimationGenerationController server = local.gameObject.AddComponent<ServerAnimationGenerationController>();
         server.serverGenerationSettings = local.gameObject.AddComponent<ServerAnimationGenerationSettings>();
         server.serverGenerationSettings.serverBaseUrl_onnx_3_0 = GenerationUrl;
+        server.serverGenerationSettings.serverJwt = GenerationJwt;
         WindowsExecutionProviderRouter router = local.gameObject.AddComponent<WindowsExecutionProviderRouter>();
+        if (GenerationJwt != "") Set(router, "playerProvider", WindowsExecutionProviderRouter.Provider.Server);
 
         AnimationConversationController animation = Root<AnimationConversationController>("AnimationConversation");
         animation.generationSettings = defaults;
@@ -179,14 +191,21 @@ public static class Desktop
         Set(ui, "uiColors", ScriptableObject.CreateInstance<UIColors>());
         Set(ui, "screenCaptureManager", screenCapture);
 
+        // The onboarding clips: blank placeholders (1.5 s and 1 s of silence at 24 kHz).
         OnboardingYukiAudioPlayer yuki = Root<OnboardingYukiAudioPlayer>("OnboardingYukiAudioPlayer");
         Set(yuki, "animationConversationController", animation);
+        Set(yuki, "helloClip", AudioClip.Create("yuki_hello", 36000, 1, 24000, false));
+        Set(yuki, "niceToHearYouClip", AudioClip.Create("yuki_nice_to_hear_you", 24000, 1, 24000, false));
+
+        ActivityAnimationController activity = Root<ActivityAnimationController>("ActivityAnimation");
+        activity.danceController = activity.gameObject.AddComponent<SpotifyDanceController>();
+
+        GraphicsQualityController quality = ProjectGraphics.NewQualityController();
 
         // WindowsAppLoop wakes first (J2: its Awake, then SceneLoader's); SceneLoader finds it as a listener.
         WindowsAppLoop appLoop = Root<WindowsAppLoop>("SceneLoader");
         SceneLoader sceneLoader = appLoop.gameObject.AddComponent<SceneLoader>();
-        sceneLoader.camera = new GameObject("Loader Camera").AddComponent<Camera>();
-        sceneLoader.camera.transform.SetParent(sceneLoader.transform, false);
+        sceneLoader.camera = LoaderCamera(sceneLoader);
         sceneLoader.characterBuildConfigRef = Character.BuildConfigRef;
         Set(sceneLoader, "performanceTracker", tracker);
         appLoop.sceneLoader = sceneLoader;
@@ -196,11 +215,20 @@ public static class Desktop
         appLoop.appData = appData;
         appLoop.windowsUIController = ui;
 
-        foreach (Component c in new Component[] { appData, tracker, local, animation, pipecat, screenCapture, compactUI, ui, yuki, sceneLoader })
+        foreach (Component c in new Component[] { appData, tracker, local, animation, pipecat, screenCapture, compactUI, ui, yuki, activity, quality, sceneLoader })
         {
             c.gameObject.SetActive(true);
         }
         return appLoop;
+    }
+
+    // The start scene's camera (the main camera until a character scene is up), under the SceneLoader.
+    public static Camera LoaderCamera(SceneLoader sceneLoader)
+    {
+        var go = new GameObject("Loader Camera") { tag = "MainCamera" };
+        go.transform.SetParent(sceneLoader.transform, false);
+        go.AddComponent<UniversalAdditionalCameraData>();
+        return go.AddComponent<Camera>();
     }
 
     static T Root<T>(string name) where T : Component
@@ -211,7 +239,7 @@ public static class Desktop
     }
 
     // Sets a [SerializeField] private field as the scene file would.
-    static void Set(object target, string field, object value)
+    public static void Set(object target, string field, object value)
     {
         for (Type t = target.GetType(); t != null; t = t.BaseType)
         {

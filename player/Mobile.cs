@@ -4,6 +4,7 @@ using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Runtime.InteropServices;
+using Plugins.Graphics.Controllers;
 using TalkingHead.Plugin;
 using Unity.Cinemachine;
 using UnityEngine;
@@ -23,8 +24,8 @@ using UnityEngine.StandIn;
 public static class Mobile
 {
     public const string SceneId = "yuki";
-    public const string EffectId = "sparkles";
-    public const string OutfitId = "dress";
+    public const string EffectId = Character.EffectId;
+    public const string OutfitId = "witch";
 
     // Every notification the host received, printed as it arrives.
     public static readonly List<string> Received = new List<string>();
@@ -56,10 +57,9 @@ public static class Mobile
         lock (Received) Received.Clear();
         since = 0;
         NativeApp app = null;
-        GraphicsSettings.defaultRenderPipeline = ScriptableObject.CreateInstance<UniversalRenderPipelineAsset>(); // project settings: URP
+        ProjectGraphics.UsePipeline();
         CharactersBuildConfig config = Character.Register(SceneId);
         Assets.RegisterScene(config.scenes[0].sceneRef.AssetGUID, _ => BuildCharacterScene(SceneId));
-        RegisterOutfit();
         Player.Boot(() => app = BuildStartScene(), typeof(NativeApp).Assembly);
         return app;
     }
@@ -87,8 +87,7 @@ public static class Mobile
 
         NativeApp app = Root<NativeApp>("SceneLoader");
         SceneLoader sceneLoader = app.gameObject.AddComponent<SceneLoader>();
-        sceneLoader.camera = new GameObject("Loader Camera").AddComponent<Camera>();
-        sceneLoader.camera.transform.SetParent(sceneLoader.transform, false);
+        sceneLoader.camera = Desktop.LoaderCamera(sceneLoader);
         sceneLoader.characterBuildConfigRef = Character.BuildConfigRef;
         app.gameObject.AddComponent<NativeSwiftUIOverlayController>();
         app.sceneLoader = sceneLoader;
@@ -98,35 +97,21 @@ public static class Mobile
         bridges.AddComponent<BackgroundsNativeApiBootstrap>();
         bridges.AddComponent<GrokNativeApiBootstrap>();
         bridges.AddComponent<AnalyticsNativeApiBootstrap>();
+        GraphicsQualityController quality = ProjectGraphics.NewQualityController();
 
-        foreach (Component c in new Component[] { local, animation, app, bridges.transform })
+        foreach (Component c in new Component[] { local, animation, app, bridges.transform, quality })
         {
             c.gameObject.SetActive(true);
         }
         return app;
     }
 
-    // The character scene as Character builds it, plus what the host's calls reach in it: the launch configurator and
-    // wardrobe on the character, an effect, a second background and the mobile cameras.
+    // The character scene as Character builds it, plus what the host's calls reach in it: the launch configurator on the
+    // character and a second background.
     public static SceneData BuildCharacterScene(string id)
     {
         SceneData sceneData = Character.BuildScene(id);
-        CharacterData character = sceneData.characterData;
-        character.gameObject.AddComponent<BaseLaunchConfigurator>();
-        character.characterOutfitData = new GameObject("Outfits").AddComponent<CharacterOutfitData>();
-        character.characterOutfitData.transform.SetParent(character.transform, false);
-        character.characterOutfitData.rootBone = character.animationData.bonesMapping.targetBones[0];
-        character.outfitsCollectionData = character.gameObject.AddComponent<OutfitsCollectionData>();
-        var collection = ScriptableObject.CreateInstance<OutfitCollection>();
-        collection.outfits.Add(new AssetReferenceGameObject(OutfitId));
-        collection.outfitsIds.Add(OutfitId);
-        character.outfitsCollectionData.outfitCollection = collection;
-
-        var effect = new GameObject(EffectId);
-        effect.SetActive(false);
-        effect.transform.SetParent(sceneData.effectsData.transform, false);
-        effect.AddComponent<PlayableDirector>().playableAsset = ScriptableObject.CreateInstance<UnityEngine.Timeline.TimelineAsset>();
-        sceneData.effectsData.effectsEntries.Add(new EffectsData.EffectEntry { id = EffectId, effect = effect });
+        sceneData.characterData.gameObject.AddComponent<BaseLaunchConfigurator>();
 
         SceneBackgroundsData backgrounds = sceneData.sceneBackgroundsData;
         var nightObject = new GameObject("Night");
@@ -138,37 +123,7 @@ public static class Mobile
         night.volumes = new Volume[0];
         nightObject.SetActive(true);
         backgrounds.backgrounds.Add(night);
-
-        GameObject mobileRoot = sceneData.animateAppConfigurator.mobileRoot;
-        var cameras = new CinemachineVirtualCameraBase[] { NewVcam(mobileRoot, "Close"), NewVcam(mobileRoot, "Wide") };
-        ActiveCameraController cameraController = mobileRoot.AddComponent<ActiveCameraController>();
-        typeof(ActiveCameraController).GetField("cameras",
-            System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic).SetValue(cameraController, cameras);
         return sceneData;
-    }
-
-    static CinemachineCamera NewVcam(GameObject parent, string name)
-    {
-        var go = new GameObject(name);
-        go.transform.SetParent(parent.transform, false);
-        return go.AddComponent<CinemachineCamera>();
-    }
-
-    // The outfit prefab the wardrobe loads by address: one skinned mesh on the character's root bone.
-    static void RegisterOutfit()
-    {
-        GameObject prefab = Player.NewAsset("Dress");
-        Outfit outfit = prefab.AddComponent<Outfit>();
-        outfit.id = OutfitId;
-        var rootBone = new GameObject(BoneTypeObtebex.PELVIS_TRANSLATION.ToString().ToLowerInvariant()).transform;
-        rootBone.SetParent(prefab.transform, false);
-        SkinnedMeshRenderer mesh = new GameObject("DressMesh").AddComponent<SkinnedMeshRenderer>();
-        mesh.transform.SetParent(prefab.transform, false);
-        mesh.sharedMesh = new Mesh { name = "Dress" };
-        mesh.bones = new[] { rootBone };
-        mesh.rootBone = rootBone;
-        outfit.renderDatas.Add(new OutfitRenderData { rootBone = rootBone, skinnedMeshRenderers = { mesh } });
-        Assets.Register(OutfitId, prefab);
     }
 
     // One host command (see the top of this file).

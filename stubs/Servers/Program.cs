@@ -1,4 +1,4 @@
-// Stand-in servers for Animates: starts the backend, Pipecat and generation stand-ins named on the command line, on 127.0.0.1.
+// Stand-in servers for Animates: starts the backend, Pipecat, generation and Sentry stand-ins named on the command line, on 127.0.0.1.
 using System;
 using System.Collections.Generic;
 using System.Runtime.InteropServices;
@@ -10,10 +10,11 @@ namespace StandInServers
     public static class Program
     {
         const string Usage =
-@"Servers [--backend <port>] [--pipecat <port>] [--generation <port>] [options]
+@"Servers [--backend <port>] [--pipecat <port>] [--generation <port>] [--sentry <port>] [options]
   --backend <port>            the backend (BuildConfig.ApiUrl = http://127.0.0.1:<port>)
   --pipecat <port>            the Pipecat voice server (its WebSocket is ws://127.0.0.1:<port>/ws)
   --generation <port>         the animation generation server (serverBaseUrl = ws://127.0.0.1:<port>)
+  --sentry <port>             Sentry, printing each transaction (--sentry-dsn=http://key@127.0.0.1:<port>/1)
   --pipecat-url <ws url>      backend: wsUrl handed out by POST /api/voice/session (default: this process's Pipecat)
   --characters <file.json>    backend: catalog of GET /api/characters ({""characters"":[...]} or {""<modelVersion>"":{""characters"":[...]}})
   --voice-sessions <n>        backend: voice sessions allowed per user, then 402 (default: unlimited)
@@ -33,7 +34,7 @@ Port 0 picks a free port; each server prints ""<name> listening on <url>"" once 
                 }
                 opts[args[i].Substring(2)] = args[++i];
             }
-            string[] known = { "backend", "pipecat", "generation", "pipecat-url", "characters", "voice-sessions", "jwt", "mouth-blendshape" };
+            string[] known = { "backend", "pipecat", "generation", "sentry", "pipecat-url", "characters", "voice-sessions", "jwt", "mouth-blendshape" };
             foreach (string key in opts.Keys)
             {
                 if (Array.IndexOf(known, key) < 0)
@@ -42,7 +43,7 @@ Port 0 picks a free port; each server prints ""<name> listening on <url>"" once 
                     return 2;
                 }
             }
-            if (!opts.ContainsKey("backend") && !opts.ContainsKey("pipecat") && !opts.ContainsKey("generation"))
+            if (!opts.ContainsKey("backend") && !opts.ContainsKey("pipecat") && !opts.ContainsKey("generation") && !opts.ContainsKey("sentry"))
             {
                 Console.Error.WriteLine(Usage);
                 return 2;
@@ -70,6 +71,8 @@ Port 0 picks a free port; each server prints ""<name> listening on <url>"" once 
                 };
                 running.Add(await GenerationServer.Start(int.Parse(generationPort), options));
             }
+            if (opts.TryGetValue("sentry", out string sentryPort))
+                running.Add(await SentryServer.Start(int.Parse(sentryPort)));
 
             var stop = new TaskCompletionSource();
             using var sigint = PosixSignalRegistration.Create(PosixSignal.SIGINT, ctx => { ctx.Cancel = true; stop.TrySetResult(); });

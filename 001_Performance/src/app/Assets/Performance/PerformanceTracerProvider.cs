@@ -2,8 +2,8 @@ using UnityEngine;
 
 public static class PerformanceTracerProvider
 {
-    // Client-side Sentry SDK key (DSN).
-    const string SentryDsn = "<SENTRY_DSN>";
+    // Client-side Sentry SDK key (DSN): --sentry-dsn= or ANIMATE_SENTRY_DSN.
+    public static string SentryDsn = BuildConfig.Setting("sentry-dsn", "<SENTRY_DSN>");
 
     static readonly object _gate = new object();
     static volatile IPerformanceTracer _instance;

@@ -23,7 +23,7 @@ public static class BuildConfig
 
     public static bool IsProduction => Environment == "production";
 
-    static string Setting(string name, string fallback)
+    internal static string Setting(string name, string fallback)
     {
         var prefix = "--" + name + "=";
         foreach (var arg in System.Environment.GetCommandLineArgs())
