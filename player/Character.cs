@@ -84,14 +84,14 @@ public static class Character
         return sceneData;
     }
 
-    // The app root's virtual cameras, each at its own framing (nearer and higher to farther and lower), and the controller
-    // that switches them.
+    // The app root's virtual cameras, each at its own framing (near, high and in front to far, low and to the side), and
+    // the controller that switches them.
     static void NewCameras(GameObject appRoot, CinemachineBrain brain, int count)
     {
         var cameras = new CinemachineVirtualCameraBase[count];
         for (int i = 0; i < count; i++)
         {
-            cameras[i] = Child<CinemachineCamera>(appRoot.transform, "Camera" + i, new Vector3(0f, 1.5f - 0.1f * i, 1f + 0.5f * i));
+            cameras[i] = Child<CinemachineCamera>(appRoot.transform, "Camera" + i, new Vector3(0.25f * i, 1.5f - 0.1f * i, 1f + 0.5f * i));
             cameras[i].transform.rotation = Quaternion.Euler(0f, 180f, 0f);
         }
         ActiveCameraController controller = appRoot.AddComponent<ActiveCameraController>();

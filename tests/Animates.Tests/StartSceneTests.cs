@@ -1,0 +1,128 @@
+using System;
+using System.Linq;
+using Plugins.AnimeShader.Runtime;
+using Plugins.Graphics.Controllers;
+using UnityEngine;
+using UnityEngine.StandIn;
+using Xunit;
+
+// J10, J26, J32, J39, J65-J67: what the start scenes hold does its work from the start, with no part added here.
+public class StartSceneTests : DesktopApp
+{
+    [Fact]
+    public void J10_WithTheJwtSetADesktopTurnIsGeneratedByTheGenerationServer()
+    {
+        string jwt = Desktop.GenerationJwt;
+        Desktop.GenerationJwt = "start-jwt";
+        try
+        {
+            WithApp(appLoop =>
+            {
+                Turn(appLoop);
+                Assert.Contains("[generation] << generate speech=", Servers());
+            });
+        }
+        finally
+        {
+            Desktop.GenerationJwt = jwt;
+        }
+    }
+
+    [Fact]
+    public void J26_TheEnabledThemePutsOnItsOutfits()
+    {
+        WithApp(appLoop =>
+        {
+            ElectronProcessManager ui = SignIn(appLoop);
+            Assert.True(RunUntil(() => appLoop.CharacterCatalog.Count > 0, 5));
+            ui.onCharacterThemeChanged(Desktop.StartSceneId, true);
+            CharacterOutfitData outfits = SceneLoop.INSTANCE.sceneData.characterData.characterOutfitData;
+            Assert.True(RunUntil(() => outfits.dressedOutfit?.outfit.id == "witch" && outfits.dressedHair?.outfit.id == "witch_hat", 5));
+        });
+    }
+
+    [Fact]
+    public void J32_TheTurnsTransactionsReachSentry()
+    {
+        WithApp(appLoop =>
+        {
+            Turn(appLoop);
+            Sentry.SentrySdk.Flush(TimeSpan.FromSeconds(5));
+            Assert.Contains("[sentry] transaction speaking.start", Servers());
+        }, boot: () =>
+        {
+            PerformanceTracerProvider.Initialize(); // as the first use does, with the DSN StartServers set
+            return Desktop.Boot();
+        });
+        Sentry.SentrySdk.Close();
+    }
+
+    [Fact]
+    public void J65_J66_ThePresetForTheDeviceIsAppliedAndTheCharacterIsRenderedAsAnime()
+    {
+        WithApp(appLoop =>
+        {
+            Assert.True(GraphicsQualityController.TryGetInstance(out GraphicsQualityController quality));
+            Assert.Equal("High", quality.GetCurrentPreset().name); // a desktop
+            Assert.Contains("GraphicsQualitySelectionRuleSet: matched device type Desktop.", Lines());
+            CharacterData character = SceneLoop.INSTANCE.sceneData.characterData;
+            AnimePerCharacterRenderController anime = character.characterOutfitData.animeRenderController;
+            Renderer body = character.GetComponentInChildren<SkinnedMeshRenderer>();
+            Assert.Contains(body, anime.allRenderers);
+            Assert.Equal(1f, body.material.GetFloat("_ControlledByCharacterRenderController"));
+        });
+    }
+
+    [Fact]
+    public void J67_TheActivityDetectorLogsWhatItSenses()
+    {
+        string[] commandLine = Environment.GetCommandLineArgs();
+        Render.PassCommandLine(commandLine.Append("--activity-debug").ToArray());
+        try
+        {
+            WithApp(appLoop => Assert.True(RunUntil(() => Lines().Any(l => l.StartsWith("[Activity][debug] musicPid=")), 3)));
+        }
+        finally
+        {
+            Render.PassCommandLine(commandLine);
+        }
+    }
+
+    [Fact]
+    public void J39_TheHostsCameraSwitchMovesTheCamera()
+    {
+        Player.Reset();
+        try
+        {
+            Mobile.Boot();
+            Assert.True(Mobile.Wait("SendStartSceneLoaded", 10));
+            Mobile.Call("LoadCharacter", Mobile.SceneId, "{\"characterSceneConfig\":{\"cameraIndex\":0,\"backgroundAlpha\":1}}");
+            Assert.True(Mobile.Wait("SendCharacterLoaded", 10));
+            Vector3 before = Camera.main.transform.position;
+            Mobile.Call("ChangeActiveCamera", 1);
+            Player.Run(2);
+            Assert.NotEqual(before, Camera.main.transform.position);
+        }
+        finally
+        {
+            Application.Quit();
+            Player.Run(1);
+        }
+    }
+
+    // The web UI's guest sign-in for a returning user; then Pipecat's session is up.
+    ElectronProcessManager SignIn(WindowsAppLoop appLoop)
+    {
+        LoginService.MarkOnboardingComplete();
+        appLoop.windowsUIController.ElectronUI.onLoginGuest();
+        Assert.True(RunUntil(() => appLoop.pipecatController.IsSessionReady, 5));
+        return appLoop.windowsUIController.ElectronUI;
+    }
+
+    // A typed turn, answered until the character speaks.
+    void Turn(WindowsAppLoop appLoop)
+    {
+        SignIn(appLoop).onSubmitText("hello", Array.Empty<SubmitAttachment>());
+        Assert.True(RunUntil(() => SceneLoop.INSTANCE.sceneData.characterData.isSpeaking, 8));
+    }
+}
