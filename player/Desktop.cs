@@ -1,10 +1,9 @@
 using System;
 using System.Threading.Tasks;
-using StandInServers;
 using Plugins.Graphics.Controllers;
+using StandInServers;
 using TalkingHead.Plugin;
 using UnityEngine;
-using UnityEngine.Rendering;
 using UnityEngine.Rendering.Universal;
 using UnityEngine.StandIn;
 using UnityEngine.UI;

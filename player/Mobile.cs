@@ -6,12 +6,8 @@ using System.Linq;
 using System.Runtime.InteropServices;
 using Plugins.Graphics.Controllers;
 using TalkingHead.Plugin;
-using Unity.Cinemachine;
 using UnityEngine;
-using UnityEngine.AddressableAssets;
-using UnityEngine.Playables;
 using UnityEngine.Rendering;
-using UnityEngine.Rendering.Universal;
 using UnityEngine.StandIn;
 
 // The mobile/macOS app's start (JOBS.md J33-J50): the start scene with NativeApp under the SceneLoader, then the native
