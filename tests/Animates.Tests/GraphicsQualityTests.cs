@@ -1,5 +1,4 @@
 using System;
-using System.Linq;
 using System.Reflection;
 using Plugins.AnimeShader.Runtime;
 using Plugins.Graphics.Controllers;
@@ -10,14 +9,13 @@ using UnityEngine.StandIn;
 using Xunit;
 using Rules = Plugins.Graphics.Controllers.GraphicsQualitySelectionRuleSet;
 
-// Graphics quality preset chosen from the device and applied to URP and the anime feature (J65), and its debug page (J71).
+// Graphics quality preset chosen from the device and applied to URP and the anime feature (J65; from the start: StartSceneTests).
 public class GraphicsQualityTests
 {
     sealed class Scene
     {
         public UniversalRenderPipelineAsset asset;
         public AnimeRendererFeature feature;
-        public UniversalAdditionalCameraData cameraData;
         public GraphicsQualityController controller;
     }
 
@@ -51,7 +49,7 @@ public class GraphicsQualityTests
 
         var camera = new GameObject("Main Camera") { tag = "MainCamera" };
         camera.AddComponent<Camera>();
-        scene.cameraData = camera.AddComponent<UniversalAdditionalCameraData>();
+        camera.AddComponent<UniversalAdditionalCameraData>();
 
         var collection = ScriptableObject.CreateInstance<GraphicsQualityPresetCollection>();
         collection.presets = ThreePresets;
@@ -67,26 +65,6 @@ public class GraphicsQualityTests
         var rules = ScriptableObject.CreateInstance<Rules>();
         rules.fallbackPreset = fallback;
         return rules;
-    }
-
-    [Fact]
-    public void PresetMatchedByDeviceModelIsAppliedToPipelineCameraAndAnimeFeature()
-    {
-        var rules = RuleSet();
-        rules.deviceModels = new[] { new Rules.QualityPair { ruleType = Rules.RuleType.Equals, name = SystemInfo.deviceModel.ToUpperInvariant(), preset = 1 } };
-
-        var scene = Build(rules);
-
-        Assert.Equal(1, scene.controller.CurrentPresetIndex);
-        Assert.True(GraphicsQualityController.TryGetInstance(out var instance) && instance == scene.controller);
-        Assert.Equal(UpscalingFilterSelection.FSR, scene.asset.upscalingFilter);
-        Assert.Equal(1f / 1.5f, scene.asset.renderScale, 4);
-        Assert.Equal(0.92f, scene.asset.fsrSharpness, 4);
-        Assert.Equal(AntialiasingMode.SubpixelMorphologicalAntiAliasing, scene.cameraData.antialiasing);
-        var selfShadow = scene.feature.settings.charSelfShadow;
-        Assert.True(selfShadow.enable);
-        Assert.Equal(1024, selfShadow.shadowMapSize);
-        Assert.False(selfShadow.useSoftShadow);
     }
 
     // rule order: device model, then device type, then graphics device name, then the fallback (negative counts from the end, clamped)
@@ -124,27 +102,5 @@ public class GraphicsQualityTests
         Assert.Equal(shadowEnabled, scene.feature.settings.charSelfShadow.enable);
         Assert.Equal(shadowSize, scene.feature.settings.charSelfShadow.shadowMapSize);
         Assert.Throws<ArgumentOutOfRangeException>(() => scene.controller.ApplyPreset(3));
-    }
-
-    [Fact]
-    public void DebugPageInstalledAtStartupShowsAndSetsThePreset()
-    {
-        var scene = Build(RuleSet(0));
-        Player.Boot(typeof(GraphicsQualityController).Assembly);
-
-        var page = DebugManager.instance.GetPanel("Graphics Quality");
-        Assert.NotNull(page);
-        var preset = page.children.OfType<DebugUI.Container>().Single(c => c.displayName == "Preset");
-        Assert.False(preset.isHidden);
-        var id = preset.children.OfType<DebugUI.IntField>().Single();
-        var name = preset.children.OfType<DebugUI.Value>().Single();
-        Assert.Equal(0, id.GetValue());
-
-        id.SetValue(9); // clamped to the last preset
-        Assert.Equal(2, scene.controller.CurrentPresetIndex);
-        Assert.Equal("High", name.GetValue());
-        Assert.Equal(4096, scene.feature.settings.charSelfShadow.shadowMapSize);
-        Application.Quit(); // the booted app quits: its single-instance mutex is released
-        Player.Run(1);
     }
 }

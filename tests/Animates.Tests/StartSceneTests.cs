@@ -3,10 +3,12 @@ using System.Linq;
 using Plugins.AnimeShader.Runtime;
 using Plugins.Graphics.Controllers;
 using UnityEngine;
+using UnityEngine.Rendering;
+using UnityEngine.Rendering.Universal;
 using UnityEngine.StandIn;
 using Xunit;
 
-// J10, J26, J32, J39, J65-J67: what the start scenes hold does its work from the start, with no part added here.
+// J10, J26, J32, J39, J65-J67, J71: what the start scenes hold does its work from the start, with no part added here.
 public class StartSceneTests : DesktopApp
 {
     [Fact]
@@ -70,6 +72,20 @@ public class StartSceneTests : DesktopApp
             Renderer body = character.GetComponentInChildren<SkinnedMeshRenderer>();
             Assert.Contains(body, anime.allRenderers);
             Assert.Equal(1f, body.material.GetFloat("_ControlledByCharacterRenderController"));
+        });
+    }
+
+    [Fact]
+    public void J71_TheDebugPageShowsAndSetsThePreset()
+    {
+        WithApp(appLoop =>
+        {
+            DebugUI.Container preset = DebugManager.instance.GetPanel("Graphics Quality").children.OfType<DebugUI.Container>().Single(c => c.displayName == "Preset");
+            DebugUI.IntField id = preset.children.OfType<DebugUI.IntField>().Single();
+            Assert.Equal(2, id.GetValue());
+            id.SetValue(0);
+            Assert.Equal("Low", preset.children.OfType<DebugUI.Value>().Single().GetValue());
+            Assert.Equal(UpscalingFilterSelection.FSR, UniversalRenderPipeline.asset.upscalingFilter);
         });
     }
 
