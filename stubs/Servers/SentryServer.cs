@@ -18,7 +18,7 @@ namespace StandInServers
             return Host.Start(Name, port, app => app.MapPost("/api/{project}/envelope/", Accept));
         }
 
-        static async Task<IResult> Accept(HttpContext ctx)
+        static async Task Accept(HttpContext ctx)
         {
             Stream body = ctx.Request.Headers.ContentEncoding.ToString() switch
             {
@@ -29,11 +29,9 @@ namespace StandInServers
             };
             using var envelope = new MemoryStream();
             await body.CopyToAsync(envelope);
-            string eventId = null;
             byte[] data = envelope.ToArray();
             int at = 0;
-            using (JsonDocument header = JsonDocument.Parse(Line(data, ref at)))
-                if (header.RootElement.TryGetProperty("event_id", out JsonElement id)) eventId = id.GetString();
+            Line(data, ref at); // the envelope's header
             // Items: a header line, then the payload (its "length" bytes, or up to the line's end).
             while (at < data.Length)
             {
@@ -54,7 +52,6 @@ namespace StandInServers
                 using JsonDocument transaction = JsonDocument.Parse(payload);
                 Log.Write(Name, "transaction " + transaction.RootElement.GetProperty("transaction").GetString());
             }
-            return Results.Json(new { id = eventId });
         }
 
         static byte[] Line(byte[] data, ref int at)
