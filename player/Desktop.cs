@@ -9,7 +9,7 @@ using UnityEngine.StandIn;
 using UnityEngine.UI;
 
 // The desktop app's start (JOBS.md J2): the start scene's GameObjects with WindowsAppLoop under the SceneLoader, the
-// character scene by address, frames until the app quits (or --frames N). With --servers the three server stand-ins run
+// character scene by address, frames until the app quits (or --frames N). With --servers the server stand-ins run
 // in-process on free loopback ports; --guest signs in as a guest (web UI "login guest"); --ptt-wav F says F in one
 // push-to-talk turn (web UI "PTT start/stop", the stand-in microphone recording F's samples).
 public static class Desktop
