@@ -1,60 +1,52 @@
-using System.Collections.Generic;
 using Animation;
-using UnityEditor.Animations;
 using UnityEngine;
 using UnityEngine.Playables;
 using UnityEngine.StandIn;
 using UnityEngine.Timeline;
 using Xunit;
 
-// J57: a cutscene timeline's animator-state markers, delivered by the PlayableDirector to TimelineNotificationsReceiver,
-// raise and lower the character's animator bool at the marker times.
+// J57: the scene's effect, played by the host, delivers its timeline's animator-state markers to the effect's
+// TimelineNotificationsReceiver, which raises and lowers the character's animator bool at the marker times.
 public class TimelineEffectsTests
 {
     [Fact]
     public void AnimatorStateMarkersToggleTheAnimatorBoolOnTime()
     {
         Player.Reset();
-        var character = new GameObject("Character");
-        character.SetActive(false);
-        var controller = new AnimatorController();
-        controller.AddParameter("Wave", AnimatorControllerParameterType.Bool);
-        var animator = character.AddComponent<Animator>();
-        animator.runtimeAnimatorController = controller;
-        var states = character.AddComponent<AnimatorStatesData>()
-            .Field("animator", animator)
-            .Field("animatorBoolParams", new List<AnimatorStatesData.AnimatorBoolParam> { new() { id = "wave", boolParamName = "Wave" } });
-        var characterData = character.AddComponent<CharacterData>().Field("animationData", new CharacterAnimationData());
-        var sceneGo = new GameObject("Scene");
-        var scene = sceneGo.AddComponent<SceneData>().Field("characterData", characterData);
-        character.SetActive(true);
-        characterData.animationData.animatorStatesData = states;
-        characterData.animationData.inited = true; // as AICharacterController does once built
-        AnimatorStatesController.Init(states);     // as SceneLoop does
-
-        var timeline = ScriptableObject.CreateInstance<TimelineAsset>();
-        var track = timeline.CreateTrack<MarkerTrack>("animatorState");
-        foreach ((double time, AnimatorStateMarker.ActionType action) in new[] { (0.5, AnimatorStateMarker.ActionType.Play), (1.5, AnimatorStateMarker.ActionType.Stop) })
+        try
         {
-            var marker = track.CreateMarker<AnimatorStateMarker>(time);
-            typeof(AnimatorStateMarker).GetField("action", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).SetValue(marker, action);
-            typeof(AnimatorStateMarker).GetField("boolParamId", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).SetValue(marker, "wave");
-        }
-        var cutscene = new GameObject("Cutscene");
-        cutscene.SetActive(false);
-        cutscene.AddComponent<PlayableDirector>().playableAsset = timeline;
-        cutscene.AddComponent<TimelineNotificationsReceiver>().Field("sceneData", scene);
-        cutscene.SetActive(true);
+            Mobile.Boot();
+            Assert.True(Mobile.Wait("SendStartSceneLoaded", 10));
+            Mobile.Call("LoadCharacter", Mobile.SceneId, "{\"characterSceneConfig\":{\"cameraIndex\":0,\"backgroundAlpha\":1}}");
+            Assert.True(Mobile.Wait("SendCharacterLoaded", 10));
+            SceneData scene = SceneLoop.INSTANCE.sceneData;
+            // The effect's content (the placeholder's timeline is empty): listening from 0.5 s to 1.5 s.
+            var timeline = (TimelineAsset)scene.effectsData.effectsEntries[0].effect.GetComponent<PlayableDirector>().playableAsset;
+            var track = timeline.CreateTrack<MarkerTrack>("animatorState");
+            foreach ((double time, AnimatorStateMarker.ActionType action) in new[] { (0.5, AnimatorStateMarker.ActionType.Play), (1.5, AnimatorStateMarker.ActionType.Stop) })
+            {
+                var marker = track.CreateMarker<AnimatorStateMarker>(time);
+                typeof(AnimatorStateMarker).GetField("action", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).SetValue(marker, action);
+                typeof(AnimatorStateMarker).GetField("boolParamId", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).SetValue(marker, AnimatorStatesData.LISTENING_ID);
+            }
+            Mobile.Call("PlayEffect", Mobile.EffectId, "false");
+            AnimatorStatesData states = scene.characterData.animationData.animatorStatesData;
+            float start = Time.time;
 
-        bool WaveAt(float seconds)
-        {
-            while (Time.time < seconds)
-                Player.Frame(0.1f);
-            return animator.GetBool("Wave");
+            bool ListeningAt(float seconds)
+            {
+                while (Time.time < start + seconds)
+                    Player.Frame(0.1f);
+                return states.activeBoolParams.Contains(AnimatorStatesData.LISTENING_ID);
+            }
+            Assert.False(ListeningAt(0.3f));
+            Assert.True(ListeningAt(1.0f));
+            Assert.False(ListeningAt(2.0f));
         }
-        Assert.False(WaveAt(0.3f));
-        Assert.True(WaveAt(1.0f));
-        Assert.Contains("wave", states.activeBoolParams);
-        Assert.False(WaveAt(2.0f));
+        finally
+        {
+            Application.Quit();
+            Player.Run(1);
+        }
     }
 }
