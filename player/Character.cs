@@ -4,9 +4,13 @@ using System.Reflection;
 using System.Runtime.InteropServices;
 using System.Security.Cryptography;
 using System.Text;
+using Animation;
+using Plugins.AnimeShader.Runtime;
+using Unity.Cinemachine;
 using UnityEditor.Animations;
 using UnityEngine;
 using UnityEngine.AddressableAssets;
+using UnityEngine.Playables;
 using UnityEngine.Rendering;
 using UnityEngine.Rendering.Universal;
 
@@ -19,9 +23,17 @@ public static class Character
 
     public static AssetReference BuildConfigRef => new AssetReference(BuildConfigGuid);
 
-    // Registers the CharactersBuildConfig asset and, for each scene id, the character scene it names.
+    // The effect each character scene holds, and the outfits its collection names (the catalog's theme outfits).
+    public const string EffectId = "sparkles";
+    public static readonly string[] Cloths = { "witch", "casual" };
+    public static readonly string[] Hairs = { "witch_hat", "ponytail" };
+
+
+    // Registers the CharactersBuildConfig asset, the outfit prefabs and, for each scene id, the character scene it names.
     public static CharactersBuildConfig Register(params string[] sceneIds)
     {
+        foreach (string id in Cloths) RegisterOutfit(id);
+        foreach (string id in Hairs) RegisterOutfit(id);
         var config = ScriptableObject.CreateInstance<CharactersBuildConfig>();
         config.name = "CharactersBuildConfig";
         foreach (string id in sceneIds)
@@ -43,7 +55,9 @@ public static class Character
 
         Camera camera = Child<Camera>(root.transform, "Main Camera", new Vector3(0f, 1.45f, 1.6f));
         camera.transform.rotation = Quaternion.Euler(0f, 180f, 0f);
+        camera.gameObject.tag = "MainCamera";
         camera.gameObject.AddComponent<UniversalAdditionalCameraData>();
+        CinemachineBrain brain = camera.gameObject.AddComponent<CinemachineBrain>();
 
         AnimateAppConfigurator configurator = Child<AnimateAppConfigurator>(root.transform, "AnimateAppConfigurator", Vector3.zero);
         configurator.mainCamera = camera;
@@ -51,12 +65,27 @@ public static class Character
         configurator.desktopRoot.transform.SetParent(configurator.transform, false);
         configurator.mobileRoot = new GameObject("Mobile");
         configurator.mobileRoot.transform.SetParent(configurator.transform, false);
+        var framings = new CinemachineVirtualCameraBase[7]; // PiPController's framings: follow … screensaver (0-6)
+        for (int i = 0; i < framings.Length; i++)
+        {
+            framings[i] = Vcam<CinemachineCamera>(configurator.desktopRoot.transform, "Camera" + i, new Vector3(0.25f * i, 1.5f - 0.1f * i, 1f + 0.5f * i));
+        }
+        NewCameras(configurator.desktopRoot, brain, framings);
+        // The mobile cameras: the first mixes a near and a far framing by the camera distance the host sets; the second is wide.
+        CinemachineMixingCamera close = Vcam<CinemachineMixingCamera>(configurator.mobileRoot.transform, "Close", new Vector3(0f, 1.45f, 1.6f));
+        Vcam<CinemachineCamera>(close.transform, "Near", new Vector3(0f, 0.05f, 0.6f));
+        Vcam<CinemachineCamera>(close.transform, "Far", new Vector3(0f, -0.05f, -0.6f));
+        NewCameras(configurator.mobileRoot, brain, close, Vcam<CinemachineCamera>(configurator.mobileRoot.transform, "Wide", new Vector3(0f, 1.2f, 3f)));
+        CameraDistanceController distance = root.AddComponent<CameraDistanceController>();
+        distance.mixingCamera = close;
+        distance.decay = 10;
 
         SceneData sceneData = root.AddComponent<SceneData>();
         sceneData.mainCamera = camera;
         sceneData.animateAppConfigurator = configurator;
         sceneData.sceneBackgroundsData = NewBackgrounds(root.transform);
         sceneData.effectsData = Child<EffectsData>(root.transform, "Effects", Vector3.zero);
+        NewEffect(sceneData, EffectId, ScriptableObject.CreateInstance<UnityEngine.Timeline.TimelineAsset>());
         sceneData.volume = Child<Volume>(root.transform, "Volume", Vector3.zero);
         sceneData.volume.sharedProfile = ScriptableObject.CreateInstance<VolumeProfile>();
         sceneData.characterData = NewCharacter(root.transform);
@@ -64,6 +93,64 @@ public static class Character
         root.SetActive(true);
         root.AddComponent<SceneLoop>().sceneData = sceneData; // woken last: the app configurator picks its root first
         return sceneData;
+    }
+
+    // A virtual camera facing the character.
+    static T Vcam<T>(Transform parent, string name, Vector3 localPosition) where T : CinemachineVirtualCameraBase
+    {
+        T camera = Child<T>(parent, name, localPosition);
+        camera.transform.rotation = Quaternion.Euler(0f, 180f, 0f);
+        return camera;
+    }
+
+    // The app root's virtual cameras, each at its own framing, and the controller that switches them.
+    static void NewCameras(GameObject appRoot, CinemachineBrain brain, params CinemachineVirtualCameraBase[] cameras)
+    {
+        ActiveCameraController controller = appRoot.AddComponent<ActiveCameraController>();
+        Desktop.Set(controller, "cameras", cameras);
+        Desktop.Set(controller, "brain", brain);
+    }
+
+    // An effect: its timeline with the receiver its markers notify.
+    public static void NewEffect(SceneData sceneData, string id, UnityEngine.Timeline.TimelineAsset timeline)
+    {
+        var effect = new GameObject(id);
+        effect.SetActive(false);
+        effect.transform.SetParent(sceneData.effectsData.transform, false);
+        effect.AddComponent<PlayableDirector>().playableAsset = timeline;
+        effect.AddComponent<TimelineNotificationsReceiver>().sceneData = sceneData;
+        sceneData.effectsData.effectsEntries.Add(new EffectsData.EffectEntry { id = id, effect = effect });
+    }
+
+    // An outfit prefab the wardrobe loads by address: one skinned mesh on the character's root bone.
+    static void RegisterOutfit(string id)
+    {
+        GameObject prefab = UnityEngine.StandIn.Player.NewAsset(id);
+        Outfit outfit = prefab.AddComponent<Outfit>();
+        outfit.id = id;
+        Transform rootBone = NewBone(BoneName(0), prefab.transform, Vector3.zero);
+        SkinnedMeshRenderer mesh = Child<SkinnedMeshRenderer>(prefab.transform, id + "Mesh", Vector3.zero);
+        mesh.sharedMesh = new Mesh { name = id };
+        mesh.bones = new[] { rootBone };
+        mesh.rootBone = rootBone;
+        outfit.renderDatas.Add(new OutfitRenderData { rootBone = rootBone, skinnedMeshRenderers = { mesh } });
+        UnityEngine.StandIn.Assets.Register(id, prefab);
+    }
+
+    static OutfitCollection NewOutfits()
+    {
+        var collection = ScriptableObject.CreateInstance<OutfitCollection>();
+        foreach (string id in Cloths)
+        {
+            collection.outfits.Add(new AssetReferenceGameObject(id));
+            collection.outfitsIds.Add(id);
+        }
+        foreach (string id in Hairs)
+        {
+            collection.hairs.Add(new AssetReferenceGameObject(id));
+            collection.hairsIds.Add(id);
+        }
+        return collection;
     }
 
     static SceneBackgroundsData NewBackgrounds(Transform parent)
@@ -160,6 +247,13 @@ public static class Character
         {
             characterData.animationData.blendShapeMapping.Add(i);
         }
+
+        // The per-character render controller and the outfits.
+        characterData.characterOutfitData = Child<CharacterOutfitData>(go.transform, "Outfits", Vector3.zero);
+        characterData.characterOutfitData.rootBone = targetBones[0];
+        characterData.characterOutfitData.animeRenderController = go.AddComponent<AnimePerCharacterRenderController>();
+        characterData.outfitsCollectionData = go.AddComponent<OutfitsCollectionData>();
+        characterData.outfitsCollectionData.outfitCollection = NewOutfits();
         return characterData;
     }
 

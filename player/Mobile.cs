@@ -5,12 +5,12 @@ using System.IO;
 using System.Linq;
 using System.Runtime.InteropServices;
 using Animation;
+using Plugins.Graphics.Controllers;
 using TalkingHead.Plugin;
 using TMPro;
 using Unity.Cinemachine;
 using UnityEngine;
 using UnityEngine.AddressableAssets;
-using UnityEngine.Playables;
 using UnityEngine.Rendering;
 using UnityEngine.Rendering.Universal;
 using UnityEngine.StandIn;
@@ -29,8 +29,8 @@ using UnityEngine.Timeline;
 public static class Mobile
 {
     public const string SceneId = "yuki";
-    public const string EffectId = "sparkles";
-    public const string OutfitId = "dress";
+    public const string EffectId = Character.EffectId;
+    public const string OutfitId = "witch";
     public const string OutfitBackgroundId = "beach";
     public const string ChangeClothEffectId = "change_cloth";
 
@@ -67,10 +67,9 @@ public static class Mobile
         lock (Received) Received.Clear();
         since = 0;
         NativeApp app = null;
-        GraphicsSettings.defaultRenderPipeline = ScriptableObject.CreateInstance<UniversalRenderPipelineAsset>(); // project settings: URP
+        ProjectGraphics.UsePipeline();
         CharactersBuildConfig config = Character.Register(SceneId);
         Assets.RegisterScene(config.scenes[0].sceneRef.AssetGUID, _ => BuildCharacterScene(SceneId));
-        RegisterOutfit();
         RegisterBackgrounds();
         Assets.Register("unity_version", new TextAsset("6000002010")); // stamped at build time: Unity 6000.2.10
         Player.Boot(() => app = BuildStartScene(), typeof(NativeApp).Assembly);
@@ -104,8 +103,7 @@ public static class Mobile
 
         NativeApp app = Root<NativeApp>("SceneLoader");
         SceneLoader sceneLoader = app.gameObject.AddComponent<SceneLoader>();
-        sceneLoader.camera = new GameObject("Loader Camera").AddComponent<Camera>();
-        sceneLoader.camera.transform.SetParent(sceneLoader.transform, false);
+        sceneLoader.camera = Desktop.LoaderCamera(sceneLoader);
         sceneLoader.characterBuildConfigRef = Character.BuildConfigRef;
         app.gameObject.AddComponent<NativeSwiftUIOverlayController>();
         app.sceneLoader = sceneLoader;
@@ -129,7 +127,9 @@ public static class Mobile
             Set(hud, text, go.AddComponent<TextMeshProUGUI>());
         }
 
-        foreach (Component c in new Component[] { local, animation, app, bridges.transform, activity })
+        GraphicsQualityController quality = ProjectGraphics.NewQualityController();
+
+        foreach (Component c in new Component[] { local, animation, app, bridges.transform, activity, quality })
         {
             c.gameObject.SetActive(true);
         }
@@ -138,8 +138,8 @@ public static class Mobile
 
     // The character scene as Character builds it, plus what the host's calls reach in it: on the character the launch
     // configurator, the wardrobe, the audio player that hands the speech back to the host, the Grok extras (buff,
-    // personality environments, sticker) and the background names; an effect (also the cloth change's), a second
-    // background, the outfit backgrounds and the dynamic background, and the mobile cameras with the distance mix.
+    // personality environments, sticker) and the background names; the cloth change's effect, a second background, the
+    // outfit backgrounds and the dynamic background.
     public static SceneData BuildCharacterScene(string id)
     {
         SceneData sceneData = Character.BuildScene(id);
@@ -161,20 +161,11 @@ public static class Mobile
         stickerGame.sticker.transform.SetParent(character.transform, false);
         stickerGame.sticker.text = stickerGame.sticker.gameObject.AddComponent<TextMeshProUGUI>();
         stickerGame.sticker.gameObject.SetActive(false); // shown when a sticker appears
-        character.characterOutfitData = new GameObject("Outfits").AddComponent<CharacterOutfitData>();
-        character.characterOutfitData.transform.SetParent(character.transform, false);
-        character.characterOutfitData.rootBone = character.animationData.bonesMapping.targetBones[0];
-        character.outfitsCollectionData = character.gameObject.AddComponent<OutfitsCollectionData>();
-        var collection = ScriptableObject.CreateInstance<OutfitCollection>();
-        collection.outfits.Add(new AssetReferenceGameObject(OutfitId));
-        collection.outfitsIds.Add(OutfitId);
-        character.outfitsCollectionData.outfitCollection = collection;
 
-        NewEffect(sceneData, EffectId, ScriptableObject.CreateInstance<TimelineAsset>());
         // The cloth change's effect: its timeline puts the chosen cloth on (a "changeCloth" event) as it plays.
         var changeCloth = ScriptableObject.CreateInstance<TimelineAsset>();
         Set(changeCloth.CreateTrack<MarkerTrack>("Events").CreateMarker<AnimationEventMarker>(0.5), "eventName", "changeCloth");
-        NewEffect(sceneData, ChangeClothEffectId, changeCloth).AddComponent<TimelineNotificationsReceiver>().sceneData = sceneData;
+        Character.NewEffect(sceneData, ChangeClothEffectId, changeCloth);
         sceneData.effectsData.changeClothEffectId = ChangeClothEffectId;
 
         SceneBackgroundsData backgrounds = sceneData.sceneBackgroundsData;
@@ -193,36 +184,7 @@ public static class Mobile
         backgrounds.dynamicBackgroundPrefab = dynamicBackground;
         character.gameObject.AddComponent<SceneBackgroundsData>().backgrounds = backgrounds.backgrounds; // GetBackgroundNames reads them here
 
-        // The first mobile camera mixes a near and a far framing by the camera distance the host sets.
-        GameObject mobileRoot = sceneData.animateAppConfigurator.mobileRoot;
-        CinemachineMixingCamera close = NewVcam<CinemachineMixingCamera>(mobileRoot.transform, "Close", new Vector3(0f, 1.45f, 1.6f));
-        NewVcam<CinemachineCamera>(close.transform, "Near", new Vector3(0f, 0.05f, 0.6f));
-        NewVcam<CinemachineCamera>(close.transform, "Far", new Vector3(0f, -0.05f, -0.6f));
-        var cameras = new CinemachineVirtualCameraBase[] { close, NewVcam<CinemachineCamera>(mobileRoot.transform, "Wide", new Vector3(0f, 1.2f, 3f)) };
-        Set(mobileRoot.AddComponent<ActiveCameraController>(), "cameras", cameras);
-        CameraDistanceController distance = sceneData.gameObject.AddComponent<CameraDistanceController>();
-        distance.mixingCamera = close;
-        distance.decay = 10;
         return sceneData;
-    }
-
-    static GameObject NewEffect(SceneData sceneData, string id, TimelineAsset timeline)
-    {
-        var effect = new GameObject(id);
-        effect.SetActive(false);
-        effect.transform.SetParent(sceneData.effectsData.transform, false);
-        effect.AddComponent<PlayableDirector>().playableAsset = timeline;
-        sceneData.effectsData.effectsEntries.Add(new EffectsData.EffectEntry { id = id, effect = effect });
-        return effect;
-    }
-
-    static T NewVcam<T>(Transform parent, string name, Vector3 localPosition) where T : CinemachineVirtualCameraBase
-    {
-        var go = new GameObject(name);
-        go.transform.SetParent(parent, false);
-        go.transform.localPosition = localPosition;
-        go.transform.rotation = Quaternion.Euler(0f, 180f, 0f);
-        return go.AddComponent<T>();
     }
 
     static DynamicCharacterBackground dynamicBackground;
@@ -246,23 +208,6 @@ public static class Mobile
         quad.sharedMaterial = new Material(Shader.Find("Universal Render Pipeline/Unlit"));
         dynamicBackground = dynamic.AddComponent<DynamicCharacterBackground>();
         Set(dynamicBackground, "meshRenderers", new[] { quad });
-    }
-
-    // The outfit prefab the wardrobe loads by address: one skinned mesh on the character's root bone.
-    static void RegisterOutfit()
-    {
-        GameObject prefab = Player.NewAsset("Dress");
-        Outfit outfit = prefab.AddComponent<Outfit>();
-        outfit.id = OutfitId;
-        var rootBone = new GameObject(BoneTypeObtebex.PELVIS_TRANSLATION.ToString().ToLowerInvariant()).transform;
-        rootBone.SetParent(prefab.transform, false);
-        SkinnedMeshRenderer mesh = new GameObject("DressMesh").AddComponent<SkinnedMeshRenderer>();
-        mesh.transform.SetParent(prefab.transform, false);
-        mesh.sharedMesh = new Mesh { name = "Dress" };
-        mesh.bones = new[] { rootBone };
-        mesh.rootBone = rootBone;
-        outfit.renderDatas.Add(new OutfitRenderData { rootBone = rootBone, skinnedMeshRenderers = { mesh } });
-        Assets.Register(OutfitId, prefab);
     }
 
     // One host command (see the top of this file).

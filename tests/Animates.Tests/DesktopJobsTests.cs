@@ -86,7 +86,7 @@ public class DesktopJobsTests : DesktopApp
             Desktop.Do($"agent-bridge send-to-unity 0xa9 {{\"effectId\":\"{id}\"}}");
             Assert.Equal(plays, effect.activeSelf);
             Assert.Equal(plays, effect.GetComponent<PlayableDirector>().state == PlayState.Playing);
-        }, withEffect: true);
+        });
     }
 
     [Theory]
@@ -140,9 +140,6 @@ public class DesktopJobsTests : DesktopApp
         WithApp(appLoop =>
         {
             Assert.Equal(AppData.UIMode.Hidden, appLoop.appData.uiMode); // no stored auth
-            var hello = AudioClip.Create("yuki_hello", 12000, 1, 24000, false);
-            hello.SetData(Tone(24000, 0.5f), 0);
-            OnboardingYukiAudioPlayer.INSTANCE.Field("helloClip", hello);
             Desktop.Do("onboarding-login send-to-unity 0x8f");
             Assert.True(RunUntil(() => !string.IsNullOrEmpty(appLoop.appData.authToken), 5));
             Desktop.Do("onboarding-login send-to-unity 0x98 {\"mode\":\"onboarding-right\"}");
@@ -173,7 +170,7 @@ public class DesktopJobsTests : DesktopApp
             Assert.Equal("kai", LoginService.LoadSelectedCharacter());
             Assert.Contains(Lines(), l => l.StartsWith("[UIController] Character switching to kai (scene kai)"));
             Assert.Contains("character=kai", Servers());
-        }, secondScene: "kai");
+        });
     }
 
     [Fact]
@@ -226,7 +223,7 @@ public class DesktopJobsTests : DesktopApp
             Assert.True(RunUntil(() => effect.activeSelf && SceneLoop.INSTANCE.sceneData.characterData.isSpeaking, 5));
             Assert.Equal(PlayState.Playing, effect.GetComponent<PlayableDirector>().state);
             Assert.Contains(">> effect.start id=" + Effect, Servers());
-        }, withEffect: true);
+        });
     }
 
     [Fact]
@@ -322,34 +319,6 @@ public class DesktopJobsTests : DesktopApp
             {
                 Desktop.Do("face none");
             }
-        });
-    }
-
-    // Desktop.Boot, with a second character scene, or the scene as its file places an effect (a timeline).
-    void WithApp(Action<WindowsAppLoop> test, bool withEffect = false, bool reset = true, string secondScene = null)
-    {
-        if (!withEffect && secondScene == null)
-        {
-            base.WithApp(test, reset: reset);
-            return;
-        }
-        base.WithApp(test, reset: reset, boot: () =>
-        {
-            Desktop.Host();
-            UnityEngine.Rendering.GraphicsSettings.defaultRenderPipeline = ScriptableObject.CreateInstance<UnityEngine.Rendering.Universal.UniversalRenderPipelineAsset>();
-            CharactersBuildConfig config = secondScene == null ? Character.Register(Desktop.StartSceneId) : Character.Register(Desktop.StartSceneId, secondScene);
-            if (withEffect) UnityEngine.StandIn.Assets.RegisterScene(config.scenes[0].sceneRef.AssetGUID, _ =>
-            {
-                SceneData scene = Character.BuildScene(Desktop.StartSceneId);
-                var effect = new GameObject(Effect);
-                effect.SetActive(false);
-                effect.transform.SetParent(scene.effectsData.transform, false);
-                effect.AddComponent<PlayableDirector>().playableAsset = ScriptableObject.CreateInstance<UnityEngine.Timeline.TimelineAsset>();
-                scene.effectsData.effectsEntries.Add(new EffectsData.EffectEntry { id = Effect, effect = effect });
-            });
-            WindowsAppLoop booted = null;
-            Player.Boot(() => booted = Desktop.BuildStartScene(), typeof(WindowsAppLoop).Assembly);
-            return booted;
         });
     }
 

@@ -65,10 +65,6 @@ public class MobileJobsTests
         try
         {
             CharacterData character = Boot();
-            AIAnimationData idle = character.animationData.idleAnimationData;
-            CommandAnimations commands = character.gameObject.AddComponent<CommandAnimations>(); // as the prefab carries it
-            commands.commandToAnimation.Add(new AIAnimationData(new NativeArray<float>(idle.positions, Allocator.Persistent),
-                new NativeArray<float>(idle.rotations, Allocator.Persistent), idle.framesCount));
 
             Mobile.Call("InterruptAndPlay", 0, ultimate);
             Assert.Equal(playing, character.animationData.bodyBufferState);
