@@ -129,6 +129,13 @@ namespace UnityEngine.Animations
             {
                 Animator animator = playerData as Animator;
                 state.Update(deltaTime, animator != null ? animator.speed : 1f, animator);
+                // The states' clips are blank: the bound transforms start the stream at their default pose.
+                foreach ((Transform t, (Vector3 position, Quaternion rotation, Vector3 scale)) in animator != null ? animator.defaultPose : new())
+                {
+                    t.localPosition = position;
+                    t.localRotation = rotation;
+                    t.localScale = scale;
+                }
             }
         }
     }

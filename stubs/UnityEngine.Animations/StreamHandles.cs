@@ -49,6 +49,10 @@ namespace UnityEngine.Animations
     {
         public static TransformStreamHandle BindStreamTransform(this Animator animator, Transform transform)
         {
+            if (!(transform is null))
+            {
+                animator.defaultPose.TryAdd(transform, (transform.localPosition, transform.localRotation, transform.localScale));
+            }
             return new TransformStreamHandle { m_Id = AnimationBindings.BindTransform(transform) };
         }
 

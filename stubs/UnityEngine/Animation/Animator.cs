@@ -15,6 +15,8 @@ namespace UnityEngine
         PlayableGraph m_Graph;
         bool m_WasActive;
         internal readonly List<PlayableGraphData> boundGraphs = new List<PlayableGraphData>();
+        // The local pose each stream-bound transform had when bound: what the controller writes where no clip animates it.
+        internal readonly Dictionary<Transform, (Vector3, Quaternion, Vector3)> defaultPose = new Dictionary<Transform, (Vector3, Quaternion, Vector3)>();
 
         public Animator()
         {
