@@ -39,7 +39,7 @@ public class MobileStartTests
             Assert.Contains("[Host] <- SendCharacterLoaded(\"yuki\")", received);
             Assert.Contains(received, l => l.StartsWith("[Host] <- SendInferenceAudioBatch(") && l.EndsWith(" 14400 samples since the first")); // J35
             Assert.Contains("[Host] <- SendCharacterSpeechIsCompleted(\"hello\")", received);
-            Assert.Contains("[Host] <- SendOutfitChanged(\"casual\", 0)", received);
+            Assert.Contains("[Host] <- SendOutfitChanged(\"witch\", 0)", received);
             SceneData scene = SceneLoop.INSTANCE.sceneData;
             Assert.Equal(1, scene.animateAppConfigurator.mobileRoot.GetComponent<ActiveCameraController>().currentCameraIndex); // J34
             Assert.Equal(Mobile.OutfitId, scene.characterData.characterOutfitData.dressedOutfit.outfit.GetId());
