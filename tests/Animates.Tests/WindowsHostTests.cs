@@ -4,12 +4,12 @@ using Newtonsoft.Json.Linq;
 using UnityEngine;
 using Xunit;
 
-// J5, J12, J17, J19: the desktop start as a Windows player, given the user's input at the Windows desktop (keys, mouse,
+// J5, J12, J17, J18, J19: the desktop start as a Windows player, given the user's input at the Windows desktop (keys, mouse,
 // tray: WindowsHost through Desktop.Do), asserting on the player's main window and on what the pages and Pipecat get.
 public class WindowsHostTests : DesktopApp
 {
     [Fact]
-    public void J17_J19_AViewModeMovesTheMainWindowAndTheTrayIconOpensTheContextMenu()
+    public void J17_J18_J19_AViewModeMovesTheMainWindow_ADragMovesIt_TheTrayIconOpensTheContextMenu()
     {
         WithApp(appLoop =>
         {
@@ -20,6 +20,9 @@ public class WindowsHostTests : DesktopApp
             Desktop.Do("input send-to-unity 0x98 {\"mode\":\"background\"}");
             Desktop.Do("wait Entered CompactWithBackground 10");
             Assert.Equal(new RectInt(100, 0, 400, 800), MainWindow());
+
+            foreach (string command in new[] { "mouse 300 400 down", "frames 3", "mouse 310 400", "frames 2", "mouse 610 500", "frames 5", "mouse 610 500 up" }) Desktop.Do(command);
+            Assert.Equal(new RectInt(400, 100, 400, 800), MainWindow()); // moved as the cursor did once the drag began
 
             Desktop.Do("tray rclick");
             Desktop.Do("wait context-menu-show 5");
