@@ -33,6 +33,9 @@ public class TransitionDemoTests(ITestOutputHelper output)
             var scene = new GameObject("Scene"); // built inactive and woken, as a loaded scene
             scene.SetActive(false);
             CharacterData character = Character.NewCharacter(scene.transform);
+            // The demo plays its buffers with no turn running (IDLE): a character whose node-weight controller hands the
+            // idle body to the Animator would show the Animator's idle pose, so the author places one without it.
+            UnityEngine.Object.DestroyImmediate(character.GetComponent<AnimatorNodeTargetWeightController>());
             var demo = new GameObject("Transition Demo").AddComponent<AnimationTransitionTest>();
             demo.bvhAsset1 = demo.bvhAsset2 = new TextAsset(File.ReadAllText(Walk()));
             demo.characterData = character;

@@ -14,7 +14,8 @@ public static class RuntimeAnimationExportUtility
     /// The buffers carry no skeleton, so every joint is written under the root in buffer order, named as the
     /// skeleton names its bones (BoneTypeObtebex in lower case: "pelvis_translation", "spine_01" …, the names
     /// BvhAnimation looks up on replay), with its local rotation; only the root has a translation.
-    /// Rotations are ZXY Euler angles (q = Rz·Rx·Ry, as BvhAnimation composes them), positions in centimetres.
+    /// Rotations are ZXY Euler angles (q = Rz·Rx·Ry, as BvhAnimation composes them), positions in centimetres, both
+    /// to 0.001: the float way from angles to a quaternion and back moves the last digits, so a replay writes the same.
     /// </summary>
     public static string ExportToBVH(AIAnimationData data)
     {
@@ -22,6 +23,7 @@ public static class RuntimeAnimationExportUtility
         int rotationsFrameLength = CharacterAnimationData.ROTATIONS_FRAME_LENGTH;
         int jointCount = rotationsFrameLength / 4;
         CultureInfo inv = CultureInfo.InvariantCulture;
+        const string digits = "0.###";
 
         StringBuilder bvh = new StringBuilder();
         bvh.Append("HIERARCHY\nROOT ").Append(JointName(0)).Append("\n{\n\tOFFSET 0 0 0\n")
@@ -40,14 +42,14 @@ public static class RuntimeAnimationExportUtility
             int position = frame * positionsFrameLength;
             for (int axis = 0; axis < 3; axis++)
             {
-                bvh.Append((data.positions[position + axis] * 100f).ToString("R", inv)).Append(' ');
+                bvh.Append((data.positions[position + axis] * 100f).ToString(digits, inv)).Append(' ');
             }
             for (int joint = 0; joint < jointCount; joint++)
             {
                 int r = frame * rotationsFrameLength + joint * 4;
                 ToEulerZXY(new Quaternion(data.rotations[r], data.rotations[r + 1], data.rotations[r + 2], data.rotations[r + 3]),
                     out float x, out float y, out float z);
-                bvh.Append(z.ToString("R", inv)).Append(' ').Append(x.ToString("R", inv)).Append(' ').Append(y.ToString("R", inv));
+                bvh.Append(z.ToString(digits, inv)).Append(' ').Append(x.ToString(digits, inv)).Append(' ').Append(y.ToString(digits, inv));
                 bvh.Append(joint + 1 < jointCount ? ' ' : '\n');
             }
         }

@@ -14,14 +14,24 @@ namespace UnityEngine
         AnimatorRuntimeState m_State = new AnimatorRuntimeState(null);
         PlayableGraph m_Graph;
         bool m_WasActive;
-        internal readonly List<PlayableGraphData> boundGraphs = new List<PlayableGraphData>();
+        [System.NonSerialized] internal List<PlayableGraphData> boundGraphs = new List<PlayableGraphData>();
         // The local pose each stream-bound transform had when bound: what the controller writes where no clip animates it.
-        internal readonly Dictionary<Transform, (Vector3, Quaternion, Vector3)> defaultPose = new Dictionary<Transform, (Vector3, Quaternion, Vector3)>();
+        internal Dictionary<Transform, (Vector3, Quaternion, Vector3)> defaultPose = new Dictionary<Transform, (Vector3, Quaternion, Vector3)>();
 
         public Animator()
         {
             StandIn.Player.AfterUpdate -= TickAll;
             StandIn.Player.AfterUpdate += TickAll;
+            all.Add(this);
+        }
+
+        // A copy made by Instantiate keeps the controller and settings, and plays its own state, graphs and bindings.
+        internal override void StandInCloned()
+        {
+            m_Graph = default;
+            runtimeAnimatorController = m_Controller;
+            boundGraphs = new List<PlayableGraphData>();
+            defaultPose = new Dictionary<Transform, (Vector3, Quaternion, Vector3)>();
             all.Add(this);
         }
 

@@ -80,7 +80,7 @@ namespace UnityEngine.StandIn
                 bool engineLevel = IsEngineType(t);
                 foreach (FieldInfo f in t.GetFields(Fields))
                 {
-                    if (engineLevel ? f.IsInitOnly : !IsSerialized(f))
+                    if (engineLevel ? f.IsInitOnly || f.IsNotSerialized : !IsSerialized(f))
                     {
                         continue;
                     }
