@@ -65,10 +65,10 @@ public static class Character
         configurator.desktopRoot.transform.SetParent(configurator.transform, false);
         configurator.mobileRoot = new GameObject("Mobile");
         configurator.mobileRoot.transform.SetParent(configurator.transform, false);
-        var framings = new CinemachineVirtualCameraBase[7]; // PiPController's framings: follow … screensaver (0-6)
+        var framings = new CinemachineVirtualCameraBase[7]; // PiPController's framings: follow (where the main camera stands) … screensaver (0-6)
         for (int i = 0; i < framings.Length; i++)
         {
-            framings[i] = Vcam<CinemachineCamera>(configurator.desktopRoot.transform, "Camera" + i, new Vector3(0.25f * i, 1.5f - 0.1f * i, 1f + 0.5f * i));
+            framings[i] = Vcam<CinemachineCamera>(configurator.desktopRoot.transform, "Camera" + i, new Vector3(0.25f * i, 1.45f - 0.1f * i, 1.6f + 0.5f * i));
         }
         NewCameras(configurator.desktopRoot, brain, framings);
         // The mobile cameras: the first mixes a near and a far framing by the camera distance the host sets; the second is wide.

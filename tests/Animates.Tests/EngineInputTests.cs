@@ -52,7 +52,8 @@ public class EngineInputTests : DesktopApp
         CameraController orbit = null;
         WithScene(data =>
         {
-            orbit = data.mainCamera.gameObject.AddComponent<CameraController>();
+            // The brain puts the main camera where the live virtual camera is: the orbit turns the desktop's follow framing.
+            orbit = data.animateAppConfigurator.desktopRoot.GetComponentInChildren<CinemachineCamera>().gameObject.AddComponent<CameraController>();
             orbit.pivot = Bone(data, BoneTypeObtebex.HEAD);
             data.mainCamera.gameObject.AddComponent<CMHoldToRotate_LegacyInput>();
             data.sceneBackgroundsData.backgrounds[0].gameObject.AddComponent<TouchRotation>();
