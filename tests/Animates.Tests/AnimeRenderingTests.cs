@@ -75,15 +75,16 @@ public class AnimeRenderingTests : IDisposable
         Player.Frame(1f / 30f);
         Player.Frame(1f / 30f);
 
-        Assert.Equal(0, a.CharacterID);
-        Assert.Equal(1, b.CharacterID);
-        Assert.Equal(1, MaterialCharacterId(b));
+        int first = a.CharacterID; // after characters already registered (a start scene's, left by a player before)
+        Assert.True(first >= 0);
+        Assert.Equal(first + 1, b.CharacterID);
+        Assert.Equal(first + 1, MaterialCharacterId(b));
 
         a.enabled = false;
         Player.Frame(1f / 30f);
 
-        Assert.Equal(0, b.CharacterID);
-        Assert.Equal(0, MaterialCharacterId(b));
+        Assert.Equal(first, b.CharacterID);
+        Assert.Equal(first, MaterialCharacterId(b));
     }
 
     // the hip search picks the bound center, the head search then runs from its parent, skipping accessories

@@ -203,6 +203,7 @@ namespace UnityEngine.StandIn
         {
             Restart();
             PlayerPrefs.Save();
+            Screen.SetResolution(1920, 1080, FullScreenMode.Windowed); // the window at its default size
         }
 
         // A fresh player (the next start of the same install): what PlayerPrefs saved stays on disk for Boot to load.
