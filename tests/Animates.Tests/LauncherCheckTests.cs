@@ -44,7 +44,7 @@ public class LauncherCheckTests
                 ZipArchiveEntry exe = zip.CreateEntry(Updater.AppExe);
                 exe.ExternalAttributes = 0b111_101_101 << 16;
                 using var writer = new StreamWriter(exe.Open());
-                writer.Write("#!/bin/sh\nexec ./Player desktop --frames 30 > player.log 2>&1\n");
+                writer.Write("#!/bin/sh\nTMPDIR=\"$PWD\" exec ./Player desktop --frames 30 > player.log 2>&1\n"); // a first run: no prefs of earlier runs
             }
 
             var updater = Updater.FromLauncherFolder(launcherDir);
