@@ -89,6 +89,13 @@ public static class Character
         sceneData.volume = Child<Volume>(root.transform, "Volume", Vector3.zero);
         sceneData.volume.sharedProfile = ScriptableObject.CreateInstance<VolumeProfile>();
         sceneData.characterData = NewCharacter(root.transform);
+        // The animator-switched effects (the activity reactions play them): each turns its Animator state on, its stop_ off.
+        AnimatorStateSwitcher switcher = Child<AnimatorStateSwitcher>(sceneData.effectsData.transform, "AnimatorStates", Vector3.zero);
+        switcher.animatorStatesData = sceneData.characterData.animationData.animatorStatesData;
+        foreach (string effect in new[] { "popcorn", "stop_popcorn", "newspaper", "stop_newspaper" })
+        {
+            sceneData.effectsData.effectsEntries.Add(new EffectsData.EffectEntry { id = effect, effect = switcher.gameObject });
+        }
 
         root.SetActive(true);
         root.AddComponent<SceneLoop>().sceneData = sceneData; // woken last: the app configurator picks its root first

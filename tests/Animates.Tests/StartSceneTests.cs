@@ -89,19 +89,20 @@ public class StartSceneTests : DesktopApp
         });
     }
 
-    [Fact]
-    public void J67_TheActivityDetectorLogsWhatItSenses()
+    [Fact] // J67/J58: a news site in front makes the character read the newspaper (its Animator state), until it goes
+    public void J67_ANewsSiteInFrontPlaysTheNewspaperState()
     {
-        string[] commandLine = Environment.GetCommandLineArgs();
-        Render.PassCommandLine(commandLine.Append("--activity-debug").ToArray());
-        try
+        WithApp(appLoop =>
         {
-            WithApp(appLoop => Assert.True(RunUntil(() => Lines().Any(l => l.StartsWith("[Activity][debug] musicPid=")), 3)));
-        }
-        finally
-        {
-            Render.PassCommandLine(commandLine);
-        }
+            Animator animator = SceneLoop.INSTANCE.sceneData.characterData.animationData.animator;
+            SignInAsGuest(appLoop);
+            Assert.True(RunUntil(() => appLoop.pipecatController.IsSessionReady)); // the compact window is up
+            Desktop.Do("foreground \"Talks resume in Geneva - BBC News - Google Chrome\" chrome");
+            Assert.True(RunUntil(() => animator.GetCurrentAnimatorStateInfo(0).IsName("Newspaper"), 10));
+            Assert.Contains(Lines(), l => l.StartsWith("[Activity] Idle → Newspaper"));
+            Desktop.Do("foreground \"Notes\" Player");
+            Assert.True(RunUntil(() => animator.GetCurrentAnimatorStateInfo(0).IsName("Idle"), 5));
+        });
     }
 
     [Fact]

@@ -1,6 +1,6 @@
 /* Plain stand-in for kernel32.dll: the process's module is the running executable (/proc/self/exe), tick counts
    come from the monotonic clock, and processes are the machine's processes (/proc): OpenProcess gives a handle
-   to one that exists and QueryFullProcessImageName reads its executable. */
+   to one that exists and QueryFullProcessImageName reads its executable, as Windows writes a path (backslashes). */
 
 #include "win32.h"
 
@@ -128,6 +128,7 @@ EXPORT BOOL QueryFullProcessImageNameA(HANDLE process, DWORD flags, char *exeNam
         return FALSE;
     }
     memcpy(exeName, path, n + 1);
+    for (char *p = exeName; *p; p++) if (*p == '/') *p = '\\';
     *size = (DWORD)n;
     return TRUE;
 }
