@@ -23,14 +23,18 @@ namespace UnityEngine.AddressableAssets
         {
             AsyncOp op = new AsyncOp();
             string id = KeyOf(key);
-            if (id != null && Assets.TryGet(id, out object asset) && asset is TObject)
+            // As Unity's, the load completes on the frame loop, not within the call.
+            System.Threading.SynchronizationContext.Current.Post(_ =>
             {
-                op.Succeed(asset);
-            }
-            else
-            {
-                op.Fail(new InvalidKeyException(id, typeof(TObject)));
-            }
+                if (id != null && Assets.TryGet(id, out object asset) && asset is TObject)
+                {
+                    op.Succeed(asset);
+                }
+                else
+                {
+                    op.Fail(new InvalidKeyException(id, typeof(TObject)));
+                }
+            }, null);
             return new AsyncOperationHandle<TObject>(op);
         }
 
