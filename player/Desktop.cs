@@ -26,10 +26,10 @@ public static class Desktop
     public const string StartSceneId = "yuki";
 
     // The generation server setting (ServerAnimationGenerationSettings): --generation-url= or ANIMATE_GENERATION_URL.
-    public static string GenerationUrl = Setting("generation-url", "ws://127.0.0.1:5102");
+    public static string GenerationUrl = BuildConfig.Setting("generation-url", "ws://127.0.0.1:5102");
 
     // Its JWT (--generation-jwt= or ANIMATE_GENERATION_JWT): when set, the animation is generated on the server.
-    public static string GenerationJwt = Setting("generation-jwt", "");
+    public static string GenerationJwt = BuildConfig.Setting("generation-jwt", "");
 
     // The second character of the catalog, registered beside the start one.
     public const string SecondSceneId = "kai";
@@ -362,7 +362,8 @@ public static class Desktop
         return go.AddComponent<Camera>();
     }
 
-    static T Root<T>(string name) where T : Component
+    // A scene root, built inactive (its fields are set before it wakes).
+    public static T Root<T>(string name) where T : Component
     {
         var go = new GameObject(name);
         go.SetActive(false);
@@ -382,15 +383,5 @@ public static class Desktop
             }
         }
         throw new MissingFieldException(target.GetType().Name, field);
-    }
-
-    static string Setting(string name, string fallback)
-    {
-        foreach (string arg in Environment.GetCommandLineArgs())
-        {
-            if (arg.StartsWith("--" + name + "=", StringComparison.Ordinal)) return arg.Substring(name.Length + 3);
-        }
-        string value = Environment.GetEnvironmentVariable("ANIMATE_" + name.Replace('-', '_').ToUpperInvariant());
-        return string.IsNullOrEmpty(value) ? fallback : value;
     }
 }

@@ -95,13 +95,13 @@ public static class Mobile
         var defaults = ScriptableObject.CreateInstance<AnimationGenerationSettings>();
         defaults.name = "DefaultGenerationSettings";
 
-        AnimationGenerationController local = Root<AnimationGenerationController>("AnimationGeneration");
-        AnimationConversationController animation = Root<AnimationConversationController>("AnimationConversation");
+        AnimationGenerationController local = Desktop.Root<AnimationGenerationController>("AnimationGeneration");
+        AnimationConversationController animation = Desktop.Root<AnimationConversationController>("AnimationConversation");
         animation.generationSettings = defaults;
         animation.idleGenerationSettings = defaults;
-        Set(animation, "animationGenerationController", local);
+        Desktop.Set(animation, "animationGenerationController", local);
 
-        NativeApp app = Root<NativeApp>("SceneLoader");
+        NativeApp app = Desktop.Root<NativeApp>("SceneLoader");
         SceneLoader sceneLoader = app.gameObject.AddComponent<SceneLoader>();
         sceneLoader.camera = Desktop.LoaderCamera(sceneLoader);
         sceneLoader.characterBuildConfigRef = Character.BuildConfigRef;
@@ -109,22 +109,22 @@ public static class Mobile
         app.sceneLoader = sceneLoader;
         app.animationConversationController = animation;
 
-        GameObject bridges = Root<WardrobeNativeApiBootstrap>("NativeApiBootstraps").gameObject;
+        GameObject bridges = Desktop.Root<WardrobeNativeApiBootstrap>("NativeApiBootstraps").gameObject;
         bridges.AddComponent<BackgroundsNativeApiBootstrap>();
         bridges.AddComponent<GrokNativeApiBootstrap>();
         bridges.AddComponent<AnalyticsNativeApiBootstrap>();
 
         // The activity reactions: the host's music (SubmitMusicAudio, SetDanceMode) makes the character dance.
-        ActivityAnimationController activity = Root<ActivityAnimationController>("Activity");
+        ActivityAnimationController activity = Desktop.Root<ActivityAnimationController>("Activity");
         activity.danceController = activity.gameObject.AddComponent<SpotifyDanceController>();
 
         // The frame-time HUD, hidden until the host shows it (SetFrameTimeCounterVisible).
-        FrameTimeCounter hud = Root<FrameTimeCounter>("FrameTimeCounter");
+        FrameTimeCounter hud = Desktop.Root<FrameTimeCounter>("FrameTimeCounter");
         foreach (string text in new[] { "fpsText", "avgText", "maxText", "inferenceText", "inbetweenInferenceText" })
         {
             var go = new GameObject(text);
             go.transform.SetParent(hud.transform, false);
-            Set(hud, text, go.AddComponent<TextMeshProUGUI>());
+            Desktop.Set(hud, text, go.AddComponent<TextMeshProUGUI>());
         }
 
         GraphicsQualityController quality = ProjectGraphics.NewQualityController();
@@ -164,7 +164,7 @@ public static class Mobile
 
         // The cloth change's effect: its timeline puts the chosen cloth on (a "changeCloth" event) as it plays.
         var changeCloth = ScriptableObject.CreateInstance<TimelineAsset>();
-        Set(changeCloth.CreateTrack<MarkerTrack>("Events").CreateMarker<AnimationEventMarker>(0.5), "eventName", "changeCloth");
+        Desktop.Set(changeCloth.CreateTrack<MarkerTrack>("Events").CreateMarker<AnimationEventMarker>(0.5), "eventName", "changeCloth");
         Character.NewEffect(sceneData, ChangeClothEffectId, changeCloth);
         sceneData.effectsData.changeClothEffectId = ChangeClothEffectId;
 
@@ -207,7 +207,7 @@ public static class Mobile
         MeshRenderer quad = dynamic.AddComponent<MeshRenderer>();
         quad.sharedMaterial = new Material(Shader.Find("Universal Render Pipeline/Unlit"));
         dynamicBackground = dynamic.AddComponent<DynamicCharacterBackground>();
-        Set(dynamicBackground, "meshRenderers", new[] { quad });
+        Desktop.Set(dynamicBackground, "meshRenderers", new[] { quad });
     }
 
     // One host command (see the top of this file).
@@ -432,15 +432,4 @@ public static class Mobile
         IFormattable f => f.ToString(null, CultureInfo.InvariantCulture),
         _ => value.ToString(),
     };
-
-    static T Root<T>(string name) where T : Component
-    {
-        var go = new GameObject(name);
-        go.SetActive(false);
-        return go.AddComponent<T>();
-    }
-
-    // Sets a [SerializeField] private field as the scene file would.
-    static void Set(object target, string field, object value) =>
-        target.GetType().GetField(field, System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic).SetValue(target, value);
 }

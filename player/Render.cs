@@ -47,13 +47,13 @@ public static class Render
     // The render scene: each root built inactive with its fields set, then woken in scene order.
     public static RenderAppLoop BuildScene()
     {
-        Camera camera = Root<Camera>("Main Camera");
+        Camera camera = Desktop.Root<Camera>("Main Camera");
         camera.gameObject.tag = "MainCamera";
         camera.gameObject.AddComponent<UniversalAdditionalCameraData>();
         CinemachineBrain brain = camera.gameObject.AddComponent<CinemachineBrain>();
 
         // The Follow camera was framed on a reference figure: its binding pose (hips tracked) and a 1.7 m body.
-        BindingPose reference = Root<BindingPose>("ReferenceBindingPose");
+        BindingPose reference = Desktop.Root<BindingPose>("ReferenceBindingPose");
         Transform hips = new GameObject("hips").transform;
         hips.SetParent(reference.transform, false);
         hips.localPosition = new Vector3(0f, 0.95f, 0f);
@@ -62,15 +62,15 @@ public static class Render
         body.transform.SetParent(reference.transform, false);
         body.sharedMesh = new Mesh { bounds = new Bounds(new Vector3(0f, 0.85f, 0f), new Vector3(0.5f, 1.7f, 0.3f)) };
 
-        CinemachineCamera follow = Root<CinemachineCamera>("Follow Camera");
+        CinemachineCamera follow = Desktop.Root<CinemachineCamera>("Follow Camera");
         follow.Target.TrackingTarget = hips;
         follow.gameObject.AddComponent<CinemachinePositionComposer>().CameraDistance = 2.5f;
-        CinemachineCamera face = Root<CinemachineCamera>("Face Camera");
+        CinemachineCamera face = Desktop.Root<CinemachineCamera>("Face Camera");
         face.transform.rotation = Quaternion.Euler(0f, 180f, 0f);
 
-        ActiveCameraController cameras = Root<ActiveCameraController>("Cameras");
-        Set(cameras, "cameras", new CinemachineVirtualCameraBase[] { follow, face });
-        Set(cameras, "brain", brain);
+        ActiveCameraController cameras = Desktop.Root<ActiveCameraController>("Cameras");
+        Desktop.Set(cameras, "cameras", new CinemachineVirtualCameraBase[] { follow, face });
+        Desktop.Set(cameras, "brain", brain);
 
         // The character prefab collection: the placeholder character as an Addressables prefab.
         CharacterData character = Character.NewCharacter(Player.AssetRoot);
@@ -84,7 +84,7 @@ public static class Render
             rendererIndex = 0,
         });
 
-        RenderAppData appData = Root<RenderAppData>("RenderAppData");
+        RenderAppData appData = Desktop.Root<RenderAppData>("RenderAppData");
         appData.characterPrefabsCollection = prefabs;
         appData.camera = camera;
         appData.referenceBindingPose = reference;
@@ -93,13 +93,13 @@ public static class Render
         appData.activeCameraController = cameras;
 
         // The generators: local (AnimationCPP) and server; RenderAppLoop fills the server settings from --server-*.
-        RenderAppAnimationConversationController conversation = Root<RenderAppAnimationConversationController>("AnimationConversation");
+        RenderAppAnimationConversationController conversation = Desktop.Root<RenderAppAnimationConversationController>("AnimationConversation");
         conversation.animationGenerationController = conversation.gameObject.AddComponent<AnimationGenerationController>();
         conversation.serverAnimationGenerationController = conversation.gameObject.AddComponent<ServerAnimationGenerationController>();
         conversation.serverAnimationGenerationController.serverGenerationSettings =
             conversation.gameObject.AddComponent<ServerAnimationGenerationSettings>();
 
-        RenderAppLoop loop = Root<RenderAppLoop>("RenderAppLoop");
+        RenderAppLoop loop = Desktop.Root<RenderAppLoop>("RenderAppLoop");
         loop.appData = appData;
         loop.animationConversationController = conversation;
 
@@ -108,18 +108,5 @@ public static class Render
             c.gameObject.SetActive(true);
         }
         return loop;
-    }
-
-    static T Root<T>(string name) where T : Component
-    {
-        var go = new GameObject(name);
-        go.SetActive(false);
-        return go.AddComponent<T>();
-    }
-
-    // Sets a [SerializeField] private field as the scene file would.
-    static void Set(object target, string field, object value)
-    {
-        target.GetType().GetField(field, BindingFlags.Instance | BindingFlags.NonPublic)!.SetValue(target, value);
     }
 }

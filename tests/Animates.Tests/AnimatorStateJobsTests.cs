@@ -85,17 +85,12 @@ public class AnimatorStateJobsTests : DesktopApp
     {
         try
         {
-            Player.Reset();
-            Mobile.Boot();
-            Assert.True(Mobile.Wait("SendStartSceneLoaded", 10));
-            Mobile.Call("LoadCharacter", Mobile.SceneId, "{}");
-            Assert.True(Mobile.Wait("SendCharacterLoaded", 10));
+            MobileJobsTests.Boot();
             test();
         }
         finally
         {
-            Application.Quit();
-            Player.Run(1);
+            MobileJobsTests.Quit();
         }
     }
 

@@ -18,7 +18,8 @@ public class MobileJobsTests
     const string LaunchConfig = "{\"animationConfig\":{\"bodyDenoiseSteps\":4,\"faceDenoiseSteps\":3,\"animationStyle\":1,\"faceAnimationStyle\":0}," +
                                 "\"characterSceneConfig\":{\"cameraIndex\":0,\"backgroundAlpha\":1}}";
 
-    static CharacterData Boot()
+    // The mobile start with the character loaded (camera 0), as the host loads it.
+    internal static CharacterData Boot()
     {
         Player.Reset();
         Mobile.Boot();
@@ -28,7 +29,7 @@ public class MobileJobsTests
         return SceneLoop.INSTANCE.sceneData.characterData;
     }
 
-    static void Quit()
+    internal static void Quit()
     {
         Application.Quit();
         Player.Run(1);

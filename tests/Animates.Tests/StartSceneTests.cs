@@ -108,13 +108,9 @@ public class StartSceneTests : DesktopApp
     [Fact]
     public void J39_TheHostsCameraSwitchMovesTheCamera()
     {
-        Player.Reset();
         try
         {
-            Mobile.Boot();
-            Assert.True(Mobile.Wait("SendStartSceneLoaded", 10));
-            Mobile.Call("LoadCharacter", Mobile.SceneId, "{\"characterSceneConfig\":{\"cameraIndex\":0,\"backgroundAlpha\":1}}");
-            Assert.True(Mobile.Wait("SendCharacterLoaded", 10));
+            MobileJobsTests.Boot();
             Vector3 before = Camera.main.transform.position;
             Mobile.Call("ChangeActiveCamera", 1);
             Player.Run(2);
@@ -122,8 +118,7 @@ public class StartSceneTests : DesktopApp
         }
         finally
         {
-            Application.Quit();
-            Player.Run(1);
+            MobileJobsTests.Quit();
         }
     }
 

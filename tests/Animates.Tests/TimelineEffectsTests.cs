@@ -12,13 +12,9 @@ public class TimelineEffectsTests
     [Fact]
     public void AnimatorStateMarkersToggleTheAnimatorBoolOnTime()
     {
-        Player.Reset();
         try
         {
-            Mobile.Boot();
-            Assert.True(Mobile.Wait("SendStartSceneLoaded", 10));
-            Mobile.Call("LoadCharacter", Mobile.SceneId, "{\"characterSceneConfig\":{\"cameraIndex\":0,\"backgroundAlpha\":1}}");
-            Assert.True(Mobile.Wait("SendCharacterLoaded", 10));
+            MobileJobsTests.Boot();
             SceneData scene = SceneLoop.INSTANCE.sceneData;
             // The effect's content (the placeholder's timeline is empty): listening from 0.5 s to 1.5 s.
             var timeline = (TimelineAsset)scene.effectsData.effectsEntries[0].effect.GetComponent<PlayableDirector>().playableAsset;
@@ -45,8 +41,7 @@ public class TimelineEffectsTests
         }
         finally
         {
-            Application.Quit();
-            Player.Run(1);
+            MobileJobsTests.Quit();
         }
     }
 }

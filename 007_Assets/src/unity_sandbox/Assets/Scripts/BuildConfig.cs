@@ -23,7 +23,7 @@ public static class BuildConfig
 
     public static bool IsProduction => Environment == "production";
 
-    internal static string Setting(string name, string fallback)
+    public static string Setting(string name, string fallback)
     {
         var prefix = "--" + name + "=";
         foreach (var arg in System.Environment.GetCommandLineArgs())
