@@ -1,9 +1,9 @@
 using System.Globalization;
 using System.Runtime.InteropServices;
 
-// The host's hand on the stand-in devices (desktop script commands): `unplug` / `plug` the output device (J23), `play
-// <wav>` on the speakers for the loopback capture (J67), `face <x> <y> <size>` / `face none` before the webcam (J60:
-// centre and height normalized to the image, top-left origin).
+// The host's hand on the stand-in devices (desktop script commands): `unplug` / `plug` the output device (J23; the same
+// speakers go for Unity's audio engine, J24), `play <wav>` on the speakers for the loopback capture (J67), `face <x> <y>
+// <size>` / `face none` before the webcam (J60: centre and height normalized to the image, top-left origin).
 public static class DeviceHost
 {
     [DllImport("AudioCapture")] static extern void AudioCapture_StandInSetOutputPlugged(int plugged);
@@ -18,6 +18,7 @@ public static class DeviceHost
             case "unplug":
             case "plug":
                 AudioCapture_StandInSetOutputPlugged(words[0] == "plug" ? 1 : 0);
+                UnityEngine.StandIn.AudioOutputDevice.Plugged = words[0] == "plug";
                 return true;
             case "play":
                 (float[] samples, int rate) = WavFileReader.Read(words[1]);

@@ -268,6 +268,36 @@ public class DesktopJobsTests : DesktopApp
         });
     }
 
+    // J24: the same unplug reaches Unity's audio engine; its watchdog (one per process: a fresh app, the README's start)
+    // resets the engine once the speakers are back and re-opens the character's audio player.
+    [Fact]
+    public void J24_UnityAudioEngineRecoversWhenTheSpeakersAreBackAndTheAudioPlayerReopens()
+    {
+        string folder = Path.Combine(Path.GetTempPath(), "J24-" + Guid.NewGuid().ToString("N"));
+        Directory.CreateDirectory(folder);
+        try
+        {
+            var start = new System.Diagnostics.ProcessStartInfo("dotnet") { RedirectStandardOutput = true, RedirectStandardError = true };
+            foreach (string arg in new[] { typeof(Desktop).Assembly.Location, "desktop", "--servers",
+                "unplug", "wait speaker → EngineDown 10", "plug", "wait engine recovered 20" })
+            {
+                start.ArgumentList.Add(arg);
+            }
+            start.Environment["TMPDIR"] = folder; // its own player folder
+            using var app = System.Diagnostics.Process.Start(start);
+            var log = app.StandardOutput.ReadToEndAsync();
+            app.StandardError.ReadToEndAsync();
+            Assert.True(app.WaitForExit(90_000), "the app quits");
+            string recovered = log.Result.Substring(log.Result.IndexOf("[Host] plug"));
+            Assert.Contains("[AudioEngineRecovery] audio engine recovered on attempt 1\n", recovered);
+            Assert.Contains("[NativeAudioRender] rendering on 'Stand-in Speakers'", recovered);
+        }
+        finally
+        {
+            Directory.Delete(folder, true);
+        }
+    }
+
     [Fact]
     public void J13_WithTheCameraOnATextTurnSendsACameraFrame()
     {

@@ -1,4 +1,5 @@
-// Stand-in for UnityEngine: AudioSettings with an output rate and a configuration that Reset applies; no audio device.
+// Stand-in for UnityEngine: AudioSettings with an output rate and a configuration that Reset applies; the engine's output
+// device is the host's (StandIn.AudioOutputDevice): while it is gone the engine logs FMOD's output failure and Reset fails.
 namespace UnityEngine
 {
     public struct AudioConfiguration
@@ -20,8 +21,40 @@ namespace UnityEngine
 
         public static bool Reset(AudioConfiguration config)
         {
+            if (!StandIn.AudioOutputDevice.Plugged)
+            {
+                LogOutputFailure();
+                return false;
+            }
             s_Configuration = config;
             return true;
+        }
+
+        // What Unity's engine logs when it finds no output device to initialize.
+        internal static void LogOutputFailure() =>
+            Debug.LogWarning("FMOD failed to initialize the output device.: \"Error initializing output device. \" (60)");
+    }
+}
+
+namespace UnityEngine.StandIn
+{
+    /// <summary>The output device Unity's audio engine plays on, which the host unplugs and plugs.</summary>
+    public static class AudioOutputDevice
+    {
+        static bool s_Plugged = true;
+
+        // Unplugged, the engine loses its output and fails to initialize another (once); plugged, it stays down until Reset.
+        public static bool Plugged
+        {
+            get => s_Plugged;
+            set
+            {
+                if (s_Plugged && !value)
+                {
+                    AudioSettings.LogOutputFailure();
+                }
+                s_Plugged = value;
+            }
         }
     }
 }
