@@ -267,7 +267,7 @@ public static class Character
     // The Animator and what sits on it. Its controller idles and, while a bool parameter the code sets is on, plays that
     // parameter's state: the listening pose and speaking (variants of idle: their notifier names "idle"), the dance
     // (timed by DanceSpeed) and the effects AnimatorStateSwitcher turns on; blank clips. The tracker, the node-weight
-    // controller, the dance, one command clip, and a prop shown with the popcorn state.
+    // controller, the dance, one command clip, and a prop shown with the popcorn state (its hide clip deactivates it).
     static AnimatorStatesData NewAnimator(GameObject go, BakedAnimation commandClip)
     {
         var controller = new AnimatorController { name = "Character" };
@@ -314,6 +314,16 @@ public static class Character
         popcorn.SetActive(false);
         var propController = new AnimatorController { name = "Popcorn" };
         propController.AddParameter("IsVisible", AnimatorControllerParameterType.Bool);
+        // Shown until IsVisible goes off; then the hide clip (the prop fading) ends with the event that deactivates it.
+        propController.AddLayer("Base Layer");
+        AnimatorState shown = propController.layers[0].stateMachine.AddState("Shown");
+        AnimatorState hiding = propController.layers[0].stateMachine.AddState("Hiding");
+        var hide = new AnimationClip { name = "Hide" };
+        hide.SetCurve("", typeof(AnimatedProp), "alpha", AnimationCurve.Linear(0f, 1f, 0.5f, 0f));
+        hide.AddEvent(new AnimationEvent { time = 0.5f, functionName = nameof(AnimatedProp.OnHideAnimationFinished) });
+        hiding.motion = hide;
+        shown.AddTransition(hiding).AddCondition(AnimatorConditionMode.IfNot, 0f, "IsVisible");
+        hiding.AddTransition(shown).AddCondition(AnimatorConditionMode.If, 0f, "IsVisible");
         AnimatedProp prop = popcorn.AddComponent<AnimatedProp>();
         prop.stateIds = new List<string> { "popcorn" };
         prop.animator = popcorn.AddComponent<Animator>();

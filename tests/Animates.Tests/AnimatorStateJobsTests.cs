@@ -30,7 +30,8 @@ public class AnimatorStateJobsTests : DesktopApp
         });
     }
 
-    [Fact] // J58 desktop: the popcorn state (AnimatorStateSwitcher's parameter) shows its prop; leaving it hides the prop
+    [Fact] // J58 desktop: the popcorn state (AnimatorStateSwitcher's parameter) shows its prop; leaving it hides the prop and
+    // the hide clip's event deactivates it
     public void J58_APropShowsWithItsState()
     {
         WithApp(appLoop =>
@@ -42,9 +43,47 @@ public class AnimatorStateJobsTests : DesktopApp
             Assert.True(RunUntil(() => InState("Popcorn") && prop.IsVisible, 3));
             Assert.Equal(new[] { "popcorn" }, Tracked);
             AnimatorStatesController.DeactivateAnimatorParameter(Animation.animatorStatesData, "popcorn");
-            Assert.True(RunUntil(() => InState("Idle") && !prop.IsVisible, 3));
+            Assert.True(RunUntil(() => InState("Idle") && !prop.IsVisible && !prop.gameObject.activeSelf, 3)); // its hide clip's end
             Assert.Equal(new[] { "idle" }, Tracked);
         });
+    }
+
+    [Fact] // J57 desktop: AnimationVFXEvents on the character's Animator plays its particles as the popcorn state's clip (the
+    // next state, in the transition) reaches its Play("sparks") event at 0.2 s, not before
+    public void J57_AClipEventPlaysTheAnimationVFXWhenTheStateReachesIt()
+    {
+        ParticleSystem sparks = null;
+        WithScene(data =>
+        {
+            Animator animator = data.characterData.animationData.animator;
+            sparks = new GameObject("Sparks").AddComponent<ParticleSystem>();
+            sparks.transform.SetParent(animator.transform, false);
+            ParticleSystem.MainModule main = sparks.main;
+            main.loop = false; // a burst
+            animator.gameObject.AddComponent<AnimationVFXEvents>()
+                .Field("vfxEntries", new[] { new AnimationVFXEvents.VFXEntry { name = "sparks", effect = sparks } })
+                .Field("characterData", data.characterData);
+            Array.Find(animator.runtimeAnimatorController.animationClips, c => c.name == "Popcorn")
+                .AddEvent(new AnimationEvent { time = 0.2f, functionName = "Play", stringParameter = "sparks" });
+        }, _ =>
+        {
+            Assert.True(RunUntil(() => InState("Idle")));
+            AnimatorStatesController.ActivateAnimatorParameter(Animation.animatorStatesData, "popcorn");
+            for (float time = 0f; time < 0.2f; time = PopcornTime())
+            {
+                Assert.False(sparks.isPlaying);
+                Player.Frame(1f / 30f);
+            }
+            Assert.True(sparks.isPlaying);
+        });
+    }
+
+    // How far the popcorn state's clip has played (seconds), entering it or in it.
+    static float PopcornTime()
+    {
+        Animator animator = Animation.animator;
+        AnimatorStateInfo info = animator.IsInTransition(0) ? animator.GetNextAnimatorStateInfo(0) : animator.GetCurrentAnimatorStateInfo(0);
+        return info.IsName("Popcorn") ? info.normalizedTime * info.length : 0f;
     }
 
     [Fact] // J37 iOS: the host's SetListening (registered by the Swift overlay) and a command animation the host plays

@@ -1,8 +1,11 @@
 using System;
 using System.Diagnostics;
 using System.IO;
+using System.Linq;
 using StandInServers;
 using UnityEngine;
+using UnityEngine.Events;
+using UnityEngine.SceneManagement;
 using UnityEngine.StandIn;
 using Xunit;
 
@@ -33,6 +36,28 @@ public abstract class DesktopApp
             Application.Quit();
             Player.Run(1);
             Desktop.StopServers(running);
+        }
+    }
+
+    // Boots the desktop start; `author` places its parts on the character scene as it loads (before its Start).
+    protected void WithScene(Action<SceneData> author, Action<SceneData> test)
+    {
+        UnityAction<UnityEngine.SceneManagement.Scene, LoadSceneMode> place = (scene, _) =>
+        {
+            SceneData data = scene.GetRootGameObjects().Select(go => go.GetComponent<SceneData>()).FirstOrDefault(d => d != null);
+            if (data != null) author(data);
+        };
+        try
+        {
+            WithApp(_ => test(SceneLoop.INSTANCE.sceneData), boot: () =>
+            {
+                SceneManager.sceneLoaded += place;
+                return Desktop.Boot();
+            });
+        }
+        finally
+        {
+            SceneManager.sceneLoaded -= place;
         }
     }
 

@@ -6,8 +6,6 @@ using Unity.Cinemachine;
 using UnityEditor.Animations;
 using UnityEngine;
 using UnityEngine.Animations.Rigging;
-using UnityEngine.Events;
-using UnityEngine.SceneManagement;
 using UnityEngine.StandIn;
 using Xunit;
 
@@ -15,28 +13,6 @@ using Xunit;
 // input through the stand-in's Input, trigger messages and audio filter blocks.
 public class EngineInputTests : DesktopApp
 {
-    // Boots the desktop start; `author` places its parts on the character scene as it loads (before its Start).
-    void WithScene(Action<SceneData> author, Action<SceneData> test)
-    {
-        UnityAction<UnityEngine.SceneManagement.Scene, LoadSceneMode> place = (scene, _) =>
-        {
-            SceneData data = scene.GetRootGameObjects().Select(go => go.GetComponent<SceneData>()).FirstOrDefault(d => d != null);
-            if (data != null) author(data);
-        };
-        try
-        {
-            WithApp(_ => test(SceneLoop.INSTANCE.sceneData), boot: () =>
-            {
-                SceneManager.sceneLoaded += place;
-                return Desktop.Boot();
-            });
-        }
-        finally
-        {
-            SceneManager.sceneLoaded -= place;
-        }
-    }
-
     static void Frames(int n)
     {
         for (int i = 0; i < n; i++) Player.Frame(1f / 30f);

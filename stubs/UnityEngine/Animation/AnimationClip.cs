@@ -1,5 +1,7 @@
-// Stand-in for UnityEngine: a clip is as long as the curves set on it (the Animator reads its length; nothing is sampled).
+// Stand-in for UnityEngine: a clip is as long as the curves set on it and holds its events (the Animator reads its length
+// and fires its events; nothing is sampled).
 using System;
+using System.Collections.Generic;
 
 namespace UnityEngine
 {
@@ -9,7 +11,14 @@ namespace UnityEngine
 
     public class AnimationClip : Motion
     {
+        internal readonly List<AnimationEvent> eventList = new List<AnimationEvent>();
+
         public float length { get; private set; }
+
+        public void AddEvent(AnimationEvent evt)
+        {
+            eventList.Add(evt);
+        }
 
         public void SetCurve(string relativePath, Type type, string propertyName, AnimationCurve curve)
         {

@@ -1,5 +1,6 @@
 // Stand-in for UnityEngine: the parameters and per-layer states one animator controller instance holds; each update a
-// layer with a state machine takes the first transition whose conditions hold and calls its states' behaviours.
+// layer with a state machine takes the first transition whose conditions hold, calls its states' behaviours and fires
+// the events its playing states' clips passed.
 using System.Collections.Generic;
 using UnityEditor.Animations;
 
@@ -126,10 +127,14 @@ namespace UnityEngine
                     l.inTransition = false;
                     Call(entered, b => b.OnStateEnter(animator, l.current, i));
                 }
+                float from = l.current.m_NormalizedTime;
                 l.current.m_NormalizedTime += dt * StateSpeed(l.currentState) / l.current.m_Length;
+                FireEvents(animator, l.currentState, from, l.current.m_NormalizedTime);
                 if (l.inTransition)
                 {
+                    from = l.next.m_NormalizedTime;
                     l.next.m_NormalizedTime += dt * StateSpeed(l.nextState) / l.next.m_Length;
+                    FireEvents(animator, l.nextState, from, l.next.m_NormalizedTime);
                     l.transitionTime += dt;
                     if (l.transitionTime >= l.transitionDuration)
                     {
@@ -174,6 +179,28 @@ namespace UnityEngine
             l.nextState = null;
             l.inTransition = false;
             Call(leftState, b => b.OnStateExit(animator, left, layer));
+        }
+
+        // The events of the state's clip whose time it passed from normalized time `from` to `to` (each loop's, and the start
+        // of a state not yet played), sent to the scripts of the Animator's GameObject.
+        static void FireEvents(Animator animator, AnimatorState state, float from, float to)
+        {
+            if (!(state?.motion is AnimationClip clip) || to <= from)
+            {
+                return;
+            }
+            float length = clip.length > 0f ? clip.length : 1f;
+            foreach (AnimationEvent e in clip.eventList.ToArray())
+            {
+                float time = e.time / length;
+                for (int loop = System.Math.Max(0, (int)Mathf.Floor(from - time)); loop + time <= to; loop++)
+                {
+                    if (loop + time > from || from <= 0f)
+                    {
+                        StandIn.Messages.Send(animator.gameObject, e);
+                    }
+                }
+            }
         }
 
         static void Call(AnimatorState state, System.Action<StateMachineBehaviour> callback)

@@ -1,10 +1,30 @@
-// Stand-in for UnityEngine: animator controller asset, its parameter definitions and its layers' state machines.
+// Stand-in for UnityEngine: animator controller asset, its parameter definitions, its layers' state machines and their clips.
 using System;
 
 namespace UnityEngine
 {
     public class RuntimeAnimatorController : Object
     {
+        // The clips its layers' states play, each once.
+        public AnimationClip[] animationClips
+        {
+            get
+            {
+                var clips = new System.Collections.Generic.List<AnimationClip>();
+                foreach (UnityEditor.Animations.AnimatorControllerLayer layer in GetLayers())
+                {
+                    foreach (UnityEditor.Animations.AnimatorState state in layer.stateMachine.states)
+                    {
+                        if (state.motion is AnimationClip clip && !clips.Contains(clip))
+                        {
+                            clips.Add(clip);
+                        }
+                    }
+                }
+                return clips.ToArray();
+            }
+        }
+
         internal virtual AnimatorControllerParameter[] GetParameters() => Array.Empty<AnimatorControllerParameter>();
 
         internal virtual UnityEditor.Animations.AnimatorControllerLayer[] GetLayers() => Array.Empty<UnityEditor.Animations.AnimatorControllerLayer>();
