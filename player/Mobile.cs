@@ -33,6 +33,7 @@ public static class Mobile
     public const string OutfitId = "witch";
     public const string OutfitBackgroundId = "beach";
     public const string ChangeClothEffectId = "change_cloth";
+    public const string BlackoutEffectId = "blackout";
 
     // Every notification the host received, printed as it arrives.
     public static readonly List<string> Received = new List<string>();
@@ -101,10 +102,17 @@ public static class Mobile
         animation.idleGenerationSettings = defaults;
         Desktop.Set(animation, "animationGenerationController", local);
 
+        // The performance tracker, filling the inference timings the frame-time HUD shows.
+        AnimationPerformanceTracker tracker = Desktop.Root<AnimationPerformanceTracker>("AnimationPerformanceTracker");
+        InferenceData inference = tracker.gameObject.AddComponent<InferenceData>();
+        Desktop.Set(tracker, "inferenceData", inference);
+        Desktop.Set(animation, "performanceTracker", tracker);
+
         NativeApp app = Desktop.Root<NativeApp>("SceneLoader");
         SceneLoader sceneLoader = app.gameObject.AddComponent<SceneLoader>();
         sceneLoader.camera = Desktop.LoaderCamera(sceneLoader);
         sceneLoader.characterBuildConfigRef = Character.BuildConfigRef;
+        Desktop.Set(sceneLoader, "performanceTracker", tracker);
         app.gameObject.AddComponent<NativeSwiftUIOverlayController>();
         app.sceneLoader = sceneLoader;
         app.animationConversationController = animation;
@@ -126,10 +134,11 @@ public static class Mobile
             go.transform.SetParent(hud.transform, false);
             Desktop.Set(hud, text, go.AddComponent<TextMeshProUGUI>());
         }
+        Desktop.Set(hud, "inferenceData", inference);
 
         GraphicsQualityController quality = ProjectGraphics.NewQualityController();
 
-        foreach (Component c in new Component[] { local, animation, app, bridges.transform, activity, quality })
+        foreach (Component c in new Component[] { tracker, local, animation, app, bridges.transform, activity, quality })
         {
             c.gameObject.SetActive(true);
         }
@@ -139,7 +148,7 @@ public static class Mobile
     // The character scene as Character builds it, plus what the host's calls reach in it: on the character the launch
     // configurator, the wardrobe, the audio player that hands the speech back to the host, the Grok extras (buff,
     // personality environments, sticker) and the background names; the cloth change's effect, a second background, the
-    // outfit backgrounds and the dynamic background.
+    // outfit backgrounds and the dynamic background; a blackout effect that hides the background and restores it.
     public static SceneData BuildCharacterScene(string id)
     {
         SceneData sceneData = Character.BuildScene(id);
@@ -167,6 +176,13 @@ public static class Mobile
         Desktop.Set(changeCloth.CreateTrack<MarkerTrack>("Events").CreateMarker<AnimationEventMarker>(0.5), "eventName", "changeCloth");
         Character.NewEffect(sceneData, ChangeClothEffectId, changeCloth);
         sceneData.effectsData.changeClothEffectId = ChangeClothEffectId;
+
+        // A blackout: its timeline hides the background at 0.5 s and restores it at 1.5 s.
+        var blackout = ScriptableObject.CreateInstance<TimelineAsset>();
+        MarkerTrack switches = blackout.CreateTrack<MarkerTrack>("Background");
+        Desktop.Set(switches.CreateMarker<BackgroundSwitchMarker>(0.5), "switchType", BackgroundSwitchMarker.SwitchType.Hide);
+        Desktop.Set(switches.CreateMarker<BackgroundSwitchMarker>(1.5), "switchType", BackgroundSwitchMarker.SwitchType.Restore);
+        Character.NewEffect(sceneData, BlackoutEffectId, blackout);
 
         SceneBackgroundsData backgrounds = sceneData.sceneBackgroundsData;
         var nightObject = new GameObject("Night");
@@ -346,13 +362,20 @@ public static class Mobile
             System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic).GetValue(cameras);
         return $"[Player] camera {cameras.currentCameraIndex} framing from {Show(live[cameras.currentCameraIndex].State.GetFinalPosition())}, " +
                $"distance {scene.GetComponent<CameraDistanceController>().targetWeight:0.##}; render scale {UniversalRenderPipeline.asset.renderScale:0.##}, " +
-               $"{Application.targetFrameRate} fps; frame-time HUD {(hud.gameObject.activeSelf ? "shown" : "hidden")}; " +
+               $"{Application.targetFrameRate} fps; frame-time HUD {(hud.gameObject.activeSelf ? $"shown ({Hud(hud)})" : "hidden")}; " +
                $"background {background?.name}{(background is DynamicCharacterBackground d && d.IsLoaded() ? " (loaded)" : "")}; " +
-               $"buff {character.animationData.animator.GetInteger("State")}; personality " +
+               $"RBF {(character.animationData.applyRBF ? "on" : "off")}; buff {character.animationData.animator.GetInteger("State")}; personality " +
                $"{character.GetComponent<PersonalityEnvironmentSwitcher>().environments.FirstOrDefault(e => e.activeSelf)?.name}; sticker " +
                $"{(sticker.gameObject.activeSelf ? $"\"{sticker.text.text}\" shown" : "hidden")}; dance " +
                $"{(UnityEngine.Object.FindAnyObjectByType<SpotifyDanceController>().danceEnabled ? "on" : "off")}" +
                $"{(character.danceAnimations != null ? $", music playing {character.danceAnimations.musicPlaying}, dancing {character.danceAnimations.wasDancing}" : "")}";
+    }
+
+    // The HUD's texts: fps, inference and in-between times.
+    static string Hud(FrameTimeCounter hud)
+    {
+        Dictionary<string, string> texts = hud.GetComponentsInChildren<TMP_Text>().ToDictionary(t => t.name, t => t.text);
+        return $"{texts["fpsText"]}, inference {texts["inferenceText"]}, in-between {texts["inbetweenInferenceText"]}";
     }
 
     // Calls the callback Unity registered under `name`, converting each argument to the delegate's parameter type.
@@ -382,7 +405,7 @@ public static class Mobile
                 }
                 else if (arg is string v)
                 {
-                    values[i] = Convert.ChangeType(v, type, CultureInfo.InvariantCulture);
+                    values[i] = type == typeof(bool) && int.TryParse(v, out int flag) ? flag != 0 : Convert.ChangeType(v, type, CultureInfo.InvariantCulture);
                 }
                 else
                 {

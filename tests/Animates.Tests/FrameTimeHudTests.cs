@@ -35,4 +35,25 @@ public class FrameTimeHudTests
             Player.Run(1);
         }
     }
+
+    [Fact] // the start's performance tracker fills the InferenceData the HUD reads: a speech turn shows its rollout times
+    public void ASpeechTurnShowsTheRolloutTimesOnTheHud()
+    {
+        try
+        {
+            MobileJobsTests.Boot();
+            Mobile.Call("SetFrameTimeCounterVisible", true);
+            Mobile.Speak("hello", MobileJobsTests.Data("speech.wav"));
+            Assert.True(Mobile.Wait("SendCharacterSpeechIsCompleted", 10));
+            Player.Run(30);
+
+            TMP_Text[] texts = FrameTimeCounter.Instance.GetComponentsInChildren<TMP_Text>();
+            Assert.EndsWith(" ms", texts.Single(t => t.name == "inferenceText").text);
+            Assert.EndsWith(" ms", texts.Single(t => t.name == "inbetweenInferenceText").text);
+        }
+        finally
+        {
+            MobileJobsTests.Quit();
+        }
+    }
 }

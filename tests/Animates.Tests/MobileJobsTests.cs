@@ -140,6 +140,23 @@ public class MobileJobsTests
         }
     }
 
+    [Fact] // J42: the host switches the loaded character's RBF correctives off and on
+    public void TheHostSwitchesTheRbfCorrectives()
+    {
+        try
+        {
+            CharacterData character = Boot();
+            Mobile.Do("SetRBFActive 1");
+            Assert.True(character.animationData.applyRBF);
+            Mobile.Do("SetRBFActive 0");
+            Assert.False(character.animationData.applyRBF);
+        }
+        finally
+        {
+            Quit();
+        }
+    }
+
     [Fact] // J43: the scene's download progress while it loads; -1 otherwise
     public void TheHostReadsTheSceneDownloadProgress()
     {

@@ -6,7 +6,8 @@ using UnityEngine.Timeline;
 using Xunit;
 
 // J57: the scene's effect, played by the host, delivers its timeline's animator-state markers to the effect's
-// TimelineNotificationsReceiver, which raises and lowers the character's animator bool at the marker times.
+// TimelineNotificationsReceiver, which raises and lowers the character's animator bool at the marker times; the
+// mobile character scene's blackout effect, its background-switch markers.
 public class TimelineEffectsTests
 {
     [Fact]
@@ -38,6 +39,34 @@ public class TimelineEffectsTests
             Assert.False(ListeningAt(0.3f));
             Assert.True(ListeningAt(1.0f));
             Assert.False(ListeningAt(2.0f));
+        }
+        finally
+        {
+            MobileJobsTests.Quit();
+        }
+    }
+
+    [Fact] // the scene's blackout effect hides the shown background at 0.5 s and restores that one at 1.5 s
+    public void BackgroundSwitchMarkersHideTheBackgroundAndRestoreIt()
+    {
+        try
+        {
+            MobileJobsTests.Boot();
+            SceneBackgroundsData backgrounds = SceneLoop.INSTANCE.sceneData.sceneBackgroundsData;
+            Mobile.Call("ChangeActiveBackground", 1);
+            Player.Run(30);
+            Mobile.Call("PlayEffect", Mobile.BlackoutEffectId, "false");
+            float start = Time.time;
+
+            string BackgroundAt(float seconds)
+            {
+                while (Time.time < start + seconds)
+                    Player.Frame(0.1f);
+                return backgrounds.activeBackground.component.name;
+            }
+            Assert.Equal("Night", BackgroundAt(0.3f));
+            Assert.Equal("Room", BackgroundAt(1.0f));
+            Assert.Equal("Night", BackgroundAt(2.0f));
         }
         finally
         {

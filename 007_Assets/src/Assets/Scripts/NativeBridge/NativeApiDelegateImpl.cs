@@ -734,6 +734,16 @@ public static class NativeApiDelegateImpl
     [AOT.MonoPInvokeCallback(typeof(HostNativeAPI.SetRBFActiveDelegate))]
     public static void SetRBFActive(bool isActive)
     {
+        try
+        {
+            NativeApiCommon.CheckInstance();
+            Debug.Log($"Unity: SetRBFActive {isActive}");
+            SceneLoop.INSTANCE.sceneData.characterData.animationData.applyRBF = isActive;
+        }
+        catch (Exception e)
+        {
+            Debug.LogException(e);
+        }
     }
 
     [AOT.MonoPInvokeCallback(typeof(HostNativeAPI.AppendInferenceSpeechDelegate))]

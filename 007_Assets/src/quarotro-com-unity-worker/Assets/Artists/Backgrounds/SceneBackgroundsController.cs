@@ -728,7 +728,7 @@ public static class SceneBackgroundsController
         }
         else
         {
-            ChangeActiveBackground(backgrounds, id.Value);
+            ChangeActiveBackground(backgrounds, backgrounds.backgrounds.IndexOf(backgrounds.idToPrefab[id]));
             successful = true;
         }
 
