@@ -136,7 +136,7 @@ public static class Desktop
                 Wait(command.Substring(4).Trim());
                 break;
             case "say":
-                (float[] samples, int rate) = WavFileReader.Read(command.Substring(3).Trim());
+                (float[] samples, int rate) = ReadWav(command.Substring(3).Trim());
                 MicrophoneInput.Say(samples, rate);
                 Until(() => !MicrophoneInput.Speaking, samples.Length / (float)rate + 5);
                 break;
@@ -149,6 +149,20 @@ public static class Desktop
                 }
                 Post(words[0], words[1], words[2], words.Length > 3 ? JToken.Parse(words[3]) : null);
                 break;
+        }
+    }
+
+    // A WAV's samples and rate; a WAV the reader refuses (its plain Exception: not mono, …) is reported as a missing
+    // one: an IOException.
+    public static (float[] samples, int rate) ReadWav(string path)
+    {
+        try
+        {
+            return WavFileReader.Read(path);
+        }
+        catch (Exception e) when (e.GetType() == typeof(Exception))
+        {
+            throw new IOException($"{path}: {e.Message}", e);
         }
     }
 

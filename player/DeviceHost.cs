@@ -20,7 +20,7 @@ public static class DeviceHost
                 AudioCapture_StandInSetOutputPlugged(words[0] == "plug" ? 1 : 0);
                 return true;
             case "play":
-                (float[] samples, int rate) = WavFileReader.Read(words[1]);
+                (float[] samples, int rate) = Desktop.ReadWav(words[1]);
                 AudioCapture_StandInPlay(samples, samples.Length, rate);
                 return true;
             case "face" when words.Length > 1 && words[1] == "none":

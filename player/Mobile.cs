@@ -50,13 +50,22 @@ public static class Mobile
             ? File.ReadAllLines(args[i + 1]).Where(l => l.Trim().Length > 0 && !l.TrimStart().StartsWith("#"))
             : args;
         Boot();
-        foreach (string command in commands)
+        int exitCode = 0;
+        try
         {
-            Do(command);
+            foreach (string command in commands)
+            {
+                Do(command);
+            }
+        }
+        catch (IOException e)
+        {
+            Console.Error.WriteLine("[Host] " + e.Message);
+            exitCode = 1;
         }
         Application.Quit();
         Player.Run(1);
-        return Player.ExitCode;
+        return exitCode != 0 ? exitCode : Player.ExitCode;
     }
 
     // Listens as the host, registers the character scene and plays the start scene; returns its NativeApp.
@@ -233,7 +242,7 @@ public static class Mobile
                 Generate(words[1]);
                 break;
             case "music":
-                (float[] music, int musicRate) = WavFileReader.Read(words[1]);
+                (float[] music, int musicRate) = Desktop.ReadWav(words[1]);
                 Stream(music, musicRate, true, (chunk, length) => Call("SubmitMusicAudio", chunk, length, musicRate));
                 break;
             case "GetBackgroundNames":
@@ -262,15 +271,25 @@ public static class Mobile
     // Streams a WAV as the host streams speech: 100 ms chunks, one a frame, then the speech is complete.
     public static void Speak(string speechId, string wavPath)
     {
-        (float[] samples, int sampleRate) = WavFileReader.Read(wavPath);
+        (float[] samples, int sampleRate) = Desktop.ReadWav(wavPath);
         Console.WriteLine($"[Host] {wavPath}: {samples.Length} samples at {sampleRate} Hz");
         Speak(speechId, samples, sampleRate);
     }
 
     public static void Speak(string speechId, float[] samples, int sampleRate)
     {
-        Stream(samples, sampleRate, false, (chunk, length) => Call("AppendInferenceSpeech", speechId, chunk, length));
+        samples = To24kHz(samples, sampleRate);
+        Stream(samples, CharacterData.EXPECTED_AUDIO_SAMPLE_RATE, false, (chunk, length) => Call("AppendInferenceSpeech", speechId, chunk, length));
         Call("CompleteInferenceSpeech", speechId);
+    }
+
+    // The audio at the rate AppendInferenceSpeech and AppendAudio take (24 kHz, as the native host sends it), resampled linearly.
+    static float[] To24kHz(float[] samples, int sampleRate)
+    {
+        int rate = CharacterData.EXPECTED_AUDIO_SAMPLE_RATE;
+        var resampled = new float[(int)((long)samples.Length * rate / sampleRate)];
+        SimpleAudioResampler.ResampleLinear(samples, sampleRate, resampled, rate);
+        return resampled;
     }
 
     // Hands the samples on in 100 ms chunks, one a frame (or, in real time, as a live stream arrives).
@@ -298,7 +317,8 @@ public static class Mobile
     // neutral face for the frames the audio covers), plays the first half with its audio and appends the rest.
     public static void Generate(string wavPath)
     {
-        (float[] samples, int sampleRate) = WavFileReader.Read(wavPath);
+        (float[] samples, int sampleRate) = Desktop.ReadWav(wavPath);
+        (samples, sampleRate) = (To24kHz(samples, sampleRate), CharacterData.EXPECTED_AUDIO_SAMPLE_RATE);
         int frames = samples.Length * CharacterAnimationData.FPS / sampleRate, half = frames / 2, halfSamples = samples.Length / 2;
         int keyframe = AnimationGeneratorDataConverter.GetAIKeyframeLength();
         var start = new float[5 * keyframe];

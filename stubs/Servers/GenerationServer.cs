@@ -16,8 +16,8 @@ namespace StandInServers
     {
         /// <summary>The only Bearer token accepted (ServerAnimationGenerationSettings.serverJwt); null: any non-empty one.</summary>
         public string Jwt;
-        /// <summary>Index (0..51) of the blendshape the loudness opens. The client names no blendshape order, so it is a setting.</summary>
-        public int MouthBlendshape;
+        /// <summary>Index (0..51) of the blendshape the loudness opens; default the mouth (jawOpen).</summary>
+        public int MouthBlendshape = GenerationServer.JawOpen;
     }
 
     public static class GenerationServer
@@ -30,6 +30,9 @@ namespace StandInServers
         const int RotationFloats = Joints * 4;
         const int KeyframePositionFloats = 183; // a keyframe's positions (AnimationGenerationServer.WriteKeyframesObjects)
         const int Blendshapes = 52;         // CharacterAnimationData.BLEND_SHAPES_COUNT
+        // jawOpen's index in the client's blendshape order (BlendShapeType.JawOpen: the Live Link Face CSV order, the
+        // render CSV's header). A separate program: it cannot reference the client's enum.
+        public const int JawOpen = 17;
         const float NodDegrees = 4f;        // joint 0 pitches by up to this much with the loudness
 
         public static Task<RunningServer> Start(int port, GenerationOptions options)

@@ -19,7 +19,7 @@ namespace StandInServers
   --characters <file.json>    backend: catalog of GET /api/characters ({""characters"":[...]} or {""<modelVersion>"":{""characters"":[...]}})
   --voice-sessions <n>        backend: voice sessions allowed per user, then 402 (default: unlimited)
   --jwt <token>               generation: the only Bearer token accepted (default: any non-empty one)
-  --mouth-blendshape <index>  generation: the blendshape the audio's loudness opens (default 0)
+  --mouth-blendshape <index>  generation: the blendshape the audio's loudness opens (default 17, jawOpen)
 Port 0 picks a free port; each server prints ""<name> listening on <url>"" once it is up.";
 
         public static async Task<int> Main(string[] args)
@@ -67,7 +67,7 @@ Port 0 picks a free port; each server prints ""<name> listening on <url>"" once 
                 var options = new GenerationOptions
                 {
                     Jwt = opts.GetValueOrDefault("jwt"),
-                    MouthBlendshape = opts.TryGetValue("mouth-blendshape", out string m) ? int.Parse(m) : 0,
+                    MouthBlendshape = opts.TryGetValue("mouth-blendshape", out string m) ? int.Parse(m) : GenerationServer.JawOpen,
                 };
                 running.Add(await GenerationServer.Start(int.Parse(generationPort), options));
             }

@@ -24,8 +24,8 @@ public class MobileStartTests
             Assert.True(Mobile.Wait("SendCharacterLoaded", 10));
             Assert.True(Mobile.Wait("SendSceneVisualStateChanged", 5)); // J49
 
-            float[] speech = Enumerable.Range(0, 14400).Select(i => 0.3f * MathF.Sin(i * 0.06f)).ToArray();
-            Mobile.Speak("hello", speech, 24000);
+            float[] speech = Enumerable.Range(0, 9600).Select(i => 0.3f * MathF.Sin(i * 0.09f)).ToArray();
+            Mobile.Speak("hello", speech, 16000); // 0.6 s at 16 kHz: the host hands it on at 24 kHz (14400 samples)
             Assert.True(Mobile.Wait("SendCharacterSpeechIsCompleted", 10));
 
             Mobile.Call("PlayEffect", Mobile.EffectId, "true");

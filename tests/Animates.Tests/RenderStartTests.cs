@@ -1,6 +1,8 @@
 using System;
 using System.Diagnostics;
+using System.Globalization;
 using System.IO;
+using System.Linq;
 using System.Runtime.CompilerServices;
 using UnityEngine.StandIn;
 using Xunit;
@@ -117,6 +119,9 @@ public class RenderStartTests
             Assert.Equal(0, render.ExitCode);
             Assert.True(new FileInfo(video).Length > 0);
             Assert.Contains("Frames: 15\n", File.ReadAllText(Path.Combine(output, "anim.bvh")));
+            string[] csv = File.ReadAllLines(Path.Combine(output, "anim.csv"));
+            int jawOpen = Array.IndexOf(csv[0].Split(','), "jawOpen");
+            Assert.Contains(csv.Skip(1), row => float.Parse(row.Split(',')[jawOpen], CultureInfo.InvariantCulture) > 0f); // the mouth follows the speech
             Assert.Contains("[RenderApp] Starting RenderAsync", await log);
         }
         finally

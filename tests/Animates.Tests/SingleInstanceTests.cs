@@ -1,8 +1,10 @@
+using System;
+using System.IO;
 using System.Threading;
 using UnityEngine.StandIn;
 using Xunit;
 
-// J1: a second copy of the app quits at boot; the first keeps the mutex until it quits.
+// J1: a second copy of the app quits at boot (the desktop start exits 2); the first keeps the mutex until it quits.
 public class SingleInstanceTests
 {
     const string MutexName = "Local\\RaldaBex.Animate.SingleInstance";
@@ -19,6 +21,21 @@ public class SingleInstanceTests
         t.Start();
         t.Join();
         return !acquired;
+    }
+
+    // The desktop start as `player desktop <args>` runs it (its console restored after); returns its exit code.
+    internal static int RunDesktop(params string[] args)
+    {
+        TextWriter output = Console.Out, error = Console.Error;
+        try
+        {
+            return Desktop.Run(args);
+        }
+        finally
+        {
+            Console.SetOut(output);
+            Console.SetError(error);
+        }
     }
 
     [Fact]
@@ -40,9 +57,7 @@ public class SingleInstanceTests
         ready.Wait();
         Assert.True(otherHolds, "an earlier boot in this process still holds the mutex");
         Player.Reset();
-        Player.Boot(typeof(SingleInstanceMutex).Assembly);
-        Assert.True(Player.QuitRequested);
-        Assert.Equal(2, Player.ExitCode);
+        Assert.Equal(2, RunDesktop("--frames", "30")); // the desktop start exits with the guard's code
         done.Set();
         other.Join();
 

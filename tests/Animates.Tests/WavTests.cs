@@ -3,9 +3,25 @@ using System.IO;
 using System.Linq;
 using Xunit;
 
-// The microphone record test's WAV writer (J74) read back by the render app's WAV reader (J51).
+// The microphone record test's WAV writer (J74) read back by the render app's WAV reader (J51); the hosts' WAV commands.
 public class WavTests
 {
+    [Theory] // a WAV the reader refuses (stereo) is reported as a missing one: the message and exit 1
+    [InlineData("desktop", "say")]
+    [InlineData("desktop", "play")]
+    [InlineData("mobile", "speak stereo")]
+    [InlineData("mobile", "generate")]
+    [InlineData("mobile", "music")]
+    public void AStereoWavGivenToAHostCommandExitsWith1(string app, string command)
+    {
+        var path = Path.GetTempFileName();
+        File.WriteAllBytes(path, ToWavConverter.Save(Enumerable.Repeat(0.1f, 4800).ToList(), 24000, 2));
+        UnityEngine.StandIn.Player.Reset();
+        int exitCode = app == "desktop" ? SingleInstanceTests.RunDesktop($"{command} {path}") : Mobile.Run(new[] { $"{command} {path}" });
+        File.Delete(path);
+        Assert.Equal(1, exitCode);
+    }
+
     [Fact]
     public void SavedWavReadsBackAsTheSamePcm()
     {

@@ -72,9 +72,10 @@ namespace UnityEngine
 
         public static void Quit() => Quit(0);
 
+        // A quit the app already asked for keeps its exit code.
         public static void Quit(int exitCode)
         {
-            Player.ExitCode = exitCode;
+            if (!Player.QuitRequested) Player.ExitCode = exitCode;
             Player.QuitRequested = true;
         }
 
