@@ -32,8 +32,8 @@ public static class Character
     // Registers the CharactersBuildConfig asset, the outfit prefabs and, for each scene id, the character scene it names.
     public static CharactersBuildConfig Register(params string[] sceneIds)
     {
-        foreach (string id in Cloths) RegisterOutfit(id);
-        foreach (string id in Hairs) RegisterOutfit(id);
+        foreach (string id in Cloths) RegisterOutfit(id, false);
+        foreach (string id in Hairs) RegisterOutfit(id, true);
         var config = ScriptableObject.CreateInstance<CharactersBuildConfig>();
         config.name = "CharactersBuildConfig";
         foreach (string id in sceneIds)
@@ -76,6 +76,7 @@ public static class Character
         Vcam<CinemachineCamera>(close.transform, "Near", new Vector3(0f, 0.05f, 0.6f));
         Vcam<CinemachineCamera>(close.transform, "Far", new Vector3(0f, -0.05f, -0.6f));
         NewCameras(configurator.mobileRoot, brain, close, Vcam<CinemachineCamera>(configurator.mobileRoot.transform, "Wide", new Vector3(0f, 1.2f, 3f)));
+        ProjectGraphics.AddQualityControllers(configurator.desktopRoot, configurator.mobileRoot);
         CameraDistanceController distance = root.AddComponent<CameraDistanceController>();
         distance.mixingCamera = close;
         distance.decay = 10;
@@ -129,8 +130,9 @@ public static class Character
         sceneData.effectsData.effectsEntries.Add(new EffectsData.EffectEntry { id = id, effect = effect });
     }
 
-    // An outfit prefab the wardrobe loads by address: one skinned mesh on the character's root bone.
-    static void RegisterOutfit(string id)
+    // An outfit prefab the wardrobe loads by address: one skinned mesh on the character's root bone; a hair's colour
+    // controller tints that mesh.
+    static void RegisterOutfit(string id, bool hair)
     {
         GameObject prefab = UnityEngine.StandIn.Player.NewAsset(id);
         Outfit outfit = prefab.AddComponent<Outfit>();
@@ -141,6 +143,7 @@ public static class Character
         mesh.bones = new[] { rootBone };
         mesh.rootBone = rootBone;
         outfit.renderDatas.Add(new OutfitRenderData { rootBone = rootBone, skinnedMeshRenderers = { mesh } });
+        if (hair) prefab.AddComponent<OutfitColorController>().renderers.Add(mesh);
         UnityEngine.StandIn.Assets.Register(id, prefab);
     }
 

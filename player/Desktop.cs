@@ -8,7 +8,6 @@ using System.Text;
 using System.Threading.Tasks;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
-using Plugins.Graphics.Controllers;
 using StandInServers;
 using TalkingHead.Plugin;
 using UnityEngine;
@@ -331,8 +330,6 @@ public static class Desktop
         ActivityAnimationController activity = Root<ActivityAnimationController>("ActivityAnimation");
         activity.danceController = activity.gameObject.AddComponent<SpotifyDanceController>();
 
-        GraphicsQualityController quality = ProjectGraphics.NewQualityController();
-
         // WindowsAppLoop wakes first (J2: its Awake, then SceneLoader's); SceneLoader finds it as a listener.
         WindowsAppLoop appLoop = Root<WindowsAppLoop>("SceneLoader");
         SceneLoader sceneLoader = appLoop.gameObject.AddComponent<SceneLoader>();
@@ -346,17 +343,17 @@ public static class Desktop
         appLoop.appData = appData;
         appLoop.windowsUIController = ui;
 
-        foreach (Component c in new Component[] { appData, tracker, local, animation, pipecat, screenCapture, compactUI, ui, yuki, activity, quality, sceneLoader })
+        foreach (Component c in new Component[] { appData, tracker, local, animation, pipecat, screenCapture, compactUI, ui, yuki, activity, sceneLoader })
         {
             c.gameObject.SetActive(true);
         }
         return appLoop;
     }
 
-    // The start scene's camera (the main camera until a character scene is up), under the SceneLoader.
+    // The start scene's camera (shown until a character scene is up), under the SceneLoader.
     public static Camera LoaderCamera(SceneLoader sceneLoader)
     {
-        var go = new GameObject("Loader Camera") { tag = "MainCamera" };
+        var go = new GameObject("Loader Camera");
         go.transform.SetParent(sceneLoader.transform, false);
         go.AddComponent<UniversalAdditionalCameraData>();
         return go.AddComponent<Camera>();

@@ -5,7 +5,6 @@ using System.IO;
 using System.Linq;
 using System.Runtime.InteropServices;
 using Animation;
-using Plugins.Graphics.Controllers;
 using TalkingHead.Plugin;
 using TMPro;
 using Unity.Cinemachine;
@@ -127,9 +126,7 @@ public static class Mobile
             Desktop.Set(hud, text, go.AddComponent<TextMeshProUGUI>());
         }
 
-        GraphicsQualityController quality = ProjectGraphics.NewQualityController();
-
-        foreach (Component c in new Component[] { local, animation, app, bridges.transform, activity, quality })
+        foreach (Component c in new Component[] { local, animation, app, bridges.transform, activity })
         {
             c.gameObject.SetActive(true);
         }
@@ -346,13 +343,27 @@ public static class Mobile
             System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic).GetValue(cameras);
         return $"[Player] camera {cameras.currentCameraIndex} framing from {Show(live[cameras.currentCameraIndex].State.GetFinalPosition())}, " +
                $"distance {scene.GetComponent<CameraDistanceController>().targetWeight:0.##}; render scale {UniversalRenderPipeline.asset.renderScale:0.##}, " +
+               $"anti-aliasing {scene.mainCamera.GetComponent<UniversalAdditionalCameraData>().antialiasing}, " +
                $"{Application.targetFrameRate} fps; frame-time HUD {(hud.gameObject.activeSelf ? "shown" : "hidden")}; " +
                $"background {background?.name}{(background is DynamicCharacterBackground d && d.IsLoaded() ? " (loaded)" : "")}; " +
                $"buff {character.animationData.animator.GetInteger("State")}; personality " +
                $"{character.GetComponent<PersonalityEnvironmentSwitcher>().environments.FirstOrDefault(e => e.activeSelf)?.name}; sticker " +
                $"{(sticker.gameObject.activeSelf ? $"\"{sticker.text.text}\" shown" : "hidden")}; dance " +
                $"{(UnityEngine.Object.FindAnyObjectByType<SpotifyDanceController>().danceEnabled ? "on" : "off")}" +
-               $"{(character.danceAnimations != null ? $", music playing {character.danceAnimations.musicPlaying}, dancing {character.danceAnimations.wasDancing}" : "")}";
+               $"{(character.danceAnimations != null ? $", music playing {character.danceAnimations.musicPlaying}, dancing {character.danceAnimations.wasDancing}" : "")}" +
+               HairColor(character.characterOutfitData.dressedHair);
+    }
+
+    // The colour the hair's renderer is drawn with (its property block's _BaseColor over the material, J45).
+    static string HairColor(DressedOutfit hair)
+    {
+        if (hair?.outfitColorController == null) return "";
+        Renderer renderer = hair.outfitColorController.renderers[0];
+        if (!renderer.HasPropertyBlock()) return $"; hair {hair.outfit.id} colour the material's own";
+        var block = new MaterialPropertyBlock();
+        renderer.GetPropertyBlock(block);
+        Color c = block.GetColor(Shader.PropertyToID("_BaseColor"));
+        return $"; hair {hair.outfit.id} colour ({c.r:0.##}, {c.g:0.##}, {c.b:0.##})";
     }
 
     // Calls the callback Unity registered under `name`, converting each argument to the delegate's parameter type.

@@ -1,3 +1,4 @@
+using System;
 using Plugins.AnimeShader.Runtime;
 using Plugins.Graphics.Controllers;
 using UnityEngine;
@@ -5,19 +6,33 @@ using UnityEngine.Rendering;
 using UnityEngine.Rendering.Universal;
 
 // The graphics both apps start with (JOBS.md J65, J66, J71): the project's URP asset, whose renderer holds the
-// AnimeRendererFeature, and the start scene's GraphicsQualityController with its rule set and presets.
+// AnimeRendererFeature, the pipeline's debug-menu resources, and the character scenes' GraphicsQualityController with
+// its rule set and presets.
 public static class ProjectGraphics
 {
-    // Project settings: the URP asset and its renderer with the anime feature.
+    // Project settings: the URP asset and its renderer with the anime feature; the pipeline's settings.
     public static void UsePipeline()
     {
         var rendererData = ScriptableObject.CreateInstance<UniversalRendererData>();
         rendererData.rendererFeatures.Add(ScriptableObject.CreateInstance<AnimeRendererFeature>());
         GraphicsSettings.defaultRenderPipeline = UniversalRenderPipelineAsset.Create(rendererData);
+
+        // The Rendering Debugger's quality menu (J71): its resources with the plainest menu prefab, one canvas (the
+        // project's types are internal: found by name).
+        GameObject prefab = UnityEngine.StandIn.Player.NewAsset("[QualitySettingsDebugMenu]");
+        Type menuType = typeof(GraphicsQualityController).Assembly.GetType("Plugins.DebugUtils.Graphics.QualitySettingsDebugMenu");
+        Component menu = prefab.AddComponent(menuType);
+        Desktop.Set(menu, "canvas", prefab.AddComponent<Canvas>());
+        Desktop.Set(menu, "subCanvasPrefabs", new Canvas[0]);
+        object resources = Activator.CreateInstance(menuType.Assembly.GetType("Plugins.DebugUtils.Graphics.QualitySettingsDebugResources"), true);
+        Desktop.Set(resources, "debugMenuPrefab", menu);
+        UnityEngine.StandIn.Assets.Register("QualitySettingsDebugResources", resources);
     }
 
-    // The controller (inactive, to be woken with its scene): three presets; desktops get High, handhelds Low, else Medium.
-    public static GraphicsQualityController NewQualityController()
+    // The controller on each app root of a character scene, beside the cameras it configures: woken when the app
+    // configurator picks the root, it takes the scene's main camera. Three presets; desktops get High, handhelds Low,
+    // else Medium.
+    public static void AddQualityControllers(params GameObject[] appRoots)
     {
         var presets = ScriptableObject.CreateInstance<GraphicsQualityPresetCollection>();
         presets.presets = new[]
@@ -34,11 +49,10 @@ public static class ProjectGraphics
             new GraphicsQualitySelectionRuleSet.DeviceTypeQualityPair { deviceType = DeviceType.Desktop, preset = 2 },
             new GraphicsQualitySelectionRuleSet.DeviceTypeQualityPair { deviceType = DeviceType.Handheld, preset = 0 },
         };
-        var go = new GameObject("GraphicsQuality");
-        go.SetActive(false);
-        GraphicsQualityController controller = go.AddComponent<GraphicsQualityController>();
-        Desktop.Set(controller, "selectionRuleSet", rules);
-        return controller;
+        foreach (GameObject root in appRoots)
+        {
+            Desktop.Set(root.AddComponent<GraphicsQualityController>(), "selectionRuleSet", rules);
+        }
     }
 
     static GraphicsQualityPresetCollection.Preset Preset(string name, UpscalerType upscaler, UpscalerQuality quality, CharacterSelfShadowResolution shadow)

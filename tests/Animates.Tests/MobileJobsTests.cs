@@ -206,6 +206,26 @@ public class MobileJobsTests
         }
     }
 
+    [Fact] // J45: the hair colour the host sets reaches the dressed hair's renderer
+    public void TheHostChangesTheHairColour()
+    {
+        try
+        {
+            CharacterData character = Boot();
+            Mobile.Do("ChangeHair ponytail");
+            Assert.True(Mobile.Wait("SendOutfitChanged", 5));
+            Mobile.Do("ChangeHairColor 200 80 90 0.5");
+            Player.Run(60);
+            var block = new MaterialPropertyBlock();
+            character.characterOutfitData.dressedHair.meshRenderers[0].GetPropertyBlock(block);
+            Assert.Equal(HSVColor.ToRGB(200f, 80f, 90f, 0.5f), block.GetColor(Shader.PropertyToID("_BaseColor")));
+        }
+        finally
+        {
+            Quit();
+        }
+    }
+
     [Fact] // J46: the background names, a dynamic background from the host's URLs
     public void TheHostReadsTheBackgroundNamesAndLoadsADynamicBackground()
     {

@@ -75,6 +75,21 @@ public class StartSceneTests : DesktopApp
         });
     }
 
+    [Fact] // J65: the preset's anti-aliasing is on the camera that renders the character, on both starts
+    public void J65_ThePresetReachesTheCharactersCameraOnBothStarts()
+    {
+        WithApp(_ => AssertTheCharactersCameraHasThePreset());
+        try
+        {
+            MobileJobsTests.Boot();
+            AssertTheCharactersCameraHasThePreset();
+        }
+        finally
+        {
+            MobileJobsTests.Quit();
+        }
+    }
+
     [Fact]
     public void J71_TheDebugPageShowsAndSetsThePreset()
     {
@@ -86,6 +101,24 @@ public class StartSceneTests : DesktopApp
             id.SetValue(0);
             Assert.Equal("Low", preset.children.OfType<DebugUI.Value>().Single().GetValue());
             Assert.Equal(UpscalingFilterSelection.FSR, UniversalRenderPipeline.asset.upscalingFilter);
+        });
+    }
+
+    [Fact] // J71: the page's Create puts up the pipeline's quality menu, Destroy takes it down
+    public void J71_TheDebugPageCreatesAndDestroysTheQualityMenu()
+    {
+        WithApp(appLoop =>
+        {
+            DebugUI.Container menu = DebugManager.instance.GetPanel("Graphics Quality").children.OfType<DebugUI.Container>().Single(c => c.displayName == "Debug Menu");
+            DebugUI.Button create = menu.children.OfType<DebugUI.Button>().Single(b => b.displayName == "Create");
+            DebugUI.Button destroy = menu.children.OfType<DebugUI.Button>().Single(b => b.displayName == "Destroy");
+            Assert.False(menu.isHidden || create.isHidden);
+            create.action();
+            Player.Frame();
+            Assert.True(create.isHidden && !destroy.isHidden, "the menu is up");
+            destroy.action();
+            Player.Frame();
+            Assert.True(!create.isHidden && destroy.isHidden, "the menu is gone");
         });
     }
 
@@ -120,6 +153,13 @@ public class StartSceneTests : DesktopApp
         {
             MobileJobsTests.Quit();
         }
+    }
+
+    static void AssertTheCharactersCameraHasThePreset()
+    {
+        Camera camera = SceneLoop.INSTANCE.sceneData.mainCamera;
+        Assert.Same(camera, Camera.main);
+        Assert.Equal(AntialiasingMode.SubpixelMorphologicalAntiAliasing, camera.GetComponent<UniversalAdditionalCameraData>().antialiasing);
     }
 
     // The web UI's guest sign-in for a returning user; then Pipecat's session is up.
