@@ -93,6 +93,9 @@ public class AudioTests
         string basePath = Path.Combine(Path.GetTempPath(), "animates-session-" + Guid.NewGuid().ToString("N"));
         var recorder = new AudioSessionRecorder();
         recorder.StartSession(basePath);
+        int saved = 0; // a file is whole once the recorder logs it saved
+        Application.LogCallback onSaved = (message, _, _) => { if (message.StartsWith("Session saved")) saved++; };
+        Application.logMessageReceivedThreaded += onSaved;
         var user = Enumerable.Range(0, 1600).Select(i => (float)Math.Sin(i * 0.05) * 0.7f).ToList();
         float[] character = Enumerable.Range(0, 2400).Select(i => (float)Math.Cos(i * 0.02) * 0.4f).ToArray();
 
@@ -109,8 +112,9 @@ public class AudioTests
         string userWav = Path.Combine(sessionDir, "001_user.wav");
         string characterWav = Path.Combine(sessionDir, "002_character.wav");
         var deadline = DateTime.UtcNow.AddSeconds(10);
-        while (!(File.Exists(userWav) && File.Exists(characterWav)) && DateTime.UtcNow < deadline)
+        while (saved < 2 && DateTime.UtcNow < deadline)
             Player.Frame(1f / 30f);
+        Application.logMessageReceivedThreaded -= onSaved;
 
         var (userRead, userRate) = WavFileReader.Read(userWav);
         var (characterRead, characterRate) = WavFileReader.Read(characterWav);
