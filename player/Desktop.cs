@@ -54,24 +54,31 @@ public static class Desktop
             Application.Quit();
         };
         Boot();
-        int exitCode = 0;
-        try
-        {
-            foreach (string command in commands)
-            {
-                Do(command);
-            }
-            if (commands.Length == 0) Until(() => Time.frameCount >= frames, float.MaxValue);
-        }
-        catch (IOException e)
-        {
-            Console.Error.WriteLine("[Host] " + e.Message);
-            exitCode = 1;
-        }
+        int exitCode = RunCommands(commands, Do);
+        if (commands.Length == 0) Until(() => Time.frameCount >= frames, float.MaxValue);
         Application.Quit();
         Player.Run(1);
         StopServers(servers);
         return exitCode != 0 ? exitCode : Player.ExitCode;
+    }
+
+    // Runs the host's commands in order; a file it can't read (missing, or a WAV the reader refuses) ends them with its
+    // message: exit code 1, else 0.
+    public static int RunCommands(IEnumerable<string> commands, Action<string> run)
+    {
+        try
+        {
+            foreach (string command in commands)
+            {
+                run(command);
+            }
+            return 0;
+        }
+        catch (IOException e)
+        {
+            Console.Error.WriteLine("[Host] " + e.Message);
+            return 1;
+        }
     }
 
     // The backend, Pipecat, generation and Sentry stand-ins on 127.0.0.1 (free ports); the app's server settings point at

@@ -50,19 +50,7 @@ public static class Mobile
             ? File.ReadAllLines(args[i + 1]).Where(l => l.Trim().Length > 0 && !l.TrimStart().StartsWith("#"))
             : args;
         Boot();
-        int exitCode = 0;
-        try
-        {
-            foreach (string command in commands)
-            {
-                Do(command);
-            }
-        }
-        catch (IOException e)
-        {
-            Console.Error.WriteLine("[Host] " + e.Message);
-            exitCode = 1;
-        }
+        int exitCode = Desktop.RunCommands(commands, Do);
         Application.Quit();
         Player.Run(1);
         return exitCode != 0 ? exitCode : Player.ExitCode;
