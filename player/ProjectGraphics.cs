@@ -6,7 +6,7 @@ using UnityEngine.Rendering;
 using UnityEngine.Rendering.Universal;
 
 // The graphics both apps start with (JOBS.md J65, J66, J71): the project's URP asset, whose renderer holds the
-// AnimeRendererFeature, the pipeline's debug-menu resources, and the character scenes' GraphicsQualityController with
+// AnimeRendererFeature, the pipeline's anime shaders and debug-menu resources, and the character scenes' GraphicsQualityController with
 // its rule set and presets.
 public static class ProjectGraphics
 {
@@ -16,6 +16,15 @@ public static class ProjectGraphics
         var rendererData = ScriptableObject.CreateInstance<UniversalRendererData>();
         rendererData.rendererFeatures.Add(ScriptableObject.CreateInstance<AnimeRendererFeature>());
         GraphicsSettings.defaultRenderPipeline = UniversalRenderPipelineAsset.Create(rendererData);
+
+        // The anime feature's post-processing shaders (J66), by the names their ResourcePath attributes give.
+        UnityEngine.StandIn.Assets.Register("AnimeRuntimeShaders", new AnimeRuntimeShaders
+        {
+            UberPostPS = Shader.Find("Plugins/AnimeShader/Shaders/PostProcessing/AnimeUberPost.shader"),
+            CoreBlitPS = Shader.Find("Hidden/Universal/CoreBlit"),
+            BloomPS = Shader.Find("Plugins/AnimeShader/Shaders/PostProcessing/AnimeBloom.shader"),
+            PostProcessLightPS = Shader.Find("Plugins/AnimeShader/Shaders/PostProcessing/AnimePostProcessLight.shader"),
+        });
 
         // The Rendering Debugger's quality menu (J71): its resources with the plainest menu prefab, one canvas (the
         // project's types are internal: found by name).

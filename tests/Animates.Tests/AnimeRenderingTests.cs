@@ -133,11 +133,7 @@ public class AnimeRenderingTests : IDisposable
     {
         if (shadersRegistered)
         {
-            Assets.Register("AnimeRuntimeShaders", new AnimeRuntimeShaders
-            {
-                UberPostPS = Shader.Find("AnimeUberPost"), CoreBlitPS = Shader.Find("Hidden/Universal/CoreBlit"),
-                BloomPS = Shader.Find("AnimeBloom"), PostProcessLightPS = Shader.Find("AnimePostProcessLight"),
-            });
+            ProjectGraphics.UsePipeline(); // the pipeline's settings, as the starts give them
         }
         Character("Char", "Hips/Spine/Neck/Head").gameObject.SetActive(true);
         var profile = ScriptableObject.CreateInstance<VolumeProfile>();

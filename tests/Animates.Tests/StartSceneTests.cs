@@ -1,5 +1,6 @@
 using System;
 using System.Linq;
+using System.Reflection;
 using Plugins.AnimeShader.Runtime;
 using Plugins.Graphics.Controllers;
 using UnityEngine;
@@ -72,6 +73,8 @@ public class StartSceneTests : DesktopApp
             Renderer body = character.GetComponentInChildren<SkinnedMeshRenderer>();
             Assert.Contains(body, anime.allRenderers);
             Assert.Equal(1f, body.material.GetFloat("_ControlledByCharacterRenderController"));
+            Assert.True(UniversalRenderPipeline.asset.rendererDataList[0].TryGetRendererFeature(out AnimeRendererFeature feature));
+            Assert.NotNull(typeof(AnimeRendererFeature).GetField("uberPostProcessingPass", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(feature));
         });
     }
 
