@@ -11,6 +11,7 @@ namespace UnityEngine.Rendering
     public enum StencilOp { Keep = 0, Zero = 1, Replace = 2, IncrementSaturate = 3, DecrementSaturate = 4, Invert = 5, IncrementWrap = 6, DecrementWrap = 7 }
     public enum RenderBufferLoadAction { Load = 0, Clear = 1, DontCare = 2 }
     public enum RenderBufferStoreAction { Store = 0, Resolve = 1, StoreAndResolve = 2, DontCare = 3 }
+    public enum MSAASamples { None = 1, MSAA2x = 2, MSAA4x = 4, MSAA8x = 8 }
 }
 
 namespace UnityEngine.Experimental.Rendering

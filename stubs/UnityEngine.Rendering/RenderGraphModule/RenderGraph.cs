@@ -20,7 +20,7 @@ namespace UnityEngine.Rendering.RenderGraphModule
             filterMode = FilterMode.Point;
             wrapMode = TextureWrapMode.Repeat;
             name = string.Empty;
-            msaaSamples = 1;
+            msaaSamples = MSAASamples.None;
         }
 
         public int width;
@@ -29,7 +29,7 @@ namespace UnityEngine.Rendering.RenderGraphModule
         public FilterMode filterMode;
         public TextureWrapMode wrapMode;
         public string name;
-        public int msaaSamples;
+        public MSAASamples msaaSamples;
     }
 
     public struct TextureHandle

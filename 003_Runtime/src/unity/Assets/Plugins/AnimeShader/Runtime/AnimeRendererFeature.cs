@@ -45,7 +45,7 @@ namespace Plugins.AnimeShader.Runtime
                 var desc = resourceData.activeColorTexture.GetDescriptor(renderGraph);
                 desc.name = "_AnimePrepassRT";
                 desc.colorFormat = GraphicsFormat.R8_UNorm;
-                desc.msaaSamples = 1;
+                desc.msaaSamples = MSAASamples.None;
                 prepassData.colorRT = renderGraph.CreateTexture(in desc);
 
                 using var builder = renderGraph.AddUnsafePass<PassData>(nameof(AnimePrepass), out var passData);
