@@ -285,6 +285,7 @@ namespace Plugins.AnimeShader.Runtime
             // Execute rendering
             var nativeCmd = CommandBufferHelpers.GetNativeCommandBuffer(renderGraphContext.cmd);
             data.uberPostMaterial.shaderKeywords = null;
+            CoreUtils.SetKeyword(data.uberPostMaterial, "_ENABLE_ALPHA_OUTPUT", data.isAlphaOutputEnabled);
 
             if (data.bloomActive)
                 RenderBloom(data, nativeCmd);
