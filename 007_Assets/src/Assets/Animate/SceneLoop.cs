@@ -128,6 +128,7 @@ public class SceneLoop : MonoBehaviour
     private async Task InitCharacter()
     {
         var characterData = sceneData.characterData;
+        if (characterData == null) return;
 
         characterData.reviewModeData = sceneData.reviewModeData;
         AICharacterController.Init(characterData, sceneData.mainCamera);

@@ -24,20 +24,23 @@ public static class SceneVisualStateController
             sceneVisualStateData.otherActiveEffects.AddRange(effectsData.otherActiveEffects);
         }
 
-        var animationData = sceneData.characterData.animationData;
+        if (sceneData.characterData != null)
+        {
+            var animationData = sceneData.characterData.animationData;
 
-        // Animations
-        UpdateFaceStates(animationData, sceneVisualStateData);
-        UpdateBodyStates(animationData, sceneVisualStateData);
+            // Animations
+            UpdateFaceStates(animationData, sceneVisualStateData);
+            UpdateBodyStates(animationData, sceneVisualStateData);
 
-        // Speaking/Listening
-        sceneVisualStateData.isSpeaking = sceneData.characterData.isSpeaking;
+            // Speaking/Listening
+            sceneVisualStateData.isSpeaking = sceneData.characterData.isSpeaking;
 
-        // Review mode
-        sceneVisualStateData.isReviewMode = sceneData.characterData.reviewModeData.reviewAnimationMode;
+            // Review mode
+            sceneVisualStateData.isReviewMode = sceneData.characterData.reviewModeData.reviewAnimationMode;
 
-        // Outfit
-        sceneVisualStateData.outfitId = GetDressedOutfitId(sceneData.characterData.characterOutfitData);
+            // Outfit
+            sceneVisualStateData.outfitId = GetDressedOutfitId(sceneData.characterData.characterOutfitData);
+        }
 
         // Generation chain
         var generationData = AnimationConversationController.DATA;
