@@ -205,7 +205,27 @@ public static class BufferParsingUtil
 			audioSamples = new NativeArray<float>(audioAsset.samples, Allocator.Persistent),
 			sampleRate = audioAsset.frequency
 		};
-		audioAsset.GetData(audioData.audioSamples.AsSpan(), 0);
+		int channels = audioAsset.channels;
+		if (channels <= 1)
+		{
+			audioAsset.GetData(audioData.audioSamples.AsSpan(), 0);
+			return audioData;
+		}
+
+		//Interleaved multi-channel data is downmixed to mono by averaging the channels of each sample.
+		float[] interleaved = new float[audioAsset.samples * channels];
+		audioAsset.GetData(interleaved, 0);
+		for (int i = 0; i < audioAsset.samples; i++)
+		{
+			float sum = 0.0f;
+			for (int c = 0; c < channels; c++)
+			{
+				sum += interleaved[i * channels + c];
+			}
+
+			audioData.audioSamples[i] = sum / channels;
+		}
+
 		return audioData;
 	}
 }
