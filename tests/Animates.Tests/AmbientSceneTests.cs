@@ -9,13 +9,16 @@ public class AmbientSceneTests
     [Theory]
     [InlineData(20, 1f)] // its camera is the live one
     [InlineData(5, 0f)]  // another camera is live
-    public void ScreenEdgeFadeFollowsItsCameraLiveWeight(int fadeCameraPriority, float expected)
+    [InlineData(5, 1f, true)] // the live camera fades too: the other's zero does not reset it
+    public void ScreenEdgeFadeFollowsItsCameraLiveWeight(int fadeCameraPriority, float expected, bool wideFades = false)
     {
         Player.Reset();
         var main = new GameObject("Main Camera");
         main.AddComponent<Camera>();
         main.AddComponent<CinemachineBrain>();
-        new GameObject("Wide").AddComponent<CinemachineCamera>().Priority = 10;
+        var wide = new GameObject("Wide");
+        wide.AddComponent<CinemachineCamera>().Priority = 10;
+        if (wideFades) wide.AddComponent<ScreenEdgeFade>();
         var close = new GameObject("Close");
         close.SetActive(false);
         close.AddComponent<CinemachineCamera>().Priority = fadeCameraPriority;

@@ -11,15 +11,25 @@ public class ScreenEdgeFade : MonoBehaviour
 
     private CinemachineVirtualCameraBase virtualCamera;
 
+    // Combined weight of all instances for the current frame, so no instance overwrites another's contribution.
+    private static float accumulatedWeight;
+
     private void Awake()
     {
         virtualCamera = GetComponent<CinemachineVirtualCameraBase>();
     }
 
+    // Every Update runs before any LateUpdate, so the sum starts afresh each frame.
+    private void Update()
+    {
+        accumulatedWeight = 0f;
+    }
+
     // Runs late in the frame so the sampled weight comes after other components' updates.
     private void LateUpdate()
     {
-        Shader.SetGlobalFloat(ScreenEdgeFadeId, LiveWeight(BrainFor(virtualCamera), virtualCamera));
+        accumulatedWeight = Mathf.Clamp01(accumulatedWeight + LiveWeight(BrainFor(virtualCamera), virtualCamera));
+        Shader.SetGlobalFloat(ScreenEdgeFadeId, accumulatedWeight);
     }
 
     // A deactivated shot must not keep its last non-zero weight on the global.
