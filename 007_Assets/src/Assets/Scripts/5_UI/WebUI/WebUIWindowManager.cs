@@ -223,7 +223,7 @@ namespace UI.WebUI
         // and updated whenever the user drags it. Read by ShowInputWindow so the pill
         // appears at the user's chosen position; absent on first run so the centered-
         // over-Unity default applies.
-        Vector2? inputUserPosLogical = LoadInputPos();
+        Vector2? inputUserPosLogical;
         const string KeyInputPosX = "Settings_InputPillPosX";
         const string KeyInputPosY = "Settings_InputPillPosY";
         Vector2Int inputDragStartPos;
@@ -365,6 +365,11 @@ namespace UI.WebUI
             ui.onWindowChannel = HandleChannel;
             WindowsSystemEvents.SessionUnlocked += RecycleWebSurfaces;
             WindowsSystemEvents.DisplayLayoutChanged += RecycleWebSurfaces;
+        }
+
+        void Awake()
+        {
+            inputUserPosLogical = LoadInputPos();
         }
 
         void OnDestroy()
@@ -725,6 +730,7 @@ namespace UI.WebUI
             ctxWin = null;
             ctxShown = false;
             DestroyPopup("view-mode-popup");
+            ctxPopupCount = 0;
             if (old != null && !old.IsDestroyed) ui.DestroyWindow(old);
             EnsureCtxWindow();
             ctxShown = wasShown;
@@ -895,6 +901,7 @@ namespace UI.WebUI
             ctxShown = ctxPendingReveal = false;
             ctxRevealDeadline = -1f;
             DestroyPopup("view-mode-popup");
+            ctxPopupCount = 0;
             if (w != null && !w.IsDestroyed) ui.DestroyWindow(w);
         }
 
@@ -947,6 +954,7 @@ namespace UI.WebUI
             inputRendererReady = false;
             inputShown = false;
             DestroyPopup("plus-menu");
+            inputBlurSuppress = areaOverlays.Count > 0 ? 1 : 0;
             if (old != null && !old.IsDestroyed) ui.DestroyWindow(old);
             EnsureInputWindow();
             inputShown = wasShown;
@@ -1126,6 +1134,7 @@ namespace UI.WebUI
             inputPendingReveal = false;
             inputRevealDeadline = inputBlurDeadline = -1f;
             DestroyPopup("plus-menu");
+            inputBlurSuppress = areaOverlays.Count > 0 ? 1 : 0;
             if (w != null && !w.IsDestroyed) ui.DestroyWindow(w);
         }
 
@@ -1711,6 +1720,7 @@ namespace UI.WebUI
             if (phys.width < 2 || phys.height < 2)
             {
                 Push("area-cancelled");
+                if (InputOpen) { inputWin.Show(); inputWin.Focus(); }
                 return;
             }
             captureInFlight = true;
