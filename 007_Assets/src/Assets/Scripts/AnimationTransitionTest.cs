@@ -338,14 +338,14 @@ public class AnimationTransitionTest : MonoBehaviour
 
         quat.ToAngleAxis(out angle, out axis);
 
-        axis = axis * angle;
+        axis = axis * (angle * Mathf.Deg2Rad);
 
         Vector3 j0 = vel + axis * y;
         float eydt = FastNegexp(y * dt);
 
         Vector3 axisResult = eydt * (axis + j0 * dt);
 
-        newQuat = Quaternion.AngleAxis(axisResult.magnitude, axisResult.normalized);
+        newQuat = Quaternion.AngleAxis(axisResult.magnitude * Mathf.Rad2Deg, axisResult.normalized);
         newVel = eydt * (vel - j0 * (y * dt));
     }
 
