@@ -154,7 +154,7 @@ public class BvhAnimation {
         for (int i = 0; i < framesCount; i++) {
             for (int j = 0; j < skeletonDef.bones.Count; j++) {
                 var boneName = skeletonDef.bones[j].name;
-                bvhAnimation.GetFrame(frame, boneName, out var pos, out var rot);
+                bvhAnimation.GetFrame(frame + i, boneName, out var pos, out var rot);
 
                 if (j == 0) {
                     positions[posIndex + 0] = pos.x;
