@@ -181,6 +181,12 @@ public class SceneConfigurationTests
         var hair = NewHair("LongHair", out _);
         var red = new Color(1f, 0f, 0f, 1f);
         var blue = new Color(0f, 0f, 1f, 1f);
+        // the outfit overrides the first of the body's two materials
+        var body = new GameObject("Body").AddComponent<SkinnedMeshRenderer>();
+        Material skin = new Material((Shader)null), lips = new Material((Shader)null), tights = new Material((Shader)null);
+        body.sharedMaterials = new[] { skin, lips };
+        characterData.gameObject.AddComponent<CharacterBodyData>().bodyParts.Add(new BodyPart { mesh = body, materials = { skin, lips } });
+        hair.overrideBodyMaterials.Add(new OverrideBodyPart { materials = { tights } });
 
         CharacterOutfitsController.PutOn(characterData, hair, OutfitType.HAIR, red);
 
@@ -191,6 +197,7 @@ public class SceneConfigurationTests
         Assert.Same(characterData.characterOutfitData.rootBone, worn.bones[0].parent);
         Assert.Equal(red, Tint(worn));
         Assert.Single(characterData.characterOutfitData.hairReviewTimestamps);
+        Assert.Equal(new[] { tights, lips }, body.sharedMaterials);
 
         CharacterOutfitsController.ChangeHairColor(characterData, blue);
         UnityEngine.StandIn.Player.Frame(1f / 30f);
@@ -206,5 +213,6 @@ public class SceneConfigurationTests
 
         Assert.Null(characterData.characterOutfitData.dressedHair);
         Assert.True(worn == null);
+        Assert.Equal(new[] { skin, lips }, body.sharedMaterials);
     }
 }

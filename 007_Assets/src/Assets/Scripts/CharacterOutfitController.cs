@@ -67,7 +67,7 @@ public class CharacterOutfitsController
             {
                 if (dressedOutfit.outfit != timestamp.outfit)
                 {
-                    PutOn(characterData, timestamp.outfit, OutfitType.CLOTH);
+                    PutOn(characterData, timestamp.outfit, OutfitType.CLOTH, timestamp.color);
                 }
             }
             else
@@ -519,7 +519,7 @@ public class CharacterOutfitsController
 
             var mesh = characterBodyData.bodyParts[i].mesh;
             var materials = mesh.sharedMaterials;
-            for (var j = 0; j < materials.Length; j++)
+            for (var j = 0; j < materials.Length && j < overrideBodyPart.materials.Count; j++)
             {
                 if (overrideBodyPart.materials[j] == null)
                 {
