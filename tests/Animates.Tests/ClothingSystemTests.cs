@@ -110,6 +110,12 @@ public class ClothingSystemTests
 
         Assert.True(character.IsDressed(second));
         Assert.Equal(bothWorn, character.IsDressed(first));
+
+        if (bothWorn)
+        {
+            DressableCharacter.TakeOffClothItem(character, first);
+            Assert.True(character.dressedClothItems[0].dressedRenderDatas[0].meshRenderers[0].bones[1] != null); // the shared cape stays
+        }
     }
 
     [Theory]
@@ -158,5 +164,11 @@ public class ClothingSystemTests
 
         Assert.True(character.originalBodyParts[Arm].enabled);
         Assert.Same(character.originalBodyParts[Arm], character.bodyParts[Arm]);
+
+        // an override without a mesh hides the body part, so the item's body material has no body part to go on
+        overrideRoot.slotTypeToBodyParts[0] = new SlotTypeToBodyPart(BodySlotType.HAND_L_01, null);
+        sleeve.renderDatas[0].bodyMaterial = NewMaterial("SleeveSkin");
+        DressableCharacter.PutOnClothItem(character, sleeve);
+        Assert.False(character.originalBodyParts[Arm].enabled);
     }
 }

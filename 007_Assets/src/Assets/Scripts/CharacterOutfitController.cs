@@ -672,6 +672,17 @@ public class CharacterOutfitsController
         {
             foreach (var addedBone in dressedOutfit.addedBones)
             {
+                var additiveBone = addedBone.GetComponent<AdditiveBone>();
+                if (additiveBone != null)
+                {
+                    // Shared with the other outfit: keep it while a live renderer still uses it
+                    additiveBone.owners.RemoveAll(owner => owner == null);
+                    if (additiveBone.owners.Count > 0)
+                    {
+                        continue;
+                    }
+                }
+
                 Object.DestroyImmediate(addedBone.gameObject);
             }
             dressedOutfit.addedBones.Clear();

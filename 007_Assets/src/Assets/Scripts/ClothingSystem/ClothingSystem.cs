@@ -99,6 +99,10 @@ public class DressableCharacter : MonoBehaviour
             {
                 bone = Object.Instantiate(transform.gameObject, characterBone).transform;
                 bone.name = transform.name;
+                AdditiveBone newAdditiveBone = bone.GetComponent<AdditiveBone>();
+                if (newAdditiveBone == null)
+                    newAdditiveBone = bone.gameObject.AddComponent<AdditiveBone>();
+                newAdditiveBone.owners.Add(skinnedMeshRenderer);
                 addedBones.Add(bone);
                 var bones = bone.GetComponentsInChildren<Transform>();
                 foreach (Transform b in bones)
@@ -108,6 +112,13 @@ public class DressableCharacter : MonoBehaviour
             }
             else
             {
+                AdditiveBone existingAdditiveBone = bone.GetComponent<AdditiveBone>();
+                if (existingAdditiveBone != null)
+                {
+                    existingAdditiveBone.owners.Add(skinnedMeshRenderer);
+                    if (!addedBones.Contains(bone))
+                        addedBones.Add(bone);
+                }
                 AddAdditiveBones(bone, transform, addedBones, skinnedMeshRenderer, nameToBone);
             }
         }
@@ -280,6 +291,8 @@ public class DressableCharacter : MonoBehaviour
                     if (!addMainMaterial && clothItemRenderData.bodyMaterial != null)
                     {
                         var bodyPart = dressableCharacter.bodyParts[layerMask];
+                        if (bodyPart == null)
+                            continue;
                         if (clothItemRenderData.duplicateBody)
                         {
                             var sharedMaterial = bodyPart.sharedMaterial;
