@@ -33,7 +33,9 @@ public class EngineInputTests : DesktopApp
             orbit.pivot = Bone(data, BoneTypeObtebex.HEAD);
             data.mainCamera.gameObject.AddComponent<CMHoldToRotate_LegacyInput>();
             data.sceneBackgroundsData.backgrounds[0].gameObject.AddComponent<TouchRotation>();
-            data.gameObject.AddComponent<LookAtTargetConroller>().target = data.sceneBackgroundsData.reviewBackgroundContainer;
+            var turner = new GameObject("Turner"); // a turned host: the dragged object turns from its own pose, not the host's
+            turner.transform.rotation = Quaternion.Euler(0f, 90f, 0f);
+            turner.AddComponent<LookAtTargetConroller>().target = data.sceneBackgroundsData.reviewBackgroundContainer;
         }, data =>
         {
             Transform camera = data.mainCamera.transform, room = data.sceneBackgroundsData.backgrounds[0].transform;

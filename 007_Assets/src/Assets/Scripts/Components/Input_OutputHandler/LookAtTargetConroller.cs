@@ -31,7 +31,7 @@ public class LookAtTargetConroller : MonoBehaviour
             return;
         }
 
-        Transform selfTransform = transform;
+        Transform selfTransform = target;
 
         originRotation = selfTransform.rotation;
     }
