@@ -62,7 +62,17 @@ public class CustomAnimationController : MonoBehaviour
     
     
 
+    private void OnEnable()
+    {
+        graph.Play();
+    }
+
     private void OnDisable()
+    {
+        graph.Stop();
+    }
+
+    private void OnDestroy()
     {
         graph.Destroy();
         frames.Dispose();
