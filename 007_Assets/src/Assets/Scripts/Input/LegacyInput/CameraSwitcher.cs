@@ -6,6 +6,7 @@ public class CameraSwitcher : MonoBehaviour
 {
     [SerializeField] private CinemachineVirtualCameraBase[] cameras;
     [SerializeField] private Button switchButton;
+    private int currentIndex;
 
     private void Awake()
     {
@@ -27,7 +28,8 @@ public class CameraSwitcher : MonoBehaviour
 
         if (cameras.Length > 0)
         {
-            cameras[0].Priority = 10;
+            currentIndex = (currentIndex + 1) % cameras.Length;
+            cameras[currentIndex].Priority = 10;
         }
     }
 
