@@ -42,9 +42,20 @@ public class AnimatorStateJobsTests : DesktopApp
             AnimatorStatesController.ActivateAnimatorParameter(Animation.animatorStatesData, "popcorn");
             Assert.True(RunUntil(() => InState("Popcorn") && prop.IsVisible, 3));
             Assert.Equal(new[] { "popcorn" }, Tracked);
+            // J56: a bones mask on the popcorn state takes the AI off the masked bones while it plays, and not once it is left
+            var mask = ScriptableObject.CreateInstance<BonesMaskStateMachineBehaviour>();
+            mask.boneSelected.AddRange(new bool[Animation.aiJobData.boneWeights.Length]);
+            mask.boneWeights.AddRange(new float[Animation.aiJobData.boneWeights.Length]);
+            mask.boneSelected[0] = true;
+            mask.boneWeights[0] = 1f;
+            AnimatorStateInfo popcorn = Animation.animator.GetCurrentAnimatorStateInfo(0);
+            mask.OnStateUpdate(Animation.animator, popcorn, 0);
+            Assert.Equal(0f, Animation.aiJobData.boneWeights[0]);
             AnimatorStatesController.DeactivateAnimatorParameter(Animation.animatorStatesData, "popcorn");
             Assert.True(RunUntil(() => InState("Idle") && !prop.IsVisible && !prop.gameObject.activeSelf, 3)); // its hide clip's end
             Assert.Equal(new[] { "idle" }, Tracked);
+            mask.OnStateExit(Animation.animator, popcorn, 0);
+            Assert.Equal(1f, Animation.aiJobData.boneWeights[0]);
         });
     }
 

@@ -48,6 +48,12 @@ public class BonesMaskStateMachineBehaviour : StateMachineBehaviour
 
 		if (!isInTransition)
 		{
+			if (!isState)
+			{
+				// The state was left (OnStateExit): its mask goes with it
+				characterData.animationData.aiJobData.ResetBoneWeights();
+				return;
+			}
 			// Ordinary case - assign all bone's weight by its boneSelected.weight
 			for (int i = 0; i < boneWeightsArray.Length; i++)
 			{
