@@ -158,35 +158,44 @@ public class NativeSwiftUIOverlayController : MonoBehaviour, ISceneLoaderListene
         overlayCreated = true;
     }
 
+    // Kept referenced so their thunks stay alive while Swift holds the function pointers
+    private static readonly System.Collections.Generic.List<Delegate> registeredCallbacks = new System.Collections.Generic.List<Delegate>();
+
+    private static IntPtr Keep<T>(T callback) where T : Delegate
+    {
+        registeredCallbacks.Add(callback);
+        return Marshal.GetFunctionPointerForDelegate(callback);
+    }
+
     private void RegisterCallbacks()
     {
         RegisterCharacterCallbacks(
-            Marshal.GetFunctionPointerForDelegate<LoadCharacterDelegate>(OnLoadCharacterFromSwift),
-            Marshal.GetFunctionPointerForDelegate<UnloadCharacterDelegate>(OnUnloadCharacterFromSwift)
+            Keep<LoadCharacterDelegate>(OnLoadCharacterFromSwift),
+            Keep<UnloadCharacterDelegate>(OnUnloadCharacterFromSwift)
         );
 
         RegisterSpeechCallbacks(
-            append: Marshal.GetFunctionPointerForDelegate<AppendInferenceSpeechDelegate>(NativeApiDelegateImpl.AppendInferenceSpeech),
-            complete: Marshal.GetFunctionPointerForDelegate<CompleteInferenceSpeechDelegate>(NativeApiDelegateImpl.CompleteInferenceSpeech),
-            interruptInference: Marshal.GetFunctionPointerForDelegate<InterruptInferenceDelegate>(NativeApiDelegateImpl.InterruptInference),
-            interruptAnimation: Marshal.GetFunctionPointerForDelegate<InterruptDelegate>(NativeApiDelegateImpl.Interrupt),
-            interruptAndPlay: Marshal.GetFunctionPointerForDelegate<InterruptAndPlayDelegate>(NativeApiDelegateImpl.InterruptAndPlay),
-            listening: Marshal.GetFunctionPointerForDelegate<SetListeningDelegate>(NativeApiDelegateImpl.SetListening),
-            generationSettings: Marshal.GetFunctionPointerForDelegate<UpdateGenerationSettingsDelegate>(NativeApiDelegateImpl.UpdateAnimationGenerationSettings)
+            append: Keep<AppendInferenceSpeechDelegate>(NativeApiDelegateImpl.AppendInferenceSpeech),
+            complete: Keep<CompleteInferenceSpeechDelegate>(NativeApiDelegateImpl.CompleteInferenceSpeech),
+            interruptInference: Keep<InterruptInferenceDelegate>(NativeApiDelegateImpl.InterruptInference),
+            interruptAnimation: Keep<InterruptDelegate>(NativeApiDelegateImpl.Interrupt),
+            interruptAndPlay: Keep<InterruptAndPlayDelegate>(NativeApiDelegateImpl.InterruptAndPlay),
+            listening: Keep<SetListeningDelegate>(NativeApiDelegateImpl.SetListening),
+            generationSettings: Keep<UpdateGenerationSettingsDelegate>(NativeApiDelegateImpl.UpdateAnimationGenerationSettings)
         );
         
         RegisterCharacterControlCallbacks(
-            playEffect: Marshal.GetFunctionPointerForDelegate<PlayEffectDelegate>(NativeApiDelegateImpl.PlayEffect),
-            personality: Marshal.GetFunctionPointerForDelegate<UpdatePersonalityDelegate>(UpdatePersonalityBridge),
-            background: Marshal.GetFunctionPointerForDelegate<ChangeActiveBackgroundDelegate>(BackgroundsNativeApiDelegateImpl.ChangeActiveBackground),
-            frameTimeCounter: Marshal.GetFunctionPointerForDelegate<SetFrameTimeCounterVisibleDelegate>(NativeApiDelegateImpl.SetFrameTimeCounterVisible),
-            changeCamera: Marshal.GetFunctionPointerForDelegate<ChangeActiveCameraDelegate>(NativeApiDelegateImpl.ChangeActiveCamera),
-            backgroundAlpha: Marshal.GetFunctionPointerForDelegate<SetBackgroundAlphaDelegate>(SetBackgroundAlphaBridge)
+            playEffect: Keep<PlayEffectDelegate>(NativeApiDelegateImpl.PlayEffect),
+            personality: Keep<UpdatePersonalityDelegate>(UpdatePersonalityBridge),
+            background: Keep<ChangeActiveBackgroundDelegate>(BackgroundsNativeApiDelegateImpl.ChangeActiveBackground),
+            frameTimeCounter: Keep<SetFrameTimeCounterVisibleDelegate>(NativeApiDelegateImpl.SetFrameTimeCounterVisible),
+            changeCamera: Keep<ChangeActiveCameraDelegate>(NativeApiDelegateImpl.ChangeActiveCamera),
+            backgroundAlpha: Keep<SetBackgroundAlphaDelegate>(SetBackgroundAlphaBridge)
         );
 
         RegisterSceneCallbacks(
-            setAssetBundlesPath: Marshal.GetFunctionPointerForDelegate<SetAssetBundlesURLDelegate>(SetAssetBundlesURLBridge),
-            getDownloadProgress: Marshal.GetFunctionPointerForDelegate<GetSceneDownloadProgressDelegate>(NativeApiDelegateImpl.GetSceneDownloadProgress)
+            setAssetBundlesPath: Keep<SetAssetBundlesURLDelegate>(SetAssetBundlesURLBridge),
+            getDownloadProgress: Keep<GetSceneDownloadProgressDelegate>(NativeApiDelegateImpl.GetSceneDownloadProgress)
         );
         
         WardrobeMacBridge.Register();
