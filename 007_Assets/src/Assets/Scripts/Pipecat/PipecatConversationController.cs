@@ -1588,7 +1588,7 @@ public class PipecatConversationController : MonoBehaviour, IPipecatTestControll
             int leftover = resampledCount - sendOffset;
             if (leftover > 0)
                 Array.Copy(resampledArray, sendOffset, resampledArray, 0, leftover);
-            resampledCount = leftover;
+            resampledCount = Math.Max(leftover, 0);
         }
     }
 
