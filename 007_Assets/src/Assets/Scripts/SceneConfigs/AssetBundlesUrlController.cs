@@ -36,7 +36,7 @@ public static class AssetBundlesUrlController
             BASE_URL = GetRemoteBundlesBaseUrl();
         }
 
-        if (location.ResourceType == typeof(IAssetBundleResource) && location.InternalId.StartsWith(BASE_URL, StringComparison.Ordinal))
+        if (!string.IsNullOrEmpty(BASE_URL) && location.ResourceType == typeof(IAssetBundleResource) && location.InternalId.StartsWith(BASE_URL, StringComparison.Ordinal))
         {
             var transformedURL = location.InternalId.Replace(BASE_URL, ASSET_BUNDLES_URL);
             return transformedURL;
