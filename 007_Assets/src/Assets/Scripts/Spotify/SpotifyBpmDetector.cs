@@ -359,7 +359,8 @@ public class SpotifyBpmDetector
             // Level B: tatum modifier (integer-multiple proximity bonus)
             float tm = TatumModifier(bpm, tatumBpm, tatumConf);
 
-            float score = fitness * tw * tiebreak * tm;
+            float modifier = tw * tiebreak * tm;
+            float score = fitness >= 0f ? fitness * modifier : fitness / modifier;
 
             if (score > bestScore)
             {
