@@ -25,5 +25,11 @@ public class VideoRecordingTests
         recording.enabled = false;
 
         Assert.False(Shader.IsKeywordEnabled(FullscreenFlypY.Keyword));
+
+        recording.enabled = true; // cancelled before its first frame: nothing of the recording is left behind
+        recording.Cancel();
+        UnityEngine.StandIn.Player.Frame(1f / 30f);
+        Assert.False(Shader.IsKeywordEnabled(FullscreenFlypY.Keyword));
+        Assert.Equal(1f, Time.timeScale);
     }
 }

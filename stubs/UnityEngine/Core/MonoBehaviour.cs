@@ -112,6 +112,17 @@ namespace UnityEngine
             }
         }
 
+        public void StopCoroutine(IEnumerator routine)
+        {
+            foreach (Coroutine co in Player.coroutines.ToArray())
+            {
+                if (!co.done && ReferenceEquals(co.owner, this) && co.stack.Contains(routine))
+                {
+                    Player.StopCoroutines(this, co);
+                }
+            }
+        }
+
         public void Invoke(string methodName, float time) => InvokeRepeating(methodName, time, 0f);
 
         public void InvokeRepeating(string methodName, float time, float repeatRate)

@@ -62,6 +62,11 @@ public class VideoRecordingCamera : MonoBehaviour
     private void OnDisable()
     {
         Debug.Log("Unity:VideoRecordingCamera: OnDisable");
+        if (initCoroutine != null)
+        {
+            StopCoroutine(initCoroutine);
+            initCoroutine = null;
+        }
         FullscreenFlypY.Disable();
         camera.enabled = true;
         if (adjustTimeScale)
@@ -69,7 +74,10 @@ public class VideoRecordingCamera : MonoBehaviour
             Time.timeScale = 1;
         }
         camera.targetTexture = null;
-        ClearQueuedRenderTextures();
+        if (state != State.FINISHED)
+        {
+            ClearQueuedRenderTextures();
+        }
         ReleasePool();
     }
 
