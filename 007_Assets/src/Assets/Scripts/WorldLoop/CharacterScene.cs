@@ -181,7 +181,7 @@ public class CharacterScene
                 break;
         }
 
-        while(State is not SceneState.UNLOADED and not SceneState.UNLOADING_FAILED)
+        while(State is not SceneState.UNLOADED and not SceneState.UNLOADING_FAILED and not SceneState.LOADING_FAILED)
         {
             await Task.Yield();
         }
