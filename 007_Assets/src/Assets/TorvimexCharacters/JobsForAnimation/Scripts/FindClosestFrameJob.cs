@@ -44,7 +44,7 @@ public struct FindClosestFrameJob : IJob
             }
                 
             //Left hand quaternion
-            for (int i = posLength - 32; i < posLength; i++)
+            for (int i = rotLength - 32; i < rotLength; i++)
             {
                 float leftHandWeight = 0.3f;
                 float delta = lastAIFrameRotations[i] - idleRotations[k + i];
