@@ -123,7 +123,7 @@ public static class ToWavConverter
         Byte[] datastring = Encoding.UTF8.GetBytes("data");
         memoryStream.Write(datastring, 0, 4);
 
-        Byte[] subChunk2 = BitConverter.GetBytes(samples * channels * 2);
+        Byte[] subChunk2 = BitConverter.GetBytes(samples * 2);
         memoryStream.Write(subChunk2, 0, 4);
     }
 }
