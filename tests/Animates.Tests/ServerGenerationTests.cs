@@ -279,4 +279,12 @@ public class ServerGenerationTests
             Keyframes(5, 0f, Quaternion.identity), Keyframes(13, 0f, Quaternion.identity), CancellationToken.None);
         Assert.False(result.success);
     }
+
+    [Fact]
+    public void ACharacterWithoutAnIdleClipStartsFromTheFramesItHas()
+    {
+        float[] frames = new float[17 * AnimationGeneratorDataConverter.GetAIKeyframeLength()];
+        GenerationSchedulerUtil.FillIdleStartFrames(new CharacterAnimationData(), 0.5f, frames);
+        Assert.All(frames, f => Assert.Equal(0f, f));
+    }
 }

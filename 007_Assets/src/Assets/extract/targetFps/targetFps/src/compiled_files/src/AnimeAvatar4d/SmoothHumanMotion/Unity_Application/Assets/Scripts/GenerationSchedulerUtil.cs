@@ -387,6 +387,11 @@ public static class GenerationSchedulerUtil
         float delayInSec, float[] startBodyFramesForNormalize, int idleFrameAtDelay = -1)
     {
         int idleFrameCount = IdleFrameCount(animationData);
+        if (idleFrameCount <= 0)
+        {
+            return;
+        }
+
         int frameStart = (idleFrameAtDelay >= 0 ? idleFrameAtDelay % idleFrameCount : IdleFrameAfterDelay(animationData, delayInSec))
                          - IDLE_START_BACKOFF_FRAMES;
         frameStart = ((frameStart % idleFrameCount) + idleFrameCount) % idleFrameCount;
