@@ -73,10 +73,12 @@ public static class NativeAudioRender
             int rc = AudioRender_Start(endpointId ?? "", sampleRate, channels);
             if (PlayedFramesSinceReset() < priorPlayed)
             {
-                bankedPlayedFrames += priorPlayed;
+                if (!playedFramesBankedAtStop) bankedPlayedFrames += priorPlayed;
+                playedFramesBankedAtStop = false;
             }
             if (rc == 0)
             {
+                playedFramesBankedAtStop = false;
                 ActiveEndpointId = endpointId ?? "";
                 ActiveSampleRate = sampleRate;
                 ActiveChannels = channels;
@@ -123,6 +125,7 @@ public static class NativeAudioRender
         // Bank BEFORE tearing down, so the session's drained frames are
         // already counted when the new stream's counter starts from zero.
         bankedPlayedFrames += PlayedFramesSinceReset();
+        playedFramesBankedAtStop = true;
         try { AudioRender_Stop(); }
         catch (Exception) { }
         ActiveEndpointId = "";
@@ -141,7 +144,10 @@ public static class NativeAudioRender
     // across opens.
     private static long bankedPlayedFrames;
 
-    public static long TotalPlayedFrames => bankedPlayedFrames + PlayedFramesSinceReset();
+    // True while the current native count has already been banked by Stop.
+    private static bool playedFramesBankedAtStop;
+
+    public static long TotalPlayedFrames => bankedPlayedFrames + (playedFramesBankedAtStop ? 0 : PlayedFramesSinceReset());
 
     private static int PlayedFramesSinceReset()
     {
