@@ -29,6 +29,7 @@ public class MobileStartTests
             Assert.True(Mobile.Wait("SendCharacterSpeechIsCompleted", 10));
 
             Mobile.Call("PlayEffect", Mobile.EffectId, "true");
+            Mobile.Call("PlayEffect", Mobile.EffectId, "true"); // played again at once: both plays are kept for review
             Mobile.Call("ChangeCloth", Mobile.OutfitId, "false");
             Assert.True(Mobile.Wait("SendOutfitChanged", 5));
             Player.Run(2);
@@ -44,6 +45,7 @@ public class MobileStartTests
             Assert.Equal(1, scene.animateAppConfigurator.mobileRoot.GetComponent<ActiveCameraController>().currentCameraIndex); // J34
             Assert.Equal(Mobile.OutfitId, scene.characterData.characterOutfitData.dressedOutfit.outfit.GetId());
             Assert.True(scene.effectsData.effectsEntries[0].effect.activeSelf, "the effect plays");
+            Assert.Equal(2, scene.effectsData.effectTimestamps.Count);
             Assert.Equal(4, NativeAppSettings().bodyDenoiseSteps); // the launch config's animationConfig
         }
         finally

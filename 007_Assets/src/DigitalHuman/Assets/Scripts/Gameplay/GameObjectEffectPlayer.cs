@@ -24,7 +24,7 @@ public class GameObjectEffectPlayer : MonoBehaviour, IEffectPlayer
         var playableDirector = effect.GetComponent<PlayableDirector>();
         if (playableDirector != null && playableDirector.playOnAwake)
         {
-            effectPlayableDirector.Add(effectId, playableDirector);
+            effectPlayableDirector[effectId] = playableDirector;
             activeEffects.Add(effectId);
         }
         else
