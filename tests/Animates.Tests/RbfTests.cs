@@ -60,6 +60,19 @@ public class RbfTests
         }
     }
 
+    [Fact]
+    public void AnAssetSavedBeforePointBonesReadsTheArmLayout()
+    {
+        // Unity loads the missing int[] of an old asset as an empty array
+        var data = new RBFData { pointsDimension = 18, controlPointsCount = 1, pointBones = new int[0],
+            data = new UnityEngine.TextAsset(System.Runtime.InteropServices.MemoryMarshal.AsBytes(new float[36].AsSpan())) };
+
+        data.LoadData();
+
+        Assert.True(data.IsValid(CharacterRBFData.CharacterRBFPointType.ENCODE_TO_3D));
+        data.Destroy();
+    }
+
     sealed class Tolerance : System.Collections.Generic.IEqualityComparer<double>
     {
         readonly double eps;

@@ -31,7 +31,7 @@ public class RBFData
         weights.CopyFrom(floatArray.GetSubArray(0, totalSize));
         controlPoints.CopyFrom(floatArray.GetSubArray(totalSize, floatArray.Length - totalSize));
 
-        var bones = pointBones ?? DefaultPointBones.Arms;
+        var bones = (pointBones == null || pointBones.Length == 0) ? DefaultPointBones.Arms : pointBones;
         pointBonesNative = new NativeArray<int>(bones, Allocator.Persistent);
     }
 
