@@ -625,6 +625,12 @@ public sealed partial class RenderAppLoop : MonoBehaviour
         BvhAnimation originalAnimation = new BvhAnimation(json);
 
         const int requestedFrameCount = 5;
+        if (originalAnimation.FrameCount < requestedFrameCount)
+        {
+            throw new ArgumentException(
+                $"Start pose BVH at {bvhPath} has {originalAnimation.FrameCount} frames; need at least " +
+                $"{requestedFrameCount}.");
+        }
         startFrameIndex = PickStartFrameIndex(
             originalAnimation.FrameCount,
             startFrameIndex,
