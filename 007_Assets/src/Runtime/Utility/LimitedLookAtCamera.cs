@@ -32,7 +32,7 @@ public class LimitedLookAtCamera : MonoBehaviour
         Quaternion sourceRotation = referenceCamera.rotation * Quaternion.LookRotation(referenceCameraDirection, referenceCameraDirectionUp);
         Quaternion targetRotation = referenceTransform.rotation * Quaternion.LookRotation(referenceTransformDirection, referenceTransformDirectionUp);
 
-        Quaternion deltaRotation = Quaternion.RotateTowards(sourceRotation, targetRotation, 360);
+        Quaternion deltaRotation = Quaternion.Inverse(sourceRotation) * targetRotation;
 
         float3 eulerAngles = deltaRotation.eulerAngles;
         eulerAngles *= rotationScales;
