@@ -240,7 +240,8 @@ public class ClothingBoneMapper : MonoBehaviour
             
             // Если кость отсутствует в целевом скелете и у нее нет пользовательского маппинга
             if (!targetBoneCache.ContainsKey(boneName) && 
-                !customBoneMap.ContainsKey(boneName))
+                !customBoneMap.ContainsKey(boneName) &&
+                !(enableFuzzyBoneMatching && FindFuzzyBoneMatch(boneName) != null))
             {
                 missingBones.Add(boneName);
                 
