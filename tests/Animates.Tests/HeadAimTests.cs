@@ -13,14 +13,16 @@ public class HeadAimTests
     [InlineData(60f, 45f, 45f)]     // inside the limit: aims fully
     [InlineData(20f, 30f, 12.96f)]  // past the limit: clamped to it and faded
     [InlineData(20f, 60f, 0f)]      // past the limit + 25: no aim
-    public void HeadTurnsTowardTheTargetUpToItsLimit(float limit, float targetYaw, float expectedYaw)
+    [InlineData(60f, 45f, 45f, 20f)] // a bowing body (the head's parent pitched): the head still aims at the target
+    public void HeadTurnsTowardTheTargetUpToItsLimit(float limit, float targetYaw, float expectedYaw, float rootPitch = 0f)
     {
         Player.Reset();
         var root = new GameObject("Character");
         var animator = root.AddComponent<Animator>();
+        root.transform.rotation = Quaternion.Euler(rootPitch, 0f, 0f);
         var head = new GameObject("Head").transform;
         head.SetParent(root.transform, false);
-        head.localPosition = new Vector3(0f, 1.6f, 0f);
+        head.position = new Vector3(0f, 1.6f, 0f);
         var target = new GameObject("Camera").transform;
         target.position = new Vector3(Mathf.Tan(targetYaw * Mathf.Deg2Rad), 1.6f, 1f);
 

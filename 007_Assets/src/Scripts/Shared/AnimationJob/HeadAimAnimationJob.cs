@@ -137,7 +137,7 @@ public struct HeadAimAnimationJob : IAnimationJob {
 
                     // 局部空间中的增量旋转（针对“累积修正后的局部姿态”的一帧微调）
                     var R_delta_local =
-                        math.mul(invWorldRotSilence, math.mul(aimOnly, R_rot));
+                        math.mul(R_rot, math.mul(aimOnly, invWorldRotSilence));
                     R_delta_local = ClampRotationAngle(R_delta_local, boneMinLimits[i], boneMaxLimits[i]);
 
                     boneTargetDelta = math.slerp(quaternion.identity, R_delta_local, effectiveWeight);
