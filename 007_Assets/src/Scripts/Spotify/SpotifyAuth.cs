@@ -217,11 +217,13 @@ public class SpotifyAuth : IDisposable
             return;
         }
 
+        HttpListener activeListener = listener;
+        TaskCompletionSource<bool> activeTcs = authFlowTcs;
         _ = Task.Run(async () =>
         {
             try
             {
-                HttpListenerContext context = await listener.GetContextAsync();
+                HttpListenerContext context = await activeListener.GetContextAsync();
 
                 string code = null;
                 Dictionary<string, string> query = ParseQuery(context.Request.Url?.Query);
@@ -229,19 +231,22 @@ public class SpotifyAuth : IDisposable
 
                 bool success = !string.IsNullOrEmpty(code) && await ExchangeAuthCode(code);
                 WriteBrowserResponse(context.Response, success);
-                authFlowTcs?.TrySetResult(success);
+                activeTcs?.TrySetResult(success);
             }
             catch
             {
-                authFlowTcs?.TrySetResult(false);
+                activeTcs?.TrySetResult(false);
             }
             finally
             {
                 try
                 {
-                    listener?.Stop();
-                    listener?.Close();
-                    listener = null;
+                    activeListener.Stop();
+                    activeListener.Close();
+                    if (listener == activeListener)
+                    {
+                        listener = null;
+                    }
                 }
                 catch
                 {
