@@ -80,4 +80,31 @@ public class TransitionDemoTests(ITestOutputHelper output)
             Player.Reset();
         }
     }
+
+    // AnimationTransitionPrimitiveTest: a transition asked while the demo is paused (time scale 0) leaves the result
+    // object at a real position when the demo plays on.
+    [Fact]
+    public void ThePrimitiveDemoTransitionsWhilePaused()
+    {
+        Player.Reset();
+        try
+        {
+            var demo = new GameObject("Primitive Demo").AddComponent<AnimationTransitionPrimitiveTest>();
+            Transform New(string name) => new GameObject(name).transform;
+            demo.animatedTarget1 = New("1"); demo.animatedTarget2 = New("2"); demo.animatedTarget3 = New("3");
+            demo.object3 = New("dummy 1"); demo.object4 = New("result"); demo.object5 = New("dummy 2");
+            demo.transitionTime = 1f;
+            demo.timeScale = 0f;
+            demo.doTransition = true;
+            Player.Frame(1f / 30f);
+            demo.timeScale = 1f;
+            for (int i = 0; i < 10; i++) Player.Frame(1f / 30f);
+            Vector3 p = demo.object4.position;
+            Assert.True(float.IsFinite(p.x) && float.IsFinite(p.y) && float.IsFinite(p.z), p.ToString());
+        }
+        finally
+        {
+            Player.Reset();
+        }
+    }
 }

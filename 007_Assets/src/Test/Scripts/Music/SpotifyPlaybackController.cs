@@ -84,8 +84,8 @@ public class AnimationTransitionPrimitiveTest : MonoBehaviour
 
 
         // Compute velocities track spring implementation
-        v1 = (newPos1 - posBefore1) / dt;
-        v2 = (newPos2 - posBefore2) / dt;
+        v1 = Mathf.Approximately(dt, 0f) ? Vector3.zero : (newPos1 - posBefore1) / dt;
+        v2 = Mathf.Approximately(dt, 0f) ? Vector3.zero : (newPos2 - posBefore2) / dt;
 
         // Compute angular velocities track spring implementation
         Quaternion delta1 = Quaternion.Inverse(rotBefore1) * newQuat1;
