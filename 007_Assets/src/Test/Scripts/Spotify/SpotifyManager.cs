@@ -180,6 +180,11 @@ public class SpotifyManager : MonoBehaviour
             IsAvailable = IsInstalled || IsRunning;
             if (!IsAvailable)
                 return;
+            if (initStarted && spotifyAuth == null)
+            {
+                initStarted = false;
+                Init();
+            }
         }
 
         // IsPlaying reflects the Spotify API value.
