@@ -12,7 +12,7 @@ public static class SpotifyProcessDetector
 {
     private static volatile bool cachedRunning;
     private static volatile int cachedPid = -1;
-    private static float lastCheckTime = -1f;
+    private static float lastCheckTime = float.NegativeInfinity;
     private const float CacheSeconds = 5f;
 
     public static bool IsSpotifyInstalled()
@@ -59,8 +59,9 @@ public static class SpotifyProcessDetector
         if (now - lastCheckTime < CacheSeconds)
             return;
 
+        bool firstCheck = float.IsNegativeInfinity(lastCheckTime);
         lastCheckTime = now;
-        Task.Run(() =>
+        Task scan = Task.Run(() =>
         {
             try
             {
@@ -98,5 +99,7 @@ public static class SpotifyProcessDetector
                 cachedPid = -1;
             }
         });
+        if (firstCheck)
+            scan.Wait();
     }
 }
