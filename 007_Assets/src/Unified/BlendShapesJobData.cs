@@ -105,6 +105,7 @@ public class BlendShapesJobData {
         weights.Clear();
         audio.Clear();
         newWeights.Clear();
+        newAudio.Clear();
         for (int i = 0; i < transitionOffsets.Length; i++) {
             transitionOffsets[i] = 0f;
             transitionVelocityOffsets[i] = 0f;

@@ -65,6 +65,7 @@ public class BlendShapesPlayableBehaviour : PlayableBehaviour
 	{
 		InternalClearFrames();
 		newWeights.Clear();
+		newAudio.Clear();
 		ResetOffsets();
 	}
 
