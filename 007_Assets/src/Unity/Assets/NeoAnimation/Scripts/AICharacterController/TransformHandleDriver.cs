@@ -55,7 +55,7 @@ public struct TransformHandleDriver
 		newLocalPos = ScalePos(newLocalPos, invScale, targetLocal.translation);
 		AffineTransform sourceLocalTransform = new AffineTransform(newLocalPos, newLocalRotation);
 		sourceLocalTransform = targetLocal.Inverse() * sourceLocalTransform;
-		AffineTransform targetLocalTransform = sourceToPivotRot * (sourceInvLocal.Inverse() * sourceLocalTransform) * Quaternion.Inverse(sourceToPivotRot);
+		AffineTransform targetLocalTransform = sourceInvLocal.Inverse() * (sourceToPivotRot * sourceLocalTransform * Quaternion.Inverse(sourceToPivotRot));
 		return (targetLocalTransform.translation, targetLocalTransform.rotation);
 	}
 
