@@ -110,6 +110,12 @@ namespace Unity.Mathematics
             return len > FLT_MIN_NORMAL ? x * rsqrt(len) : defaultvalue;
         }
 
+        public static float4 normalizesafe(float4 x, float4 defaultvalue = new float4())
+        {
+            float len = dot(x, x);
+            return len > FLT_MIN_NORMAL ? x * rsqrt(len) : defaultvalue;
+        }
+
         public static quaternion mul(quaternion a, quaternion b)
         {
             float4 p = a.value;

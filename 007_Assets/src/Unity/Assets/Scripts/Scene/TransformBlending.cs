@@ -27,9 +27,13 @@ public class TransformBlending : MonoBehaviour
             );
 
             blendedPosition += (float3)sourcePosition * sourceWeight.weight;
-            blendedRotation += ((quaternion)sourceRotation).value
-                * sourceWeight.weight;
+            var rotationValue = ((quaternion)sourceRotation).value;
+            if (math.dot(blendedRotation, rotationValue) < 0f)
+                rotationValue = -rotationValue;
+            blendedRotation += rotationValue * sourceWeight.weight;
         }
+
+        blendedRotation = math.normalizesafe(blendedRotation);
 
         transform.SetPositionAndRotation(
             (Vector3)blendedPosition,
