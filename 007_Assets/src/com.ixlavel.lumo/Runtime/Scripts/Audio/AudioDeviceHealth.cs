@@ -67,12 +67,20 @@ public static class AudioDeviceHealth
 
     public static void ReportMicNoDevice()
     {
-        Set(mic: true, AudioDeviceIssue.NoDevice, "");
+        lock (gate)
+        {
+            Interlocked.Increment(ref probeSeq); // supersede any probe still running
+            Set(mic: true, AudioDeviceIssue.NoDevice, "");
+        }
     }
 
     public static void ClearMic()
     {
-        Set(mic: true, AudioDeviceIssue.None, "");
+        lock (gate)
+        {
+            Interlocked.Increment(ref probeSeq); // supersede any probe still running
+            Set(mic: true, AudioDeviceIssue.None, "");
+        }
     }
 
     /// <summary>
@@ -87,8 +95,11 @@ public static class AudioDeviceHealth
         var thread = new Thread(() =>
         {
             var issue = ProbeMicrophone(deviceName, out var detail);
-            if (seq != Volatile.Read(ref probeSeq)) return; // a newer event superseded us
-            Set(mic: true, issue, detail);
+            lock (gate)
+            {
+                if (seq != Volatile.Read(ref probeSeq)) return; // a newer event superseded us
+                Set(mic: true, issue, detail);
+            }
         })
         {
             IsBackground = true,
