@@ -7,6 +7,7 @@ public class MeshBinder : MonoBehaviour
 {
     public CharacterWardrobe wardrobe { get; private set; }
     private Dictionary<string, ClothingItem.BoneData[]> storedBoneData = new Dictionary<string, ClothingItem.BoneData[]>();
+    private HashSet<Mesh> clonedMeshes = new HashSet<Mesh>();
     
     void Start()
     {
@@ -150,6 +151,7 @@ public class MeshBinder : MonoBehaviour
 
             SkinnedMeshRenderer newMeshRenderer = meshObject.AddComponent<SkinnedMeshRenderer>();
             newMeshRenderer.sharedMesh = Object.Instantiate(sourceRenderer.sharedMesh);
+            clonedMeshes.Add(newMeshRenderer.sharedMesh);
             newMeshRenderer.materials = sourceRenderer.materials;
             newClothingItem.meshRenderers[i] = newMeshRenderer;
         }
@@ -204,20 +206,22 @@ public class MeshBinder : MonoBehaviour
                     targetParent = attachmentPoint;
                 }
 
+                // Сохраняем оригинальное состояние только для новых костей
+                ClothingItem.BoneData originalBoneData = new ClothingItem.BoneData
+                {
+                    bone = bone,
+                    originalParent = bone.parent,
+                    originalLocalPosition = bone.localPosition,
+                    originalLocalRotation = bone.localRotation,
+                    originalLocalScale = bone.localScale
+                };
+
                 // Перемещаем кость
                 bone.SetParent(targetParent, true);
                 targetBone = bone;
                 
-                // Сохраняем оригинальное состояние только для новых костей
                 targetBonesMap.Add(bone.name, bone);
-                boneDataList.Add(new ClothingItem.BoneData
-                {
-                    bone = bone,
-                    originalParent = currentParent,
-                    originalLocalPosition = bone.localPosition,
-                    originalLocalRotation = bone.localRotation,
-                    originalLocalScale = bone.localScale
-                });
+                boneDataList.Add(originalBoneData);
             }
 
             processedBones.Add(bone.name, targetBone);
@@ -321,6 +325,13 @@ public class MeshBinder : MonoBehaviour
         GameObject currentItem = wardrobe.GetCurrentItem(slotType);
         if (currentItem != null)
         {
+            foreach (SkinnedMeshRenderer smr in currentItem.GetComponentsInChildren<SkinnedMeshRenderer>(true))
+            {
+                if (smr.sharedMesh != null && clonedMeshes.Remove(smr.sharedMesh))
+                {
+                    DestroyImmediate(smr.sharedMesh);
+                }
+            }
             DestroyImmediate(currentItem);
         }
     }
