@@ -99,7 +99,8 @@ public class SmoothFollow : MonoBehaviour
             constrainedPosition = ClampToBounds(constrainedPosition);
         }
         
-        transform.position = constrainedPosition;
+        if (useLocalSpace) transform.localPosition = constrainedPosition;
+        else transform.position = constrainedPosition;
     }
     
     private void UpdateFollowRotation()
@@ -126,12 +127,13 @@ public class SmoothFollow : MonoBehaviour
     
     private Vector3 SmoothDampPosition(Vector3 targetPosition)
     {
-        return Vector3.SmoothDamp(transform.position, targetPosition, ref velocity, 1f / smoothSpeed);
+        Vector3 currentPosition = useLocalSpace ? transform.localPosition : transform.position;
+        return Vector3.SmoothDamp(currentPosition, targetPosition, ref velocity, 1f / smoothSpeed);
     }
     
     private Vector3 ApplyAxisConstraints(Vector3 smoothedPosition)
     {
-        Vector3 constrainedPosition = transform.position;
+        Vector3 constrainedPosition = useLocalSpace ? transform.localPosition : transform.position;
         
         if (followX) constrainedPosition.x = smoothedPosition.x;
         if (followY) constrainedPosition.y = smoothedPosition.y;
