@@ -1,3 +1,4 @@
+using System.Collections;
 using UnityEngine;
 using UnityEngine.UI;
 
@@ -21,10 +22,17 @@ public class UIButtonAnimationController : MonoBehaviour
             animator.SetTrigger(animationTriggerName);
             isPlaying = true;
 
-            float animationLength = animator.GetCurrentAnimatorStateInfo(0).length;
-
-            Invoke(nameof(ResetAnimationFlag), animationLength);
+            StartCoroutine(ScheduleReset());
         }
+    }
+
+    private IEnumerator ScheduleReset()
+    {
+        yield return null;
+        AnimatorStateInfo stateInfo = animator.IsInTransition(0) ? animator.GetNextAnimatorStateInfo(0) : animator.GetCurrentAnimatorStateInfo(0);
+        float animationLength = stateInfo.length;
+
+        Invoke(nameof(ResetAnimationFlag), animationLength);
     }
 
     private void ResetAnimationFlag()
