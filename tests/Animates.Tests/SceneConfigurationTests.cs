@@ -115,6 +115,13 @@ public class SceneConfigurationTests
         Assert.Empty(data.unloadingBackgrounds);
         Assert.Equal(3f, data.sharedLight.intensity, 3);
         Assert.Equal(new[] { "Room", "Beach" }, data.GetNames());
+
+        // Back to a background still fading out, at once: it is reused and shown.
+        SceneBackgroundsController.ChangeActiveBackground(data, 0);
+        Run(data, 1.0f);
+        SceneBackgroundsController.ChangeActiveBackground(data, 1, immediate: true);
+        Assert.Same(data.backgrounds[1], data.activeBackground.component);
+        Assert.True(data.backgrounds[1].gameObject.activeSelf);
     }
 
     [Theory]

@@ -102,7 +102,7 @@ public static class SceneBackgroundsController
 
         foreach (SceneBackgroundsData.BackgroundData currentBackground in backgrounds.unloadingBackgrounds)
         {
-            backgrounds.timestamps.AddTimestamp(currentBackground.id, currentBackground.fadeValue, activeBackground.timeAlive, false, lastReviewFrame);
+            backgrounds.timestamps.AddTimestamp(currentBackground.id, currentBackground.fadeValue, currentBackground.timeAlive, false, lastReviewFrame);
         }
 
         foreach (SceneBackgroundsData.BackgroundID id in backgrounds.timestamps.idToTimestamps.Keys)
@@ -291,7 +291,7 @@ public static class SceneBackgroundsController
                 }
 
                 backgrounds.unloadingBackgrounds.RemoveAt(i);
-                backgrounds.timestamps.AddTimestamp(backgroundData.id, 0, tempBackground.timeAlive, false, lastReviewFrame);
+                backgrounds.timestamps.AddTimestamp(backgroundData.id, 0, backgroundData.timeAlive, false, lastReviewFrame);
             }
             else
             {
@@ -526,8 +526,9 @@ public static class SceneBackgroundsController
         {
             if (backgroundsData.unloadingBackgrounds[i].id.Equals(id))
             {
-                ChangeActiveBackground(backgroundsData, backgroundsData.unloadingBackgrounds[i], immediate);
+                SceneBackgroundsData.BackgroundData reusedBackground = backgroundsData.unloadingBackgrounds[i];
                 backgroundsData.unloadingBackgrounds.RemoveAt(i);
+                ChangeActiveBackground(backgroundsData, reusedBackground, immediate);
                 return;
             }
         }
@@ -728,7 +729,15 @@ public static class SceneBackgroundsController
         }
         else
         {
-            ChangeActiveBackground(backgrounds, backgrounds.backgrounds.IndexOf(backgrounds.idToPrefab[id]));
+            int index = backgrounds.backgrounds.IndexOf(backgrounds.idToPrefab[id]);
+            if (index >= 0)
+            {
+                ChangeActiveBackground(backgrounds, index);
+            }
+            else
+            {
+                ChangeActiveBackground(backgrounds, backgrounds.idToPrefab[id]);
+            }
             successful = true;
         }
 
