@@ -132,7 +132,7 @@ public class ServerGenerationTests
         float[] startBody = new float[5 * AnimationGeneratorDataConverter.GetAIKeyframeLength()];
         float[] startFace = new float[52 * 4];
         controller.StartSpeakingGenerationChain("speech-1", Tone(SampleRate), SampleRate, startBody, false, startFace,
-            new float[3], 0f, generationSettings, false);
+            new float[3], 0.5f, generationSettings, false);
         controller.AppendToCurrentSpeakingGenerationChain(Tone(SampleRate / 2, SampleRate));
         controller.FinishCurrentSpeakingGenerationChain();
         PumpUntil(() => listener.Batches.Count > 0 && listener.Batches[^1].isLastGeneration);
@@ -159,6 +159,44 @@ public class ServerGenerationTests
         Assert.Equal(5, requests[0].GetProperty("data").GetProperty("keyframes").GetArrayLength());
         Assert.False(requests[1].GetProperty("data").TryGetProperty("keyframes", out _));
         Assert.Single(requests.Select(r => r.GetProperty("speech_id").GetString()).Distinct());
+        Assert.All(requests.Select(r => r.GetProperty("data").GetProperty("target_xzy")[2].GetSingle()), yaw => Assert.Equal(0.5f, yaw));
+        UnityEngine.Object.Destroy(go);
+        Player.Frame(1f / 30f);
+    }
+
+    [Fact]
+    public void ASpeechStartedWhileABatchIsGeneratingComesBackWhole()
+    {
+        Player.Reset();
+        using var server = new AnimationServer();
+        var go = new GameObject("generation");
+        var settings = go.AddComponent<ServerAnimationGenerationSettings>();
+        settings.serverBaseUrl_onnx_3_0 = server.Url;
+        settings.serverJwt = "jwt";
+        var controller = go.AddComponent<ServerAnimationGenerationController>();
+        controller.serverGenerationSettings = settings;
+        var listener = new Listener();
+        controller.SetAnimationGenerationListener(listener);
+        Task init = controller.Init();
+        PumpUntil(() => init.IsCompleted);
+
+        var generationSettings = ScriptableObject.CreateInstance<AnimationGenerationSettings>();
+        float[] startBody = new float[5 * AnimationGeneratorDataConverter.GetAIKeyframeLength()];
+        float[] startFace = new float[52 * 4];
+        controller.StartSpeakingGenerationChain("speech-1", Tone(SampleRate), SampleRate, startBody, false, startFace,
+            new float[3], 0f, generationSettings, false);
+        Player.Frame(1f / 30f);   // speech-1's first batch is now generating
+        controller.StartSpeakingGenerationChain("speech-2", Tone(SampleRate), SampleRate, startBody, false, startFace,
+            new float[3], 0f, generationSettings, false);
+        controller.FinishCurrentSpeakingGenerationChain();
+        Thread.Sleep(200);
+        Player.Frame(1f / 30f);
+        Assert.Equal(GenerateChainState.RUNNING, controller.CurrentGenerationChain.State);
+        PumpUntil(() => listener.Batches.Count > 0 && listener.Batches[^1].isLastGeneration);
+
+        Assert.All(listener.Batches, b => Assert.Equal("speech-2", b.speechID));
+        Assert.Equal(new[] { 12, 12, 6 }, listener.Batches.Select(b => b.animationResult.bodyFrameCount));
+        Assert.Equal(GenerateChainState.COMPLETED, controller.CurrentGenerationChain.State);
         UnityEngine.Object.Destroy(go);
         Player.Frame(1f / 30f);
     }

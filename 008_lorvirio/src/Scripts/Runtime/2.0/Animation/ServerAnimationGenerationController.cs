@@ -47,6 +47,7 @@ public class ServerAnimationGenerationController : MonoBehaviour, IAnimationGene
 		currentGenerationChain.targetBodyFrames = null;
 		currentGenerationChain.generationSettings = generationSettings;
 		currentGenerationChain.targetPos = targetPos;
+		this.targetYaw = targetYaw;
 		lastSampleRate = sampleRate;
 
 		audioGenerationProcessor.ProcessAudioDelta(speechID, audioSamples, sampleRate);
@@ -76,6 +77,7 @@ public class ServerAnimationGenerationController : MonoBehaviour, IAnimationGene
 	    currentGenerationChain.targetBodyFrames = null;
 	    currentGenerationChain.generationSettings = generationSettings;
 	    currentGenerationChain.targetPos = targetPos;
+	    this.targetYaw = targetYaw;
 
 	    audioGenerationProcessor.ProcessAudioDelta(speechID, silenceBuffer.Get(lastSampleRate, duration), lastSampleRate);
 	    audioGenerationProcessor.ProcessAllAudioReceived(speechID);
@@ -152,6 +154,13 @@ public class ServerAnimationGenerationController : MonoBehaviour, IAnimationGene
 	    } catch (Exception ex) {
 		    ModelsLoaded = false;
 		    Debug.LogError($"[ServerAnimGen] Failed to load models: {ex.Message}\n{ex.StackTrace}");
+	    }
+    }
+
+    private void OnEnable() {
+	    if (audioGenerationProcessor != null) {
+		    audioGenerationProcessor.OnAudioDataReadyBatch -= HandleAudioBatch;
+		    audioGenerationProcessor.OnAudioDataReadyBatch += HandleAudioBatch;
 	    }
     }
 
@@ -240,7 +249,9 @@ public class ServerAnimationGenerationController : MonoBehaviour, IAnimationGene
 				    ReturnGenerationToPool(currentGeneration);
 				    currentGeneration = null;
 				    
-				    currentGenerationChain.State = GenerateChainState.CANCELED;
+				    if (!generationSpeechIsInvalid) {
+					    currentGenerationChain.State = GenerateChainState.CANCELED;
+				    }
 				    break;
 		    }
 	    }
@@ -324,10 +335,10 @@ public class ServerAnimationGenerationController : MonoBehaviour, IAnimationGene
     }
 
     private async void RunGeneration(AnimationGeneration generation) {
+	    var cancellationToken = cancellationTokenSource.Token;
 	    try {
 		    generation.state = AnimationGenerationState.IN_PROCESS;
 
-		    var cancellationToken = cancellationTokenSource.Token;
 		    var config = currentGenerationChain.generationSettings.GetConfig(this.ModelType);
 
 		    AnimationResult result;
@@ -369,7 +380,7 @@ public class ServerAnimationGenerationController : MonoBehaviour, IAnimationGene
 				    throw new ArgumentOutOfRangeException();
 		    }
 
-		    if (generation.state == AnimationGenerationState.CANCELLED) {
+		    if (generation.state == AnimationGenerationState.CANCELLED || cancellationToken.IsCancellationRequested) {
 			    return;
 		    }
 		    
@@ -379,7 +390,9 @@ public class ServerAnimationGenerationController : MonoBehaviour, IAnimationGene
 				    : AnimationGenerationState.COMPLETED_FAILED;
 
 	    } catch (OperationCanceledException) {
-		    generation.state = AnimationGenerationState.CANCELLED;
+		    if (!cancellationToken.IsCancellationRequested) {
+			    generation.state = AnimationGenerationState.CANCELLED;
+		    }
 	    }
     }
 
