@@ -21,4 +21,10 @@ namespace Unity.Collections.LowLevel.Unsafe
             return (T*)list.GetPointer();
         }
     }
+
+    public static unsafe class UnsafeUtility
+    {
+        public static T ReadArrayElement<T>(void* source, int index) =>
+            System.Runtime.CompilerServices.Unsafe.Read<T>((byte*)source + index * System.Runtime.CompilerServices.Unsafe.SizeOf<T>());
+    }
 }

@@ -250,7 +250,7 @@ public sealed class AnimationGenerationCPP : IDisposable
 
         for (int i = 0; i < bodyFramesLength; i++)
         {
-            framesArray[i] = data[i];
+            framesArray[i] = UnsafeUtility.ReadArrayElement<float>(bodyFrames.ToPointer(), i);
         }
 
         AnimationGeneratorDataConverter.ConvertGeneratedAnimation(
