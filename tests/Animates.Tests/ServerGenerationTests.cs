@@ -304,6 +304,17 @@ public class ServerGenerationTests
         Assert.Equal(5, data.GetProperty("keyframes").GetArrayLength());
         Assert.Equal(new[] { 5f, 0f, 0f }, data.GetProperty("target_xzy").EnumerateArray().Select(e => e.GetSingle()));
         result.FreeDataArrays();
+
+        // a request cancelled before it is sent leaves the next one its answer
+        using (var cancelled = new CancellationTokenSource())
+        {
+            cancelled.Cancel();
+            Assert.False((await generator.GenerateInbetween(start, target, cancelled.Token)).success);
+        }
+        using var timeout = new CancellationTokenSource(TimeSpan.FromSeconds(10));
+        result = await generator.GenerateInbetween(start, target, timeout.Token);
+        Assert.True(result.success);
+        result.FreeDataArrays();
     }
 
     [Theory]

@@ -241,6 +241,12 @@ public sealed class AnimationGenerationServer : IDisposable
 
         Dispose();
 
+        if (receiverTask != null)
+        {
+            try { await receiverTask; } catch { }
+            receiverTask = null;
+        }
+
         ws = new ClientWebSocket();
         ws.Options.SetRequestHeader("Authorization", "Bearer " + jwt);
         sessionId = Guid.NewGuid().ToString("N");
@@ -341,7 +347,16 @@ public sealed class AnimationGenerationServer : IDisposable
         var waiter = new TaskCompletionSource<string>(TaskCreationOptions.RunContinuationsAsynchronously);
         responseWaiters.Enqueue(waiter);
 
-        await ws.SendAsync(request, WebSocketMessageType.Text, true, cancellationToken);
+        try
+        {
+            await ws.SendAsync(request, WebSocketMessageType.Text, true, cancellationToken);
+        }
+        catch
+        {
+            needNewSession = true;
+            waiter.TrySetCanceled();
+            throw;
+        }
         string response = null;
         Exception waitError = null;
         await using (cancellationToken.Register(() => waiter.TrySetCanceled(cancellationToken)))
