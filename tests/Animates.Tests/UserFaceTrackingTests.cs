@@ -50,4 +50,25 @@ public class UserFaceTrackingTests
         Assert.Equal(FaceTrackingSource.Webcam, face.trackingSource);
         Assert.True(capture.enableFaceTracking);
     }
+
+    [Fact]
+    public void ASecondHidTrackerManagerLeavesTheFirstTracking()
+    {
+        UnityEngine.StandIn.Player.Reset();
+        var first = new GameObject("HIDFaceTracker").AddComponent<HIDFaceTrackerManager>();
+        try
+        {
+            first.StartTracking();
+            new GameObject("HIDFaceTracker (next scene)").AddComponent<HIDFaceTrackerManager>(); // destroys itself
+            UnityEngine.StandIn.Player.Frame(1f / 30f);
+
+            Assert.Same(first, HIDFaceTrackerManager.INSTANCE);
+            Assert.True(first.IsTracking);
+        }
+        finally
+        {
+            Object.Destroy(first.gameObject);
+            UnityEngine.StandIn.Player.Frame(1f / 30f);
+        }
+    }
 }

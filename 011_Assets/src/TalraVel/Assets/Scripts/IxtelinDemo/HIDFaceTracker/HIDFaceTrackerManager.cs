@@ -115,6 +115,11 @@ public class HIDFaceTrackerManager : MonoBehaviour
 
     private void OnEnable()
     {
+        if (_instance != this)
+        {
+            return;
+        }
+
         if (!_initialized)
         {
             Initialize();
