@@ -53,17 +53,17 @@ public struct BackRetargetingFootCorrectionJob : IJobParallelFor
 
             // Two-bone IK: hip → knee → foot
             if (FootIKSolve.SolveTwoBone(thighPosition, calfPosition, footPosition, targetFootPosition, kneeAxis, 1, 1,
-                out var hipCorrection, out var kneeCorrection))
+                out var calfCorrection, out var thighCorrection))
             {
-                var newThighRotation = math.mul(kneeCorrection, thighRotation);
-                var newCalfRotation = math.mul(hipCorrection, calfRotation);
-                var newFootRotation = math.mul(kneeCorrection, newCalfRotation);
+                var newThighRotation = math.mul(thighCorrection, thighRotation);
+                var newCalfRotation = math.mul(calfCorrection, calfRotation);
+                var footParentRotation = math.mul(thighCorrection, newCalfRotation);
                 WriteBone(rotationsOffset, leg.thighIndex,
                     math.mul(math.inverse(currentRootRotation), newThighRotation));
                 WriteBone(rotationsOffset, leg.calfIndex,
                     math.mul(math.inverse(thighRotation), newCalfRotation));
                 WriteBone(rotationsOffset, leg.footIndex,
-                    math.mul(math.inverse(newFootRotation), footRotation));
+                    math.mul(math.inverse(footParentRotation), footRotation));
             }
         }
     }
