@@ -32,19 +32,19 @@ public static class AnimationFullNormalizer
                 frameCount,
                 normalized,
                 normalized.Length,
-                out int normalizedFrameCount
-            ) == 0 || normalizedFrameCount <= 0)
+                out int normalizedFloatCount
+            ) == 0 || normalizedFloatCount <= 0)
             {
                 return null;
             }
 
-            if (normalizedFrameCount == normalized.Length)
+            if (normalizedFloatCount == normalized.Length)
             {
                 return normalized;
             }
 
-            float[] trimmed = new float[normalizedFrameCount];
-            Array.Copy(normalized, trimmed, normalizedFrameCount);
+            float[] trimmed = new float[normalizedFloatCount];
+            Array.Copy(normalized, trimmed, normalizedFloatCount);
             return trimmed;
         }
         finally
