@@ -245,8 +245,6 @@ public sealed class AnimationGenerationCPP : IDisposable
         }
 
         float[] framesArray = ArrayPool<float>.Shared.Rent(bodyFramesLength);
-        var data = NativeArrayUnsafeUtility.ConvertExistingDataToNativeArray<float>(
-            bodyFrames.ToPointer(), bodyFramesLength, Allocator.None);
 
         for (int i = 0; i < bodyFramesLength; i++)
         {
