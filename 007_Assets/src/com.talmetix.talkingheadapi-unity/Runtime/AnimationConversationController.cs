@@ -213,9 +213,9 @@ namespace TalkingHead.Plugin
 
                 // Outside the last-batch / transition-flush cases, only pour at least
                 // minFramesPerTopUp frames.
-                var isLastOf10 = gen.lastBatchReceived && toApply == speechFramesCount;
+                var isLastApply = gen.lastBatchReceived && toApply == speechFramesCount;
                 var isTransition = toApply < speechFramesCount && toApply == frameInBodyState;
-                if (!isLastOf10 && !isTransition && toApply < turnData.minFramesPerTopUp)
+                if (!isLastApply && !isTransition && toApply < turnData.minFramesPerTopUp)
                     return;
 
                 AISpeechData speechGenerationResult = speechFramesAccumulator.GetSpeechData(toApply);
@@ -237,11 +237,11 @@ namespace TalkingHead.Plugin
                 }
 
                 ApplyBodyAnimation(characterData, gen.firstApplyPending, gen.forInterrupt, speechGenerationResult, currentFrameNumber);
-                ApplyFaceAnimation(characterData, gen.firstApplyPending, isLastOf10, gen.forInterrupt, speechGenerationResult);
+                ApplyFaceAnimation(characterData, gen.firstApplyPending, isLastApply, gen.forInterrupt, speechGenerationResult);
 
                 gen.firstApplyPending = false;
                 gen.underrunLogged = false;
-                if (isLastOf10)
+                if (isLastApply)
                 {
                     turnData.lastFullyGeneratedSpeechId = gen.generatedSpeechId;
                     if (!gen.forInterrupt)

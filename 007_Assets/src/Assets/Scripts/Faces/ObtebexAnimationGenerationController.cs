@@ -125,8 +125,8 @@ public class ObtebexAnimationGenerationController : MonoBehaviour, IAnimationGen
 
         BvhAnimation bvhAnimation = new BvhAnimation(bvhAsset.text);
         int bodyFrameCount = BvhAnimation.GetFrameCount(bvhAnimation, Fps);
-        BvhAnimation.WriteToBuffer(Fps, bvhAnimation, bindingPose.skeletonDef, out var bodyFrames, out var faceFrames);
-        AIAnimationData aiAnimationData = AIAnimationData.CreateOnSharedArrays(bodyFrames, faceFrames, bodyFrameCount, 3, 244);
+        BvhAnimation.WriteToBuffer(Fps, bvhAnimation, bindingPose.skeletonDef, out var positions, out var rotations);
+        AIAnimationData aiAnimationData = AIAnimationData.CreateOnSharedArrays(positions, rotations, bodyFrameCount, 3, 244);
 
         AISpeechData speechData = new()
         {

@@ -117,14 +117,14 @@ public class WindowResizeHandler : MonoBehaviour
             int maxX = Mathf.RoundToInt(cornersBuffer[2].x);
             int maxY = Mathf.RoundToInt(cornersBuffer[2].y);
 
-            int winW = windowRect.height;
+            int winH = windowRect.height;
             int winX = windowRect.x + minX;
-            int winYXL = winW - maxY;
+            int topInset = winH - maxY;
             int width  = maxX - minX;
             int height = maxY - minY;
 
             // これで、ウィンドウ矩形と Canvas の UI 矩形が1:1で対応
-            windowRect = new RectInt(winX, windowRect.y + winYXL, width, height);
+            windowRect = new RectInt(winX, windowRect.y + topInset, width, height);
         }
 
         var dir = ResizeDir.None;

@@ -189,7 +189,7 @@ public class ServerGenerationScheduler : IGenerationScheduler, System.IDisposabl
 			Debug.LogError("Unity: ServerGenerationScheduler: unexpected startTimeToWaitNextBatch < 0. " + generationData.startTimeToWaitNextBatch);
 			generationData.startTimeToWaitNextBatch = Time.realtimeSinceStartup;
 		}
-		float wallClockMs = (Time.realtimeSinceStartup - generationData.startTimeToWaitNextBatch);
+		float waitBatchSec = (Time.realtimeSinceStartup - generationData.startTimeToWaitNextBatch);
 		generationData.startTimeToWaitNextBatch = Time.realtimeSinceStartup;
 
 		performanceTracker?.OnBatchReady(
@@ -198,7 +198,7 @@ public class ServerGenerationScheduler : IGenerationScheduler, System.IDisposabl
 			animationGenerationResult.isLastGeneration,
 			animationGenerationResult.animationResult.bodyFrameCount,
 			animationGenerationResult.avgRolloutMs,
-			wallClockMs);
+			waitBatchSec);
 		if (!animationGenerationResult.isLastGeneration)
 		{
 			performanceTracker?.RecordBatchOrdered(animationGenerationResult.speechID);
@@ -215,7 +215,7 @@ public class ServerGenerationScheduler : IGenerationScheduler, System.IDisposabl
 		// Normal speech generation: append and track.
 		GeneratedTurnData generated = turnData.generated;
 		generated.accumulatedSpeechData.Add(currentGenData);
-		GenerationSchedulerUtil.TrackSpeechBatch(turnData, currentGenData, wallClockMs);
+		GenerationSchedulerUtil.TrackSpeechBatch(turnData, currentGenData, waitBatchSec);
 
 		generated.generatedSpeechId = animationGenerationResult.speechID;
 		generated.forInterrupt = generationData.lastGenerationWasForInterrupt;
