@@ -73,8 +73,8 @@ public static class PipecatSessionService
         }
         else
         {
-            string body2 = request.downloadHandler?.text ?? "";
-            onError?.Invoke($"{request.error} | body: {body2}");
+            string responseBody = request.downloadHandler?.text ?? "";
+            onError?.Invoke($"{request.error} | body: {responseBody}");
         }
 
         request.Dispose();

@@ -60,8 +60,8 @@ public static class TelegramLinkService
         }
         else
         {
-            string body2 = request.downloadHandler?.text ?? "";
-            onError?.Invoke($"{request.error} | body: {body2}");
+            string responseBody = request.downloadHandler?.text ?? "";
+            onError?.Invoke($"{request.error} | body: {responseBody}");
         }
 
         request.Dispose();

@@ -356,11 +356,11 @@ public struct BlendShapesAnimationJob : IAnimationJob
 
     private void UpdateOffset(int i)
     {
-        float tox = transitionOffsets[i];
-        float voy = transitionVelocityOffsets[i];
-        float temp_j0 = voy + tox * damping;
-        transitionOffsets[i] = eydt * (tox + temp_j0 * frameDuration);
-        transitionVelocityOffsets[i] = eydt * (voy - temp_j0 * dampingDt);
+        float offset = transitionOffsets[i];
+        float velocityOffset = transitionVelocityOffsets[i];
+        float temp_j0 = velocityOffset + offset * damping;
+        transitionOffsets[i] = eydt * (offset + temp_j0 * frameDuration);
+        transitionVelocityOffsets[i] = eydt * (velocityOffset - temp_j0 * dampingDt);
     }
 
     private bool ReadFrame(float time)

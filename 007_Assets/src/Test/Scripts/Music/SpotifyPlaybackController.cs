@@ -101,7 +101,7 @@ public class AnimationTransitionPrimitiveTest : MonoBehaviour
 
         // Setup track spring when transition is active - initializing track spring
         
-        bool xx = doTransition;
+        bool transitionStarted = doTransition;
 
         if (doTransition)
         {
@@ -169,7 +169,7 @@ public class AnimationTransitionPrimitiveTest : MonoBehaviour
         rootPos = followTarget1 ? animatedTarget1.position : animatedTarget2.position;
         object4.position = rootPos + offsetPos;
 
-        if (xx)
+        if (transitionStarted)
         {
             Debug.Log($"before: {object4.rotation.eulerAngles:f4}");
         }
@@ -178,7 +178,7 @@ public class AnimationTransitionPrimitiveTest : MonoBehaviour
         rootRot = followTarget1 ? animatedTarget1.rotation : animatedTarget2.rotation;
         object4.rotation = rootRot * offsetQuat;
 
-        if (xx)
+        if (transitionStarted)
         {
             Debug.Log($"after: {object4.rotation.eulerAngles:f4}");
         }

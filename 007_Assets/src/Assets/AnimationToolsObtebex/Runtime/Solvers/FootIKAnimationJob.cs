@@ -161,12 +161,12 @@ public struct FootIKAnimationJob : IAnimationJob
 
         pelvisDrop.Value = FootIKMath.SmoothTowards(pelvisDrop.Value, rawDrop, p.pelvisDropRiseDecay, p.pelvisDropFallDecay, dt);
 
-        float drop2 = pelvisDrop.Value * w;
-        if (drop2 <= 1e-6f)
+        float weightedDrop = pelvisDrop.Value * w;
+        if (weightedDrop <= 1e-6f)
             return;
 
         float3 pelvis = charPelvis.GetPosition(stream);
-        charPelvis.SetPosition(stream, pelvis - new float3(0f, drop2, 0f));
+        charPelvis.SetPosition(stream, pelvis - new float3(0f, weightedDrop, 0f));
     }
 
     void UpdateLegState(int i, in FootIKLegData leg, in FootIKParams p, float3 obtebexBall, float2 charBallXZ, quaternion charFootRotation, float dt)

@@ -785,20 +785,20 @@ public static class SceneBackgroundsController
             return;
         }
 
-        DressedOutfitBackground outfitBackground1 = backgroundsData.dressedOutfitBackground;
-        if (outfitBackground1 != null)
+        DressedOutfitBackground dressedBackground = backgroundsData.dressedOutfitBackground;
+        if (dressedBackground != null)
         {
             TakeOffBackground(backgroundsData);
         }
 
-        outfitBackground1 = new DressedOutfitBackground(outfitBackground);
+        dressedBackground = new DressedOutfitBackground(outfitBackground);
 
         if (outfitBackground.background)
         {
-            outfitBackground1.backgroundID = ChangeActiveBackground(backgroundsData, outfitBackground.background, immediate);
+            dressedBackground.backgroundID = ChangeActiveBackground(backgroundsData, outfitBackground.background, immediate);
         }
 
-        backgroundsData.dressedOutfitBackground = outfitBackground1;
+        backgroundsData.dressedOutfitBackground = dressedBackground;
     }
 
     public static void TakeOffBackground(SceneBackgroundsData backgroundsData)

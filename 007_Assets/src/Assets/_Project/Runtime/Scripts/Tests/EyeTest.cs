@@ -84,23 +84,23 @@ public class EyeTest : MonoBehaviour
         var toVector = transform.parent.InverseTransformDirection((targetGazePos - transform.position).normalized);
         
         Vector3 projectedVector = Vector3.ProjectOnPlane(toVector, upDirParentSpace);
-        float angles = 0;
+        float horizontalAngle = 0;
         if (projectedVector.magnitude != 0) // can be zero if toVector aligned up
         {
-            angles = Vector3.SignedAngle(projectedVector, forwardDirParentSpace, upDirParentSpace);
+            horizontalAngle = Vector3.SignedAngle(projectedVector, forwardDirParentSpace, upDirParentSpace);
         }
         Vector3 hVector = Vector3.Cross(forwardDirParentSpace, upDirParentSpace);
         projectedVector = Vector3.ProjectOnPlane(toVector, hVector);
         
-        float anglea = 0;
+        float verticalAngle = 0;
         if (projectedVector.magnitude != 0) // can be zero if toVector aligned with hVector
         {
-            anglea = Vector3.SignedAngle(projectedVector.normalized, forwardDirParentSpace, hVector);
+            verticalAngle = Vector3.SignedAngle(projectedVector.normalized, forwardDirParentSpace, hVector);
         }
 
-        if (math.abs(angles) > horizontalAngleLimit || math.abs(anglea) > verticalAngleLimit)
+        if (math.abs(horizontalAngle) > horizontalAngleLimit || math.abs(verticalAngle) > verticalAngleLimit)
         {
-            var targetPosLocal = RandomRotateVector(forwardDirParentSpace, angles, anglea, forwardDirParentSpace, upDirParentSpace);
+            var targetPosLocal = RandomRotateVector(forwardDirParentSpace, horizontalAngle, verticalAngle, forwardDirParentSpace, upDirParentSpace);
             targetGazePos = transform.position + transform.parent.TransformDirection(targetPosLocal) * 4;
         }
         

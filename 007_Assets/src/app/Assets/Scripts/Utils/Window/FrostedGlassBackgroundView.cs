@@ -560,8 +560,8 @@ public class FrostedGlassBackgroundView : MonoBehaviour
 
         if (pendingDrag && Input.GetMouseButton(0))
         {
-            var wev = Input.mousePosition;
-            var deltaPx = (wev - mouseDownPos).sqrMagnitude;
+            var mousePos = Input.mousePosition;
+            var deltaPx = (mousePos - mouseDownPos).sqrMagnitude;
             if (deltaPx >= DRAG_START_DISTANCE_PX * DRAG_START_DISTANCE_PX)
             {
                 pendingDrag = false;
