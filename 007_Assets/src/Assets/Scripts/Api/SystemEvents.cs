@@ -2,7 +2,7 @@ using System;
 using System.Runtime.InteropServices;
 using UnityEngine;
 
-// DISP-4 / CFUX-10: surface the Windows events that move monitors under the
+// Surface the Windows events that move monitors under the
 // companion and remove the session (lock screen, sleep, display changes).
 public static class WindowsSystemEvents
 {

@@ -726,7 +726,7 @@ public class PipecatConversationController : MonoBehaviour, IPipecatTestControll
 
     /// <summary>
     /// Sends the player's confirmation answer for an ephemeral onboarding bio card (generic
-    /// card-selection channel, PJW-1253). editedText null/empty means confirmed unchanged —
+    /// card-selection channel). editedText null/empty means confirmed unchanged —
     /// the server then uses the character's ephemeral draft.
     /// </summary>
     public async void SendOnboardingBioConfirm(string stepId, string editedText)
@@ -921,7 +921,7 @@ public class PipecatConversationController : MonoBehaviour, IPipecatTestControll
     IEnumerator ConnectCoroutine()
     {
         // Cache the epoch: a Disconnect() while this coroutine is in flight must be able
-        // to cancel it (PJW-898). isConnecting is only cleared by our own paths, so
+        // to cancel it. isConnecting is only cleared by our own paths, so
         // a bail-out that skipped it would leave the window stuck in "Connecting".
         int epoch = connectEpoch;
 
@@ -1405,7 +1405,7 @@ public class PipecatConversationController : MonoBehaviour, IPipecatTestControll
                     // "typing") the Windows edition cannot play — it has no phone model
                     // or message surface per SDD §USE.2. Drop them here so they never
                     // reach the scene effect table's unknown-type warning (which exists
-                    // to catch real server/table drift, PJW-1201).
+                    // to catch real server/table drift).
                     if ((Application.platform == RuntimePlatform.WindowsPlayer
                          || Application.platform == RuntimePlatform.WindowsEditor)
                         && (effectType == "phone" || effectType == "typing"
@@ -1440,7 +1440,7 @@ public class PipecatConversationController : MonoBehaviour, IPipecatTestControll
 
                 case "onboarding.card":
                 {
-                    // PJW-1253: character-drawn settings card (bio confirm / theme presets).
+                    // Character-drawn settings card (bio confirm / theme presets).
                     JToken data = msg["data"];
                     string cardStepId = data?["stepId"]?.ToString() ?? "";
                     string summary = data?["summary"]?.ToString() ?? "";
