@@ -126,7 +126,7 @@ public class ObtebexAnimationGenerationController : MonoBehaviour, IAnimationGen
         BvhAnimation bvhAnimation = new BvhAnimation(bvhAsset.text);
         int bodyFrameCount = BvhAnimation.GetFrameCount(bvhAnimation, Fps);
         BvhAnimation.WriteToBuffer(Fps, bvhAnimation, bindingPose.skeletonDef, out var positions, out var rotations);
-        AIAnimationData aiAnimationData = AIAnimationData.CreateOnSharedArrays(positions, rotations, bodyFrameCount, 3, 244);
+        AIAnimationData aiAnimationData = AIAnimationData.CreateOnSharedArrays(positions, rotations, bodyFrameCount, CharacterAnimationData.POSITIONS_FRAME_LENGTH, CharacterAnimationData.ROTATIONS_FRAME_LENGTH);
 
         AISpeechData speechData = new()
         {
@@ -179,7 +179,7 @@ public class ObtebexAnimationGenerationController : MonoBehaviour, IAnimationGen
                   $"face animation: {blendShapesLength * 1f / Fps}, " +
                   $"audio: {generationResult.originalAudioLength * 1f / generationResult.originalSampleRate}");
 
-        AISpeechData aiSpeechData = GenerationSchedulerUtil.ConvertResultToAISpeechData(generationResult, 3, 244);
+        AISpeechData aiSpeechData = GenerationSchedulerUtil.ConvertResultToAISpeechData(generationResult, CharacterAnimationData.POSITIONS_FRAME_LENGTH, CharacterAnimationData.ROTATIONS_FRAME_LENGTH);
 
         // Start a fresh accumulation for the first result and publish once on the last one,
         // so each subscriber receives exactly one merged SpeechData per generation.

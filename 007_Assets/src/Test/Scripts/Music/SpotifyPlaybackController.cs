@@ -163,7 +163,7 @@ public class AnimationTransitionPrimitiveTest : MonoBehaviour
 
 
 
-        ((Component)object3).gameObject.SetActive(false);
+        object3.gameObject.SetActive(false);
 
         // Offset position
         rootPos = followTarget1 ? animatedTarget1.position : animatedTarget2.position;
@@ -189,7 +189,7 @@ public class AnimationTransitionPrimitiveTest : MonoBehaviour
         DecaySpringDamperExact(offsetPos, offsetVel, halfLife, dt, out offsetPos, out offsetVel);
         SimpleSpringDamperExactQuat2(offsetQuat, quatOffsetVel, halfLife, dt, out offsetQuat, out quatOffsetVel);
 
-        ((Component)object5).gameObject.SetActive(false);
+        object5.gameObject.SetActive(false);
 
     }
 

@@ -357,8 +357,7 @@ public static class PropReviewTrackUtil
 
     static bool ReadActive(PropReviewTrack track, int slot)
     {
-        float headerValue = track.samples[slot * track.stride];
-        return (float)headerValue > 0.5f;
+        return track.samples[slot * track.stride] > 0.5f;
     }
 
     static void WriteSample(PropReviewTrack track, int slot, PropReviewSample sample)

@@ -211,8 +211,7 @@ public class GameObjectEffectPlayer : MonoBehaviour, IEffectPlayer
         var firstReviewFrame = reviewModeData.lastReviewFrameNumber - reviewModeData.reviewFramesCount;
         var p0 = (startFrame - firstReviewFrame) * 1f / reviewModeData.reviewFramesCount;
         var p1 = (endFrame - firstReviewFrame) * 1f / reviewModeData.reviewFramesCount;
-        var timelineNormalizedTime = (reviewPlaybackProgress - p0) * 1f / (p1 - p0);
-        return timelineNormalizedTime;
+        return (reviewPlaybackProgress - p0) / (p1 - p0);
     }
 
 

@@ -26,7 +26,7 @@ public sealed class CornerResizeOverlay : MonoBehaviour
 	private RectTransform root;
 
 	// current per-corner alpha and a reusable buffer for the root's corners
-	private readonly float[] cornerAlpha = new float[4];
+	private readonly float[] cornerAlpha = new float[NUM_CORNERS];
 	private readonly Vector3[] rootCorners = new Vector3[4];
 
 	private int externalHover = -1;
