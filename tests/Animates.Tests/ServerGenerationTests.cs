@@ -111,21 +111,28 @@ public class ServerGenerationTests
         }
     }
 
-    [Fact]
-    public void StreamedSpeechComesBackAsAnimationBatchesInOrder()
+    // The generation controller on its own GameObject, pointed at the server stand-in and initialized.
+    static ServerAnimationGenerationController InitController(AnimationServer server, Listener listener)
     {
-        Player.Reset();
-        using var server = new AnimationServer();
         var go = new GameObject("generation");
         var settings = go.AddComponent<ServerAnimationGenerationSettings>();
         settings.serverBaseUrl_onnx_3_0 = server.Url;
         settings.serverJwt = "jwt";
         var controller = go.AddComponent<ServerAnimationGenerationController>();
         controller.serverGenerationSettings = settings;
-        var listener = new Listener();
         controller.SetAnimationGenerationListener(listener);
         Task init = controller.Init();
         PumpUntil(() => init.IsCompleted);
+        return controller;
+    }
+
+    [Fact]
+    public void StreamedSpeechComesBackAsAnimationBatchesInOrder()
+    {
+        Player.Reset();
+        using var server = new AnimationServer();
+        var listener = new Listener();
+        var controller = InitController(server, listener);
         Assert.True(controller.ModelsLoaded);
 
         var generationSettings = ScriptableObject.CreateInstance<AnimationGenerationSettings>();
@@ -160,7 +167,7 @@ public class ServerGenerationTests
         Assert.False(requests[1].GetProperty("data").TryGetProperty("keyframes", out _));
         Assert.Single(requests.Select(r => r.GetProperty("speech_id").GetString()).Distinct());
         Assert.All(requests.Select(r => r.GetProperty("data").GetProperty("target_xzy")[2].GetSingle()), yaw => Assert.Equal(0.5f, yaw));
-        UnityEngine.Object.Destroy(go);
+        UnityEngine.Object.Destroy(controller.gameObject);
         Player.Frame(1f / 30f);
     }
 
@@ -169,16 +176,8 @@ public class ServerGenerationTests
     {
         Player.Reset();
         using var server = new AnimationServer();
-        var go = new GameObject("generation");
-        var settings = go.AddComponent<ServerAnimationGenerationSettings>();
-        settings.serverBaseUrl_onnx_3_0 = server.Url;
-        settings.serverJwt = "jwt";
-        var controller = go.AddComponent<ServerAnimationGenerationController>();
-        controller.serverGenerationSettings = settings;
         var listener = new Listener();
-        controller.SetAnimationGenerationListener(listener);
-        Task init = controller.Init();
-        PumpUntil(() => init.IsCompleted);
+        var controller = InitController(server, listener);
 
         var generationSettings = ScriptableObject.CreateInstance<AnimationGenerationSettings>();
         float[] startBody = new float[5 * AnimationGeneratorDataConverter.GetAIKeyframeLength()];
@@ -197,7 +196,7 @@ public class ServerGenerationTests
         Assert.All(listener.Batches, b => Assert.Equal("speech-2", b.speechID));
         Assert.Equal(new[] { 12, 12, 6 }, listener.Batches.Select(b => b.animationResult.bodyFrameCount));
         Assert.Equal(GenerateChainState.COMPLETED, controller.CurrentGenerationChain.State);
-        UnityEngine.Object.Destroy(go);
+        UnityEngine.Object.Destroy(controller.gameObject);
         Player.Frame(1f / 30f);
     }
 
