@@ -35,10 +35,10 @@ public class RbfTests
     }
 
     [Theory]
-    [InlineData(RBFDistanceType.EUCLIDEAN_DISTANCE, true)]
-    [InlineData(RBFDistanceType.QUATERNION_DISTANCE, true)]
-    [InlineData(RBFDistanceType.EUCLIDEAN_AVG_DISTANCE, false)] // authoring only: the runtime (job) path rejects it
-    public void RuntimePathMatchesTheAuthoringPath(RBFDistanceType distanceType, bool runtimeSupported)
+    [InlineData(RBFDistanceType.EUCLIDEAN_DISTANCE)]
+    [InlineData(RBFDistanceType.QUATERNION_DISTANCE)]
+    [InlineData(RBFDistanceType.EUCLIDEAN_AVG_DISTANCE)]
+    public void RuntimePathMatchesTheAuthoringPath(RBFDistanceType distanceType)
     {
         float[] controlPoints = { 0f, 0f, 0f, 1f, 0.6f, 0f, 0f, 0.8f };
         float[] weights = { 0.01f, 0.02f, 0.03f, 0.04f, -0.02f, 0.01f, 0f, 0.05f };
@@ -47,12 +47,6 @@ public class RbfTests
 
         double[] authored = RBFTransformer.Transform(Array.ConvertAll(query, v => (double)v), data);
         var point = new NativeArray<float>(query, Allocator.Persistent);
-        if (!runtimeSupported)
-        {
-            Assert.Throws<NotSupportedException>(() => RBFTransformer.Transform(point, data.controlPoints, data.weights, 4, data.options));
-            return;
-        }
-
         RBFTransformer.Transform(point, data.controlPoints, data.weights, 4, data.options);
         for (int i = 0; i < query.Length; i++)
         {

@@ -22,6 +22,7 @@ public static class RBFDistanceSolver
         return distanceType switch
         {
             RBFDistanceType.EUCLIDEAN_DISTANCE => EuclideanDistance(a, b),
+            RBFDistanceType.EUCLIDEAN_AVG_DISTANCE => AvgEuclideanDistance(a, b),
             RBFDistanceType.QUATERNION_DISTANCE => QuaternionDistance(a, b),
             _ => throw new NotSupportedException($"Unsupported RBF distance type: {distanceType}")
         };
@@ -70,6 +71,18 @@ public static class RBFDistanceSolver
         }
 
         return (totalDistance * 4d) / a.Length;
+    }
+
+    public static double AvgEuclideanDistance(NativeArray<float> a, NativeArray<float> b)
+    {
+        int n = a.Length / 3; // number of points
+        var totalDistance = 0d;
+        for (int i = 0; i < n * 3; i += 3)
+        {
+            totalDistance += math.distance(new float3(a[i], a[i + 1], a[i + 2]), new float3(b[i], b[i + 1], b[i + 2]));
+        }
+
+        return totalDistance / n;
     }
 
     public static double EuclideanDistance(NativeArray<float> a, NativeArray<float> b)
